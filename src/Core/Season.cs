@@ -1,0 +1,7 @@
+namespace Ancient.Core
+{
+    /// <summary>
+    /// Spring is the default value.
+    /// </summary>
+    public enum Season { Spring, Summer, Autumn, Winter }
+}

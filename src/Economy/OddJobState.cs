@@ -1,0 +1,17 @@
+using System;
+using Ancient.Core;
+
+namespace Ancient.Economy
+{
+    /// <summary>The state for the odd jobs, kept on the estate.</summary>
+    [Serializable]
+    public class OddJobState
+    {
+        public bool RiceSalePending;
+        public int Dag;
+        public int SleepForecast;
+        public int BucketsCarried, FiresFought, SacksCarried;
+        public int PendingWage;
+        public int DeclinedWage;
+    }
+}
