@@ -61,6 +61,8 @@ namespace Ancient.Career
         /// </summary>
         public const int PrefecturalDayOfYear = 69;   // autumn day 10
         public const int CapitalWindowEnd = 10;      // the trip leaves on year-days 0..9
+        /// <summary>A self-study session at the temple desk; SocietyMenus passes 120 minutes for it.</summary>
+        public const int StudyHours = 2;
 
         /// <summary>
         /// With 120-day years, day 250 is year 2, year-day 10.

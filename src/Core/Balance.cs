@@ -1,5 +1,4 @@
 using Ancient.Economy;
-using Ancient.Items;
 using Ancient.NPC;
 
 namespace Ancient.Core

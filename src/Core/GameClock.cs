@@ -1,5 +1,4 @@
 using System;
-using Ancient.Items;
 using UnityEngine;
 
 namespace Ancient.Core

@@ -3,13 +3,9 @@ using Ancient.Crime;
 using Ancient.Dialogue;
 using Ancient.Economy;
 using Ancient.Enemies;
-using Ancient.Factions;
-using Ancient.Items;
 using Ancient.NPC;
 using Ancient.Player;
-using Ancient.Story;
 using Ancient.UI;
-using Ancient.Vehicles;
 using Ancient.World;
 using UnityEngine;
 

@@ -193,7 +193,7 @@ namespace Ancient.Core
                 info.Coins = d.Coins;
                 // Older or partial saves may lack an estate or bank; those show 0 banked.
                 info.Banked = d.Estate?.Bank?.Deposit ?? 0;
-                info.Office = d.Career != null && d.Career.Office != OfficeTier.None ? d.Career.OfficeLabel : null;
+                info.Office = d.Career != null && d.Career.Office != Office.None ? d.Career.OfficeLabel : null;
             }
             _peek[slot] = (stamp, path, info);
             return info;

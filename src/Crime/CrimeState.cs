@@ -47,10 +47,10 @@ namespace Ancient.Crime
         public bool BoughtOff;
         public List<string> Notes = new List<string>();
         /// <summary>
-        /// Only Open and Reported count as open; any other status closes the case, whatever the
+        /// Only Unreported and Reported count as open; any other status closes the case, whatever the
         /// docket or investigation flags say.
         /// </summary>
-        public bool Open => Status == CaseStatus.Open || Status == CaseStatus.Reported;
+        public bool Open => Status == CaseStatus.Unreported || Status == CaseStatus.Reported;
     }
 
     [Serializable] public class JailTerm { public int NpcId; public int Until; }

@@ -294,7 +294,7 @@ public static class Justice
         {
             // A case with a warrant out waits on the player, not on the daily process.
             if (!c.Open || s.Warrants.Contains(c.Id)) continue;
-            if (c.Status == CaseStatus.Unknown) TryReport(s, c, ctx, report);
+            if (c.Status == CaseStatus.Unreported) TryReport(s, c, ctx, report);
             if (c.Status != CaseStatus.Reported) continue;
 
             // A case on the player's docket waits DocketDays for him. After that, the deputy
@@ -414,7 +414,7 @@ public static class Justice
     {
         // Only the first report counts. Later calls leave ReportDay, and so the investigation
         // clock, unchanged.
-        if (c.Status != CaseStatus.Unknown) return;
+        if (c.Status != CaseStatus.Unreported) return;
         c.Status = CaseStatus.Reported; c.ReportDay = day;
     }
 

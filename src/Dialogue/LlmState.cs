@@ -2,7 +2,6 @@ using Ancient.Core;
 using Ancient.Crime;
 using Ancient.Economy;
 using Ancient.NPC;
-using Ancient.Story;
 using Ancient.UI;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -203,7 +203,7 @@ namespace Ancient.Dialogue
 
             Game.Social.Remember(Npc.Id, day, "gift", "gave me " + name + " as a gift",
                                  affinity: welcome, trust: 3f,
-                                 markNovel: welcome >= 10f);
+                                 juicy: welcome >= 10f);
 
             // The context is rebuilt before sending so the fresh gift memory is already in the
             // prompt.
@@ -235,7 +235,7 @@ namespace Ancient.Dialogue
                     $"talked with me; they said \"{brief}\"", affinity: 0f, trust: 1f);
             }
             else if (!Game.Social.Knows(Npc.Id))
-                Game.Social.Remember(Npc.Id, day, "met", "came up to me once");
+                Game.Social.Remember(Npc.Id, day, "met", "came up to me once", 0f);
 
             mind.LastTalkDay = day;
             Npc = null;
@@ -338,7 +338,7 @@ namespace Ancient.Dialogue
                 if (r.Feeling == "offended")
                     web.Remember(Npc.Id, day, "insult",
                         $"offended me with the words \"{Trim(last.Text, 60)}\"",
-                        affinity: -4f, trust: -3f, markNovel: true);
+                        affinity: -4f, trust: -3f, juicy: true);
             }
 
             // A character should not turn their back on somebody who has said nothing
@@ -459,7 +459,7 @@ namespace Ancient.Dialogue
             var standing = new System.Text.StringBuilder();
             if (career.Office != Office.None)
                 standing.Append($"They are the {career.OfficeLabel} of this county, an official: you must show respect. ");
-            else if (career.Degree != Ancient.Career.DegreeLevel.None)
+            else if (career.Degree != Ancient.Career.Degree.None)
                 standing.Append($"They are a scholar who has passed the exams ({career.DegreeLabel}). ");
 
             var emp = g.Estate.WorkerFor(r.Id);
@@ -516,7 +516,7 @@ namespace Ancient.Dialogue
 
             // Vouching is only sensible for somebody unqualified, and someone who has
             // never heard of you does not do it.
-            if (Scholar.CanVouch(r) && career.Degree == DegreeLevel.None && career.GuarantorId < 0)
+            if (Scholar.CanVouch(r) && career.Degree == Degree.None && career.GuarantorId < 0)
             {
                 c.WillVouch = Scholar.WouldVouch(r, mind);
                 if (c.WillVouch)

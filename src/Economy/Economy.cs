@@ -8,5 +8,4 @@ namespace Ancient.Economy
     /// </summary>
     public enum PropertyKind { Shophouse, Lot }
     public enum PropertyUse { Vacant, Home, Shop, RentedOut }
-    public enum Tenure { None, Leased, Owned }
 }

@@ -1,6 +1,5 @@
 using System;
 using Ancient.Player;
-using Ancient.Simulation;
 using UnityEngine;
 
 namespace Ancient.Economy

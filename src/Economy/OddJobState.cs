@@ -4,8 +4,7 @@ using Ancient.Core;
 namespace Ancient.Economy
 {
     /// <summary>The state for the odd jobs, kept on the estate.</summary>
-    [Serializable]
-    public class OddJobState
+    public partial class OddJobState
     {
         public bool RiceSalePending;
         public int Dag;

@@ -102,7 +102,7 @@ namespace Ancient.Economy
     // --- shared state, one blob on the save ---
 
     [Serializable]
-    public class OddJobState
+    public partial class OddJobState
     {
         public int PostsMask;    // bit set per gong post struck this watch
         public int RoundsTonight;

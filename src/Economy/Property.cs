@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Ancient.Core;
-using Ancient.Simulation;
 using UnityEngine;
 
 namespace Ancient.Economy

@@ -1,6 +1,7 @@
 using System;
 using Ancient.Core;
 using Ancient.Player;
+using Ancient.UI;
 using UnityEngine;
 using Mathf = UnityEngine.Mathf;
 using Vector3 = UnityEngine.Vector3;

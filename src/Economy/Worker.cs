@@ -1,7 +1,6 @@
 using System;
 using Ancient.Core;
 using Ancient.Crime;
-using Ancient.Simulation;
 using UnityEngine.AI;
 using Rng = System.Random;
 

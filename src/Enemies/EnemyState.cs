@@ -99,7 +99,7 @@ namespace Ancient.Enemies
         /// Only Brewing and Ready count as live; every other stage is finished and is never moved
         /// back to Ready by End.
         /// </summary>
-        public bool Active(Plot p) => p.Stage == PlotStage.Brewing || p.Stage == PlotStage.Ready;
+        public bool Active(Plot p) => p.Stage == PlotStage.Preparing || p.Stage == PlotStage.Ready;
 
         /// <summary>The plot, if any, that a waiting attacker is carrying out - hired or personal.</summary>
         public Plot ReadyAttack() => Plots.Find(p => p.Stage == PlotStage.Ready

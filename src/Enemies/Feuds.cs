@@ -385,7 +385,7 @@ namespace Ancient.Enemies
         }
 
         static bool HasSabotageTarget(Estate est) =>
-            est != null && (est.Plots.Exists(p => p.Tenure != Tenure.Unused && p.Stage == CropStage.Growing)
+            est != null && (est.Plots.Exists(p => p.Tenure != Tenure.None && p.Stage == CropStage.Growing)
                 || est.Goods.Rice + est.Goods.Tea + est.Goods.Cloth >= 3);
 
         public static NPCRecord Ruffian(FeudContext ctx, int employer, EnemyState s)
@@ -658,7 +658,7 @@ namespace Ancient.Enemies
         public static string Sabotage(Estate est, Random rng)
         {
             if (est == null) return null;
-            var plots = est.Plots.FindAll(p => p.Tenure != Tenure.Unused && p.Stage == CropStage.Growing);
+            var plots = est.Plots.FindAll(p => p.Tenure != Tenure.None && p.Stage == CropStage.Growing);
             if (plots.Count > 0)
             {
                 var plot = plots[rng.Next(plots.Count)];

@@ -2,7 +2,6 @@ using Ancient.Core;
 using Ancient.Crime;
 using Ancient.NPC;
 using Ancient.Player;
-using Ancient.Story;
 using Ancient.World;
 using UnityEngine;
 

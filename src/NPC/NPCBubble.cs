@@ -123,7 +123,7 @@ namespace Ancient.NPC
                     }
                     // Distant records in the player's own district rank above the rest of the
                     // city.
-                    r.Tier = loc.District == myDistrict ? SimTier.Local : SimTier.City;
+                    r.Tier = loc.District == myDistrict ? SimTier.District : SimTier.City;
                 }
                 TierCounts[(int)r.Tier]++;
             }

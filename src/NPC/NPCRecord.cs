@@ -3,8 +3,6 @@ using UnityEngine;
 
 namespace Ancient.NPC
 {
-    public enum SimTier { Near, Local, City }
-
     // The background record — cheap, always on.
     [Serializable]
     public class NPCRecord

@@ -1,9 +1,7 @@
 using Ancient.Core;
 using Ancient.Crime;
 using Ancient.Enemies;
-using Ancient.Items;
 using Ancient.NPC;
-using Ancient.Story;
 using Ancient.UI;
 using Ancient.World;
 using UnityEngine;

@@ -68,7 +68,7 @@ namespace Ancient.UI
             else
             {
                 // The second argument is true for any rank above Commoner.
-                int room = Bank.UnsecuredRoom(a, gm.Career.Office != Rank.Commoner, gm.BankerAffinity(), day);
+                int room = Bank.UnsecuredRoom(a, gm.Career.Office != Ancient.Career.Office.None, gm.BankerAffinity(), day);
                 MenuRow on = m.Row(room > 0
                     ? $"On your word alone, up to {room} wen. (Holding office, paying back on time and his good opinion raise it.)"
                     : "On your word alone: nothing more.");
@@ -82,8 +82,8 @@ namespace Ancient.UI
                     MenuRow against = m.Row($"Against the deed to {pname}: up to {value} wen.");
                     // Integer division rounds down. A deed worth 75 offers 37.
                     int half = value / 2;
-                    against.Button($"Borrow {half}", () => { gm.Toast(Bank.Borrow(a, e, w, day, half, pl), 7); }, true);
-                    against.Button($"Borrow {value}", () => { gm.Toast(Bank.Borrow(a, e, w, day, value, pl), 7); }, true);
+                    against.Button($"Borrow {half}", () => { gm.Toast(Bank.Borrow(a, e, w, day, half, pl, room), 7); }, true);
+                    against.Button($"Borrow {value}", () => { gm.Toast(Bank.Borrow(a, e, w, day, value, pl, room), 7); }, true);
                 }
                 // Pledgeable is called a second time here only to decide whether to show the hint
                 // line.

@@ -4,7 +4,6 @@ using Ancient.Core;
 using Ancient.Crime;
 using Ancient.Economy;
 using Ancient.NPC;
-using Ancient.Quests;
 using Ancient.Society;
 
 namespace Ancient.UI
@@ -214,7 +213,7 @@ namespace Ancient.UI
              .Button($"Bribe the judge ({bribe} wen)", law.BribeJudge, gm.Wallet.Coins >= bribe);
             // Trading rank is offered only to an office holder, and only while the punishment
             // ranks below exile in the enum order.
-            if (gm.Career.Office != OfficeRank.None && (int)punish < (int)Punishment.Exile)
+            if (gm.Career.Office != Ancient.Career.Office.None && (int)punish < (int)Punishment.Exile)
                 m.Row("Under 官当 an official may give up his rank instead of taking the punishment.").Button("Surrender your office", law.TradeRank);
             return m;
         }

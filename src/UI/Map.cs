@@ -73,6 +73,71 @@ namespace Ancient.UI
         /// </summary>
         static Vector2 ToMap(Vector2 xz, Rect area) => ToMap(new Vector3(xz.x, 0f, xz.y), area);
 
+        /// <summary>
+        /// Town metres to a point in area, north (+z) up. The survey keeps its proportions: it is
+        /// scaled to fit and centred, so the world origin lands near the middle of the area.
+        /// </summary>
+        public static Vector2 ToMap(Vector3 world, Rect area)
+        {
+            float k = Mathf.Min(area.width / Bounds.width, area.height / Bounds.height);
+            float cx = area.x + area.width / 2f, cy = area.y + area.height / 2f;
+            return new Vector2(cx + (world.x - (Bounds.x + Bounds.width / 2f)) * k,
+                               cy - (world.z - (Bounds.y + Bounds.height / 2f)) * k);
+        }
+
+        /// <summary>
+        /// Draws the old survey: an overhead camera looks straight down on Bounds and renders once
+        /// into the page texture, which is made on the first call and reused after.
+        /// </summary>
+        public void Render()
+        {
+            if (_rt == null) _rt = new RenderTexture(1024, (int)(1024 * Bounds.height / Bounds.width), 24, RenderTextureFormat.ARGB32);
+            var go = new GameObject("MapCamera");
+            var cam = go.AddComponent<Camera>();
+            go.transform.position = new Vector3(Bounds.x + Bounds.width / 2f, 200f, Bounds.y + Bounds.height / 2f);
+            go.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+            cam.orthographic = true;
+            cam.orthographicSize = Bounds.height / 2f;
+            cam.targetTexture = _rt;
+            cam.Render();
+            cam.targetTexture = null;
+            Destroy(go);
+        }
+
+        /// <summary>
+        /// The map screen: the survey with a marker and name for every place, you on it, and the
+        /// panel of places at the current hour on the right.
+        /// </summary>
+        public void Draw(float w, float h)
+        {
+            Styles();
+            if (_rt == null) Render();
+            Fill(new Rect(0, 0, w, h), Paper);
+            var panel = new Rect(w - 560f, 30f, 530f, h - 60f);
+            var area = new Rect(30f, 30f, panel.x - 60f, h - 60f);
+            GUI.DrawTexture(area, Picture);
+            Frame(area, Ink, 3f);
+            // Markers are taken first so no label covers another place's marker; PlaceLabel lets
+            // a label touch only its own.
+            var taken = new List<Rect>();
+            foreach (var p in Places)
+            {
+                var c = ToMap(p.At, area);
+                var mark = new Rect(c.x - 6, c.y - 6, 12, 12);
+                Fill(mark, CategoryColor.TryGetValue(p.Category, out var col) ? col : Ink);
+                taken.Add(mark);
+            }
+            foreach (var p in Places)
+            {
+                var c = ToMap(p.At, area);
+                var r = PlaceLabel(c, _label.CalcSize(new GUIContent(p.Name)).x + 8, 22, area, taken);
+                taken.Add(r);
+                GUI.Label(r, p.Name, _label);
+            }
+            DrawPlayer(area);
+            DrawPanel(panel, Game.Clock.Hour);
+        }
+
         // ---- Drawing ----
 
         // Cached once: OnGUI runs several times a second.

@@ -1,0 +1,1315 @@
+// Stand-in of the Unity engine, not the real thing: the scene object model (Object with its
+// "fake null", GameObject, Component, Behaviour, MonoBehaviour, Transform), the scene registry,
+// message dispatch by reflection and the coroutine scheduler. Written from the callers in src.
+
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    /// <summary>
+    /// Base of every engine object. A destroyed object keeps existing as a C# reference but
+    /// compares equal to null and converts to false, so game code can hold stale references safely.
+    /// </summary>
+    public class Object
+    {
+        static int s_nextId;
+
+        internal bool m_Destroyed;
+        internal readonly int m_InstanceId;
+        string m_Name = "";
+
+        /// <summary>Creates the object; ids grow in creation order.</summary>
+        public Object()
+        {
+            m_InstanceId = ++s_nextId;
+        }
+
+        /// <summary>The object's name.</summary>
+        public virtual string name
+        {
+            get => m_Name;
+            set => m_Name = value ?? "";
+        }
+
+        /// <summary>A number unique to this object during the run.</summary>
+        public int GetInstanceID() => m_InstanceId;
+
+        static bool IsDead(Object o) => o is null || o.m_Destroyed;
+
+        /// <summary>Null-aware equality: destroyed objects equal null.</summary>
+        public static bool operator ==(Object a, Object b)
+        {
+            bool an = IsDead(a), bn = IsDead(b);
+            if (an || bn)
+            {
+                return an && bn;
+            }
+            return ReferenceEquals(a, b);
+        }
+
+        /// <summary>Negation of ==.</summary>
+        public static bool operator !=(Object a, Object b) => !(a == b);
+
+        /// <summary>True when the reference is set and the object is not destroyed.</summary>
+        public static implicit operator bool(Object o) => !IsDead(o);
+
+        /// <inheritdoc/>
+        public override bool Equals(object other)
+        {
+            if (other is Object o)
+            {
+                return this == o;
+            }
+            // A destroyed object also equals a plain null, like the == operator.
+            return other is null && m_Destroyed;
+        }
+
+        /// <inheritdoc/>
+        public override int GetHashCode() => m_InstanceId;
+
+        /// <inheritdoc/>
+        public override string ToString() => IsDead(this) ? "null" : name + " (" + GetType().FullName + ")";
+
+        /// <summary>Destroys the object at the end of the current frame.</summary>
+        public static void Destroy(Object obj)
+        {
+            if (IsDead(obj))
+            {
+                return;
+            }
+            Scene.QueueDestroy(obj);
+        }
+
+        /// <summary>Destroys the object after a delay in game seconds (at the end of that frame).</summary>
+        public static void Destroy(Object obj, float t)
+        {
+            if (IsDead(obj))
+            {
+                return;
+            }
+            if (t <= 0f)
+            {
+                Scene.QueueDestroy(obj);
+            }
+            else
+            {
+                Scene.QueueDestroy(obj, Time.time + t);
+            }
+        }
+
+        /// <summary>Destroys the object now; it equals null as soon as this returns.</summary>
+        public static void DestroyImmediate(Object obj)
+        {
+            if (IsDead(obj))
+            {
+                return;
+            }
+            obj.DestroyNow();
+        }
+
+        /// <summary>Releases the object; scene objects override this to tear down their parts.</summary>
+        internal virtual void DestroyNow()
+        {
+            m_Destroyed = true;
+        }
+
+        /// <summary>The first live object of type T on an active GameObject, in creation order; null if none.</summary>
+        public static T FindFirstObjectByType<T>() where T : Object
+        {
+            foreach (Object o in Scene.EnumerateFindable(typeof(T)))
+            {
+                return (T)o;
+            }
+            return null;
+        }
+
+        /// <summary>Same as FindFirstObjectByType: any match will do, the first is as good as any.</summary>
+        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
+
+        /// <summary>All live objects of type T on active GameObjects, in creation order.</summary>
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
+        {
+            var list = new List<T>();
+            foreach (Object o in Scene.EnumerateFindable(typeof(T)))
+            {
+                list.Add((T)o);
+            }
+            if (sortMode == FindObjectsSortMode.InstanceID)
+            {
+                list.Sort((a, b) => a.m_InstanceId.CompareTo(b.m_InstanceId));
+            }
+            return list.ToArray();
+        }
+    }
+
+    /// <summary>An object in the scene: a name, an active flag, a Transform and components.</summary>
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> m_Components = new List<Component>();
+        internal bool m_ActiveSelf = true;
+        readonly Transform m_Transform;
+
+        /// <summary>Creates an active root object with only a Transform.</summary>
+        public GameObject(string name)
+        {
+            this.name = name;
+            m_Transform = new Transform();
+            m_Transform.m_GameObject = this;
+            m_Components.Add(m_Transform);
+            Scene.Register(this);
+            Scene.Register(m_Transform);
+        }
+
+        /// <summary>Creates an active root object named "New Game Object".</summary>
+        public GameObject() : this("New Game Object")
+        {
+        }
+
+        /// <summary>Creates an object and adds the given component types.</summary>
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (Type t in components)
+            {
+                AddComponent(t);
+            }
+        }
+
+        /// <summary>The object's Transform.</summary>
+        public Transform transform => m_Transform;
+
+        /// <summary>The object's own active flag (parents may still hide it).</summary>
+        public bool activeSelf => m_ActiveSelf;
+
+        /// <summary>True when this object and all its parents are active.</summary>
+        public bool activeInHierarchy
+        {
+            get
+            {
+                if (m_Destroyed)
+                {
+                    return false;
+                }
+                for (Transform t = m_Transform; t != null; t = t.m_Parent)
+                {
+                    if (!t.m_GameObject.m_ActiveSelf)
+                    {
+                        return false;
+                    }
+                }
+                return true;
+            }
+        }
+
+        /// <summary>This object itself (so Component-like code reads the same on both).</summary>
+        public GameObject gameObject => this;
+
+        /// <summary>
+        /// Activates or deactivates the object. Behaviours in the subtree whose effective state
+        /// changes get Awake (first activation), OnEnable or OnDisable; deactivation stops their
+        /// coroutines.
+        /// </summary>
+        public void SetActive(bool value)
+        {
+            if (m_Destroyed || m_ActiveSelf == value)
+            {
+                return;
+            }
+            m_ActiveSelf = value;
+            var subtree = new List<Component>();
+            m_Transform.CollectComponents(subtree);
+            foreach (Component c in subtree)
+            {
+                if (c is Behaviour b && !b.m_Destroyed)
+                {
+                    b.RefreshLive();
+                    if (!value && b is MonoBehaviour mb && !mb.gameObject.activeInHierarchy)
+                    {
+                        Coroutines.StopAll(mb);
+                    }
+                }
+            }
+        }
+
+        /// <summary>Adds a component of type T (after any [RequireComponent] types it lacks) and runs its Awake and OnEnable.</summary>
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        /// <summary>Adds a component of the given type (after any [RequireComponent] types it lacks).</summary>
+        public Component AddComponent(Type type)
+        {
+            if (m_Destroyed)
+            {
+                throw new InvalidOperationException("AddComponent on a destroyed GameObject");
+            }
+            if (type == null || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract)
+            {
+                throw new ArgumentException("Cannot add component of type " + type);
+            }
+            if (type == typeof(Transform))
+            {
+                return m_Transform;
+            }
+            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
+            {
+                foreach (Type need in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                {
+                    if (need != null && GetComponent(need) == null)
+                    {
+                        AddComponent(need);
+                    }
+                }
+            }
+            var c = (Component)Activator.CreateInstance(type, true);
+            c.m_GameObject = this;
+            m_Components.Add(c);
+            Scene.Register(c);
+            c.OnAttached();
+            if (c is Behaviour b)
+            {
+                b.RefreshLive();
+            }
+            return c;
+        }
+
+        /// <summary>The first component of type T (class or interface) on this object, or null.</summary>
+        public T GetComponent<T>()
+        {
+            foreach (Component c in m_Components)
+            {
+                if (!c.m_Destroyed && c is T t)
+                {
+                    return t;
+                }
+            }
+            return default;
+        }
+
+        /// <summary>The first component of the given type on this object, or null.</summary>
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in m_Components)
+            {
+                if (!c.m_Destroyed && type.IsInstanceOfType(c))
+                {
+                    return c;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>All components of type T on this object.</summary>
+        public T[] GetComponents<T>()
+        {
+            var list = new List<T>();
+            foreach (Component c in m_Components)
+            {
+                if (!c.m_Destroyed && c is T t)
+                {
+                    list.Add(t);
+                }
+            }
+            return list.ToArray();
+        }
+
+        /// <summary>The first T on this object or any parent.</summary>
+        public T GetComponentInParent<T>() => m_Transform.GetComponentInParent<T>();
+
+        /// <summary>The first T on this object or any descendant (depth first).</summary>
+        public T GetComponentInChildren<T>() => m_Transform.GetComponentInChildren<T>();
+
+        /// <summary>
+        /// Creates a primitive: a MeshFilter, a MeshRenderer and the matching collider (Cube → box,
+        /// Sphere → sphere, Capsule and Cylinder → capsule, Plane → a flat box).
+        /// </summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>();
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Cube:
+                    go.AddComponent<BoxCollider>();
+                    break;
+                case PrimitiveType.Sphere:
+                    go.AddComponent<SphereCollider>();
+                    break;
+                case PrimitiveType.Capsule:
+                    go.AddComponent<CapsuleCollider>();
+                    break;
+                case PrimitiveType.Cylinder:
+                    go.AddComponent<CapsuleCollider>();
+                    break;
+                case PrimitiveType.Plane:
+                    // A plane is 10×10 units; a zero-thickness box stands in for its mesh collider.
+                    var box = go.AddComponent<BoxCollider>();
+                    box.size = new Vector3(10f, 0f, 10f);
+                    break;
+                case PrimitiveType.Quad:
+                    var quad = go.AddComponent<BoxCollider>();
+                    quad.size = new Vector3(1f, 1f, 0f);
+                    break;
+            }
+            return go;
+        }
+
+        /// <summary>The first live, active GameObject with this name, or null.</summary>
+        public static GameObject Find(string name)
+        {
+            foreach (GameObject g in Scene.GameObjects)
+            {
+                if (!g.m_Destroyed && g.name == name && g.activeInHierarchy)
+                {
+                    return g;
+                }
+            }
+            return null;
+        }
+
+        internal override void DestroyNow()
+        {
+            if (m_Destroyed)
+            {
+                return;
+            }
+            // Behaviours in the subtree see OnDisable (if they were live) and OnDestroy before
+            // anything is marked dead, so they can still reach their siblings.
+            var subtree = new List<Component>();
+            m_Transform.CollectComponents(subtree);
+            foreach (Component c in subtree)
+            {
+                if (c is Behaviour b)
+                {
+                    b.Teardown();
+                }
+            }
+            m_Transform.DetachFromParent();
+            MarkDestroyed(m_Transform);
+            Scene.MarkDirty();
+        }
+
+        static void MarkDestroyed(Transform t)
+        {
+            foreach (Transform child in t.m_Children)
+            {
+                MarkDestroyed(child);
+            }
+            GameObject g = t.m_GameObject;
+            foreach (Component c in g.m_Components)
+            {
+                c.m_Destroyed = true;
+                c.OnDetached();
+            }
+            g.m_Destroyed = true;
+        }
+    }
+
+    /// <summary>Something attached to a GameObject.</summary>
+    public class Component : Object
+    {
+        internal GameObject m_GameObject;
+
+        /// <summary>Components are made by AddComponent, which sets the owner right after construction.</summary>
+        public Component()
+        {
+        }
+
+        /// <summary>The GameObject this is attached to.</summary>
+        public GameObject gameObject => m_GameObject;
+
+        /// <summary>The owner's Transform.</summary>
+        public Transform transform => m_GameObject?.transform;
+
+        /// <summary>The owner's name.</summary>
+        public override string name
+        {
+            get => m_GameObject != null ? m_GameObject.name : base.name;
+            set
+            {
+                if (m_GameObject != null)
+                {
+                    m_GameObject.name = value;
+                }
+                else
+                {
+                    base.name = value;
+                }
+            }
+        }
+
+        /// <summary>The first component of type T (class or interface) on the same object, or null.</summary>
+        public T GetComponent<T>() => m_GameObject.GetComponent<T>();
+
+        /// <summary>The first component of the given type on the same object, or null.</summary>
+        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
+
+        /// <summary>All components of type T on the same object.</summary>
+        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
+
+        /// <summary>The first T (class or interface) on this object or its nearest parent that has one.</summary>
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t != null; t = t.m_Parent)
+            {
+                T found = t.m_GameObject.GetComponent<T>();
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return default;
+        }
+
+        /// <summary>The first T on this object or any descendant (depth first).</summary>
+        public T GetComponentInChildren<T>()
+        {
+            T found = m_GameObject.GetComponent<T>();
+            if (found != null)
+            {
+                return found;
+            }
+            foreach (Transform child in transform.m_Children)
+            {
+                found = child.GetComponentInChildren<T>();
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return default;
+        }
+
+        /// <summary>Called right after the component joins its GameObject (engine bookkeeping).</summary>
+        internal virtual void OnAttached()
+        {
+        }
+
+        /// <summary>Called when the component is destroyed (engine bookkeeping).</summary>
+        internal virtual void OnDetached()
+        {
+        }
+
+        internal override void DestroyNow()
+        {
+            if (m_Destroyed)
+            {
+                return;
+            }
+            if (this is Transform)
+            {
+                Debug.LogError("Destroying the Transform component is not allowed; destroy the GameObject instead.");
+                return;
+            }
+            if (this is Behaviour b)
+            {
+                b.Teardown();
+            }
+            m_Destroyed = true;
+            m_GameObject?.m_Components.Remove(this);
+            OnDetached();
+            Scene.MarkDirty();
+        }
+    }
+
+    /// <summary>A component that can be switched on and off.</summary>
+    public class Behaviour : Component
+    {
+        bool m_Enabled = true;
+        internal bool m_Awoken;
+        internal bool m_Live;
+
+        /// <summary>Switching it fires OnDisable/OnEnable while the GameObject is active.</summary>
+        public bool enabled
+        {
+            get => m_Enabled;
+            set
+            {
+                if (m_Enabled == value)
+                {
+                    return;
+                }
+                m_Enabled = value;
+                RefreshLive();
+            }
+        }
+
+        /// <summary>Enabled and on an active GameObject.</summary>
+        public bool isActiveAndEnabled => !m_Destroyed && m_Live;
+
+        /// <summary>
+        /// Brings the live state (OnEnable delivered) in line with enabled and activeInHierarchy,
+        /// running Awake first the first time the object is active. The flag is set before the
+        /// message runs so a handler that changes enabled again (OnEnable → enabled = false) nests
+        /// correctly.
+        /// </summary>
+        internal void RefreshLive()
+        {
+            if (m_Destroyed || m_GameObject == null)
+            {
+                return;
+            }
+            bool active = m_GameObject.activeInHierarchy;
+            if (!m_Awoken && active)
+            {
+                m_Awoken = true;
+                OnEngineAwake();
+                if (m_Destroyed)
+                {
+                    return;
+                }
+            }
+            bool shouldLive = m_Awoken && m_Enabled && m_GameObject.activeInHierarchy;
+            if (shouldLive && !m_Live)
+            {
+                m_Live = true;
+                OnEngineEnable();
+            }
+            else if (!shouldLive && m_Live)
+            {
+                m_Live = false;
+                OnEngineDisable();
+            }
+        }
+
+        /// <summary>OnDisable (if live), OnDestroy (if awoken) and stops coroutines; the caller marks the component dead.</summary>
+        internal void Teardown()
+        {
+            if (m_Destroyed)
+            {
+                return;
+            }
+            if (m_Live)
+            {
+                m_Live = false;
+                OnEngineDisable();
+            }
+            if (m_Awoken)
+            {
+                OnEngineDestroy();
+            }
+            if (this is MonoBehaviour mb)
+            {
+                Coroutines.StopAll(mb);
+            }
+        }
+
+        internal virtual void OnEngineAwake()
+        {
+        }
+
+        internal virtual void OnEngineEnable()
+        {
+        }
+
+        internal virtual void OnEngineDisable()
+        {
+        }
+
+        internal virtual void OnEngineDestroy()
+        {
+        }
+    }
+
+    /// <summary>Base of game scripts: receives Awake/OnEnable/Start/Update/OnGUI/OnDisable messages and runs coroutines.</summary>
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool m_Started;
+
+        internal override void OnAttached() => Scene.RegisterBehaviour(this);
+
+        internal override void OnEngineAwake() => Messages.Send(this, Messages.Awake);
+
+        internal override void OnEngineEnable() => Messages.Send(this, Messages.OnEnable);
+
+        internal override void OnEngineDisable() => Messages.Send(this, Messages.OnDisable);
+
+        internal override void OnEngineDestroy() => Messages.Send(this, Messages.OnDestroy);
+
+        /// <summary>Starts a coroutine; it runs at once up to its first yield.</summary>
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null)
+            {
+                throw new ArgumentNullException(nameof(routine));
+            }
+            if (m_Destroyed || !m_GameObject.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive or destroyed.");
+                return null;
+            }
+            return Coroutines.Start(this, routine);
+        }
+
+        /// <summary>Stops a coroutine started by this behaviour.</summary>
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null)
+            {
+                routine.m_Done = true;
+            }
+        }
+
+        /// <summary>Stops the coroutine running the given enumerator.</summary>
+        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
+
+        /// <summary>Stops every coroutine of this behaviour.</summary>
+        public void StopAllCoroutines() => Coroutines.StopAll(this);
+
+        /// <summary>Writes to the log (Debug.Log).</summary>
+        public static void print(object message) => Debug.Log(message);
+    }
+
+    /// <summary>Position, rotation and scale of a GameObject, relative to an optional parent.</summary>
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform m_Parent;
+        internal readonly List<Transform> m_Children = new List<Transform>();
+        Vector3 m_LocalPosition = Vector3.zero;
+        Quaternion m_LocalRotation = Quaternion.identity;
+        Vector3 m_LocalScale = Vector3.one;
+
+        /// <summary>Transforms are created by their GameObject.</summary>
+        internal Transform()
+        {
+        }
+
+        /// <summary>The parent, or null at the root. Setting it keeps the world pose.</summary>
+        public Transform parent
+        {
+            get => m_Parent;
+            set => SetParent(value, true);
+        }
+
+        /// <summary>The topmost ancestor.</summary>
+        public Transform root
+        {
+            get
+            {
+                Transform t = this;
+                while (t.m_Parent != null)
+                {
+                    t = t.m_Parent;
+                }
+                return t;
+            }
+        }
+
+        /// <summary>Number of children.</summary>
+        public int childCount => m_Children.Count;
+
+        /// <summary>The i-th child in the order they were parented.</summary>
+        public Transform GetChild(int index) => m_Children[index];
+
+        /// <summary>Direct children, in order.</summary>
+        public IEnumerator GetEnumerator() => new List<Transform>(m_Children).GetEnumerator();
+
+        /// <summary>Position relative to the parent.</summary>
+        public Vector3 localPosition
+        {
+            get => m_LocalPosition;
+            set => m_LocalPosition = value;
+        }
+
+        /// <summary>Rotation relative to the parent.</summary>
+        public Quaternion localRotation
+        {
+            get => m_LocalRotation;
+            set => m_LocalRotation = value.Normalized();
+        }
+
+        /// <summary>Scale relative to the parent.</summary>
+        public Vector3 localScale
+        {
+            get => m_LocalScale;
+            set => m_LocalScale = value;
+        }
+
+        /// <summary>Local rotation as Euler angles.</summary>
+        public Vector3 localEulerAngles
+        {
+            get => m_LocalRotation.eulerAngles;
+            set => m_LocalRotation = Quaternion.Euler(value);
+        }
+
+        /// <summary>Parent-from-local matrix (T·R·S).</summary>
+        internal Matrix4x4 LocalMatrix => Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+
+        /// <summary>World-from-local matrix, through every parent.</summary>
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                Matrix4x4 m = LocalMatrix;
+                for (Transform p = m_Parent; p != null; p = p.m_Parent)
+                {
+                    m = p.LocalMatrix * m;
+                }
+                return m;
+            }
+        }
+
+        /// <summary>Local-from-world matrix.</summary>
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+        /// <summary>World position.</summary>
+        public Vector3 position
+        {
+            get => m_Parent == null ? m_LocalPosition : m_Parent.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition);
+            set => m_LocalPosition = m_Parent == null ? value : m_Parent.worldToLocalMatrix.MultiplyPoint3x4(value);
+        }
+
+        /// <summary>World rotation (the parents' rotations composed; their scale is ignored).</summary>
+        public Quaternion rotation
+        {
+            get
+            {
+                Quaternion q = m_LocalRotation;
+                for (Transform p = m_Parent; p != null; p = p.m_Parent)
+                {
+                    q = p.m_LocalRotation * q;
+                }
+                return q;
+            }
+            set => m_LocalRotation = (m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value).Normalized();
+        }
+
+        /// <summary>World rotation as Euler angles, each in [0, 360).</summary>
+        public Vector3 eulerAngles
+        {
+            get => rotation.eulerAngles;
+            set => rotation = Quaternion.Euler(value);
+        }
+
+        /// <summary>Approximate world scale: the lengths of the world matrix axes.</summary>
+        public Vector3 lossyScale
+        {
+            get
+            {
+                if (m_Parent == null)
+                {
+                    return m_LocalScale;
+                }
+                Matrix4x4 m = localToWorldMatrix;
+                Quaternion r = rotation;
+                // Measured along this object's own rotated axes, so signs of a flipped scale survive.
+                Vector3 ax = m.MultiplyVector(Vector3.right), ay = m.MultiplyVector(Vector3.up), az = m.MultiplyVector(Vector3.forward);
+                return new Vector3(
+                    Vector3.Dot(ax, r * Vector3.right),
+                    Vector3.Dot(ay, r * Vector3.up),
+                    Vector3.Dot(az, r * Vector3.forward));
+            }
+        }
+
+        /// <summary>World +Z of this object.</summary>
+        public Vector3 forward
+        {
+            get => rotation * Vector3.forward;
+            set => rotation = Quaternion.LookRotation(value);
+        }
+
+        /// <summary>World +X of this object.</summary>
+        public Vector3 right => rotation * Vector3.right;
+
+        /// <summary>World +Y of this object.</summary>
+        public Vector3 up => rotation * Vector3.up;
+
+        /// <summary>A local point in world space.</summary>
+        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
+
+        /// <summary>A world point in local space.</summary>
+        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
+
+        /// <summary>A local direction in world space (rotation only).</summary>
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+
+        /// <summary>A world direction in local space (rotation only).</summary>
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+
+        /// <summary>Moves the transform in world space.</summary>
+        public void Translate(Vector3 d) => position = position + rotation * d;
+
+        /// <summary>Points forward at a world position, keeping up near world up.</summary>
+        public void LookAt(Vector3 worldPosition)
+        {
+            Vector3 d = worldPosition - position;
+            if (d.sqrMagnitude > 1e-10f)
+            {
+                rotation = Quaternion.LookRotation(d);
+            }
+        }
+
+        /// <summary>Same as SetParent(p, true).</summary>
+        public void SetParent(Transform p) => SetParent(p, true);
+
+        /// <summary>
+        /// Re-parents. With worldPositionStays the world position, rotation and (approximately)
+        /// scale are kept; otherwise the local values are kept and the world pose moves with the new parent.
+        /// </summary>
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (p == m_Parent)
+            {
+                return;
+            }
+            for (Transform a = p; a != null; a = a.m_Parent)
+            {
+                if (a == this)
+                {
+                    Debug.LogError("SetParent: a transform cannot become a child of its own descendant.");
+                    return;
+                }
+            }
+            bool wasActive = m_GameObject.activeInHierarchy;
+            Vector3 wp = position;
+            Quaternion wr = rotation;
+            Vector3 ws = lossyScale;
+            DetachFromParent();
+            m_Parent = p;
+            if (p != null)
+            {
+                p.m_Children.Add(this);
+            }
+            if (worldPositionStays)
+            {
+                position = wp;
+                rotation = wr;
+                if (p == null)
+                {
+                    m_LocalScale = ws;
+                }
+                else
+                {
+                    Vector3 ps = p.lossyScale;
+                    m_LocalScale = new Vector3(SafeDiv(ws.x, ps.x), SafeDiv(ws.y, ps.y), SafeDiv(ws.z, ps.z));
+                }
+            }
+            // Moving under an inactive parent (or out of one) changes what is live.
+            if (wasActive != m_GameObject.activeInHierarchy)
+            {
+                var subtree = new List<Component>();
+                CollectComponents(subtree);
+                foreach (Component c in subtree)
+                {
+                    if (c is Behaviour b)
+                    {
+                        b.RefreshLive();
+                        if (wasActive && b is MonoBehaviour mb && !mb.gameObject.activeInHierarchy)
+                        {
+                            Coroutines.StopAll(mb);
+                        }
+                    }
+                }
+            }
+        }
+
+        static float SafeDiv(float a, float b) => Mathf.Abs(b) < 1e-12f ? a : a / b;
+
+        internal void DetachFromParent()
+        {
+            if (m_Parent != null)
+            {
+                m_Parent.m_Children.Remove(this);
+                m_Parent = null;
+            }
+        }
+
+        /// <summary>Components of this object and every descendant, parents before children.</summary>
+        internal void CollectComponents(List<Component> into)
+        {
+            into.AddRange(m_GameObject.m_Components);
+            foreach (Transform child in m_Children)
+            {
+                child.CollectComponents(into);
+            }
+        }
+
+        /// <summary>Finds a direct child by name.</summary>
+        public Transform Find(string n)
+        {
+            foreach (Transform c in m_Children)
+            {
+                if (c.m_GameObject.name == n)
+                {
+                    return c;
+                }
+            }
+            return null;
+        }
+    }
+
+    /// <summary>Handle of a running coroutine, for StopCoroutine or to wait on from another coroutine.</summary>
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal readonly MonoBehaviour m_Owner;
+        internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
+        internal bool m_Done;
+        internal int m_LastStepFrame;
+        internal float m_ResumeAt;
+        internal object m_Wait;
+
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        {
+            m_Owner = owner;
+            m_Stack.Push(routine);
+        }
+
+        internal IEnumerator Root
+        {
+            get
+            {
+                IEnumerator bottom = null;
+                foreach (IEnumerator e in m_Stack)
+                {
+                    bottom = e;
+                }
+                return bottom;
+            }
+        }
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>The scene registry: every GameObject and component in creation order, plus deferred destroys.</summary>
+    internal static class Scene
+    {
+        internal static readonly List<GameObject> GameObjects = new List<GameObject>();
+        internal static readonly List<Component> Components = new List<Component>();
+        internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
+        static readonly List<(Object obj, float at)> s_PendingDestroy = new List<(Object, float)>();
+        static bool s_Dirty;
+
+        internal static void Register(GameObject go) => GameObjects.Add(go);
+
+        internal static void Register(Component c) => Components.Add(c);
+
+        internal static void RegisterBehaviour(MonoBehaviour mb) => Behaviours.Add(mb);
+
+        internal static void MarkDirty() => s_Dirty = true;
+
+        internal static void QueueDestroy(Object o) => s_PendingDestroy.Add((o, float.NegativeInfinity));
+
+        internal static void QueueDestroy(Object o, float at) => s_PendingDestroy.Add((o, at));
+
+        /// <summary>Live objects assignable to type t on active GameObjects, in creation order.</summary>
+        internal static IEnumerable<Object> EnumerateFindable(Type t)
+        {
+            if (t == typeof(GameObject) || t == typeof(Object))
+            {
+                foreach (GameObject g in GameObjects.ToArray())
+                {
+                    if (!g.m_Destroyed && g.activeInHierarchy)
+                    {
+                        yield return g;
+                    }
+                }
+                if (t == typeof(GameObject))
+                {
+                    yield break;
+                }
+            }
+            foreach (Component c in Components.ToArray())
+            {
+                if (!c.m_Destroyed && t.IsInstanceOfType(c) && c.m_GameObject.activeInHierarchy)
+                {
+                    yield return c;
+                }
+            }
+        }
+
+        /// <summary>Runs the destroys that are due (end of frame) and drops dead entries from the registries.</summary>
+        internal static void FlushDestroys()
+        {
+            if (s_PendingDestroy.Count > 0)
+            {
+                float now = Time.time;
+                var due = new List<Object>();
+                for (int i = 0; i < s_PendingDestroy.Count; i++)
+                {
+                    if (s_PendingDestroy[i].at <= now)
+                    {
+                        due.Add(s_PendingDestroy[i].obj);
+                        s_PendingDestroy.RemoveAt(i);
+                        i--;
+                    }
+                }
+                foreach (Object o in due)
+                {
+                    if (!o.m_Destroyed)
+                    {
+                        try
+                        {
+                            o.DestroyNow();
+                        }
+                        catch (Exception ex)
+                        {
+                            Debug.LogException(ex);
+                        }
+                    }
+                }
+            }
+            Compact();
+        }
+
+        internal static void Compact()
+        {
+            if (!s_Dirty)
+            {
+                return;
+            }
+            s_Dirty = false;
+            GameObjects.RemoveAll(g => g.m_Destroyed);
+            Components.RemoveAll(c => c.m_Destroyed);
+            Behaviours.RemoveAll(b => b.m_Destroyed);
+        }
+
+        /// <summary>Destroys everything at once (Host.Reset).</summary>
+        internal static void Clear()
+        {
+            s_PendingDestroy.Clear();
+            foreach (GameObject g in GameObjects.ToArray())
+            {
+                if (!g.m_Destroyed && g.transform.m_Parent == null)
+                {
+                    try
+                    {
+                        g.DestroyNow();
+                    }
+                    catch (Exception ex)
+                    {
+                        Debug.LogException(ex);
+                    }
+                }
+            }
+            foreach (GameObject g in GameObjects)
+            {
+                g.m_Destroyed = true;
+            }
+            foreach (Component c in Components)
+            {
+                c.m_Destroyed = true;
+            }
+            GameObjects.Clear();
+            Components.Clear();
+            Behaviours.Clear();
+            s_Dirty = false;
+        }
+    }
+
+    /// <summary>Finds and invokes engine messages (Awake, Update, …) by name, whatever their access level.</summary>
+    internal static class Messages
+    {
+        internal const int Awake = 0, OnEnable = 1, Start = 2, Update = 3, LateUpdate = 4, OnGUI = 5, OnDisable = 6, OnDestroy = 7;
+        static readonly string[] s_Names = { "Awake", "OnEnable", "Start", "Update", "LateUpdate", "OnGUI", "OnDisable", "OnDestroy" };
+        static readonly Dictionary<Type, MethodInfo[]> s_Cache = new Dictionary<Type, MethodInfo[]>();
+
+        static MethodInfo[] For(Type type)
+        {
+            if (s_Cache.TryGetValue(type, out MethodInfo[] found))
+            {
+                return found;
+            }
+            var methods = new MethodInfo[s_Names.Length];
+            for (int i = 0; i < s_Names.Length; i++)
+            {
+                // Private methods of a base class are only visible on that class, so the
+                // hierarchy is walked by hand; the most derived declaration wins.
+                for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                {
+                    MethodInfo m = t.GetMethod(s_Names[i],
+                        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                        null, Type.EmptyTypes, null);
+                    if (m != null)
+                    {
+                        methods[i] = m;
+                        break;
+                    }
+                }
+            }
+            s_Cache[type] = methods;
+            return methods;
+        }
+
+        internal static bool Has(MonoBehaviour mb, int message) => For(mb.GetType())[message] != null;
+
+        /// <summary>Invokes the message if the behaviour has it; an exception is logged and swallowed, as the engine does.</summary>
+        internal static object Send(MonoBehaviour mb, int message)
+        {
+            MethodInfo m = For(mb.GetType())[message];
+            if (m == null)
+            {
+                return null;
+            }
+            try
+            {
+                return m.Invoke(mb, BindingFlags.DoNotWrapExceptions, null, null, null);
+            }
+            catch (Exception ex)
+            {
+                Debug.LogException(ex);
+                return null;
+            }
+        }
+    }
+
+    /// <summary>The coroutine scheduler.</summary>
+    internal static class Coroutines
+    {
+        static readonly List<Coroutine> s_Running = new List<Coroutine>();
+
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
+        {
+            var co = new Coroutine(owner, routine);
+            s_Running.Add(co);
+            co.m_LastStepFrame = Time.frameCount;
+            Step(co);
+            return co;
+        }
+
+        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
+        {
+            foreach (Coroutine co in s_Running)
+            {
+                if (co.m_Owner == owner && co.Root == routine)
+                {
+                    co.m_Done = true;
+                }
+            }
+        }
+
+        internal static void StopAll(MonoBehaviour owner)
+        {
+            foreach (Coroutine co in s_Running)
+            {
+                if (ReferenceEquals(co.m_Owner, owner))
+                {
+                    co.m_Done = true;
+                }
+            }
+        }
+
+        internal static void Clear()
+        {
+            foreach (Coroutine co in s_Running)
+            {
+                co.m_Done = true;
+            }
+            s_Running.Clear();
+        }
+
+        /// <summary>
+        /// Advances the enumerator stack until something makes it wait. A yielded IEnumerator is
+        /// pushed and run at once; when it ends its parent resumes in the same step.
+        /// </summary>
+        static void Step(Coroutine co)
+        {
+            co.m_Wait = null;
+            while (!co.m_Done)
+            {
+                IEnumerator top = co.m_Stack.Peek();
+                bool more;
+                try
+                {
+                    more = top.MoveNext();
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogException(ex);
+                    co.m_Done = true;
+                    return;
+                }
+                if (co.m_Done)
+                {
+                    // Stopped from inside its own step.
+                    return;
+                }
+                if (!more)
+                {
+                    co.m_Stack.Pop();
+                    if (co.m_Stack.Count == 0)
+                    {
+                        co.m_Done = true;
+                        return;
+                    }
+                    continue;
+                }
+                object y = top.Current;
+                switch (y)
+                {
+                    case null:
+                        return;
+                    case IEnumerator nested:
+                        co.m_Stack.Push(nested);
+                        continue;
+                    case WaitForSeconds w:
+                        co.m_ResumeAt = Time.time + w.m_Seconds;
+                        co.m_Wait = w;
+                        return;
+                    default:
+                        // WaitUntil, AsyncOperation, another Coroutine, or any other value (one frame).
+                        co.m_Wait = y;
+                        return;
+                }
+            }
+        }
+
+        static bool Ready(Coroutine co)
+        {
+            switch (co.m_Wait)
+            {
+                case null:
+                    return true;
+                case WaitForSeconds _:
+                    return Time.time >= co.m_ResumeAt;
+                case WaitUntil wu:
+                    return wu.m_Predicate();
+                case WaitWhile ww:
+                    return !ww.m_Predicate();
+                case AsyncOperation op:
+                    return op.isDone;
+                case Coroutine other:
+                    return other.m_Done;
+                default:
+                    return true;
+            }
+        }
+
+        /// <summary>One pass over all coroutines, after Update. Ones started this frame wait for the next.</summary>
+        internal static void StepAll()
+        {
+            int frame = Time.frameCount;
+            Coroutine[] snapshot = s_Running.ToArray();
+            foreach (Coroutine co in snapshot)
+            {
+                if (co.m_Done || co.m_LastStepFrame == frame)
+                {
+                    continue;
+                }
+                if (!co.m_Owner || !co.m_Owner.gameObject.activeInHierarchy)
+                {
+                    co.m_Done = true;
+                    continue;
+                }
+                bool ready;
+                try
+                {
+                    ready = Ready(co);
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogException(ex);
+                    co.m_Done = true;
+                    continue;
+                }
+                if (ready)
+                {
+                    co.m_LastStepFrame = frame;
+                    Step(co);
+                }
+            }
+            s_Running.RemoveAll(c => c.m_Done);
+        }
+    }
+}
