@@ -282,8 +282,6 @@ namespace Ancient.Core
             // Bodies hold the old records, so they go; the bubble respawns from the new registry.
             Bubble.Registry = Npcs;
             Bubble.DespawnAll();
-            // Town crime is a setting of the law, not of the save: every life starts with it on.
-            Law.TownCrime = true;
             Law.ClearViews();
             Law.Setup();
             Foes.Setup();
@@ -561,9 +559,9 @@ namespace Ancient.Core
                 Clock.Advance(Balance.CapitalTripDays * (double)GameClock.MinutesPerDay);
                 if (State == GameState.GameOver) return;
                 // The exam is the one the player set out for, so it is sat on the departure day's
-                // terms; the new post starts on the day he is home.
+                // terms. The post counts from the day he is home; his first petitions are due then.
                 string msg = Scholar.SitCapital(Career, Needs, Wallet, depart, rng, out bool passed);
-                if (passed) Career.OfficeSince = Career.LastDutyDay = Clock.DayIndex;
+                if (passed) Career.OfficeSince = Clock.DayIndex;
                 Toast(msg, 14f);
                 SaveGame(false);
             }));

@@ -438,6 +438,9 @@ namespace UnityEngine
         static bool IsComposite(Type t) =>
             !t.IsPrimitive && !t.IsEnum && t != typeof(string) && !t.IsAbstract && !t.IsInterface
             && !typeof(Object).IsAssignableFrom(t) && !typeof(Delegate).IsAssignableFrom(t)
+            // Framework types (Dictionary, HashSet, …) are marked serialisable for other
+            // serialisers, but the engine's one only knows List<T> and arrays among them.
+            && !(t.Namespace != null && t.Namespace.StartsWith("System", StringComparison.Ordinal))
             && t.IsDefined(typeof(SerializableAttribute), false)
             && (t.IsValueType || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null);
 

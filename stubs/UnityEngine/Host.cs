@@ -211,6 +211,9 @@ namespace UnityEngine.StandIn
         /// <summary>A left mouse click during the next frame.</summary>
         public static void MouseClick() => InputState.MouseClick();
 
+        /// <summary>Moves the mouse by delta pixels during the next frame (looking about).</summary>
+        public static void MouseMove(Vector2 delta) => InputState.MouseMove(delta);
+
         /// <summary>Labels, buttons ("[label]", disabled "[label]*") and text fields ("&lt;text&gt;") drawn in the last frame's Repaint pass, in order.</summary>
         public static IReadOnlyList<string> GuiText => GuiState.Text;
 

@@ -176,6 +176,7 @@ namespace UnityEngine.StandIn
         static readonly HashSet<Key> Held = new HashSet<Key>();
         static readonly HashSet<Key> Pressed = new HashSet<Key>();
         static bool _click;
+        static Vector2 _move;
 
         /// <summary>
         /// Starts a frame: keys held or pressed for this frame are down, the rest up;
@@ -198,8 +199,15 @@ namespace UnityEngine.StandIn
                 left.wasPressedThisFrame = _click;
                 left.isPressed = _click;
                 _click = false;
-                Mouse.current.delta.Value = Vector2.zero;
+                Mouse.current.delta.Value = _move;
+                _move = Vector2.zero;
             }
+        }
+
+        /// <summary>The mouse moves by delta (in pixels) during the next frame only.</summary>
+        public static void MouseMove(Vector2 delta)
+        {
+            lock (Gate) _move = delta;
         }
 
         /// <summary>The key is down during the next frame only (and went down in it).</summary>
@@ -234,6 +242,7 @@ namespace UnityEngine.StandIn
                 Held.Clear();
                 Pressed.Clear();
                 _click = false;
+                _move = Vector2.zero;
                 foreach (var k in Keyboard.current.AllKeys)
                 {
                     k.isPressed = false;

@@ -1262,7 +1262,8 @@ namespace UnityEngine
                 case null:
                     return true;
                 case WaitForSeconds _:
-                    return Time.time >= co.m_ResumeAt;
+                    // A little slack so 15 steps of 1/30 s (float sums) count as half a second.
+                    return Time.time + 1e-5f >= co.m_ResumeAt;
                 case WaitUntil wu:
                     return wu.m_Predicate();
                 case WaitWhile ww:
