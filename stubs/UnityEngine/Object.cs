@@ -669,6 +669,10 @@ namespace UnityEngine
         Vector3 m_LocalPosition = Vector3.zero;
         Quaternion m_LocalRotation = Quaternion.identity;
         Vector3 m_LocalScale = Vector3.one;
+        Matrix4x4 m_World;
+        Matrix4x4 m_Inverse;
+        bool m_WorldValid;
+        bool m_InverseValid;
 
         /// <summary>Transforms are created by their GameObject.</summary>
         internal Transform()
@@ -709,28 +713,40 @@ namespace UnityEngine
         public Vector3 localPosition
         {
             get => m_LocalPosition;
-            set => m_LocalPosition = value;
+            set
+            {
+                m_LocalPosition = value;
+                Changed();
+            }
         }
 
         /// <summary>Rotation relative to the parent.</summary>
         public Quaternion localRotation
         {
             get => m_LocalRotation;
-            set => m_LocalRotation = value.Normalized();
+            set
+            {
+                m_LocalRotation = value.Normalized();
+                Changed();
+            }
         }
 
         /// <summary>Scale relative to the parent.</summary>
         public Vector3 localScale
         {
             get => m_LocalScale;
-            set => m_LocalScale = value;
+            set
+            {
+                m_LocalScale = value;
+                Changed();
+            }
         }
 
         /// <summary>Local rotation as Euler angles.</summary>
         public Vector3 localEulerAngles
         {
             get => m_LocalRotation.eulerAngles;
-            set => m_LocalRotation = Quaternion.Euler(value);
+            set => localRotation = Quaternion.Euler(value);
         }
 
         /// <summary>Parent-from-local matrix (T·R·S).</summary>
@@ -741,23 +757,66 @@ namespace UnityEngine
         {
             get
             {
-                Matrix4x4 m = LocalMatrix;
-                for (Transform p = m_Parent; p != null; p = p.m_Parent)
+                if (!m_WorldValid)
                 {
-                    m = p.LocalMatrix * m;
+                    m_World = m_Parent == null ? LocalMatrix : m_Parent.localToWorldMatrix * LocalMatrix;
+                    m_WorldValid = true;
+                    m_InverseValid = false;
                 }
-                return m;
+                return m_World;
             }
         }
 
         /// <summary>Local-from-world matrix.</summary>
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                Matrix4x4 l2w = localToWorldMatrix;
+                if (!m_InverseValid)
+                {
+                    m_Inverse = l2w.inverse;
+                    m_InverseValid = true;
+                }
+                return m_Inverse;
+            }
+        }
+
+        /// <summary>
+        /// Drops the cached world matrices of this transform and its subtree. Most of the town
+        /// never moves, so ray queries reuse the cache; a cached node always has a cached parent,
+        /// so a node that is already stale has a stale subtree and the walk can stop there.
+        /// </summary>
+        void Changed()
+        {
+            if (!m_WorldValid)
+            {
+                return;
+            }
+            m_WorldValid = false;
+            m_InverseValid = false;
+            foreach (Transform child in m_Children)
+            {
+                child.Changed();
+            }
+        }
+
+        /// <summary>Like Changed, but always walks the subtree (after a re-parent).</summary>
+        void ChangedForce()
+        {
+            m_WorldValid = false;
+            m_InverseValid = false;
+            foreach (Transform child in m_Children)
+            {
+                child.ChangedForce();
+            }
+        }
 
         /// <summary>World position.</summary>
         public Vector3 position
         {
             get => m_Parent == null ? m_LocalPosition : m_Parent.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition);
-            set => m_LocalPosition = m_Parent == null ? value : m_Parent.worldToLocalMatrix.MultiplyPoint3x4(value);
+            set => localPosition = m_Parent == null ? value : m_Parent.worldToLocalMatrix.MultiplyPoint3x4(value);
         }
 
         /// <summary>World rotation (the parents' rotations composed; their scale is ignored).</summary>
@@ -772,7 +831,7 @@ namespace UnityEngine
                 }
                 return q;
             }
-            set => m_LocalRotation = (m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value).Normalized();
+            set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
 
         /// <summary>World rotation as Euler angles, each in [0, 360).</summary>
@@ -849,13 +908,13 @@ namespace UnityEngine
         /// </summary>
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p == m_Parent)
+            if (ReferenceEquals(p, m_Parent))
             {
                 return;
             }
-            for (Transform a = p; a != null; a = a.m_Parent)
+            for (Transform a = p; a is not null; a = a.m_Parent)
             {
-                if (a == this)
+                if (ReferenceEquals(a, this))
                 {
                     Debug.LogError("SetParent: a transform cannot become a child of its own descendant.");
                     return;
@@ -871,18 +930,19 @@ namespace UnityEngine
             {
                 p.m_Children.Add(this);
             }
+            ChangedForce();
             if (worldPositionStays)
             {
                 position = wp;
                 rotation = wr;
                 if (p == null)
                 {
-                    m_LocalScale = ws;
+                    localScale = ws;
                 }
                 else
                 {
                     Vector3 ps = p.lossyScale;
-                    m_LocalScale = new Vector3(SafeDiv(ws.x, ps.x), SafeDiv(ws.y, ps.y), SafeDiv(ws.z, ps.z));
+                    localScale = new Vector3(SafeDiv(ws.x, ps.x), SafeDiv(ws.y, ps.y), SafeDiv(ws.z, ps.z));
                 }
             }
             // Moving under an inactive parent (or out of one) changes what is live.
@@ -912,6 +972,7 @@ namespace UnityEngine
             {
                 m_Parent.m_Children.Remove(this);
                 m_Parent = null;
+                ChangedForce();
             }
         }
 

@@ -170,6 +170,19 @@ namespace UnityPlayer
                             Host.Hold(key, verb == "hold");
                         }
                         return;
+                    case "click-mouse":
+                        Host.MouseClick();
+                        return;
+                    case "look":
+                        string[] d = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        if (d.Length == 2 && float.TryParse(d[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float dx)
+                            && float.TryParse(d[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float dy))
+                        {
+                            Host.MouseMove(new Vector2(dx, dy));
+                            return;
+                        }
+                        Console.Error.WriteLine("UnityPlayer: bad look '" + rest + "'");
+                        break;
                     case "gui":
                         Console.Out.WriteLine("--- screen ---");
                         foreach (string s in Host.GuiText)
