@@ -101,9 +101,9 @@ namespace Ancient.Crime
             {
                 if (e.Kind != "body" || !e.OnScene) continue;
                 CrimeCase c = S.Case(e.CaseId);
-                // Bodies are found only between 5 and 21 o'clock, and only in cases still
-                // unsolved, so each body is reported once.
-                if (c == null || c.Status != CaseStatus.Unsolved || hour < 5 || hour > 21) continue;
+                // Bodies are found only between 5 and 21 o'clock, and only in cases not yet
+                // reported, so each body is reported once.
+                if (c == null || c.Status != CaseStatus.Unreported || hour < 5 || hour > 21) continue;
                 // The first NPC standing at the body's location who is not dead or jailed becomes
                 // the finder.
                 NPCRecord finder = Game.Npcs.All.Find(r => !r.Away(Day) && r.CurrentLocation == e.LocationId);
