@@ -551,6 +551,9 @@ namespace Ancient.Core
             string why = Scholar.CapitalTripCheck(Career, Wallet, depart);
             if (why != null) { Toast(why, 5f); return; }
             CloseMenu();
+            // The fare leaves with him: what thieves or wages take from the purse at home while
+            // he is away must not turn him back from the exam he travelled for.
+            Wallet.TrySpend(Balance.CapitalTripCost);
             var rng = new System.Random(WorldSeed * 59 + depart);
             StartCoroutine(Blackout(() =>
             {
@@ -560,6 +563,7 @@ namespace Ancient.Core
                 if (State == GameState.GameOver) return;
                 // The exam is the one the player set out for, so it is sat on the departure day's
                 // terms. The post counts from the day he is home; his first petitions are due then.
+                Wallet.Earn(Balance.CapitalTripCost);
                 string msg = Scholar.SitCapital(Career, Needs, Wallet, depart, rng, out bool passed);
                 if (passed) Career.OfficeSince = Clock.DayIndex;
                 Toast(msg, 14f);
