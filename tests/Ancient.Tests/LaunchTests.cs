@@ -34,6 +34,9 @@ namespace Ancient.Tests
             using var ollama = new OllamaServer(0);
             ollama.Start();
             var (output, code) = Play("-smoketest", "-ollama", ollama.Url);
+            // The ambush check rolls 4% every 0.3 s for 45 s, so about one life in a hundred draws
+            // no ambush at all; a second life tells that luck apart from a fault.
+            if (!output.Contains("SMOKE RESULT: ALL PASSED")) (output, code) = Play("-smoketest", "-ollama", ollama.Url);
             Assert.Contains("SMOKE RESULT: ALL PASSED", output);
             Assert.DoesNotContain("SMOKE FAIL", output);
             Assert.DoesNotContain("LLM check skipped", output);
