@@ -387,6 +387,8 @@ namespace Ancient.Tests
             var npc = rig.Gm.Npcs.All.First(r => pick(r) && !r.Away(day) && r.CurrentLocation != null
                                               && rig.Gm.Estate.WorkerFor(r.Id) == null);
             rig.Gm.Controller.Teleport(rig.Gm.Locations.Get(npc.CurrentLocation).Center, 0f);
+            // A body still at their last place would have to walk over; the bubble gives a fresh one here.
+            rig.Gm.Bubble.Remove(npc.Id);
             Assert.True(rig.Until(() => rig.Gm.Bubble.BodyOf(npc.Id) != null, 60), "no body for " + npc.Name);
             var body = rig.Gm.Bubble.BodyOf(npc.Id);
             // They stop for the player, so the crosshair stays on them while he speaks.
