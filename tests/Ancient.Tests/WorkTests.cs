@@ -255,7 +255,9 @@ namespace Ancient.Tests
             var gm = rig.Gm;
             var den = Rig.Find<GamblingDen>();
             gm.Wallet.Earn(990);
-            rig.SetHour(22);
+            // The den keeps every hour; a morning start keeps the throws clear of midnight's news,
+            // which would take the place of the beating's notice.
+            rig.SetHour(8);
 
             rig.Use(den);
             Assert.True(rig.Click("Big (5)"), rig.Screen);
