@@ -141,7 +141,8 @@ namespace Ancient.Tests
             OpenPeople(rig);
             Assert.Contains($"{npc.Name} ({npc.Title}): neutral", rig.Screen);
             Assert.Contains("Latest: they remember you talked with me; they said \"What a fine day for a walk.\".", rig.Screen);
-            Assert.Contains("Reputation: Nobody knows you yet (1 people know of you).", rig.Screen);
+            // Two when a passer-by stepped into the crosshair first and was met on the way.
+            Assert.Matches(@"Reputation: Nobody knows you yet \([12] people know of you\)\.", rig.Screen);
             rig.Key(Key.Tab);
 
             // Juicy deeds travel: three insults to a gossip spread to kin and friends within the week.
