@@ -57,9 +57,6 @@ namespace UnityEngine.AI
         /// <summary>Turning speed in degrees per second (turns are instant here).</summary>
         public float angularSpeed { get; set; } = 120f;
 
-        /// <summary>Acceleration (kept for callers; speed is reached at once).</summary>
-        public float acceleration { get; set; } = 8f;
-
         /// <summary>Agent radius.</summary>
         public float radius { get; set; } = 0.5f;
 
@@ -89,13 +86,6 @@ namespace UnityEngine.AI
 
         /// <summary>True while walking toward a destination.</summary>
         public bool hasPath => m_HasPath;
-
-        /// <summary>Where the agent is going (its own position when it has no path).</summary>
-        public Vector3 destination
-        {
-            get => m_HasPath ? m_Destination : transform.position;
-            set => SetDestination(value);
-        }
 
         /// <summary>Ground distance left to the destination; 0 with no path.</summary>
         public float remainingDistance => m_HasPath ? Flat(m_Destination - transform.position).magnitude : 0f;

@@ -32,17 +32,8 @@ namespace UnityEngine
         /// <summary>Wall-clock seconds since the engine started, whatever the frame pacing.</summary>
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
 
-        /// <summary>Same as realtimeSinceStartup, in double precision.</summary>
-        public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
-
         /// <summary>deltaTime smoothed over recent frames (for frame-rate read-outs).</summary>
         public static float smoothDeltaTime { get; private set; } = 1f / 30f;
-
-        /// <summary>The step without time scaling (there is none here).</summary>
-        public static float unscaledDeltaTime => deltaTime;
-
-        /// <summary>Game time without time scaling (there is none here).</summary>
-        public static float unscaledTime => time;
 
         /// <summary>Starts a frame: one more frame, time moves on by dt.</summary>
         internal static void BeginFrame(float dt)
@@ -67,26 +58,11 @@ namespace UnityEngine
         /// <summary>True when the command line has -batchmode (headless runs).</summary>
         public static bool isBatchMode => HasArg("-batchmode");
 
-        /// <summary>Always true in a built player.</summary>
-        public static bool isPlaying => true;
-
-        /// <summary>Always false: this is never the editor.</summary>
-        public static bool isEditor => false;
-
         /// <summary>The game's name: the name of the first assembly booted, until set.</summary>
         public static string productName { get; internal set; } = "Game";
 
         /// <summary>The company folder name used under the data folder.</summary>
         public static string companyName { get; internal set; } = "DefaultCompany";
-
-        /// <summary>Frame rate cap requested by the game (-1 = default); the player paces on its own.</summary>
-        public static int targetFrameRate { get; set; } = -1;
-
-        /// <summary>Whether the game keeps running unfocused; a headless player always does.</summary>
-        public static bool runInBackground { get; set; } = true;
-
-        /// <summary>The folder holding the program.</summary>
-        public static string dataPath => AppContext.BaseDirectory;
 
         /// <summary>
         /// A writable per-user folder for saves: LocalApplicationData/unity3d/company/product,
@@ -116,9 +92,6 @@ namespace UnityEngine
                 return s_PersistentDataPath;
             }
         }
-
-        /// <summary>Asks the player to stop after the current frame with exit code 0.</summary>
-        public static void Quit() => Quit(0);
 
         /// <summary>Asks the player to stop after the current frame with the given exit code.</summary>
         public static void Quit(int exitCode) => StandIn.Host.RequestQuit(exitCode);
@@ -156,38 +129,20 @@ namespace UnityEngine
         /// <summary>Logs a message.</summary>
         public static void Log(object message) => Write("", message);
 
-        /// <summary>Logs a message (the context object is ignored).</summary>
-        public static void Log(object message, Object context) => Write("", message);
-
-        /// <summary>Logs a formatted message.</summary>
-        public static void LogFormat(string format, params object[] args) => Write("", string.Format(CultureInfo.InvariantCulture, format, args));
-
         /// <summary>Logs a warning.</summary>
         public static void LogWarning(object message) => Write("Warning: ", message);
-
-        /// <summary>Logs a warning (the context object is ignored).</summary>
-        public static void LogWarning(object message, Object context) => Write("Warning: ", message);
 
         /// <summary>Logs an error.</summary>
         public static void LogError(object message) => Write("Error: ", message);
 
-        /// <summary>Logs an error (the context object is ignored).</summary>
-        public static void LogError(object message, Object context) => Write("Error: ", message);
-
         /// <summary>Logs an exception with its stack trace.</summary>
         public static void LogException(Exception exception) => Write("Exception: ", exception);
-
-        /// <summary>Logs an exception (the context object is ignored).</summary>
-        public static void LogException(Exception exception, Object context) => Write("Exception: ", exception);
     }
 
     /// <summary>The engine's random numbers (unseeded: different every run).</summary>
     public static class Random
     {
         static System.Random s_Rng = new System.Random();
-
-        /// <summary>Reseeds the generator.</summary>
-        public static void InitState(int seed) => s_Rng = new System.Random(seed);
 
         /// <summary>A float in [0, 1], both ends included.</summary>
         public static float value => (float)(s_Rng.Next(0, 16777217) / 16777216.0);
@@ -211,38 +166,6 @@ namespace UnityEngine
                     if (p.sqrMagnitude <= 1f)
                     {
                         return p;
-                    }
-                }
-            }
-        }
-
-        /// <summary>A uniform point inside the unit circle.</summary>
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                while (true)
-                {
-                    var p = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-                    if (p.sqrMagnitude <= 1f)
-                    {
-                        return p;
-                    }
-                }
-            }
-        }
-
-        /// <summary>A uniform point on the unit sphere.</summary>
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    Vector3 p = insideUnitSphere;
-                    if (p.sqrMagnitude > 1e-6f)
-                    {
-                        return p.normalized;
                     }
                 }
             }
@@ -311,9 +234,6 @@ namespace UnityEngine
         const int MaxDepth = 10;
         static readonly Dictionary<Type, FieldInfo[]> s_Fields = new Dictionary<Type, FieldInfo[]>();
 
-        /// <summary>Compact JSON of the object's fields.</summary>
-        public static string ToJson(object obj) => ToJson(obj, false);
-
         /// <summary>
         /// JSON of the object's fields. Null strings are written as "", null lists/arrays as [] and
         /// null nested objects as default instances, so a reload never meets nulls the writer had.
@@ -355,20 +275,6 @@ namespace UnityEngine
             object target = Activator.CreateInstance(type, true);
             Populate(target, root, 0);
             return target;
-        }
-
-        /// <summary>Reads JSON over the fields of an existing object.</summary>
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null)
-            {
-                throw new ArgumentNullException(nameof(objectToOverwrite));
-            }
-            if (objectToOverwrite.GetType().IsValueType)
-            {
-                throw new ArgumentException("FromJsonOverwrite needs a class instance.");
-            }
-            Populate(objectToOverwrite, ParseRoot(json), 0);
         }
 
         static JsonElement ParseRoot(string json)
@@ -846,26 +752,11 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Resumes a coroutine on the first frame on which the predicate is false.</summary>
-    public sealed class WaitWhile
-    {
-        internal readonly Func<bool> m_Predicate;
-
-        /// <summary>Waits while the predicate holds.</summary>
-        public WaitWhile(Func<bool> predicate)
-        {
-            m_Predicate = predicate ?? throw new ArgumentNullException(nameof(predicate));
-        }
-    }
-
     /// <summary>A background operation a coroutine can wait on; it resumes once isDone is true.</summary>
     public class AsyncOperation : YieldInstruction
     {
         /// <summary>True when the operation has finished.</summary>
         public virtual bool isDone { get; }
-
-        /// <summary>0 to 1.</summary>
-        public virtual float progress => isDone ? 1f : 0f;
     }
 
     /// <summary>Order of FindObjectsByType results.</summary>
@@ -888,10 +779,6 @@ namespace UnityEngine
         Cylinder = 2,
         /// <summary>Unit cube.</summary>
         Cube = 3,
-        /// <summary>10×10 plane.</summary>
-        Plane = 4,
-        /// <summary>Unit quad facing -Z.</summary>
-        Quad = 5,
     }
 
     /// <summary>Whether a physics query sees trigger colliders.</summary>
@@ -923,9 +810,6 @@ namespace UnityEngine
 
         /// <summary>Unit direction.</summary>
         public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-
-        /// <summary>The point at a distance along the ray.</summary>
-        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
 
         /// <inheritdoc/>
         public override string ToString() => "Origin: " + m_Origin + ", Dir: " + m_Direction;

@@ -364,22 +364,10 @@ namespace UnityEngine
     {
         /// <summary>Top left.</summary>
         UpperLeft = 0,
-        /// <summary>Top centre.</summary>
-        UpperCenter = 1,
-        /// <summary>Top right.</summary>
-        UpperRight = 2,
         /// <summary>Middle left.</summary>
         MiddleLeft = 3,
         /// <summary>Centre.</summary>
         MiddleCenter = 4,
-        /// <summary>Middle right.</summary>
-        MiddleRight = 5,
-        /// <summary>Bottom left.</summary>
-        LowerLeft = 6,
-        /// <summary>Bottom centre.</summary>
-        LowerCenter = 7,
-        /// <summary>Bottom right.</summary>
-        LowerRight = 8,
     }
 
     /// <summary>The display. The stand-in's screen is a fixed 1920 by 1080.</summary>
@@ -399,8 +387,6 @@ namespace UnityEngine
         None = 0,
         /// <summary>Held at the centre of the view and hidden from movement.</summary>
         Locked = 1,
-        /// <summary>Kept inside the window.</summary>
-        Confined = 2,
     }
 
     /// <summary>The mouse cursor's lock and visibility.</summary>

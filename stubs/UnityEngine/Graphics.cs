@@ -330,10 +330,6 @@ namespace UnityEngine
     /// <summary>Kinds of light source.</summary>
     public enum LightType
     {
-        /// <summary>A cone of light.</summary>
-        Spot = 0,
-        /// <summary>Parallel light from far away, like the sun.</summary>
-        Directional = 1,
         /// <summary>Light from a point in every direction.</summary>
         Point = 2,
     }

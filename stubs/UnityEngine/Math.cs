@@ -31,16 +31,6 @@ namespace UnityEngine
         public float magnitude => MathF.Sqrt(x * x + y * y);
         /// <summary>Squared length, cheaper than magnitude for comparisons.</summary>
         public float sqrMagnitude => x * x + y * y;
-        /// <summary>Unit vector in the same direction, or zero for a (near) zero vector.</summary>
-        public Vector2 normalized
-        {
-            get
-            {
-                float m = magnitude;
-                return m > 1e-5f ? new Vector2(x / m, y / m) : zero;
-            }
-        }
-
         /// <summary>The vector shortened to at most maxLength.</summary>
         public static Vector2 ClampMagnitude(Vector2 v, float maxLength)
         {
@@ -58,13 +48,6 @@ namespace UnityEngine
 
         /// <summary>Dot product.</summary>
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-
-        /// <summary>Linear interpolation with t clamped to [0,1].</summary>
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-        }
 
         /// <summary>Component-wise sum.</summary>
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
@@ -168,25 +151,6 @@ namespace UnityEngine
 
         /// <summary>Component-wise product.</summary>
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-
-        /// <summary>Linear interpolation with t clamped to [0,1].</summary>
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-        }
-
-        /// <summary>Moves current toward target by at most maxDelta without overshooting.</summary>
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta)
-        {
-            Vector3 d = target - current;
-            float m = d.magnitude;
-            if (m <= maxDelta || m < 1e-6f)
-            {
-                return target;
-            }
-            return current + d / m * maxDelta;
-        }
 
         /// <summary>Component-wise sum.</summary>
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -380,13 +344,6 @@ namespace UnityEngine
         /// <summary>Dot product of the raw components.</summary>
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
-        /// <summary>Angle in degrees between two rotations.</summary>
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float d = Mathf.Min(Mathf.Abs(Dot(a, b)), 1f);
-            return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-        }
-
         internal Quaternion Normalized()
         {
             float n = MathF.Sqrt(x * x + y * y + z * z + w * w);
@@ -499,14 +456,6 @@ namespace UnityEngine
         public static Color white => new Color(1f, 1f, 1f, 1f);
         /// <summary>(0,0,0,1).</summary>
         public static Color black => new Color(0f, 0f, 0f, 1f);
-        /// <summary>(0,0,0,0).</summary>
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
-        /// <summary>(1,0,0,1).</summary>
-        public static Color red => new Color(1f, 0f, 0f, 1f);
-        /// <summary>(0,1,0,1).</summary>
-        public static Color green => new Color(0f, 1f, 0f, 1f);
-        /// <summary>(0,0,1,1).</summary>
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
         /// <summary>(0.5,0.5,0.5,1).</summary>
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
 
@@ -602,8 +551,6 @@ namespace UnityEngine
         public float yMax { get => _y + _h; set => _h = value - _y; }
         /// <summary>Corner (x, y).</summary>
         public Vector2 position { get => new Vector2(_x, _y); set { _x = value.x; _y = value.y; } }
-        /// <summary>(width, height).</summary>
-        public Vector2 size { get => new Vector2(_w, _h); set { _w = value.x; _h = value.y; } }
         /// <summary>Centre point.</summary>
         public Vector2 center => new Vector2(_x + _w * 0.5f, _y + _h * 0.5f);
 
@@ -681,33 +628,16 @@ namespace UnityEngine
         public const float Deg2Rad = MathF.PI / 180f;
         /// <summary>Radians to degrees factor.</summary>
         public const float Rad2Deg = 180f / MathF.PI;
-        /// <summary>Positive infinity.</summary>
-        public const float Infinity = float.PositiveInfinity;
-        /// <summary>Smallest positive float.</summary>
-        public const float Epsilon = float.Epsilon;
-
         /// <summary>Absolute value.</summary>
         public static float Abs(float f) => MathF.Abs(f);
-        /// <summary>Absolute value.</summary>
-        public static int Abs(int i) => Math.Abs(i);
         /// <summary>Sine of radians.</summary>
         public static float Sin(float f) => MathF.Sin(f);
         /// <summary>Cosine of radians.</summary>
         public static float Cos(float f) => MathF.Cos(f);
-        /// <summary>Tangent of radians.</summary>
-        public static float Tan(float f) => MathF.Tan(f);
         /// <summary>Arc tangent of y/x in radians.</summary>
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         /// <summary>Square root.</summary>
         public static float Sqrt(float f) => MathF.Sqrt(f);
-        /// <summary>Power.</summary>
-        public static float Pow(float f, float p) => MathF.Pow(f, p);
-        /// <summary>Exponential.</summary>
-        public static float Exp(float p) => MathF.Exp(p);
-        /// <summary>Natural log.</summary>
-        public static float Log(float f) => MathF.Log(f);
-        /// <summary>Sign: 1 for zero or positive, -1 for negative.</summary>
-        public static float Sign(float f) => f >= 0f ? 1f : -1f;
         /// <summary>Larger of two.</summary>
         public static float Max(float a, float b) => a > b ? a : b;
         /// <summary>Larger of two.</summary>
@@ -724,28 +654,8 @@ namespace UnityEngine
         public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
         /// <summary>Interpolation with t clamped to [0,1].</summary>
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        /// <summary>Where value lies between a and b, clamped to [0,1].</summary>
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
         /// <summary>Smallest integer not below f.</summary>
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-        /// <summary>Largest integer not above f.</summary>
-        public static int FloorToInt(float f) => (int)MathF.Floor(f);
-        /// <summary>Nearest integer (ties to even).</summary>
-        public static int RoundToInt(float f) => (int)MathF.Round(f);
-        /// <summary>Nearest whole number (ties to even).</summary>
-        public static float Round(float f) => MathF.Round(f);
-        /// <summary>Largest whole number not above f.</summary>
-        public static float Floor(float f) => MathF.Floor(f);
-        /// <summary>Smallest whole number not below f.</summary>
-        public static float Ceil(float f) => MathF.Ceiling(f);
-        /// <summary>t wrapped into [0, length).</summary>
-        public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-        /// <summary>True when the two are equal within a small relative tolerance.</summary>
-        public static bool Approximately(float a, float b) =>
-            MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), 1e-37f);
-        /// <summary>Moves current toward target by at most maxDelta.</summary>
-        public static float MoveTowards(float current, float target, float maxDelta) =>
-            MathF.Abs(target - current) <= maxDelta ? target : current + MathF.Sign(target - current) * maxDelta;
     }
 
     /// <summary>A 4×4 float matrix, column-vector convention (m[row, col], translation in column 3).</summary>
@@ -905,13 +815,6 @@ namespace UnityEngine
             m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
             m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
-        /// <summary>Transforms a point (w = 1), dividing by w for projective matrices.</summary>
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector4 r = this * new Vector4(p.x, p.y, p.z, 1f);
-            return Mathf.Abs(r.w - 1f) > 1e-6f && r.w != 0f ? new Vector3(r.x / r.w, r.y / r.w, r.z / r.w) : new Vector3(r.x, r.y, r.z);
-        }
-
         /// <summary>Transforms a point of an affine matrix (no divide).</summary>
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
@@ -923,9 +826,6 @@ namespace UnityEngine
             m00 * v.x + m01 * v.y + m02 * v.z,
             m10 * v.x + m11 * v.y + m12 * v.z,
             m20 * v.x + m21 * v.y + m22 * v.z);
-
-        /// <summary>Column i as a vector.</summary>
-        public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
 
         /// <summary>The inverse (general 4×4 by cofactors); the zero matrix when singular.</summary>
         public Matrix4x4 inverse

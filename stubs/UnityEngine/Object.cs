@@ -34,9 +34,6 @@ namespace UnityEngine
             set => m_Name = value ?? "";
         }
 
-        /// <summary>A number unique to this object during the run.</summary>
-        public int GetInstanceID() => m_InstanceId;
-
         static bool IsDead(Object o) => o is null || o.m_Destroyed;
 
         /// <summary>Null-aware equality: destroyed objects equal null.</summary>
@@ -83,23 +80,6 @@ namespace UnityEngine
             Scene.QueueDestroy(obj);
         }
 
-        /// <summary>Destroys the object after a delay in game seconds (at the end of that frame).</summary>
-        public static void Destroy(Object obj, float t)
-        {
-            if (IsDead(obj))
-            {
-                return;
-            }
-            if (t <= 0f)
-            {
-                Scene.QueueDestroy(obj);
-            }
-            else
-            {
-                Scene.QueueDestroy(obj, Time.time + t);
-            }
-        }
-
         /// <summary>Destroys the object now; it equals null as soon as this returns.</summary>
         public static void DestroyImmediate(Object obj)
         {
@@ -125,9 +105,6 @@ namespace UnityEngine
             }
             return null;
         }
-
-        /// <summary>Same as FindFirstObjectByType: any match will do, the first is as good as any.</summary>
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
 
         /// <summary>All live objects of type T on active GameObjects, in creation order.</summary>
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
@@ -299,29 +276,9 @@ namespace UnityEngine
             return null;
         }
 
-        /// <summary>All components of type T on this object.</summary>
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (Component c in m_Components)
-            {
-                if (!c.m_Destroyed && c is T t)
-                {
-                    list.Add(t);
-                }
-            }
-            return list.ToArray();
-        }
-
-        /// <summary>The first T on this object or any parent.</summary>
-        public T GetComponentInParent<T>() => m_Transform.GetComponentInParent<T>();
-
-        /// <summary>The first T on this object or any descendant (depth first).</summary>
-        public T GetComponentInChildren<T>() => m_Transform.GetComponentInChildren<T>();
-
         /// <summary>
         /// Creates a primitive: a MeshFilter, a MeshRenderer and the matching collider (Cube → box,
-        /// Sphere → sphere, Capsule and Cylinder → capsule, Plane → a flat box).
+        /// Sphere → sphere, Capsule and Cylinder → capsule).
         /// </summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -342,30 +299,8 @@ namespace UnityEngine
                 case PrimitiveType.Cylinder:
                     go.AddComponent<CapsuleCollider>();
                     break;
-                case PrimitiveType.Plane:
-                    // A plane is 10×10 units; a zero-thickness box stands in for its mesh collider.
-                    var box = go.AddComponent<BoxCollider>();
-                    box.size = new Vector3(10f, 0f, 10f);
-                    break;
-                case PrimitiveType.Quad:
-                    var quad = go.AddComponent<BoxCollider>();
-                    quad.size = new Vector3(1f, 1f, 0f);
-                    break;
             }
             return go;
-        }
-
-        /// <summary>The first live, active GameObject with this name, or null.</summary>
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject g in Scene.GameObjects)
-            {
-                if (!g.m_Destroyed && g.name == name && g.activeInHierarchy)
-                {
-                    return g;
-                }
-            }
-            return null;
         }
 
         internal override void DestroyNow()
@@ -445,34 +380,12 @@ namespace UnityEngine
         /// <summary>The first component of the given type on the same object, or null.</summary>
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
 
-        /// <summary>All components of type T on the same object.</summary>
-        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-
         /// <summary>The first T (class or interface) on this object or its nearest parent that has one.</summary>
         public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.m_Parent)
             {
                 T found = t.m_GameObject.GetComponent<T>();
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return default;
-        }
-
-        /// <summary>The first T on this object or any descendant (depth first).</summary>
-        public T GetComponentInChildren<T>()
-        {
-            T found = m_GameObject.GetComponent<T>();
-            if (found != null)
-            {
-                return found;
-            }
-            foreach (Transform child in transform.m_Children)
-            {
-                found = child.GetComponentInChildren<T>();
                 if (found != null)
                 {
                     return found;
@@ -653,12 +566,6 @@ namespace UnityEngine
 
         /// <summary>Stops the coroutine running the given enumerator.</summary>
         public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
-
-        /// <summary>Stops every coroutine of this behaviour.</summary>
-        public void StopAllCoroutines() => Coroutines.StopAll(this);
-
-        /// <summary>Writes to the log (Debug.Log).</summary>
-        public static void print(object message) => Debug.Log(message);
     }
 
     /// <summary>Position, rotation and scale of a GameObject, relative to an optional parent.</summary>
@@ -678,33 +585,6 @@ namespace UnityEngine
         internal Transform()
         {
         }
-
-        /// <summary>The parent, or null at the root. Setting it keeps the world pose.</summary>
-        public Transform parent
-        {
-            get => m_Parent;
-            set => SetParent(value, true);
-        }
-
-        /// <summary>The topmost ancestor.</summary>
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (t.m_Parent != null)
-                {
-                    t = t.m_Parent;
-                }
-                return t;
-            }
-        }
-
-        /// <summary>Number of children.</summary>
-        public int childCount => m_Children.Count;
-
-        /// <summary>The i-th child in the order they were parented.</summary>
-        public Transform GetChild(int index) => m_Children[index];
 
         /// <summary>Direct children, in order.</summary>
         public IEnumerator GetEnumerator() => new List<Transform>(m_Children).GetEnumerator();
@@ -740,13 +620,6 @@ namespace UnityEngine
                 m_LocalScale = value;
                 Changed();
             }
-        }
-
-        /// <summary>Local rotation as Euler angles.</summary>
-        public Vector3 localEulerAngles
-        {
-            get => m_LocalRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
         }
 
         /// <summary>Parent-from-local matrix (T·R·S).</summary>
@@ -874,30 +747,8 @@ namespace UnityEngine
         /// <summary>World +Y of this object.</summary>
         public Vector3 up => rotation * Vector3.up;
 
-        /// <summary>A local point in world space.</summary>
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-
-        /// <summary>A world point in local space.</summary>
-        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-
-        /// <summary>A local direction in world space (rotation only).</summary>
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
-        /// <summary>A world direction in local space (rotation only).</summary>
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
         /// <summary>Moves the transform in world space.</summary>
         public void Translate(Vector3 d) => position = position + rotation * d;
-
-        /// <summary>Points forward at a world position, keeping up near world up.</summary>
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-10f)
-            {
-                rotation = Quaternion.LookRotation(d);
-            }
-        }
 
         /// <summary>Same as SetParent(p, true).</summary>
         public void SetParent(Transform p) => SetParent(p, true);
@@ -984,19 +835,6 @@ namespace UnityEngine
             {
                 child.CollectComponents(into);
             }
-        }
-
-        /// <summary>Finds a direct child by name.</summary>
-        public Transform Find(string n)
-        {
-            foreach (Transform c in m_Children)
-            {
-                if (c.m_GameObject.name == n)
-                {
-                    return c;
-                }
-            }
-            return null;
         }
     }
 
@@ -1327,8 +1165,6 @@ namespace UnityEngine
                     return Time.time + 1e-5f >= co.m_ResumeAt;
                 case WaitUntil wu:
                     return wu.m_Predicate();
-                case WaitWhile ww:
-                    return !ww.m_Predicate();
                 case AsyncOperation op:
                     return op.isDone;
                 case Coroutine other:

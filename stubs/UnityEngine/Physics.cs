@@ -13,10 +13,6 @@ namespace UnityEngine
     {
         /// <summary>Nothing touched.</summary>
         None = 0,
-        /// <summary>Touched at the sides.</summary>
-        Sides = 1,
-        /// <summary>Touched above.</summary>
-        Above = 2,
         /// <summary>Touched below (standing on something).</summary>
         Below = 4,
     }
@@ -329,15 +325,6 @@ namespace UnityEngine
         /// <summary>Tallest ledge climbed without jumping.</summary>
         public float stepOffset { get; set; } = 0.3f;
 
-        /// <summary>Steepest walkable slope in degrees (kept for callers; the ground here is flat tops).</summary>
-        public float slopeLimit { get; set; } = 45f;
-
-        /// <summary>Contact offset (kept for callers).</summary>
-        public float skinWidth { get; set; } = 0.08f;
-
-        /// <summary>Minimum move distance (kept for callers).</summary>
-        public float minMoveDistance { get; set; } = 0.001f;
-
         /// <summary>True when the last Move ended standing on something.</summary>
         public bool isGrounded { get; private set; }
 
@@ -412,9 +399,6 @@ namespace UnityEngine
     /// <summary>Ray queries against every enabled collider on an active object.</summary>
     public static class Physics
     {
-        /// <summary>Layer mask of every layer.</summary>
-        public const int AllLayers = ~0;
-
         /// <summary>Layer mask used when none is given.</summary>
         public const int DefaultRaycastLayers = ~0;
 
@@ -477,10 +461,5 @@ namespace UnityEngine
             }
             return hits.ToArray();
         }
-
-        /// <summary>Every hit along the ray within maxDistance.</summary>
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
     }
 }

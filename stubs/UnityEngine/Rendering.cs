@@ -106,8 +106,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
         Read = 1,
         /// <summary>Written to.</summary>
         Write = 2,
-        /// <summary>Both.</summary>
-        ReadWrite = Read | Write,
     }
 
     /// <summary>What a texture should be like when the graph makes it.</summary>
@@ -144,11 +142,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
     /// <summary>What a raster pass's render function gets: its command buffer.</summary>
     public struct RasterGraphContext
     {
-        internal RasterGraphContext(RasterCommandBuffer cmd)
-        {
-            this.cmd = cmd;
-        }
-
         /// <summary>Where the pass records its commands.</summary>
         public RasterCommandBuffer cmd;
     }
@@ -174,8 +167,8 @@ namespace UnityEngine.Rendering.RenderGraphModule
     }
 
     /// <summary>
-    /// Collects passes and textures for one frame. The stand-in records them and can run the
-    /// recorded render functions, which only log their blits since there is no GPU.
+    /// Collects passes and textures for one frame. The stand-in only records them: there is no GPU
+    /// to run the recorded render functions on.
     /// </summary>
     public class RenderGraph
     {
@@ -199,15 +192,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
         {
             passData = new PassData();
             return new Builder(this, passName, passData);
-        }
-
-        /// <summary>Passes added so far, in order.</summary>
-        internal IReadOnlyList<Pass> Passes => _passes;
-
-        /// <summary>Runs every recorded pass's function in order.</summary>
-        internal void Execute()
-        {
-            foreach (var p in _passes) p.Run?.Invoke(new RasterGraphContext(p.Commands));
         }
 
         /// <summary>One recorded pass.</summary>
@@ -321,9 +305,6 @@ namespace UnityEngine.Rendering.Universal
         internal ScriptableRenderer()
         {
         }
-
-        /// <summary>Passes queued so far.</summary>
-        internal IReadOnlyList<ScriptableRenderPass> Queued => _queued;
 
         /// <summary>Queues a pass for this frame.</summary>
         public void EnqueuePass(ScriptableRenderPass pass)
