@@ -25,25 +25,6 @@ namespace Ancient.Tests
             rig.Frames(1);
         }
 
-        /// <summary>
-        /// E on the target, as rig.Use, but sure it reached the target: a townsman who steps into
-        /// the crosshair in that frame gets the E instead (and a talk, which is left), so aim again.
-        /// </summary>
-        private static void Use(Rig rig, Component target)
-        {
-            for (int i = 0; i < 5; i++)
-            {
-                if (rig.Gm.Talk.Active) rig.Click("Leave (Esc)");
-                if (!rig.Aim(target)) continue;
-                Host.Press(UnityEngine.InputSystem.Key.E);
-                rig.Frames(1);
-                bool reached = ReferenceEquals(rig.Gm.Interactor.Current, target);
-                rig.Frames(1);
-                if (reached) return;
-            }
-            Assert.Fail("could not use " + target.name);
-        }
-
         /// <summary>Fed, rested and well, so condition takes nothing off a study or an exam.</summary>
         private static void Fit(Rig rig)
         {
@@ -64,33 +45,33 @@ namespace Ancient.Tests
             Fit(rig);
             gm.Wallet.Earn(190);
 
-            Use(rig, At<BookshopCounter>());
+            rig.Use(At<BookshopCounter>());
             Assert.True(rig.Click("Buy (25 wen)"), rig.Screen);
             Assert.True(c.HasPrimer && gm.Wallet.Coins == 175, rig.Screen);
             rig.Click("Close");
 
             // The primer carries a reader only to 30; the classics lift the cap.
             c.Learning = 30f;
-            Use(rig, At<StudyDesk>());
+            rig.Use(At<StudyDesk>());
             Assert.Contains("by heart", rig.Screen);
             Assert.Equal(30f, c.Learning);
 
-            Use(rig, At<BookshopCounter>());
+            rig.Use(At<BookshopCounter>());
             Assert.True(rig.Click("Buy (120 wen)"), rig.Screen);
             Assert.True(c.HasClassics && gm.Wallet.Coins == 55, rig.Screen);
             rig.Click("Close");
 
             double t0 = gm.Clock.TotalMinutes;
-            Use(rig, At<StudyDesk>());
+            rig.Use(At<StudyDesk>());
             Assert.True(c.Learning > 30f, rig.Screen);
             Assert.True(gm.Clock.TotalMinutes - t0 >= 120, "a session takes two hours");
             float studied = c.Learning;
-            Use(rig, At<StudyDesk>());
+            rig.Use(At<StudyDesk>());
             Assert.Contains("studied today already", rig.Screen);
             Assert.Equal(studied, c.Learning);
 
             t0 = gm.Clock.TotalMinutes;
-            Use(rig, At<SchoolDesk>());
+            rig.Use(At<SchoolDesk>());
             Assert.True(rig.Click("Take a lesson (15 wen)"), rig.Screen);
             Assert.True(c.Learning > studied && gm.Wallet.Coins == 40, rig.Screen);
             Assert.True(gm.Clock.TotalMinutes - t0 >= 180, "a lesson takes three hours");
@@ -107,38 +88,38 @@ namespace Ancient.Tests
             Fit(rig);
 
             rig.SetHour(20);
-            Use(rig, At<BookshopCounter>());
+            rig.Use(At<BookshopCounter>());
             Assert.Null(gm.MenuBuilder);
             Assert.Contains("shuttered", rig.Screen);
 
             // Ten wen buys neither book nor lesson.
             rig.SetHour(10);
-            Use(rig, At<BookshopCounter>());
+            rig.Use(At<BookshopCounter>());
             Assert.Contains("[Buy (25 wen)]*", rig.Screen);
             Assert.Contains("[Buy (120 wen)]*", rig.Screen);
             Assert.False(rig.Click("Buy (25 wen)"));
             rig.Click("Close");
-            Use(rig, At<SchoolDesk>());
+            rig.Use(At<SchoolDesk>());
             Assert.False(rig.Click("Take a lesson (15 wen)"), rig.Screen);
             rig.Click("Close");
             Assert.Equal(10, gm.Wallet.Coins);
 
-            Use(rig, At<StudyDesk>());
+            rig.Use(At<StudyDesk>());
             Assert.Contains("no books", rig.Screen);
 
             c.HasPrimer = true;
             gm.Needs.Energy = 5f;
-            Use(rig, At<StudyDesk>());
+            rig.Use(At<StudyDesk>());
             Assert.Contains("too tired", rig.Screen);
             Fit(rig);
             rig.SetHour(23);
-            Use(rig, At<StudyDesk>());
+            rig.Use(At<StudyDesk>());
             Assert.Contains("too dark", rig.Screen);
             Assert.Equal(0f, c.Learning);
             Assert.Equal(-1, c.StudyDay);
 
             rig.SetHour(7);
-            Use(rig, At<SchoolDesk>());
+            rig.Use(At<SchoolDesk>());
             Assert.Null(gm.MenuBuilder);
             Assert.Contains("schoolroom is empty", rig.Screen);
         }
@@ -174,12 +155,12 @@ namespace Ancient.Tests
             var board = At<ExamBoard>();
             int year = Scholar.YearOf(gm.Clock.DayIndex);
             GoTo(rig, year * 120 + 20, 10);
-            Use(rig, board);
+            rig.Use(board);
             Assert.Contains("[Register (30 wen)]*", rig.Screen);
             rig.Click("Close");
             GoTo(rig, year * 120 + 32, 10);
             int coins = gm.Wallet.Coins;
-            Use(rig, board);
+            rig.Use(board);
             Assert.True(rig.Click("Register (30 wen)"), rig.Screen);
             Assert.Equal(year, c.RegisteredYear);
             Assert.Equal(coins - 30, gm.Wallet.Coins);
@@ -189,12 +170,12 @@ namespace Ancient.Tests
             c.Learning = 96f;
             GoTo(rig, year * 120 + Scholar.PrefecturalDayOfYear, 5);
             Fit(rig);
-            Use(rig, board);
+            rig.Use(board);
             Assert.Contains("[Enter the hall (9 hours)]*", rig.Screen);
             rig.Click("Close");
             rig.SetHour(7);
             double t0 = gm.Clock.TotalMinutes;
-            Use(rig, board);
+            rig.Use(board);
             Assert.True(rig.Click("Enter the hall (9 hours)"), rig.Screen);
             Assert.Equal(Degree.Recommended, c.Degree);
             Assert.True(gm.Clock.TotalMinutes - t0 >= 540, "the exam takes the day");
@@ -206,12 +187,12 @@ namespace Ancient.Tests
             c.Learning = 100f;
             gm.Wallet.TrySpend(gm.Wallet.Coins);
             gm.Wallet.Earn(100);
-            Use(rig, board);
+            rig.Use(board);
             Assert.Contains("[Set out for the capital]*", rig.Screen);
             rig.Click("Close");
             gm.Wallet.Earn(100);
             coins = gm.Wallet.Coins;
-            Use(rig, board);
+            rig.Use(board);
             Assert.True(rig.Click("Set out for the capital"), rig.Screen);
             Assert.True(rig.Until(() => gm.State == Ancient.Core.GameState.Playing && gm.Fade <= 0f, 3000));
             Assert.Equal(Degree.Jinshi, c.Degree);
@@ -277,7 +258,7 @@ namespace Ancient.Tests
             while (Scholar.RestDay(day) || Scholar.PetitionFor(day, gm.WorldSeed, gm.Npcs.All, gm.Social) is not { BribeFrom: >= 0 });
             Appoint(rig, Office.Registrar);
             var desk = At<YamenDesk>();
-            Use(rig, desk);
+            rig.Use(desk);
             Assert.DoesNotContain("[Heavy]", rig.Screen);
             string take = Button("Take the ");
             int purse = int.Parse(take.Split(' ')[2]);
@@ -292,7 +273,7 @@ namespace Ancient.Tests
             // The next working day: an honest ruling moves merit one way or the other.
             int next = WorkDay(day + 1);
             GoTo(rig, next, 9);
-            Use(rig, desk);
+            rig.Use(desk);
             int merit = c.Merit;
             double t0 = gm.Clock.TotalMinutes;
             Assert.True(rig.Click(Button("Rule for ")), rig.Screen);
@@ -309,14 +290,14 @@ namespace Ancient.Tests
             int rest = next + 1;
             while (!Scholar.RestDay(rest)) rest++;
             GoTo(rig, rest, 9);
-            Use(rig, desk);
+            rig.Use(desk);
             Assert.Contains("tenth-day rest", rig.Screen);
             Assert.DoesNotContain(Host.GuiText, t => t.StartsWith("[Rule for "));
             rig.Click("Close");
 
             // Out of office hours the gates are barred.
             rig.SetHour(18);
-            Use(rig, desk);
+            rig.Use(desk);
             Assert.Null(gm.MenuBuilder);
             Assert.Contains("gates are barred", rig.Screen);
         }
@@ -344,7 +325,7 @@ namespace Ancient.Tests
             GoTo(rig, WorkDay(day + 1), 9);
             Assert.Equal(Office.Magistrate, c.Office);
 
-            Use(rig, At<YamenDesk>());
+            rig.Use(At<YamenDesk>());
             Assert.Contains("[Normal]*", rig.Screen);
             Assert.True(rig.Click("Heavy"), rig.Screen);
             Assert.Equal(TaxLevel.Heavy, c.Tax);
@@ -382,7 +363,7 @@ namespace Ancient.Tests
             Justice.MarkReported(mine, gm.Clock.DayIndex, folk[6].Id);
             mine.OnDocket = true; mine.DocketDay = gm.Clock.DayIndex;
 
-            Use(rig, At<YamenDesk>());
+            rig.Use(At<YamenDesk>());
             Assert.True(rig.Click(Button("Convict " + folk[0].Name)), rig.Screen);
             Assert.True(convict.Status == CaseStatus.Closed && convict.Accused == folk[0].Id);
             Assert.True(gm.Npcs.Get(folk[0].Id).Away(gm.Clock.DayIndex), "the guilty are punished");

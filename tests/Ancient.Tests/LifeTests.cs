@@ -28,18 +28,6 @@ namespace Ancient.Tests
             return label != null && rig.Click(label.Substring(1, label.Length - 2));
         }
 
-        /// <summary>E on the target; a passer-by who walks into the crosshair at that moment is
-        /// greeted instead, so his talk is left and the stall tried again.</summary>
-        private static void Use(Rig rig, Component target)
-        {
-            for (int i = 0; i < 3; i++)
-            {
-                rig.Use(target);
-                if (!rig.Gm.Talk.Active) return;
-                rig.Key(Key.Escape);
-            }
-        }
-
         /// <summary>Waits out a black-out (sleep) until the screen is clear again.</summary>
         private static void AwaitDawn(Rig rig) =>
             Assert.True(rig.Until(() => rig.Gm.State == GameState.Playing && rig.Gm.Fade <= 0f), rig.Screen);
@@ -158,21 +146,21 @@ namespace Ancient.Tests
             var noodles = FindWhere<FoodVendor>(v => v.Price == 6);
             gm.Needs.Satiety = 40f;
             rig.SetHour(7);
-            Use(rig, bun);
+            rig.Use(bun);
             Assert.Equal(8, gm.Wallet.Coins);
             Assert.InRange(gm.Needs.Satiety, 64f, 65f);
             Assert.Contains("You eat the steamed bun. (-2 wen)", rig.Screen);
-            Use(rig, noodles);
+            rig.Use(noodles);
             Assert.True(gm.Wallet.Coins == 2 && gm.Needs.Satiety >= 99f, rig.Screen);
 
             // Full: no charge.
-            Use(rig, bun);
+            rig.Use(bun);
             Assert.Equal(2, gm.Wallet.Coins);
             Assert.Contains("You're too full to eat another bite.", rig.Screen);
 
             // Broke: 2 wen will not buy 6 wen of noodles.
             gm.Needs.Satiety = 50f;
-            Use(rig, noodles);
+            rig.Use(noodles);
             Assert.Equal(2, gm.Wallet.Coins);
             Assert.True(gm.Needs.Satiety <= 50f);
             Assert.Contains("\"6 wen. You don't have it? Then move along.\"", rig.Screen);
@@ -181,10 +169,10 @@ namespace Ancient.Tests
             gm.Wallet.Earn(10);
             rig.SetHour(20);
             Assert.Equal("Bun stall (closed, opens at 05:00)", bun.Prompt(gm));
-            Use(rig, bun);
+            rig.Use(bun);
             Assert.Equal(12, gm.Wallet.Coins);
             Assert.Contains("The bun stall is shuttered for the night.", rig.Screen);
-            Use(rig, noodles);
+            rig.Use(noodles);
             Assert.Equal(6, gm.Wallet.Coins);
         }
 
@@ -200,7 +188,7 @@ namespace Ancient.Tests
             Assert.False(SaveSystem.HasSave);
             rig.SetHour(20);
             gm.Needs.Energy = 20f;
-            Use(rig, inn);
+            rig.Use(inn);
             AwaitDawn(rig);
             Assert.Equal(1, gm.Clock.DayIndex);
             Assert.Equal(6, gm.Clock.Hour);
@@ -212,14 +200,14 @@ namespace Ancient.Tests
             // No coin, no mat: the night does not pass.
             gm.Wallet.TrySpend(5);
             rig.SetHour(21);
-            Use(rig, inn);
+            rig.Use(inn);
             rig.Frames(30);
             Assert.Equal(21, gm.Clock.Hour);
             Assert.Contains("\"Five wen, friend. No coin, no mat.\"", rig.Screen);
 
             // The porch is free, and a chill taken there is a sickness with its hours.
             gm.Needs.Energy = 20f;
-            Use(rig, porch);
+            rig.Use(porch);
             AwaitDawn(rig);
             Assert.True(gm.Clock.DayIndex == 2 && gm.Clock.Hour == 6 && gm.Wallet.Coins == 0);
             Assert.True(gm.Needs.Energy > 90f);
@@ -228,7 +216,7 @@ namespace Ancient.Tests
             // A leased shophouse used as home: its bed from the property board.
             gm.Wallet.Earn(500);
             var board = FindWhere<PropertyBoard>(b => b.PropertyId == "shop_west");
-            Use(rig, board);
+            rig.Use(board);
             Assert.True(ClickStarting(rig, "Lease ("), rig.Screen);
             Assert.True(rig.Click("Home"), rig.Screen);
             rig.SetHour(22);
@@ -237,7 +225,7 @@ namespace Ancient.Tests
             Assert.True(gm.Clock.DayIndex == 3 && gm.Clock.Hour == 6);
             // By day the same bed gives a nap of eight hours.
             rig.SetHour(10);
-            Use(rig, board);
+            rig.Use(board);
             Assert.True(rig.Click("Sleep"));
             AwaitDawn(rig);
             Assert.True(gm.Clock.DayIndex == 3 && gm.Clock.Hour == 18, gm.Clock.TimeLabel);

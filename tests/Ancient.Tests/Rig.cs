@@ -110,17 +110,29 @@ namespace Ancient.Tests
         }
 
         /// <summary>E on the target: its Interact, as the player reaches it.</summary>
-        public void Use(Component target)
-        {
-            Assert.True(Aim(target), "could not aim at " + target.name);
-            Key(UnityEngine.InputSystem.Key.E);
-        }
+        public void Use(Component target) => Reach(target, UnityEngine.InputSystem.Key.E);
 
         /// <summary>F on the target: its dark deed.</summary>
-        public void Dark(Component target)
+        public void Dark(Component target) => Reach(target, UnityEngine.InputSystem.Key.F);
+
+        /// <summary>
+        /// Aims and presses the key until it lands on the target: a passer-by who steps into the
+        /// crosshair in that frame gets it instead (and a talk, which is left), so aim again.
+        /// </summary>
+        private void Reach(Component target, Key key)
         {
-            Assert.True(Aim(target), "could not aim at " + target.name);
-            Key(UnityEngine.InputSystem.Key.F);
+            for (int n = 0; n < 5; n++)
+            {
+                if (Gm.Talk.Active) Key(UnityEngine.InputSystem.Key.Escape);
+                Assert.True(Aim(target), "could not aim at " + target.name);
+                Host.Press(key);
+                Frames(1);
+                var i = Gm.Interactor;
+                bool reached = ReferenceEquals(key == UnityEngine.InputSystem.Key.E ? i.Current : i.CurrentDark, target);
+                Frames(1);
+                if (reached) return;
+            }
+            Assert.Fail("could not reach " + target.name);
         }
 
         public void Dispose()
