@@ -38,8 +38,7 @@ namespace Ancient.Tests
         /// <summary>Waits to the given hour (the clock's hours run: people walk to work, the law's hour passes).</summary>
         private static void WaitTill(Rig rig, int hour)
         {
-            double m = rig.Gm.Clock.TotalMinutes, to = Math.Floor(m / 1440.0) * 1440 + hour * 60;
-            rig.Gm.Clock.Advance((to > m ? to : to + 1440) - m);
+            rig.Gm.Clock.Advance(rig.Gm.Clock.MinutesUntil(hour));
             rig.Frames(2);
         }
 
