@@ -436,13 +436,7 @@ namespace Ancient.Core
                     if (State == GameState.Playing) Clock.Advance(minutes);
                 }
             }
-            if (_news.Count > 0)
-            {
-                // Only the latest lines: the ledger log keeps the whole story.
-                int from = Math.Max(0, _news.Count - 6);
-                _hud.ShowToast(string.Join("\n", _news.GetRange(from, _news.Count - from)), 8f, true);
-                _news.Clear();
-            }
+            ShowNews();
             // Written only on a change, so a harness that locks the controller itself keeps it.
             bool locked = State != GameState.Playing || MenuOpen;
             if (locked != _inputLocked)
@@ -609,6 +603,9 @@ namespace Ancient.Core
             // A fault in the day's work must not leave the screen black for ever.
             try { during(); }
             catch (Exception e) { Debug.LogException(e); }
+            // The skip's news goes out in this frame, under the message that ends it: a later
+            // frame's notice would replace that message.
+            ShowNews();
             if (Over()) yield break;
             State = GameState.Playing;
             while (Fade > 0f)
@@ -738,7 +735,7 @@ namespace Ancient.Core
             if (State == GameState.GameOver) return;
             var news = Scholar.ProcessDay(Career, ended, Wallet);
             Scholar.ApplyTaxMood(Career, Social, Npcs.All, ended);
-            news.AddRange(Law.OnDayPassed(ended));
+            news.AddRange(Law.OnDayPassed(day));
             news.AddRange(Foes.OnDayPassed(day));
             foreach (string line in news) Log(day, line);
             _news.AddRange(news);
@@ -746,6 +743,16 @@ namespace Ancient.Core
             Social.Decay();
             // Hands may have quit, been let go or finished their building overnight.
             RefreshWorkers();
+        }
+
+        /// <summary>The day's news as the notice's tail, below any message of the same frame.</summary>
+        private void ShowNews()
+        {
+            if (_news.Count == 0) return;
+            // Only the latest lines: the ledger log keeps the whole story.
+            int from = Math.Max(0, _news.Count - 6);
+            _hud.ShowToast(string.Join("\n", _news.GetRange(from, _news.Count - from)), 8f, true);
+            _news.Clear();
         }
 
         private void Log(int day, string line)

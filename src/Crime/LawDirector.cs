@@ -60,7 +60,7 @@ namespace Ancient.Crime
         }
 
         /// <summary>
-        /// Runs the law's work for the day just ended and returns the news it produced.
+        /// Runs the law's work at the start of a new day and returns the news it produced.
         /// </summary>
         public List<string> OnDayPassed(int day)
         {

@@ -119,7 +119,8 @@ namespace Ancient.Economy
         public int CakeNight = -1;
         public int CakePrice = OddJobs.CakeFairPrice;
         public int FishDay = -1;
-        public int TofuNight = -1;
+        // Not -1: that is the first morning's night, NightOf(0, 6), so -2, which never comes.
+        public int TofuNight = -2;
         public int DenBannedUntil = -1;
     }
 

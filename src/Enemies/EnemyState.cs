@@ -96,7 +96,7 @@ namespace Ancient.Enemies
         public Enemy EnemyOf(int npcId) => Enemies.Find(e => e.NpcId == npcId);
         public Plot Plot(int id) => Plots.Find(p => p.Id == id);
         /// <summary>
-        /// Only Brewing and Ready count as live; every other stage is finished and is never moved
+        /// Only Preparing and Ready count as live; every other stage is finished and is never moved
         /// back to Ready by End.
         /// </summary>
         public bool Active(Plot p) => p.Stage == PlotStage.Preparing || p.Stage == PlotStage.Ready;

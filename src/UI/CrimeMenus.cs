@@ -135,7 +135,7 @@ namespace Ancient.UI
             // out here.
             var open = state.Cases.FindAll(c => c.Kind != CrimeKind.FalseAccusation && c.Kind != CrimeKind.Bribery &&
                 (c.Open || (c.Status == CaseStatus.Unsolved && day - c.Day < 20)) && c.Status != CaseStatus.NeverReported &&
-                !(c.Status == CaseStatus.Unreported && c.Culprit != -1 && c.Victim != -1));
+                !(c.Status == CaseStatus.Unreported && c.Culprit != -1 && c.Victim == -1));
             if (open.Count == 0) m.Line("There are no open cases to speak of.");
             foreach (var c in open)
             {

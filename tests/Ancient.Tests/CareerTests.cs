@@ -198,6 +198,8 @@ namespace Ancient.Tests
             Assert.Equal(Degree.Jinshi, c.Degree);
             Assert.Equal(Office.Registrar, c.Office);
             Assert.True(gm.Clock.DayIndex >= spring + 25, "the journey takes weeks");
+            // The result stands above the weeks' news, not replaced by it.
+            Assert.Contains("You pass the departmental exam", rig.Screen);
             Assert.True(gm.Wallet.Coins <= coins - 150, "the road cost 150 wen");
         }
 

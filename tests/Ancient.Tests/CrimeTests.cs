@@ -351,6 +351,12 @@ namespace Ancient.Tests
             int record = s.Record.Count;
             Assert.True(rig.Click("Accept a fine and restitution"), rig.Screen);
             Assert.True(!gm.ModalOpen && !s.Wanted && lie.Status == CaseStatus.Closed && lie.Sentence == Punishment.Fine && s.Record.Count == record + 1);
+
+            // A theft done to the player is reported, not accused.
+            Justice.Open(s, CrimeKind.Pickpocket, thief.Id, -1, day, 700, "market_street", "market street", 8, false);
+            rig.Use(Rig.Find<GrievanceDrum>());
+            Assert.Contains($"theft from the person at the market street, day {day + 1} (8 wen)", Host.GuiText);
+            Assert.DoesNotContain($"theft from the person at the market street, day {day + 1}", Host.GuiText);
         }
 
         /// <summary>Makes the player wanted for a fresh petty theft (no loot), as a conviction in absentia does.</summary>
@@ -427,20 +433,22 @@ namespace Ancient.Tests
             var brawl = Justice.Open(s, CrimeKind.Assault, culprit.Id, victim.Id, day, 600, "market_street", "market street", 0, false);
             Justice.MarkReported(brawl, day, victim.Id);
             Justice.AddWitness(brawl, witness.Id, 1f, culprit.Id).Testified = true;
-            s.Gone.Add(new GoneNpc { NpcId = dead.Id, Reason = "murdered", Day = day });
-            var murder = Justice.Open(s, CrimeKind.Murder, -1, dead.Id, day, 1320, "bun_stall", "bun stall", 0, false);
+            WaitTill(rig, 23);
+            // Reported today, the brawl is looked into from the next morning.
+            Assert.Equal(CaseStatus.Reported, brawl.Status);
+            // A body left after midnight lies unfound in the dark.
+            WaitTill(rig, 1);
+            s.Gone.Add(new GoneNpc { NpcId = dead.Id, Reason = "murdered", Day = day + 1 });
+            var murder = Justice.Open(s, CrimeKind.Murder, -1, dead.Id, day + 1, 60, "bun_stall", "bun stall", 0, false);
             Justice.AddEvidence(s, murder, "body", "the body of " + dead.Name, "bun_stall", gm.Locations.Get("bun_stall").Center, -2, 0f);
             gm.Law.RebuildViews();
-            WaitTill(rig, 23);
+            WaitTill(rig, 4);
             Assert.Equal(CaseStatus.Unreported, murder.Status);
             // The bun seller comes to her stall at five.
             WaitTill(rig, 6);
             var seller = gm.Npcs.All.First(r => r.Role == NpcRole.BunSeller);
             Assert.Equal(new[] { seller.Name + " found the body and ran for the constables." }, murder.Notes);
             Assert.Contains(s.News, n => n.Text == seller.Name + " found " + dead.Name + " murdered at the bun stall.");
-            // Reported on the first day, the brawl is looked into on the second.
-            Assert.Equal(CaseStatus.Reported, brawl.Status);
-            WaitTill(rig, 6);
             Assert.True(brawl.Status == CaseStatus.Closed && brawl.Accused == culprit.Id && brawl.Sentence == Punishment.HeavyStick);
             Assert.True(culprit.Away(gm.Clock.DayIndex) && culprit.CurrentLocation == null);
             GrowMenus.Page = GrowMenus.LedgerPage.Crimes;

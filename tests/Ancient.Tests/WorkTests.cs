@@ -225,24 +225,28 @@ namespace Ancient.Tests
             var gm = rig.Gm;
             var mill = Rig.Find<TofuMill>();
 
+            // A new life wakes at 06:00, still the night's last grind.
+            rig.Use(mill);
+            Assert.Equal(18, gm.Wallet.Coins);
+
             rig.SetHour(12);
             rig.Use(mill);
-            Assert.Equal(10, gm.Wallet.Coins);
+            Assert.Equal(18, gm.Wallet.Coins);
             Assert.Contains("We grind before dawn", rig.Screen);
 
             rig.SetHour(3);
             gm.Needs.Energy = 10f;
             rig.Use(mill);
-            Assert.Equal(10, gm.Wallet.Coins);
+            Assert.Equal(18, gm.Wallet.Coins);
             Assert.Contains("too tired", rig.Screen);
 
             gm.Needs.Energy = 90f;
             rig.Use(mill);
-            Assert.Equal(18, gm.Wallet.Coins);
+            Assert.Equal(26, gm.Wallet.Coins);
             Assert.Equal(5, gm.Clock.Hour);
 
             rig.Use(mill);
-            Assert.Equal(18, gm.Wallet.Coins);
+            Assert.Equal(26, gm.Wallet.Coins);
             Assert.Contains("Come back tomorrow night", rig.Screen);
         }
 
