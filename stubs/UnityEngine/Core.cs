@@ -3,15 +3,12 @@
 // and structs shared by the rest of the stand-in. Written from the callers in src.
 
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Reflection;
-using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 
 namespace UnityEngine
 {
@@ -225,411 +222,46 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// JSON of public fields, the engine's way: public instance fields that are not static,
-    /// const, readonly or [NonSerialized]; nested [Serializable] classes and structs; List&lt;T&gt;
-    /// and arrays of those; enums as numbers. No dictionaries, properties or polymorphism.
+    /// JSON of fields, the engine's way, handed on to System.Text.Json: public fields that are not
+    /// readonly or [NonSerialized], nested classes, lists and arrays; no properties.
     /// </summary>
     public static class JsonUtility
     {
-        const int MaxDepth = 10;
-        static readonly Dictionary<Type, FieldInfo[]> s_Fields = new Dictionary<Type, FieldInfo[]>();
+        static readonly JsonSerializerOptions s_Compact = Options(false), s_Pretty = Options(true);
 
-        /// <summary>
-        /// JSON of the object's fields. Null strings are written as "", null lists/arrays as [] and
-        /// null nested objects as default instances, so a reload never meets nulls the writer had.
-        /// </summary>
-        public static string ToJson(object obj, bool prettyPrint)
+        static JsonSerializerOptions Options(bool indented) => new JsonSerializerOptions
         {
-            if (obj == null)
-            {
-                return "";
-            }
-            var stream = new MemoryStream();
-            var options = new JsonWriterOptions
-            {
-                Indented = prettyPrint,
-                IndentSize = 4,
-                Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-            };
-            using (var w = new Utf8JsonWriter(stream, options))
-            {
-                WriteObject(w, obj, 0);
-            }
-            return Encoding.UTF8.GetString(stream.ToArray());
-        }
+            IncludeFields = true,
+            WriteIndented = indented,
+            IndentSize = 4,
+            AllowTrailingCommas = true,
+            ReadCommentHandling = JsonCommentHandling.Skip,
+            // Keeps the game's Chinese text readable in the save files.
+            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { FieldsOnly } },
+        };
 
-        /// <summary>
-        /// Reads JSON into a new T made by its parameterless constructor, so field initialisers
-        /// stay for keys the JSON lacks. Unknown keys are ignored; malformed JSON throws.
-        /// </summary>
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-
-        /// <summary>Reads JSON into a new object of the given type.</summary>
-        public static object FromJson(string json, Type type)
+        static void FieldsOnly(JsonTypeInfo info)
         {
-            if (type == null)
+            if (info.Kind != JsonTypeInfoKind.Object)
             {
-                throw new ArgumentNullException(nameof(type));
-            }
-            JsonElement root = ParseRoot(json);
-            object target = Activator.CreateInstance(type, true);
-            Populate(target, root, 0);
-            return target;
-        }
-
-        static JsonElement ParseRoot(string json)
-        {
-            if (string.IsNullOrWhiteSpace(json))
-            {
-                throw new ArgumentException("JSON parse error: the document is empty.");
-            }
-            JsonDocument doc;
-            try
-            {
-                doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
-            }
-            catch (JsonException ex)
-            {
-                throw new ArgumentException("JSON parse error: " + ex.Message, ex);
-            }
-            if (doc.RootElement.ValueKind != JsonValueKind.Object)
-            {
-                throw new ArgumentException("JSON must represent an object type.");
-            }
-            return doc.RootElement;
-        }
-
-        /// <summary>The serialised fields of a type, base class fields first.</summary>
-        static FieldInfo[] FieldsOf(Type type)
-        {
-            lock (s_Fields)
-            {
-                if (s_Fields.TryGetValue(type, out FieldInfo[] cached))
-                {
-                    return cached;
-                }
-                var chain = new List<Type>();
-                for (Type t = type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
-                {
-                    chain.Insert(0, t);
-                }
-                var list = new List<FieldInfo>();
-                foreach (Type t in chain)
-                {
-                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
-                    {
-                        if (f.IsInitOnly || f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false))
-                        {
-                            continue;
-                        }
-                        if (!IsSerialisable(f.FieldType))
-                        {
-                            continue;
-                        }
-                        list.Add(f);
-                    }
-                }
-                // Rect keeps its numbers in private fields, so it is handled as a special case.
-                FieldInfo[] arr = list.ToArray();
-                s_Fields[type] = arr;
-                return arr;
-            }
-        }
-
-        static bool IsPrimitive(Type t) =>
-            t == typeof(int) || t == typeof(float) || t == typeof(double) || t == typeof(bool) || t == typeof(string)
-            || t == typeof(long) || t == typeof(short) || t == typeof(byte) || t == typeof(sbyte)
-            || t == typeof(uint) || t == typeof(ulong) || t == typeof(ushort) || t == typeof(char);
-
-        static bool IsComposite(Type t) =>
-            !t.IsPrimitive && !t.IsEnum && t != typeof(string) && !t.IsAbstract && !t.IsInterface
-            && !typeof(Object).IsAssignableFrom(t) && !typeof(Delegate).IsAssignableFrom(t)
-            // Framework types (Dictionary, HashSet, …) are marked serialisable for other
-            // serialisers, but the engine's one only knows List<T> and arrays among them.
-            && !(t.Namespace != null && t.Namespace.StartsWith("System", StringComparison.Ordinal))
-            && t.IsDefined(typeof(SerializableAttribute), false)
-            && (t.IsValueType || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null);
-
-        static Type ElementType(Type t)
-        {
-            if (t.IsArray && t.GetArrayRank() == 1)
-            {
-                return t.GetElementType();
-            }
-            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
-            {
-                return t.GetGenericArguments()[0];
-            }
-            return null;
-        }
-
-        static bool IsSerialisable(Type t)
-        {
-            Type e = ElementType(t);
-            if (e != null)
-            {
-                // Containers of containers are not supported by the engine's serializer.
-                return ElementType(e) == null && (IsPrimitive(e) || e.IsEnum || IsComposite(e));
-            }
-            return IsPrimitive(t) || t.IsEnum || IsComposite(t);
-        }
-
-        static void WriteObject(Utf8JsonWriter w, object obj, int depth)
-        {
-            w.WriteStartObject();
-            if (obj is Rect r)
-            {
-                w.WriteNumber("x", r.x);
-                w.WriteNumber("y", r.y);
-                w.WriteNumber("width", r.width);
-                w.WriteNumber("height", r.height);
-            }
-            else if (depth <= MaxDepth)
-            {
-                foreach (FieldInfo f in FieldsOf(obj.GetType()))
-                {
-                    w.WritePropertyName(f.Name);
-                    WriteValue(w, f.FieldType, f.GetValue(obj), depth);
-                }
-            }
-            w.WriteEndObject();
-        }
-
-        static void WriteValue(Utf8JsonWriter w, Type t, object value, int depth)
-        {
-            Type e = ElementType(t);
-            if (e != null)
-            {
-                w.WriteStartArray();
-                if (value is IEnumerable items)
-                {
-                    foreach (object item in items)
-                    {
-                        WriteValue(w, e, item, depth + 1);
-                    }
-                }
-                w.WriteEndArray();
                 return;
             }
-            if (t == typeof(string))
+            for (int i = info.Properties.Count - 1; i >= 0; i--)
             {
-                w.WriteStringValue((string)value ?? "");
-            }
-            else if (t == typeof(bool))
-            {
-                w.WriteBooleanValue((bool)value);
-            }
-            else if (t == typeof(float))
-            {
-                float f = (float)value;
-                // JSON has no NaN or infinity; 0 keeps the document valid.
-                w.WriteNumberValue(float.IsFinite(f) ? f : 0f);
-            }
-            else if (t == typeof(double))
-            {
-                double d = (double)value;
-                w.WriteNumberValue(double.IsFinite(d) ? d : 0d);
-            }
-            else if (t == typeof(char))
-            {
-                w.WriteNumberValue((int)(char)value);
-            }
-            else if (t == typeof(ulong))
-            {
-                w.WriteNumberValue((ulong)value);
-            }
-            else if (t.IsEnum)
-            {
-                w.WriteNumberValue(Convert.ToInt64(value, CultureInfo.InvariantCulture));
-            }
-            else if (t.IsPrimitive)
-            {
-                w.WriteNumberValue(Convert.ToInt64(value, CultureInfo.InvariantCulture));
-            }
-            else
-            {
-                WriteObject(w, value ?? Activator.CreateInstance(t, true), depth + 1);
-            }
-        }
-
-        static void Populate(object target, JsonElement obj, int depth)
-        {
-            if (target is Rect)
-            {
-                // Boxed Rect: rebuilt from its four numbers by the caller (ReadValue).
-                return;
-            }
-            foreach (FieldInfo f in FieldsOf(target.GetType()))
-            {
-                if (!obj.TryGetProperty(f.Name, out JsonElement v))
+                if (info.Properties[i].AttributeProvider is not FieldInfo f || f.IsInitOnly || f.IsNotSerialized)
                 {
-                    continue;
-                }
-                object current = f.GetValue(target);
-                if (TryRead(f.FieldType, v, current, depth, out object result))
-                {
-                    f.SetValue(target, result);
+                    info.Properties.RemoveAt(i);
                 }
             }
         }
 
-        /// <summary>Converts one JSON value to type t; false leaves the field as constructed (nulls, mismatches).</summary>
-        static bool TryRead(Type t, JsonElement v, object current, int depth, out object result)
-        {
-            result = null;
-            if (v.ValueKind == JsonValueKind.Null || v.ValueKind == JsonValueKind.Undefined)
-            {
-                return false;
-            }
-            Type e = ElementType(t);
-            if (e != null)
-            {
-                if (v.ValueKind != JsonValueKind.Array)
-                {
-                    return false;
-                }
-                var list = new List<object>();
-                foreach (JsonElement item in v.EnumerateArray())
-                {
-                    if (TryRead(e, item, null, depth + 1, out object x))
-                    {
-                        list.Add(x);
-                    }
-                    else
-                    {
-                        // A null or odd element still takes a slot, as the default of its type.
-                        list.Add(e == typeof(string) ? "" : e.IsValueType || IsComposite(e) ? Activator.CreateInstance(e, true) : null);
-                    }
-                }
-                if (t.IsArray)
-                {
-                    Array arr = Array.CreateInstance(e, list.Count);
-                    for (int i = 0; i < list.Count; i++)
-                    {
-                        arr.SetValue(list[i], i);
-                    }
-                    result = arr;
-                }
-                else
-                {
-                    var typed = (IList)Activator.CreateInstance(t);
-                    foreach (object x in list)
-                    {
-                        typed.Add(x);
-                    }
-                    result = typed;
-                }
-                return true;
-            }
-            if (t == typeof(string))
-            {
-                result = v.ValueKind == JsonValueKind.String ? v.GetString() : v.GetRawText();
-                return true;
-            }
-            if (t == typeof(bool))
-            {
-                if (v.ValueKind == JsonValueKind.True || v.ValueKind == JsonValueKind.False)
-                {
-                    result = v.GetBoolean();
-                    return true;
-                }
-                if (v.ValueKind == JsonValueKind.Number && v.TryGetDouble(out double nb))
-                {
-                    result = nb != 0d;
-                    return true;
-                }
-                return false;
-            }
-            if (t.IsEnum || t.IsPrimitive)
-            {
-                if (!TryNumber(v, out double d, out long l, out bool integral))
-                {
-                    return false;
-                }
-                Type nt = t.IsEnum ? Enum.GetUnderlyingType(t) : t;
-                object n;
-                if (nt == typeof(float))
-                {
-                    n = (float)d;
-                }
-                else if (nt == typeof(double))
-                {
-                    n = d;
-                }
-                else if (nt == typeof(char))
-                {
-                    n = (char)(integral ? l : (long)d);
-                }
-                else
-                {
-                    try
-                    {
-                        n = Convert.ChangeType(integral ? l : (long)Math.Truncate(d), nt, CultureInfo.InvariantCulture);
-                    }
-                    catch (OverflowException)
-                    {
-                        return false;
-                    }
-                }
-                result = t.IsEnum ? Enum.ToObject(t, n) : n;
-                return true;
-            }
-            if (v.ValueKind != JsonValueKind.Object)
-            {
-                return false;
-            }
-            if (t == typeof(Rect))
-            {
-                result = new Rect(Num(v, "x"), Num(v, "y"), Num(v, "width"), Num(v, "height"));
-                return true;
-            }
-            object target = current ?? Activator.CreateInstance(t, true);
-            if (depth <= MaxDepth)
-            {
-                Populate(target, v, depth + 1);
-            }
-            result = target;
-            return true;
-        }
+        /// <summary>JSON of the object's fields.</summary>
+        public static string ToJson(object obj, bool prettyPrint) =>
+            obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? s_Pretty : s_Compact);
 
-        static float Num(JsonElement obj, string key) =>
-            obj.TryGetProperty(key, out JsonElement v) && TryNumber(v, out double d, out _, out _) ? (float)d : 0f;
-
-        static bool TryNumber(JsonElement v, out double d, out long l, out bool integral)
-        {
-            d = 0;
-            l = 0;
-            integral = false;
-            if (v.ValueKind == JsonValueKind.Number)
-            {
-                if (v.TryGetInt64(out l))
-                {
-                    integral = true;
-                    d = l;
-                    return true;
-                }
-                return v.TryGetDouble(out d);
-            }
-            if (v.ValueKind == JsonValueKind.String)
-            {
-                string s = v.GetString();
-                if (long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out l))
-                {
-                    integral = true;
-                    d = l;
-                    return true;
-                }
-                return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
-            }
-            if (v.ValueKind == JsonValueKind.True || v.ValueKind == JsonValueKind.False)
-            {
-                l = v.GetBoolean() ? 1 : 0;
-                d = l;
-                integral = true;
-                return true;
-            }
-            return false;
-        }
+        /// <summary>Reads JSON into a new T; fields the JSON lacks keep their initialisers, unknown keys are ignored.</summary>
+        public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, s_Compact);
     }
 
     /// <summary>When a [RuntimeInitializeOnLoadMethod] runs relative to loading the first scene.</summary>
