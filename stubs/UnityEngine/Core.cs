@@ -249,7 +249,7 @@ namespace UnityEngine
             }
             for (int i = info.Properties.Count - 1; i >= 0; i--)
             {
-                if (info.Properties[i].AttributeProvider is not FieldInfo f || f.IsInitOnly || f.IsNotSerialized)
+                if (info.Properties[i].AttributeProvider is not FieldInfo f || f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)))
                 {
                     info.Properties.RemoveAt(i);
                 }
