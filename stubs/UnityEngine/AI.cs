@@ -9,32 +9,18 @@ namespace UnityEngine.AI
     /// <summary>Result of a navigation query.</summary>
     public struct NavMeshHit
     {
-        /// <summary>The point found on the mesh.</summary>
-        public Vector3 position { get; set; }
-
-        /// <summary>Surface normal there.</summary>
-        public Vector3 normal { get; set; }
-
-        /// <summary>Distance from the query point.</summary>
-        public float distance { get; set; }
-
-        /// <summary>Area mask of the polygon.</summary>
-        public int mask { get; set; }
-
-        /// <summary>True when something was found.</summary>
-        public bool hit { get; set; }
+        public Vector3 position;
     }
 
     /// <summary>Queries on the navigation mesh, which here is everywhere.</summary>
     public static class NavMesh
     {
-        /// <summary>Area mask of every area.</summary>
         public const int AllAreas = -1;
 
         /// <summary>The nearest point on the mesh: with the mesh everywhere, the point itself.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = 1, hit = true };
+            hit = new NavMeshHit { position = sourcePosition };
             return true;
         }
     }
@@ -51,32 +37,14 @@ namespace UnityEngine.AI
         Vector3 m_Destination;
         bool m_HasPath;
 
-        /// <summary>Top walking speed in units per second.</summary>
+        /// <summary>Walking speed in units per second.</summary>
         public float speed { get; set; } = 3.5f;
 
-        /// <summary>Turning speed in degrees per second (turns are instant here).</summary>
-        public float angularSpeed { get; set; } = 120f;
-
-        /// <summary>Agent radius.</summary>
-        public float radius { get; set; } = 0.5f;
-
-        /// <summary>Agent height.</summary>
-        public float height { get; set; } = 2f;
-
-        /// <summary>Stops this far short of the destination.</summary>
-        public float stoppingDistance { get; set; }
-
-        /// <summary>Whether the agent turns to face its motion.</summary>
-        public bool updateRotation { get; set; } = true;
-
-        /// <summary>Whether the agent moves its transform.</summary>
-        public bool updatePosition { get; set; } = true;
+        // The game sets these and nothing reads them: turns are instant and agents do not bump.
+        public float angularSpeed, radius, height;
 
         /// <summary>While true the agent keeps its path but does not move.</summary>
         public bool isStopped { get; set; }
-
-        /// <summary>Velocity of the last step.</summary>
-        public Vector3 velocity { get; private set; }
 
         /// <summary>True while enabled on an active object: the mesh covers everything.</summary>
         public bool isOnNavMesh => isActiveAndEnabled;
@@ -96,11 +64,7 @@ namespace UnityEngine.AI
 
         internal override void OnDetached() => s_All.Remove(this);
 
-        internal override void OnEngineDisable()
-        {
-            m_HasPath = false;
-            velocity = Vector3.zero;
-        }
+        internal override void OnEngineDisable() => m_HasPath = false;
 
         /// <summary>Sets a destination; false (and an error, like the engine) when the agent is not on the mesh.</summary>
         public bool SetDestination(Vector3 target)
@@ -116,18 +80,13 @@ namespace UnityEngine.AI
         }
 
         /// <summary>Drops the current path.</summary>
-        public void ResetPath()
-        {
-            m_HasPath = false;
-            velocity = Vector3.zero;
-        }
+        public void ResetPath() => m_HasPath = false;
 
         /// <summary>Moves the agent to a point at once, dropping its path.</summary>
         public bool Warp(Vector3 newPosition)
         {
             transform.position = newPosition;
             m_HasPath = false;
-            velocity = Vector3.zero;
             return true;
         }
 
@@ -136,33 +95,23 @@ namespace UnityEngine.AI
         {
             if (!m_HasPath || isStopped || !isOnNavMesh)
             {
-                velocity = Vector3.zero;
                 return;
             }
             Transform tr = transform;
             Vector3 pos = tr.position;
             Vector3 to = Flat(m_Destination - pos);
             float dist = to.magnitude;
-            float left = dist - stoppingDistance;
-            if (left <= 1e-4f)
+            if (dist <= 1e-4f)
             {
                 // Arrived: the path is used up.
                 m_HasPath = false;
-                velocity = Vector3.zero;
                 return;
             }
-            float stepLen = Mathf.Min(speed * dt, left);
+            float stepLen = Mathf.Min(speed * dt, dist);
             Vector3 dir = to / dist;
-            velocity = dt > 0f ? dir * (stepLen / dt) : Vector3.zero;
-            if (updatePosition)
-            {
-                tr.position = pos + dir * stepLen;
-            }
-            if (updateRotation)
-            {
-                tr.rotation = Quaternion.LookRotation(dir);
-            }
-            if (stepLen >= left - 1e-4f)
+            tr.position = pos + dir * stepLen;
+            tr.rotation = Quaternion.LookRotation(dir);
+            if (stepLen >= dist - 1e-4f)
             {
                 m_HasPath = false;
             }

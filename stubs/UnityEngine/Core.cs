@@ -23,7 +23,6 @@ namespace UnityEngine
         /// <summary>Game seconds since start: the sum of all frame steps.</summary>
         public static float time { get; private set; }
 
-        /// <summary>Frames begun so far.</summary>
         public static int frameCount { get; private set; }
 
         /// <summary>Wall-clock seconds since the engine started, whatever the frame pacing.</summary>
@@ -58,11 +57,8 @@ namespace UnityEngine
         /// <summary>The game's name: the name of the first assembly booted, until set.</summary>
         public static string productName { get; internal set; } = "Game";
 
-        /// <summary>The company folder name used under the data folder.</summary>
-        public static string companyName { get; internal set; } = "DefaultCompany";
-
         /// <summary>
-        /// A writable per-user folder for saves: LocalApplicationData/unity3d/company/product,
+        /// A writable per-user folder for saves: LocalApplicationData/unity3d/DefaultCompany/product,
         /// created on first use. The environment variable UNITY_PERSISTENT_DATA_PATH overrides it so
         /// tests can keep their saves apart.
         /// </summary>
@@ -81,7 +77,7 @@ namespace UnityEngine
                         {
                             root = Path.GetTempPath();
                         }
-                        path = Path.Combine(root, "unity3d", companyName, productName);
+                        path = Path.Combine(root, "unity3d", "DefaultCompany", productName);
                     }
                     Directory.CreateDirectory(path);
                     s_PersistentDataPath = path;
@@ -123,16 +119,12 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Logs a message.</summary>
         public static void Log(object message) => Write("", message);
 
-        /// <summary>Logs a warning.</summary>
         public static void LogWarning(object message) => Write("Warning: ", message);
 
-        /// <summary>Logs an error.</summary>
         public static void LogError(object message) => Write("Error: ", message);
 
-        /// <summary>Logs an exception with its stack trace.</summary>
         public static void LogException(Exception exception) => Write("Exception: ", exception);
     }
 
@@ -141,15 +133,9 @@ namespace UnityEngine
     {
         static System.Random s_Rng = new System.Random();
 
-        /// <summary>A float in [0, 1], both ends included.</summary>
-        public static float value => (float)(s_Rng.Next(0, 16777217) / 16777216.0);
-
         /// <summary>A float in [min, max], both ends included.</summary>
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-
-        /// <summary>An int in [min, max); min when max &lt;= min.</summary>
-        public static int Range(int minInclusive, int maxExclusive) =>
-            maxExclusive > minInclusive ? s_Rng.Next(minInclusive, maxExclusive) : minInclusive;
+        public static float Range(float minInclusive, float maxInclusive) =>
+            minInclusive + (maxInclusive - minInclusive) * (float)(s_Rng.Next(0, 16777217) / 16777216.0);
 
         /// <summary>A uniform point inside the unit sphere.</summary>
         public static Vector3 insideUnitSphere
@@ -172,11 +158,8 @@ namespace UnityEngine
     /// <summary>Assets shipped in a Resources folder beside the program.</summary>
     public static class Resources
     {
-        /// <summary>AppContext.BaseDirectory/Resources.</summary>
-        internal static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
-
         /// <summary>
-        /// Loads the asset at path (relative to Resources, no extension). Shaders are found as
+        /// Loads the asset at path (relative to AppContext.BaseDirectory/Resources, no extension). Shaders are found as
         /// path + ".shader"; a missing asset, or a type the stand-in cannot load, gives null.
         /// </summary>
         public static T Load<T>(string path) where T : Object
@@ -185,7 +168,7 @@ namespace UnityEngine
             {
                 return null;
             }
-            string full = Path.Combine(Root, path.Replace('/', Path.DirectorySeparatorChar));
+            string full = Path.Combine(AppContext.BaseDirectory, "Resources", path.Replace('/', Path.DirectorySeparatorChar));
             if (typeof(T) == typeof(Shader) || typeof(T) == typeof(Object))
             {
                 if (File.Exists(full + ".shader"))
@@ -267,15 +250,10 @@ namespace UnityEngine
     /// <summary>When a [RuntimeInitializeOnLoadMethod] runs relative to loading the first scene.</summary>
     public enum RuntimeInitializeLoadType
     {
-        /// <summary>After the first scene is set up (the default).</summary>
         AfterSceneLoad = 0,
-        /// <summary>Before the first scene is set up.</summary>
         BeforeSceneLoad = 1,
-        /// <summary>Once the assemblies are loaded.</summary>
         AfterAssembliesLoaded = 2,
-        /// <summary>Before the splash screen.</summary>
         BeforeSplashScreen = 3,
-        /// <summary>First of all.</summary>
         SubsystemRegistration = 4,
     }
 
@@ -283,75 +261,35 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
     public class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        /// <summary>Runs after the first scene is set up.</summary>
-        public RuntimeInitializeOnLoadMethodAttribute()
-        {
-            loadType = RuntimeInitializeLoadType.AfterSceneLoad;
-        }
-
-        /// <summary>Runs at the given point of start-up.</summary>
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType)
         {
             this.loadType = loadType;
         }
 
-        /// <summary>When it runs.</summary>
-        public RuntimeInitializeLoadType loadType { get; private set; }
+        public RuntimeInitializeLoadType loadType { get; }
     }
 
     /// <summary>Components of these types are added first whenever the marked component is added.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public class RequireComponent : Attribute
     {
-        /// <summary>First required type.</summary>
+        // The game names one type; GameObject.AddComponent reads all three.
         public Type m_Type0;
-        /// <summary>Second required type, or null.</summary>
         public Type m_Type1;
-        /// <summary>Third required type, or null.</summary>
         public Type m_Type2;
 
-        /// <summary>One required type.</summary>
         public RequireComponent(Type requiredComponent)
         {
             m_Type0 = requiredComponent;
         }
-
-        /// <summary>Two required types.</summary>
-        public RequireComponent(Type requiredComponent, Type requiredComponent2)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-        }
-
-        /// <summary>Three required types.</summary>
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-            m_Type2 = requiredComponent3;
-        }
     }
 
-    /// <summary>Base of attributes that describe how a field is edited in the inspector.</summary>
+    /// <summary>Limits a numeric field to [min, max] in the inspector; nothing reads it at run time.</summary>
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public abstract class PropertyAttribute : Attribute
+    public sealed class RangeAttribute : Attribute
     {
-    }
-
-    /// <summary>Limits a numeric field to [min, max] in the inspector (no effect at run time).</summary>
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public sealed class RangeAttribute : PropertyAttribute
-    {
-        /// <summary>Lower bound.</summary>
-        public readonly float min;
-        /// <summary>Upper bound.</summary>
-        public readonly float max;
-
-        /// <summary>Sets the bounds.</summary>
         public RangeAttribute(float min, float max)
         {
-            this.min = min;
-            this.max = max;
         }
     }
 
@@ -365,7 +303,6 @@ namespace UnityEngine
     {
         internal readonly float m_Seconds;
 
-        /// <summary>Waits this many game seconds.</summary>
         public WaitForSeconds(float seconds)
         {
             m_Seconds = seconds;
@@ -377,7 +314,6 @@ namespace UnityEngine
     {
         internal readonly Func<bool> m_Predicate;
 
-        /// <summary>Waits for the predicate.</summary>
         public WaitUntil(Func<bool> predicate)
         {
             m_Predicate = predicate ?? throw new ArgumentNullException(nameof(predicate));
@@ -387,87 +323,52 @@ namespace UnityEngine
     /// <summary>A background operation a coroutine can wait on; it resumes once isDone is true.</summary>
     public class AsyncOperation : YieldInstruction
     {
-        /// <summary>True when the operation has finished.</summary>
         public virtual bool isDone { get; }
     }
 
     /// <summary>Order of FindObjectsByType results.</summary>
     public enum FindObjectsSortMode
     {
-        /// <summary>No particular order (here: creation order).</summary>
+        // Both give creation order here.
         None = 0,
-        /// <summary>By instance id (also creation order here).</summary>
         InstanceID = 1,
     }
 
     /// <summary>Shapes GameObject.CreatePrimitive can make.</summary>
     public enum PrimitiveType
     {
-        /// <summary>Sphere of diameter 1.</summary>
         Sphere = 0,
-        /// <summary>Capsule 2 tall, diameter 1.</summary>
         Capsule = 1,
-        /// <summary>Cylinder 2 tall, diameter 1.</summary>
         Cylinder = 2,
-        /// <summary>Unit cube.</summary>
         Cube = 3,
     }
 
     /// <summary>Whether a physics query sees trigger colliders.</summary>
     public enum QueryTriggerInteraction
     {
-        /// <summary>The global default, which is to hit triggers.</summary>
-        UseGlobal = 0,
-        /// <summary>Triggers are ignored.</summary>
         Ignore = 1,
-        /// <summary>Triggers are hit.</summary>
         Collide = 2,
     }
 
-    /// <summary>A half-line from an origin along a unit direction.</summary>
+    /// <summary>A half-line from an origin along a direction (Physics.Raycast normalises it).</summary>
     public struct Ray
     {
-        Vector3 m_Origin;
-        Vector3 m_Direction;
-
-        /// <summary>Creates a ray; the direction is normalised.</summary>
         public Ray(Vector3 origin, Vector3 direction)
         {
-            m_Origin = origin;
-            m_Direction = direction.normalized;
+            this.origin = origin;
+            this.direction = direction;
         }
 
-        /// <summary>Start point.</summary>
-        public Vector3 origin { get => m_Origin; set => m_Origin = value; }
-
-        /// <summary>Unit direction.</summary>
-        public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-
-        /// <inheritdoc/>
-        public override string ToString() => "Origin: " + m_Origin + ", Dir: " + m_Direction;
+        public Vector3 origin { get; }
+        public Vector3 direction { get; }
     }
 
     /// <summary>What a raycast hit.</summary>
     public struct RaycastHit
     {
         internal Collider m_Collider;
-        internal Vector3 m_Point;
-        internal Vector3 m_Normal;
         internal float m_Distance;
 
-        /// <summary>The collider hit.</summary>
         public Collider collider => m_Collider;
-
-        /// <summary>The hit collider's Transform.</summary>
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-
-        /// <summary>World point of impact.</summary>
-        public Vector3 point { get => m_Point; set => m_Point = value; }
-
-        /// <summary>World surface normal at the point.</summary>
-        public Vector3 normal { get => m_Normal; set => m_Normal = value; }
-
-        /// <summary>Distance from the ray origin.</summary>
-        public float distance { get => m_Distance; set => m_Distance = value; }
     }
 }

@@ -7,16 +7,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    /// <summary>Which sides of a CharacterController touched something during Move.</summary>
-    [Flags]
-    public enum CollisionFlags
-    {
-        /// <summary>Nothing touched.</summary>
-        None = 0,
-        /// <summary>Touched below (standing on something).</summary>
-        Below = 4,
-    }
-
     /// <summary>A shape that ray queries can hit.</summary>
     public abstract class Collider : Component
     {
@@ -57,7 +47,7 @@ namespace UnityEngine
         /// Ray against the shape in local space. The direction is not unit length, so t is in the
         /// caller's (world) units. A ray starting inside the shape does not hit it, as in the engine.
         /// </summary>
-        internal abstract bool RaycastLocal(Vector3 o, Vector3 d, out float t, out Vector3 normal);
+        internal abstract bool RaycastLocal(Vector3 o, Vector3 d, out float t);
 
         /// <summary>True when the collider takes part in queries now.</summary>
         internal bool Queryable => !m_Destroyed && enabled && m_GameObject.activeInHierarchy;
@@ -81,27 +71,19 @@ namespace UnityEngine
             Matrix4x4 inv = m.inverse;
             Vector3 lo = inv.MultiplyPoint3x4(origin);
             Vector3 ld = inv.MultiplyVector(dir);
-            if (!RaycastLocal(lo, ld, out float t, out Vector3 ln) || t < 0f || t > maxDistance)
+            if (!RaycastLocal(lo, ld, out float t) || t < 0f || t > maxDistance)
             {
                 return false;
             }
-            // Normals go through the inverse transpose so non-uniform scale keeps them perpendicular.
-            var wn = new Vector3(
-                inv.m00 * ln.x + inv.m10 * ln.y + inv.m20 * ln.z,
-                inv.m01 * ln.x + inv.m11 * ln.y + inv.m21 * ln.z,
-                inv.m02 * ln.x + inv.m12 * ln.y + inv.m22 * ln.z);
             hit.m_Collider = this;
             hit.m_Distance = t;
-            hit.m_Point = origin + dir * t;
-            hit.m_Normal = wn.normalized;
             return true;
         }
 
         /// <summary>First entry of a ray into a sphere (origin outside), or false.</summary>
-        internal static bool RaySphere(Vector3 o, Vector3 d, Vector3 c, float r, out float t, out Vector3 n)
+        internal static bool RaySphere(Vector3 o, Vector3 d, Vector3 c, float r, out float t)
         {
             t = 0f;
-            n = Vector3.zero;
             Vector3 oc = o - c;
             float a = Vector3.Dot(d, d);
             float b = Vector3.Dot(oc, d);
@@ -116,19 +98,13 @@ namespace UnityEngine
                 return false;
             }
             t = (-b - MathF.Sqrt(h)) / a;
-            if (t < 0f)
-            {
-                return false;
-            }
-            n = (o + d * t - c).normalized;
-            return true;
+            return t >= 0f;
         }
 
         /// <summary>First entry of a ray into a capsule (segment p–q, radius r), or false if it starts inside or misses.</summary>
-        internal static bool RayCapsule(Vector3 o, Vector3 d, Vector3 p, Vector3 q, float r, out float t, out Vector3 n)
+        internal static bool RayCapsule(Vector3 o, Vector3 d, Vector3 p, Vector3 q, float r, out float t)
         {
             t = float.MaxValue;
-            n = Vector3.zero;
             Vector3 axis = q - p;
             float len2 = Vector3.Dot(axis, axis);
             if (DistanceToSegmentSq(o, p, q) <= r * r)
@@ -155,23 +131,19 @@ namespace UnityEngine
                         if (tc >= 0f && y > 0f && y < len2)
                         {
                             t = tc;
-                            Vector3 hitP = o + d * tc;
-                            n = (hitP - (p + axis * (y / len2))).normalized;
                             found = true;
                         }
                     }
                 }
             }
-            if (RaySphere(o, d, p, r, out float ts, out Vector3 ns) && ts < t)
+            if (RaySphere(o, d, p, r, out float ts) && ts < t)
             {
                 t = ts;
-                n = ns;
                 found = true;
             }
-            if (RaySphere(o, d, q, r, out ts, out ns) && ts < t)
+            if (RaySphere(o, d, q, r, out ts) && ts < t)
             {
                 t = ts;
-                n = ns;
                 found = true;
             }
             return found;
@@ -185,20 +157,17 @@ namespace UnityEngine
             return (x - (p + ab * s)).sqrMagnitude;
         }
 
-        /// <summary>Segment end points of a capsule of the given height/radius along local axis (0 = X, 1 = Y, 2 = Z).</summary>
-        internal static void CapsuleEnds(Vector3 center, float height, float radius, int direction, out Vector3 p, out Vector3 q)
+        /// <summary>Ray against an upright capsule of the given centre, height and radius in local space.</summary>
+        internal static bool RayUprightCapsule(Vector3 o, Vector3 d, Vector3 center, float height, float radius, out float t)
         {
-            float half = Mathf.Max(height * 0.5f - radius, 0f);
-            Vector3 axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
-            p = center - axis * half;
-            q = center + axis * half;
+            Vector3 half = Vector3.up * Mathf.Max(height * 0.5f - radius, 0f);
+            return RayCapsule(o, d, center - half, center + half, radius, out t);
         }
     }
 
     /// <summary>A box collider: an axis-aligned box in the object's local space.</summary>
     public class BoxCollider : Collider
     {
-        /// <summary>Box centre in local space.</summary>
         public Vector3 center { get; set; } = Vector3.zero;
 
         /// <summary>Box size in local space (1×1×1 like the cube primitive).</summary>
@@ -208,18 +177,15 @@ namespace UnityEngine
 
         internal override float LocalExtent => (size * 0.5f).magnitude;
 
-        internal override bool RaycastLocal(Vector3 o, Vector3 d, out float t, out Vector3 normal)
+        internal override bool RaycastLocal(Vector3 o, Vector3 d, out float t)
         {
             t = 0f;
-            normal = Vector3.zero;
             Vector3 min = center - size * 0.5f, max = center + size * 0.5f;
             if (o.x >= min.x && o.x <= max.x && o.y >= min.y && o.y <= max.y && o.z >= min.z && o.z <= max.z)
             {
                 return false;
             }
             float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
-            int axis = -1;
-            float sign = 0f;
             for (int i = 0; i < 3; i++)
             {
                 float oi = i == 0 ? o.x : i == 1 ? o.y : o.z;
@@ -235,120 +201,72 @@ namespace UnityEngine
                     continue;
                 }
                 float t1 = (lo - oi) / di, t2 = (hi - oi) / di;
-                float s = -1f;
-                if (t1 > t2)
-                {
-                    (t1, t2) = (t2, t1);
-                    s = 1f;
-                }
-                if (t1 > tmin)
-                {
-                    tmin = t1;
-                    axis = i;
-                    sign = s;
-                }
-                tmax = MathF.Min(tmax, t2);
+                tmin = MathF.Max(tmin, MathF.Min(t1, t2));
+                tmax = MathF.Min(tmax, MathF.Max(t1, t2));
                 if (tmin > tmax)
                 {
                     return false;
                 }
             }
-            if (axis < 0 || tmin < 0f)
+            // Also false when every axis was parallel (tmin never moved from -infinity).
+            if (tmin < 0f)
             {
                 return false;
             }
             t = tmin;
-            normal = axis == 0 ? new Vector3(sign, 0f, 0f) : axis == 1 ? new Vector3(0f, sign, 0f) : new Vector3(0f, 0f, sign);
             return true;
         }
     }
 
-    /// <summary>A sphere collider (radius 0.5 like the sphere primitive).</summary>
+    /// <summary>A sphere collider of radius 0.5 at the origin, as the sphere primitive makes it.</summary>
     public class SphereCollider : Collider
     {
-        /// <summary>Centre in local space.</summary>
-        public Vector3 center { get; set; } = Vector3.zero;
+        internal override Vector3 LocalCenter => Vector3.zero;
 
-        /// <summary>Radius in local units.</summary>
-        public float radius { get; set; } = 0.5f;
+        internal override float LocalExtent => 0.5f;
 
-        internal override Vector3 LocalCenter => center;
-
-        internal override float LocalExtent => radius;
-
-        internal override bool RaycastLocal(Vector3 o, Vector3 d, out float t, out Vector3 normal) =>
-            RaySphere(o, d, center, radius, out t, out normal);
+        internal override bool RaycastLocal(Vector3 o, Vector3 d, out float t) => RaySphere(o, d, Vector3.zero, 0.5f, out t);
     }
 
-    /// <summary>A capsule collider (height 2, radius 0.5 along Y, like the capsule and cylinder primitives).</summary>
+    /// <summary>A capsule collider of height 2 and radius 0.5 along Y, as the capsule and cylinder primitives make it.</summary>
     public class CapsuleCollider : Collider
     {
-        /// <summary>Centre in local space.</summary>
-        public Vector3 center { get; set; } = Vector3.zero;
+        internal override Vector3 LocalCenter => Vector3.zero;
 
-        /// <summary>Radius in local units.</summary>
-        public float radius { get; set; } = 0.5f;
+        internal override float LocalExtent => 1f;
 
-        /// <summary>Total height including the rounded ends.</summary>
-        public float height { get; set; } = 2f;
-
-        /// <summary>Axis: 0 = X, 1 = Y, 2 = Z.</summary>
-        public int direction { get; set; } = 1;
-
-        internal override Vector3 LocalCenter => center;
-
-        internal override float LocalExtent => Mathf.Max(height * 0.5f, radius);
-
-        internal override bool RaycastLocal(Vector3 o, Vector3 d, out float t, out Vector3 normal)
-        {
-            CapsuleEnds(center, height, radius, direction, out Vector3 p, out Vector3 q);
-            return RayCapsule(o, d, p, q, radius, out t, out normal);
-        }
+        internal override bool RaycastLocal(Vector3 o, Vector3 d, out float t) => RayUprightCapsule(o, d, Vector3.zero, 2f, 0.5f, out t);
     }
 
     /// <summary>
-    /// A walking capsule (upright, height/radius/center in local space). Move goes where it is
-    /// told horizontally and settles on the highest solid surface below its feet that it can step
-    /// onto, or on the y = 0 ground plane, so a falling player always lands.
+    /// A walking capsule (upright, radius 0.5, height and center in local space). Move goes where
+    /// it is told horizontally and settles on the highest solid surface below its feet that it can
+    /// step onto, or on the y = 0 ground plane, so a falling player always lands.
     /// </summary>
     public class CharacterController : Collider
     {
-        /// <summary>Capsule centre relative to the transform.</summary>
+        const float Radius = 0.5f;
+        // The tallest ledge climbed without jumping.
+        const float StepOffset = 0.3f;
+
         public Vector3 center { get; set; } = Vector3.zero;
 
-        /// <summary>Capsule height.</summary>
         public float height { get; set; } = 2f;
-
-        /// <summary>Capsule radius.</summary>
-        public float radius { get; set; } = 0.5f;
-
-        /// <summary>Tallest ledge climbed without jumping.</summary>
-        public float stepOffset { get; set; } = 0.3f;
 
         /// <summary>True when the last Move ended standing on something.</summary>
         public bool isGrounded { get; private set; }
-
-        /// <summary>Contacts of the last Move.</summary>
-        public CollisionFlags collisionFlags { get; private set; }
-
-        /// <summary>Actual velocity of the last Move.</summary>
-        public Vector3 velocity { get; private set; }
 
         /// <summary>The world y of the ground plane everything stands on when nothing else is below.</summary>
         internal const float GroundPlaneY = 0f;
 
         internal override Vector3 LocalCenter => center;
 
-        internal override float LocalExtent => Mathf.Max(height * 0.5f, radius);
+        internal override float LocalExtent => Mathf.Max(height * 0.5f, Radius);
 
-        internal override bool RaycastLocal(Vector3 o, Vector3 d, out float t, out Vector3 normal)
-        {
-            CapsuleEnds(center, height, radius, 1, out Vector3 p, out Vector3 q);
-            return RayCapsule(o, d, p, q, radius, out t, out normal);
-        }
+        internal override bool RaycastLocal(Vector3 o, Vector3 d, out float t) => RayUprightCapsule(o, d, center, height, Radius, out t);
 
         /// <summary>Moves by motion; lands on solid ground below instead of passing through it.</summary>
-        public CollisionFlags Move(Vector3 motion)
+        public void Move(Vector3 motion)
         {
             Transform tr = transform;
             Vector3 start = tr.position;
@@ -357,19 +275,13 @@ namespace UnityEngine
             float feetOffset = center.y - height * 0.5f;
             float startFeet = start.y + feetOffset;
             float newFeet = pos.y + feetOffset;
-            float ground = GroundBelow(new Vector3(pos.x, Mathf.Max(startFeet, newFeet) + stepOffset, pos.z));
-            CollisionFlags flags = CollisionFlags.None;
-            if (newFeet <= ground + 1e-4f)
+            float ground = GroundBelow(new Vector3(pos.x, Mathf.Max(startFeet, newFeet) + StepOffset, pos.z));
+            isGrounded = newFeet <= ground + 1e-4f;
+            if (isGrounded)
             {
                 pos.y = ground - feetOffset;
-                flags |= CollisionFlags.Below;
             }
             tr.position = pos;
-            isGrounded = (flags & CollisionFlags.Below) != 0;
-            collisionFlags = flags;
-            float dt = Time.deltaTime;
-            velocity = dt > 0f ? (pos - start) / dt : Vector3.zero;
-            return flags;
         }
 
         /// <summary>The highest solid surface straight below a point (origin inside a shape skips that shape), at least the ground plane.</summary>
@@ -387,35 +299,28 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                if (c.Raycast(from, Vector3.down, reach, out RaycastHit hit) && hit.point.y > best)
+                // Straight down, the hit's height is the start's less the distance.
+                if (c.Raycast(from, Vector3.down, reach, out RaycastHit hit) && from.y - hit.m_Distance > best)
                 {
-                    best = hit.point.y;
+                    best = from.y - hit.m_Distance;
                 }
             }
             return best;
         }
     }
 
-    /// <summary>Ray queries against every enabled collider on an active object.</summary>
+    /// <summary>Ray queries against every enabled collider on an active object (layers are not modelled).</summary>
     public static class Physics
     {
-        /// <summary>Layer mask used when none is given.</summary>
-        public const int DefaultRaycastLayers = ~0;
-
         static bool Wanted(Collider c, QueryTriggerInteraction q) =>
             c.Queryable && (!c.isTrigger || q != QueryTriggerInteraction.Ignore);
 
-        /// <summary>The nearest hit along the ray within maxDistance (layers are not modelled).</summary>
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         /// <summary>The nearest hit along the ray within maxDistance.</summary>
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
-            Vector3 dir = direction.normalized;
+            Vector3 dir = ray.direction.normalized;
             if (dir.sqrMagnitude < 0.5f)
             {
                 return false;
@@ -424,11 +329,11 @@ namespace UnityEngine
             float best = maxDistance;
             foreach (Collider c in Collider.All)
             {
-                if (Wanted(c, queryTriggerInteraction) && c.Raycast(origin, dir, best, out RaycastHit h))
+                if (Wanted(c, queryTriggerInteraction) && c.Raycast(ray.origin, dir, best, out RaycastHit h))
                 {
-                    if (!any || h.distance < best)
+                    if (!any || h.m_Distance < best)
                     {
-                        best = h.distance;
+                        best = h.m_Distance;
                         hitInfo = h;
                         any = true;
                     }
@@ -437,14 +342,9 @@ namespace UnityEngine
             return any;
         }
 
-        /// <summary>True if anything lies along the ray within maxDistance.</summary>
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
         /// <summary>Every hit along the ray within maxDistance, one per collider, in no particular order.</summary>
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             var hits = new List<RaycastHit>();
             Vector3 dir = direction.normalized;
