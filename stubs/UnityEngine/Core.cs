@@ -159,8 +159,9 @@ namespace UnityEngine
     public static class Resources
     {
         /// <summary>
-        /// Loads the asset at path (relative to AppContext.BaseDirectory/Resources, no extension). Shaders are found as
-        /// path + ".shader"; a missing asset, or a type the stand-in cannot load, gives null.
+        /// Loads the asset at path (relative to AppContext.BaseDirectory/Resources, no extension).
+        /// Shaders are found as path + ".shader"; a missing asset, or a type the stand-in cannot
+        /// load, gives null.
         /// </summary>
         public static T Load<T>(string path) where T : Object
         {
