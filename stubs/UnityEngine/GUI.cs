@@ -14,129 +14,106 @@ namespace UnityEngine
     {
         static GUISkin _skin;
 
-        /// <summary>Tint for everything drawn after it is set.</summary>
         public static Color color { get; set; } = Color.white;
 
-        /// <summary>When false, controls are drawn greyed out and do not react to input.</summary>
+        /// <summary>When false, controls do not react to input.</summary>
         public static bool enabled { get; set; } = true;
 
-        /// <summary>Transform applied to every rectangle drawn after it is set.</summary>
+        /// <summary>Nothing is drawn, so nothing applies it; the game only sets it and saves it.</summary>
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
-        /// <summary>The styles the controls use by default. Always readable in the stand-in.</summary>
+        /// <summary>Always readable in the stand-in.</summary>
         public static GUISkin skin
         {
             get => _skin ??= new GUISkin();
             internal set => _skin = value;
         }
 
-        /// <summary>
-        /// Opens a scrolling area showing viewRect through position, and returns the scroll offset
-        /// held inside the scrollable range (0 to content size minus view size). Nothing scrolls by
-        /// itself, so the offset is otherwise what the caller passed in.
-        /// </summary>
+        /// <summary>Nothing scrolls in the stand-in, so the offset comes back as it was passed in.</summary>
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
-            float maxX = System.Math.Max(0f, viewRect.width - position.width);
-            float maxY = System.Math.Max(0f, viewRect.height - position.height);
-            var clamped = new Vector2(Clamp(scrollPosition.x, 0f, maxX), Clamp(scrollPosition.y, 0f, maxY));
-            GuiState.ScrollDepth++;
-            return clamped;
+            return scrollPosition;
         }
 
-        /// <summary>Closes the scrolling area opened by the last BeginScrollView.</summary>
         public static void EndScrollView()
         {
-            if (GuiState.ScrollDepth > 0) GuiState.ScrollDepth--;
         }
 
         /// <summary>
-        /// A push button. It returns true once, in the pass that consumes a click the host queued
-        /// for it; disabled buttons never return true.
+        /// It returns true once, in the pass that consumes a click the host queued for it; disabled
+        /// buttons never return true.
         /// </summary>
         public static bool Button(Rect position, string text, GUIStyle style)
         {
             return GuiState.Button(text ?? "", enabled);
         }
 
-        /// <summary>Would draw a texture stretched over the rectangle; nothing is drawn.</summary>
         public static void DrawTexture(Rect position, Texture image)
         {
         }
 
-        /// <summary>Gives keyboard focus to the control named by SetNextControlName.</summary>
+        /// <summary>Focus is not tracked: typed text goes to the first enabled text field.</summary>
         public static void FocusControl(string name)
         {
-            GuiState.Focused = name;
         }
 
-        /// <summary>A text label.</summary>
+        public static void SetNextControlName(string name)
+        {
+        }
+
         public static void Label(Rect position, string text, GUIStyle style)
         {
             if (!string.IsNullOrEmpty(text)) GuiState.Drew(text);
         }
 
-        /// <summary>Names the next control so FocusControl can find it.</summary>
-        public static void SetNextControlName(string name)
-        {
-            GuiState.NextControlName = name;
-        }
-
         /// <summary>
-        /// A one-line text box. It returns the text passed in, or what the host typed into it for
-        /// this frame, cut to maxLength characters when maxLength is positive.
+        /// It returns the text passed in, or what the host typed into it for this frame, cut to
+        /// maxLength characters when maxLength is positive.
         /// </summary>
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
         {
             string value = text ?? "";
-            GuiState.NextControlName = null;
             if (enabled && GuiState.TakeTyped(out string typed)) value = typed;
             if (maxLength > 0 && value.Length > maxLength) value = value.Substring(0, maxLength);
             GuiState.Drew("<" + value + ">");
             return value;
         }
-
-        static float Clamp(float v, float lo, float hi) => v < lo ? lo : v > hi ? hi : v;
     }
 
-    /// <summary>The text (and, in the engine, image) a control shows.</summary>
     public class GUIContent
     {
-        /// <summary>Content with the given text.</summary>
         public GUIContent(string text)
         {
             this.text = text;
         }
 
-        /// <summary>The text shown.</summary>
-        public string text { get; set; }
+        public string text { get; }
     }
 
     /// <summary>The default styles for each kind of control.</summary>
     public class GUISkin
     {
-        /// <summary>Style of GUI.Label.</summary>
-        public GUIStyle label { get; set; } = new GUIStyle { fontSize = 13, padding = new RectOffset(2, 2, 2, 2) };
+        public GUIStyle label { get; } = new GUIStyle { fontSize = 13, padding = new RectOffset(2, 2, 2, 2) };
 
-        /// <summary>Style of GUI.Button.</summary>
-        public GUIStyle button { get; set; } = new GUIStyle
+        public GUIStyle button { get; } = new GUIStyle
         {
             fontSize = 13,
             alignment = TextAnchor.MiddleCenter,
             padding = new RectOffset(6, 6, 3, 3),
         };
 
-        /// <summary>Style of GUI.TextField.</summary>
-        public GUIStyle textField { get; set; } = new GUIStyle { fontSize = 13, padding = new RectOffset(3, 3, 3, 3) };
+        public GUIStyle textField { get; } = new GUIStyle { fontSize = 13, padding = new RectOffset(3, 3, 3, 3) };
     }
 
-    /// <summary>How a control looks: font size and style, alignment, padding and per-state colours.</summary>
+    /// <summary>
+    /// How a control looks. Only the sizes matter in the stand-in: the game measures text with
+    /// CalcSize and CalcHeight to lay out, and leaves out what does not fit.
+    /// </summary>
     public class GUIStyle
     {
         /// <summary>Size used when fontSize is 0, meaning "the default font size".</summary>
         const int DefaultFontSize = 13;
 
-        /// <summary>An empty style: default font, no padding, no wrapping.</summary>
         public GUIStyle()
         {
         }
@@ -144,7 +121,6 @@ namespace UnityEngine
         /// <summary>A copy of another style; the states and padding are copied too, not shared.</summary>
         public GUIStyle(GUIStyle other)
         {
-            if (other == null) return;
             normal = new GUIStyleState(other.normal);
             hover = new GUIStyleState(other.hover);
             active = new GUIStyleState(other.active);
@@ -152,36 +128,27 @@ namespace UnityEngine
             alignment = other.alignment;
             fontSize = other.fontSize;
             fontStyle = other.fontStyle;
-            padding = other.padding == null ? null
-                : new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
+            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
             wordWrap = other.wordWrap;
         }
 
-        /// <summary>Look while the control is idle.</summary>
-        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public GUIStyleState normal { get; } = new GUIStyleState();
 
-        /// <summary>Look while the mouse is over the control.</summary>
-        public GUIStyleState hover { get; set; } = new GUIStyleState();
+        public GUIStyleState hover { get; } = new GUIStyleState();
 
-        /// <summary>Look while the control is pressed.</summary>
-        public GUIStyleState active { get; set; } = new GUIStyleState();
+        public GUIStyleState active { get; } = new GUIStyleState();
 
-        /// <summary>Look while the control has keyboard focus.</summary>
-        public GUIStyleState focused { get; set; } = new GUIStyleState();
+        public GUIStyleState focused { get; } = new GUIStyleState();
 
-        /// <summary>Where the text sits in the control's rectangle.</summary>
         public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
 
         /// <summary>Font size in pixels; 0 means the default size.</summary>
         public int fontSize { get; set; }
 
-        /// <summary>Bold and italic.</summary>
         public FontStyle fontStyle { get; set; } = FontStyle.Normal;
 
-        /// <summary>Space between the rectangle's edge and the text.</summary>
         public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
 
-        /// <summary>Whether long text breaks onto more lines to fit the width.</summary>
         public bool wordWrap { get; set; }
 
         /// <summary>
@@ -213,13 +180,13 @@ namespace UnityEngine
         int Size => fontSize > 0 ? fontSize : DefaultFontSize;
 
         /// <summary>Average advance of one character; bold text runs a little wider.</summary>
-        float CharWidth => Size * ((fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic) ? 0.6f : 0.55f);
+        float CharWidth => Size * (fontStyle == FontStyle.Bold ? 0.6f : 0.55f);
 
         float LineHeight => Size * 1.3f;
 
-        float PadH => padding == null ? 0f : padding.left + padding.right;
+        float PadH => padding.left + padding.right;
 
-        float PadV => padding == null ? 0f : padding.top + padding.bottom;
+        float PadV => padding.top + padding.bottom;
 
         /// <summary>
         /// Lines needed for one paragraph broken greedily at spaces; a word longer than a whole
@@ -254,53 +221,35 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Background and text colour for one state of a style.</summary>
     public class GUIStyleState
     {
-        /// <summary>A blank state: no background, black text.</summary>
         public GUIStyleState()
         {
         }
 
         internal GUIStyleState(GUIStyleState other)
         {
-            if (other == null) return;
             background = other.background;
             textColor = other.textColor;
         }
 
-        /// <summary>The image stretched behind the control.</summary>
         public Texture2D background { get; set; }
 
-        /// <summary>Colour of the text.</summary>
         public Color textColor { get; set; } = new Color(0f, 0f, 0f, 1f);
     }
 
-    /// <summary>Helpers that act on the GUI state.</summary>
     public static class GUIUtility
     {
-        /// <summary>
-        /// Turns everything drawn afterwards by angle degrees around pivot: clockwise on screen,
-        /// since GUI y runs downwards.
-        /// </summary>
+        /// <summary>Nothing is drawn, so the turn is not applied to GUI.matrix.</summary>
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
-            // The pivot is in the coordinates the caller draws in, so the turn is applied to those
-            // coordinates first and the existing matrix (e.g. a UI scale) after it.
-            var p = new Vector3(pivotPoint.x, pivotPoint.y, 0f);
-            var turn = Matrix4x4.Translate(p) * Matrix4x4.Rotate(Quaternion.Euler(0f, 0f, angle)) * Matrix4x4.Translate(-p);
-            GUI.matrix = GUI.matrix * turn;
         }
     }
 
-    /// <summary>Kinds of GUI event.</summary>
     public enum EventType
     {
-        /// <summary>A key went down.</summary>
         KeyDown = 4,
-        /// <summary>Draw the controls.</summary>
         Repaint = 7,
-        /// <summary>Work out the layout before other events.</summary>
         Layout = 8,
         /// <summary>An event a control already handled.</summary>
         Used = 12,
@@ -315,13 +264,10 @@ namespace UnityEngine
             this.keyCode = keyCode;
         }
 
-        /// <summary>The event being processed.</summary>
         public static Event current { get; internal set; } = new Event(EventType.Layout);
 
-        /// <summary>What kind of event this is; Used once a control has handled it.</summary>
         public EventType type { get; internal set; }
 
-        /// <summary>The key, for key events.</summary>
         public KeyCode keyCode { get; }
 
         /// <summary>Marks the event handled, so later code sees EventType.Used.</summary>
@@ -331,71 +277,48 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Key codes carried by GUI key events.</summary>
+    /// <summary>Key codes carried by GUI key events; the player's key command takes any of them by name.</summary>
     public enum KeyCode
     {
-        /// <summary>No key.</summary>
         None = 0,
-        /// <summary>Tab.</summary>
         Tab = 9,
-        /// <summary>Return (Enter on the main block).</summary>
         Return = 13,
-        /// <summary>Escape.</summary>
         Escape = 27,
-        /// <summary>Enter on the number pad.</summary>
         KeypadEnter = 271,
     }
 
-    /// <summary>Bold and italic choices.</summary>
     public enum FontStyle
     {
-        /// <summary>Upright, regular weight.</summary>
         Normal = 0,
-        /// <summary>Bold.</summary>
         Bold = 1,
-        /// <summary>Italic.</summary>
         Italic = 2,
-        /// <summary>Bold and italic.</summary>
-        BoldAndItalic = 3,
     }
 
-    /// <summary>Where text sits in its rectangle.</summary>
     public enum TextAnchor
     {
-        /// <summary>Top left.</summary>
         UpperLeft = 0,
-        /// <summary>Middle left.</summary>
         MiddleLeft = 3,
-        /// <summary>Centre.</summary>
         MiddleCenter = 4,
     }
 
-    /// <summary>The display. The stand-in's screen is a fixed 1920 by 1080.</summary>
+    /// <summary>The stand-in's screen is a fixed 1920 by 1080.</summary>
     public static class Screen
     {
-        /// <summary>Width in pixels.</summary>
         public static int width => 1920;
 
-        /// <summary>Height in pixels.</summary>
         public static int height => 1080;
     }
 
-    /// <summary>Ways the mouse cursor can be held.</summary>
     public enum CursorLockMode
     {
-        /// <summary>Free.</summary>
         None = 0,
-        /// <summary>Held at the centre of the view and hidden from movement.</summary>
         Locked = 1,
     }
 
-    /// <summary>The mouse cursor's lock and visibility.</summary>
     public static class Cursor
     {
-        /// <summary>How the cursor is held.</summary>
         public static CursorLockMode lockState { get; set; } = CursorLockMode.None;
 
-        /// <summary>Whether the cursor is shown.</summary>
         public static bool visible { get; set; } = true;
     }
 }
@@ -408,7 +331,6 @@ namespace UnityEngine.StandIn
     /// </summary>
     internal static class GuiState
     {
-        static readonly object Gate = new object();
         static readonly Queue<string> Clicks = new Queue<string>();
         static readonly List<KeyCode> Keys = new List<KeyCode>();
         static string _queuedType;
@@ -425,23 +347,8 @@ namespace UnityEngine.StandIn
         static List<string> _drawn;
         static List<(string label, bool enabled)> _buttons;
 
-        /// <summary>Nesting of open scroll views in the current pass.</summary>
-        internal static int ScrollDepth;
-
-        /// <summary>The name given by SetNextControlName, waiting for the next control.</summary>
-        internal static string NextControlName;
-
-        /// <summary>The control that FocusControl last named.</summary>
-        internal static string Focused;
-
         /// <summary>What the last frame's Repaint pass drew, in drawing order.</summary>
-        public static IReadOnlyList<string> Text
-        {
-            get
-            {
-                lock (Gate) return _text;
-            }
-        }
+        public static IReadOnlyList<string> Text => _text;
 
         /// <summary>
         /// Runs the GUI of one frame: a Layout pass, one KeyDown pass per queued key, then a
@@ -449,26 +356,22 @@ namespace UnityEngine.StandIn
         /// </summary>
         public static void RunFrame(System.Action callAllOnGui)
         {
-            List<KeyCode> keys;
-            lock (Gate)
+            _click = Clicks.Count > 0 ? Clicks.Dequeue() : null;
+            _typed = _queuedType;
+            _hasTyped = _hasQueuedType;
+            _queuedType = null;
+            _hasQueuedType = false;
+            var keys = new List<KeyCode>(Keys);
+            Keys.Clear();
+            // The Repaint pass can only see buttons up to the one it is drawing, so whether an
+            // exact label exists is judged from last frame's buttons; the GUI rarely changes
+            // between two frames.
+            _clickExact = false;
+            if (_click != null)
             {
-                _click = Clicks.Count > 0 ? Clicks.Dequeue() : null;
-                _typed = _queuedType;
-                _hasTyped = _hasQueuedType;
-                _queuedType = null;
-                _hasQueuedType = false;
-                keys = new List<KeyCode>(Keys);
-                Keys.Clear();
-                // The Repaint pass can only see buttons up to the one it is drawing, so whether an
-                // exact label exists is judged from last frame's buttons; the GUI rarely changes
-                // between two frames.
-                _clickExact = false;
-                if (_click != null)
+                foreach (var b in _lastButtons)
                 {
-                    foreach (var b in _lastButtons)
-                    {
-                        if (b.enabled && b.label == _click) { _clickExact = true; break; }
-                    }
+                    if (b.enabled && b.label == _click) { _clickExact = true; break; }
                 }
             }
 
@@ -491,11 +394,8 @@ namespace UnityEngine.StandIn
                 _hasTyped = false;
                 _pass = EventType.Layout;
                 Event.current = new Event(EventType.Layout);
-                lock (Gate)
-                {
-                    _text = drawn.AsReadOnly();
-                    _lastButtons = buttons;
-                }
+                _text = drawn.AsReadOnly();
+                _lastButtons = buttons;
             }
         }
 
@@ -503,12 +403,8 @@ namespace UnityEngine.StandIn
         {
             _pass = e.type;
             Event.current = e;
-            // Each pass starts from a clean GUI state, as each OnGUI call does in the engine.
-            GUI.color = Color.white;
+            // Each pass starts enabled, as each OnGUI call does in the engine.
             GUI.enabled = true;
-            GUI.matrix = Matrix4x4.identity;
-            ScrollDepth = 0;
-            NextControlName = null;
             callAllOnGui?.Invoke();
         }
 
@@ -553,43 +449,32 @@ namespace UnityEngine.StandIn
         public static void Click(string label)
         {
             if (label == null) return;
-            lock (Gate) Clicks.Enqueue(label);
+            Clicks.Enqueue(label);
         }
 
         /// <summary>Next frame, the first enabled text field drawn returns this text.</summary>
         public static void Type(string text)
         {
-            lock (Gate)
-            {
-                _queuedType = text ?? "";
-                _hasQueuedType = true;
-            }
+            _queuedType = text ?? "";
+            _hasQueuedType = true;
         }
 
         /// <summary>Next frame gets a KeyDown pass for this key, after Layout and before Repaint.</summary>
         public static void KeyDown(KeyCode key)
         {
-            lock (Gate) Keys.Add(key);
+            Keys.Add(key);
         }
 
-        /// <summary>Forgets queued actions, what was drawn, focus, the skin and the cursor state.</summary>
+        /// <summary>Forgets queued actions, what was drawn, the skin and the cursor state.</summary>
         public static void Reset()
         {
-            lock (Gate)
-            {
-                Clicks.Clear();
-                Keys.Clear();
-                _queuedType = null;
-                _hasQueuedType = false;
-                _text = new string[0];
-                _lastButtons = new List<(string, bool)>();
-            }
-            Focused = null;
-            NextControlName = null;
-            ScrollDepth = 0;
-            GUI.color = Color.white;
+            Clicks.Clear();
+            Keys.Clear();
+            _queuedType = null;
+            _hasQueuedType = false;
+            _text = new string[0];
+            _lastButtons = new List<(string, bool)>();
             GUI.enabled = true;
-            GUI.matrix = Matrix4x4.identity;
             GUI.skin = null;
             Event.current = new Event(EventType.Layout);
             Cursor.lockState = CursorLockMode.None;
