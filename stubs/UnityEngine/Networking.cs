@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    /// <summary>An HTTP request: method, URL, body, headers, and after it finishes the outcome.</summary>
     public class UnityWebRequest : System.IDisposable
     {
         // One client for every request, as HttpClient is meant to be shared. The stand-in only
@@ -24,48 +23,34 @@ namespace UnityEngine.Networking
         readonly string _method;
         readonly List<KeyValuePair<string, string>> _headers = new List<KeyValuePair<string, string>>();
         readonly CancellationTokenSource _abort = new CancellationTokenSource();
-        UnityWebRequestAsyncOperation _op;
-        volatile bool _timedOut;
-        volatile bool _disposed;
 
-        /// <summary>How a request ended.</summary>
         public enum Result
         {
-            /// <summary>Not finished yet.</summary>
             InProgress,
-            /// <summary>The server answered with a 2xx status.</summary>
             Success,
             /// <summary>No answer: the server could not be reached, or the time ran out.</summary>
             ConnectionError,
             /// <summary>The server answered with an error status.</summary>
             ProtocolError,
-            /// <summary>The answer arrived but could not be handled.</summary>
-            DataProcessingError,
         }
 
-        /// <summary>A request of the given method ("GET", "POST", ...) to url.</summary>
         public UnityWebRequest(string url, string method)
         {
             _url = url;
             _method = method;
         }
 
-        /// <summary>The request body, or null for none.</summary>
         public UploadHandler uploadHandler { get; set; }
 
-        /// <summary>Receives the response body; null to drop it.</summary>
         public DownloadHandler downloadHandler { get; set; }
 
         /// <summary>Seconds before the request is given up; 0 means no limit.</summary>
         public int timeout { get; set; }
 
-        /// <summary>How the request ended; InProgress until then.</summary>
-        public Result result { get; private set; } = Result.InProgress;
+        public Result result { get; private set; }
 
-        /// <summary>What went wrong, or null on success.</summary>
         public string error { get; private set; }
 
-        /// <summary>Adds a request header; Content-Type goes with the body.</summary>
         public void SetRequestHeader(string name, string value)
         {
             _headers.Add(new KeyValuePair<string, string>(name, value));
@@ -77,16 +62,12 @@ namespace UnityEngine.Networking
         /// </summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            if (_op != null) throw new System.InvalidOperationException("UnityWebRequest has already been sent");
-            if (_disposed) throw new System.ObjectDisposedException(nameof(UnityWebRequest));
-            _op = new UnityWebRequestAsyncOperation(Task.Run(Send));
-            return _op;
+            return new UnityWebRequestAsyncOperation(Task.Run(Send));
         }
 
         async Task Send()
         {
             using var timer = timeout > 0 ? new CancellationTokenSource(System.TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
-            timer.Token.Register(() => _timedOut = true);
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(timer.Token, _abort.Token);
             try
             {
@@ -95,13 +76,8 @@ namespace UnityEngine.Networking
                 if (body != null) req.Content = new ByteArrayContent(body);
                 foreach (var h in _headers)
                 {
-                    if (string.Equals(h.Key, "Content-Type", System.StringComparison.OrdinalIgnoreCase))
-                    {
-                        req.Content ??= new ByteArrayContent(new byte[0]);
-                        req.Content.Headers.Remove("Content-Type");
-                        req.Content.Headers.TryAddWithoutValidation("Content-Type", h.Value);
-                    }
-                    else if (!req.Headers.TryAddWithoutValidation(h.Key, h.Value))
+                    // Content-Type and the like belong to the body in HttpClient, not the request.
+                    if (!req.Headers.TryAddWithoutValidation(h.Key, h.Value))
                     {
                         req.Content?.Headers.TryAddWithoutValidation(h.Key, h.Value);
                     }
@@ -122,26 +98,19 @@ namespace UnityEngine.Networking
             }
             catch (System.OperationCanceledException)
             {
-                error = _timedOut && !_abort.IsCancellationRequested ? "Request timeout" : "Request aborted";
-                result = Result.ConnectionError;
-            }
-            catch (HttpRequestException e)
-            {
-                error = e.Message;
+                error = _abort.IsCancellationRequested ? "Request aborted" : "Request timeout";
                 result = Result.ConnectionError;
             }
             catch (System.Exception e)
             {
                 error = e.Message;
-                result = Result.DataProcessingError;
+                result = Result.ConnectionError;
             }
         }
 
-        /// <summary>Stops a call still in flight and lets go of its resources.</summary>
+        /// <summary>Stops a call still in flight.</summary>
         public void Dispose()
         {
-            if (_disposed) return;
-            _disposed = true;
             _abort.Cancel();
         }
     }
@@ -156,28 +125,22 @@ namespace UnityEngine.Networking
             _task = task;
         }
 
-        /// <summary>True once the HTTP call has finished, whatever its outcome.</summary>
         public override bool isDone => _task.IsCompleted;
     }
 
-    /// <summary>Supplies a request's body.</summary>
     public abstract class UploadHandler
     {
-        /// <summary>The body bytes.</summary>
         internal byte[] data { get; private protected set; }
     }
 
-    /// <summary>A body given as bytes up front.</summary>
     public class UploadHandlerRaw : UploadHandler
     {
-        /// <summary>Sends these bytes as the body.</summary>
         public UploadHandlerRaw(byte[] data)
         {
             this.data = data;
         }
     }
 
-    /// <summary>Receives a response body.</summary>
     public abstract class DownloadHandler
     {
         byte[] _data;
@@ -191,7 +154,6 @@ namespace UnityEngine.Networking
         }
     }
 
-    /// <summary>Keeps the whole body in memory.</summary>
     public class DownloadHandlerBuffer : DownloadHandler
     {
     }
