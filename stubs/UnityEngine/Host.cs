@@ -14,20 +14,9 @@ namespace UnityEngine.StandIn
     /// <summary>Boots the game and runs its frames; the only entry point for the player and the tests.</summary>
     public static class Host
     {
-        // Start-up phases in the engine's order; a phase runs all its methods before the next begins.
-        static readonly RuntimeInitializeLoadType[] s_Phases =
-        {
-            RuntimeInitializeLoadType.SubsystemRegistration,
-            RuntimeInitializeLoadType.AfterAssembliesLoaded,
-            RuntimeInitializeLoadType.BeforeSplashScreen,
-            RuntimeInitializeLoadType.BeforeSceneLoad,
-            RuntimeInitializeLoadType.AfterSceneLoad,
-        };
-
         /// <summary>Set by Application.Quit; the player stops after the current frame.</summary>
         public static bool QuitRequested { get; private set; }
 
-        /// <summary>The exit code passed to Application.Quit.</summary>
         public static int ExitCode { get; private set; }
 
         internal static void RequestQuit(int exitCode)
@@ -38,16 +27,12 @@ namespace UnityEngine.StandIn
 
         /// <summary>
         /// Runs every static method marked [RuntimeInitializeOnLoadMethod] in the given assemblies:
-        /// all BeforeSceneLoad ones first (and the earlier phases before them), then AfterSceneLoad
-        /// (which is also what the attribute without an argument means). Inside a phase the order is
-        /// by type full name, then method name.
+        /// all BeforeSceneLoad ones first, then AfterSceneLoad (which is also what the attribute
+        /// without an argument means). Inside a phase the order is by type full name, then method
+        /// name. The game uses no earlier phase.
         /// </summary>
         public static void Boot(params Assembly[] game)
         {
-            if (game == null || game.Length == 0)
-            {
-                return;
-            }
             if (Application.productName == "Game")
             {
                 Application.productName = game[0].GetName().Name;
@@ -55,25 +40,19 @@ namespace UnityEngine.StandIn
             var found = new List<(RuntimeInitializeLoadType phase, string type, string method, MethodInfo mi)>();
             foreach (Assembly asm in game)
             {
-                foreach (Type t in LoadableTypes(asm))
+                foreach (Type t in asm.GetTypes())
                 {
                     foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         var attr = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>(false);
-                        if (attr == null)
+                        if (attr != null)
                         {
-                            continue;
+                            found.Add((attr.loadType, t.FullName, m.Name, m));
                         }
-                        if (m.GetParameters().Length != 0 || m.ContainsGenericParameters)
-                        {
-                            Debug.LogError("[RuntimeInitializeOnLoadMethod] needs a static method without parameters: " + t.FullName + "." + m.Name);
-                            continue;
-                        }
-                        found.Add((attr.loadType, t.FullName, m.Name, m));
                     }
                 }
             }
-            foreach (RuntimeInitializeLoadType phase in s_Phases)
+            foreach (RuntimeInitializeLoadType phase in new[] { RuntimeInitializeLoadType.BeforeSceneLoad, RuntimeInitializeLoadType.AfterSceneLoad })
             {
                 foreach (var entry in found.Where(f => f.phase == phase)
                              .OrderBy(f => f.type, StringComparer.Ordinal)
@@ -91,22 +70,11 @@ namespace UnityEngine.StandIn
             }
         }
 
-        static IEnumerable<Type> LoadableTypes(Assembly asm)
-        {
-            try
-            {
-                return asm.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                return ex.Types.Where(t => t != null);
-            }
-        }
-
         /// <summary>
         /// One frame of deltaTime seconds: time and input begin the frame; Start runs for new
         /// behaviours (an IEnumerator Start becomes a coroutine); Update; agents walk; coroutines
-        /// step; LateUpdate; the OnGUI passes; then the destroys queued during the frame happen.
+        /// step; the OnGUI passes; then the destroys queued during the frame happen. The game has
+        /// no LateUpdate, so none is sent.
         /// </summary>
         public static void Frame(float deltaTime)
         {
@@ -122,13 +90,6 @@ namespace UnityEngine.StandIn
             }
             NavMeshAgent.StepAll(Time.deltaTime);
             Coroutines.StepAll();
-            foreach (MonoBehaviour mb in Scene.Behaviours.ToArray())
-            {
-                if (mb.m_Live && mb.m_Started && !mb.m_Destroyed)
-                {
-                    Messages.Send(mb, Messages.LateUpdate);
-                }
-            }
             GuiState.RunFrame(CallAllOnGui);
             Scene.FlushDestroys();
         }
@@ -208,7 +169,6 @@ namespace UnityEngine.StandIn
         /// <summary>Holds the key down (or releases it) from the next frame on.</summary>
         public static void Hold(UnityEngine.InputSystem.Key key, bool down) => InputState.Hold(key, down);
 
-        /// <summary>A left mouse click during the next frame.</summary>
         public static void MouseClick() => InputState.MouseClick();
 
         /// <summary>Moves the mouse by delta pixels during the next frame (looking about).</summary>

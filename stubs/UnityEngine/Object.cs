@@ -15,19 +15,9 @@ namespace UnityEngine
     /// </summary>
     public class Object
     {
-        static int s_nextId;
-
         internal bool m_Destroyed;
-        internal readonly int m_InstanceId;
         string m_Name = "";
 
-        /// <summary>Creates the object; ids grow in creation order.</summary>
-        public Object()
-        {
-            m_InstanceId = ++s_nextId;
-        }
-
-        /// <summary>The object's name.</summary>
         public virtual string name
         {
             get => m_Name;
@@ -36,7 +26,7 @@ namespace UnityEngine
 
         static bool IsDead(Object o) => o is null || o.m_Destroyed;
 
-        /// <summary>Null-aware equality: destroyed objects equal null.</summary>
+        /// <summary>Destroyed objects equal null.</summary>
         public static bool operator ==(Object a, Object b)
         {
             bool an = IsDead(a), bn = IsDead(b);
@@ -47,13 +37,10 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
 
-        /// <summary>Negation of ==.</summary>
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        /// <summary>True when the reference is set and the object is not destroyed.</summary>
         public static implicit operator bool(Object o) => !IsDead(o);
 
-        /// <inheritdoc/>
         public override bool Equals(object other)
         {
             if (other is Object o)
@@ -64,10 +51,8 @@ namespace UnityEngine
             return other is null && m_Destroyed;
         }
 
-        /// <inheritdoc/>
-        public override int GetHashCode() => m_InstanceId;
+        public override int GetHashCode() => base.GetHashCode();
 
-        /// <inheritdoc/>
         public override string ToString() => IsDead(this) ? "null" : name + " (" + GetType().FullName + ")";
 
         /// <summary>Destroys the object at the end of the current frame.</summary>
@@ -80,7 +65,6 @@ namespace UnityEngine
             Scene.QueueDestroy(obj);
         }
 
-        /// <summary>Destroys the object now; it equals null as soon as this returns.</summary>
         public static void DestroyImmediate(Object obj)
         {
             if (IsDead(obj))
@@ -106,17 +90,13 @@ namespace UnityEngine
             return null;
         }
 
-        /// <summary>All live objects of type T on active GameObjects, in creation order.</summary>
+        /// <summary>All live objects of type T on active GameObjects, in creation order, whatever the sort mode.</summary>
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             var list = new List<T>();
             foreach (Object o in Scene.EnumerateFindable(typeof(T)))
             {
                 list.Add((T)o);
-            }
-            if (sortMode == FindObjectsSortMode.InstanceID)
-            {
-                list.Sort((a, b) => a.m_InstanceId.CompareTo(b.m_InstanceId));
             }
             return list.ToArray();
         }
@@ -129,7 +109,7 @@ namespace UnityEngine
         internal bool m_ActiveSelf = true;
         readonly Transform m_Transform;
 
-        /// <summary>Creates an active root object with only a Transform.</summary>
+        /// <summary>An active root object with only a Transform.</summary>
         public GameObject(string name)
         {
             this.name = name;
@@ -140,21 +120,6 @@ namespace UnityEngine
             Scene.Register(m_Transform);
         }
 
-        /// <summary>Creates an active root object named "New Game Object".</summary>
-        public GameObject() : this("New Game Object")
-        {
-        }
-
-        /// <summary>Creates an object and adds the given component types.</summary>
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components)
-            {
-                AddComponent(t);
-            }
-        }
-
-        /// <summary>The object's Transform.</summary>
         public Transform transform => m_Transform;
 
         /// <summary>The object's own active flag (parents may still hide it).</summary>
@@ -179,9 +144,6 @@ namespace UnityEngine
                 return true;
             }
         }
-
-        /// <summary>This object itself (so Component-like code reads the same on both).</summary>
-        public GameObject gameObject => this;
 
         /// <summary>
         /// Activates or deactivates the object. Behaviours in the subtree whose effective state
@@ -216,23 +178,11 @@ namespace UnityEngine
         /// <summary>Adds a component of the given type (after any [RequireComponent] types it lacks).</summary>
         public Component AddComponent(Type type)
         {
-            if (m_Destroyed)
-            {
-                throw new InvalidOperationException("AddComponent on a destroyed GameObject");
-            }
-            if (type == null || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract)
-            {
-                throw new ArgumentException("Cannot add component of type " + type);
-            }
-            if (type == typeof(Transform))
-            {
-                return m_Transform;
-            }
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
                 foreach (Type need in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
                 {
-                    if (need != null && GetComponent(need) == null)
+                    if (need != null && !m_Components.Exists(c => !c.m_Destroyed && need.IsInstanceOfType(c)))
                     {
                         AddComponent(need);
                     }
@@ -263,19 +213,6 @@ namespace UnityEngine
             return default;
         }
 
-        /// <summary>The first component of the given type on this object, or null.</summary>
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_Components)
-            {
-                if (!c.m_Destroyed && type.IsInstanceOfType(c))
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
         /// <summary>
         /// Creates a primitive: a MeshFilter, a MeshRenderer and the matching collider (Cube → box,
         /// Sphere → sphere, Capsule and Cylinder → capsule).
@@ -294,8 +231,6 @@ namespace UnityEngine
                     go.AddComponent<SphereCollider>();
                     break;
                 case PrimitiveType.Capsule:
-                    go.AddComponent<CapsuleCollider>();
-                    break;
                 case PrimitiveType.Cylinder:
                     go.AddComponent<CapsuleCollider>();
                     break;
@@ -309,8 +244,8 @@ namespace UnityEngine
             {
                 return;
             }
-            // Behaviours in the subtree see OnDisable (if they were live) and OnDestroy before
-            // anything is marked dead, so they can still reach their siblings.
+            // Behaviours in the subtree see OnDisable (if they were live) before anything is
+            // marked dead, so they can still reach their siblings.
             var subtree = new List<Component>();
             m_Transform.CollectComponents(subtree);
             foreach (Component c in subtree)
@@ -346,39 +281,19 @@ namespace UnityEngine
     {
         internal GameObject m_GameObject;
 
-        /// <summary>Components are made by AddComponent, which sets the owner right after construction.</summary>
-        public Component()
-        {
-        }
-
-        /// <summary>The GameObject this is attached to.</summary>
         public GameObject gameObject => m_GameObject;
 
-        /// <summary>The owner's Transform.</summary>
         public Transform transform => m_GameObject?.transform;
 
         /// <summary>The owner's name.</summary>
         public override string name
         {
-            get => m_GameObject != null ? m_GameObject.name : base.name;
-            set
-            {
-                if (m_GameObject != null)
-                {
-                    m_GameObject.name = value;
-                }
-                else
-                {
-                    base.name = value;
-                }
-            }
+            get => m_GameObject.name;
+            set => m_GameObject.name = value;
         }
 
         /// <summary>The first component of type T (class or interface) on the same object, or null.</summary>
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-
-        /// <summary>The first component of the given type on the same object, or null.</summary>
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
 
         /// <summary>The first T (class or interface) on this object or its nearest parent that has one.</summary>
         public T GetComponentInParent<T>()
@@ -408,11 +323,6 @@ namespace UnityEngine
         {
             if (m_Destroyed)
             {
-                return;
-            }
-            if (this is Transform)
-            {
-                Debug.LogError("Destroying the Transform component is not allowed; destroy the GameObject instead.");
                 return;
             }
             if (this is Behaviour b)
@@ -486,7 +396,10 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>OnDisable (if live), OnDestroy (if awoken) and stops coroutines; the caller marks the component dead.</summary>
+        /// <summary>
+        /// OnDisable (if live) and stops coroutines; the caller marks the component dead. The game
+        /// has no OnDestroy, so none is sent.
+        /// </summary>
         internal void Teardown()
         {
             if (m_Destroyed)
@@ -497,10 +410,6 @@ namespace UnityEngine
             {
                 m_Live = false;
                 OnEngineDisable();
-            }
-            if (m_Awoken)
-            {
-                OnEngineDestroy();
             }
             if (this is MonoBehaviour mb)
             {
@@ -519,10 +428,6 @@ namespace UnityEngine
         internal virtual void OnEngineDisable()
         {
         }
-
-        internal virtual void OnEngineDestroy()
-        {
-        }
     }
 
     /// <summary>Base of game scripts: receives Awake/OnEnable/Start/Update/OnGUI/OnDisable messages and runs coroutines.</summary>
@@ -538,15 +443,9 @@ namespace UnityEngine
 
         internal override void OnEngineDisable() => Messages.Send(this, Messages.OnDisable);
 
-        internal override void OnEngineDestroy() => Messages.Send(this, Messages.OnDestroy);
-
         /// <summary>Starts a coroutine; it runs at once up to its first yield.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            if (routine == null)
-            {
-                throw new ArgumentNullException(nameof(routine));
-            }
             if (m_Destroyed || !m_GameObject.activeInHierarchy)
             {
                 Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive or destroyed.");
@@ -555,7 +454,6 @@ namespace UnityEngine
             return Coroutines.Start(this, routine);
         }
 
-        /// <summary>Stops a coroutine started by this behaviour.</summary>
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null)
@@ -563,13 +461,10 @@ namespace UnityEngine
                 routine.m_Done = true;
             }
         }
-
-        /// <summary>Stops the coroutine running the given enumerator.</summary>
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
     }
 
     /// <summary>Position, rotation and scale of a GameObject, relative to an optional parent.</summary>
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new List<Transform>();
@@ -586,10 +481,6 @@ namespace UnityEngine
         {
         }
 
-        /// <summary>Direct children, in order.</summary>
-        public IEnumerator GetEnumerator() => new List<Transform>(m_Children).GetEnumerator();
-
-        /// <summary>Position relative to the parent.</summary>
         public Vector3 localPosition
         {
             get => m_LocalPosition;
@@ -600,7 +491,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Rotation relative to the parent.</summary>
         public Quaternion localRotation
         {
             get => m_LocalRotation;
@@ -611,7 +501,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Scale relative to the parent.</summary>
         public Vector3 localScale
         {
             get => m_LocalScale;
@@ -708,11 +597,7 @@ namespace UnityEngine
         }
 
         /// <summary>World rotation as Euler angles, each in [0, 360).</summary>
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         /// <summary>Approximate world scale: the lengths of the world matrix axes.</summary>
         public Vector3 lossyScale
@@ -735,23 +620,10 @@ namespace UnityEngine
         }
 
         /// <summary>World +Z of this object.</summary>
-        public Vector3 forward
-        {
-            get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
-        }
+        public Vector3 forward => rotation * Vector3.forward;
 
         /// <summary>World +X of this object.</summary>
         public Vector3 right => rotation * Vector3.right;
-
-        /// <summary>World +Y of this object.</summary>
-        public Vector3 up => rotation * Vector3.up;
-
-        /// <summary>Moves the transform in world space.</summary>
-        public void Translate(Vector3 d) => position = position + rotation * d;
-
-        /// <summary>Same as SetParent(p, true).</summary>
-        public void SetParent(Transform p) => SetParent(p, true);
 
         /// <summary>
         /// Re-parents. With worldPositionStays the world position, rotation and (approximately)
@@ -762,14 +634,6 @@ namespace UnityEngine
             if (ReferenceEquals(p, m_Parent))
             {
                 return;
-            }
-            for (Transform a = p; a is not null; a = a.m_Parent)
-            {
-                if (ReferenceEquals(a, this))
-                {
-                    Debug.LogError("SetParent: a transform cannot become a child of its own descendant.");
-                    return;
-                }
             }
             bool wasActive = m_GameObject.activeInHierarchy;
             Vector3 wp = position;
@@ -853,19 +717,6 @@ namespace UnityEngine
             m_Owner = owner;
             m_Stack.Push(routine);
         }
-
-        internal IEnumerator Root
-        {
-            get
-            {
-                IEnumerator bottom = null;
-                foreach (IEnumerator e in m_Stack)
-                {
-                    bottom = e;
-                }
-                return bottom;
-            }
-        }
     }
 }
 
@@ -877,7 +728,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> GameObjects = new List<GameObject>();
         internal static readonly List<Component> Components = new List<Component>();
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
-        static readonly List<(Object obj, float at)> s_PendingDestroy = new List<(Object, float)>();
+        static readonly List<Object> s_PendingDestroy = new List<Object>();
         static bool s_Dirty;
 
         internal static void Register(GameObject go) => GameObjects.Add(go);
@@ -888,27 +739,14 @@ namespace UnityEngine
 
         internal static void MarkDirty() => s_Dirty = true;
 
-        internal static void QueueDestroy(Object o) => s_PendingDestroy.Add((o, float.NegativeInfinity));
+        internal static void QueueDestroy(Object o) => s_PendingDestroy.Add(o);
 
-        internal static void QueueDestroy(Object o, float at) => s_PendingDestroy.Add((o, at));
-
-        /// <summary>Live objects assignable to type t on active GameObjects, in creation order.</summary>
+        /// <summary>
+        /// Live components assignable to type t on active GameObjects, in creation order. The game
+        /// only looks for components.
+        /// </summary>
         internal static IEnumerable<Object> EnumerateFindable(Type t)
         {
-            if (t == typeof(GameObject) || t == typeof(Object))
-            {
-                foreach (GameObject g in GameObjects.ToArray())
-                {
-                    if (!g.m_Destroyed && g.activeInHierarchy)
-                    {
-                        yield return g;
-                    }
-                }
-                if (t == typeof(GameObject))
-                {
-                    yield break;
-                }
-            }
             foreach (Component c in Components.ToArray())
             {
                 if (!c.m_Destroyed && t.IsInstanceOfType(c) && c.m_GameObject.activeInHierarchy)
@@ -918,22 +756,16 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Runs the destroys that are due (end of frame) and drops dead entries from the registries.</summary>
+        /// <summary>
+        /// Runs the destroys queued during the frame (those queued while running them wait for the
+        /// next frame) and drops dead entries from the registries.
+        /// </summary>
         internal static void FlushDestroys()
         {
             if (s_PendingDestroy.Count > 0)
             {
-                float now = Time.time;
-                var due = new List<Object>();
-                for (int i = 0; i < s_PendingDestroy.Count; i++)
-                {
-                    if (s_PendingDestroy[i].at <= now)
-                    {
-                        due.Add(s_PendingDestroy[i].obj);
-                        s_PendingDestroy.RemoveAt(i);
-                        i--;
-                    }
-                }
+                Object[] due = s_PendingDestroy.ToArray();
+                s_PendingDestroy.Clear();
                 foreach (Object o in due)
                 {
                     if (!o.m_Destroyed)
@@ -1000,8 +832,8 @@ namespace UnityEngine
     /// <summary>Finds and invokes engine messages (Awake, Update, …) by name, whatever their access level.</summary>
     internal static class Messages
     {
-        internal const int Awake = 0, OnEnable = 1, Start = 2, Update = 3, LateUpdate = 4, OnGUI = 5, OnDisable = 6, OnDestroy = 7;
-        static readonly string[] s_Names = { "Awake", "OnEnable", "Start", "Update", "LateUpdate", "OnGUI", "OnDisable", "OnDestroy" };
+        internal const int Awake = 0, OnEnable = 1, Start = 2, Update = 3, OnGUI = 4, OnDisable = 5;
+        static readonly string[] s_Names = { "Awake", "OnEnable", "Start", "Update", "OnGUI", "OnDisable" };
         static readonly Dictionary<Type, MethodInfo[]> s_Cache = new Dictionary<Type, MethodInfo[]>();
 
         static MethodInfo[] For(Type type)
@@ -1065,17 +897,6 @@ namespace UnityEngine
             co.m_LastStepFrame = Time.frameCount;
             Step(co);
             return co;
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_Running)
-            {
-                if (co.m_Owner == owner && co.Root == routine)
-                {
-                    co.m_Done = true;
-                }
-            }
         }
 
         internal static void StopAll(MonoBehaviour owner)
