@@ -125,7 +125,7 @@ namespace UnityEngine.StandIn
         {
             foreach (MonoBehaviour mb in Scene.Behaviours.ToArray())
             {
-                if (mb.m_Live && !mb.m_Destroyed && Messages.Has(mb, Messages.OnGUI))
+                if (mb.m_Live && !mb.m_Destroyed)
                 {
                     Messages.Send(mb, Messages.OnGUI);
                 }

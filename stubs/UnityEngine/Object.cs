@@ -702,7 +702,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Handle of a running coroutine, for StopCoroutine or to wait on from another coroutine.</summary>
+    /// <summary>Handle of a running coroutine, for StopCoroutine; the game never waits on one.</summary>
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_Owner;
@@ -863,8 +863,6 @@ namespace UnityEngine
             return methods;
         }
 
-        internal static bool Has(MonoBehaviour mb, int message) => For(mb.GetType())[message] != null;
-
         /// <summary>Invokes the message if the behaviour has it; an exception is logged and swallowed, as the engine does.</summary>
         internal static object Send(MonoBehaviour mb, int message)
         {
@@ -968,7 +966,7 @@ namespace UnityEngine
                         co.m_Wait = w;
                         return;
                     default:
-                        // WaitUntil, AsyncOperation, another Coroutine, or any other value (one frame).
+                        // WaitUntil, AsyncOperation, or any other value (one frame).
                         co.m_Wait = y;
                         return;
                 }
@@ -988,8 +986,6 @@ namespace UnityEngine
                     return wu.m_Predicate();
                 case AsyncOperation op:
                     return op.isDone;
-                case Coroutine other:
-                    return other.m_Done;
                 default:
                     return true;
             }
