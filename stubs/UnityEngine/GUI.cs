@@ -9,7 +9,6 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    /// <summary>The immediate-mode GUI calls made from OnGUI.</summary>
     public static class GUI
     {
         static GUISkin _skin;
@@ -90,7 +89,6 @@ namespace UnityEngine
         public string text { get; }
     }
 
-    /// <summary>The default styles for each kind of control.</summary>
     public class GUISkin
     {
         public GUIStyle label { get; } = new GUIStyle { fontSize = 13, padding = new RectOffset(2, 2, 2, 2) };
@@ -255,7 +253,6 @@ namespace UnityEngine
         Used = 12,
     }
 
-    /// <summary>The GUI event being handled by the current OnGUI call.</summary>
     public class Event
     {
         internal Event(EventType type, KeyCode keyCode = KeyCode.None)

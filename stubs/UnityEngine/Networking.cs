@@ -28,9 +28,7 @@ namespace UnityEngine.Networking
         {
             InProgress,
             Success,
-            /// <summary>No answer: the server could not be reached, or the time ran out.</summary>
             ConnectionError,
-            /// <summary>The server answered with an error status.</summary>
             ProtocolError,
         }
 

@@ -102,14 +102,12 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>An object in the scene: a name, an active flag, a Transform and components.</summary>
     public sealed class GameObject : Object
     {
         internal readonly List<Component> m_Components = new List<Component>();
         internal bool m_ActiveSelf = true;
         readonly Transform m_Transform;
 
-        /// <summary>An active root object with only a Transform.</summary>
         public GameObject(string name)
         {
             this.name = name;
@@ -122,10 +120,8 @@ namespace UnityEngine
 
         public Transform transform => m_Transform;
 
-        /// <summary>The object's own active flag (parents may still hide it).</summary>
         public bool activeSelf => m_ActiveSelf;
 
-        /// <summary>True when this object and all its parents are active.</summary>
         public bool activeInHierarchy
         {
             get
@@ -172,7 +168,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Adds a component of type T (after any [RequireComponent] types it lacks) and runs its Awake and OnEnable.</summary>
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         /// <summary>Adds a component of the given type (after any [RequireComponent] types it lacks).</summary>
@@ -200,7 +195,6 @@ namespace UnityEngine
             return c;
         }
 
-        /// <summary>The first component of type T (class or interface) on this object, or null.</summary>
         public T GetComponent<T>()
         {
             foreach (Component c in m_Components)
@@ -276,7 +270,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Something attached to a GameObject.</summary>
     public class Component : Object
     {
         internal GameObject m_GameObject;
@@ -292,10 +285,8 @@ namespace UnityEngine
             set => m_GameObject.name = value;
         }
 
-        /// <summary>The first component of type T (class or interface) on the same object, or null.</summary>
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
 
-        /// <summary>The first T (class or interface) on this object or its nearest parent that has one.</summary>
         public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.m_Parent)
@@ -336,7 +327,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A component that can be switched on and off.</summary>
     public class Behaviour : Component
     {
         bool m_Enabled = true;
@@ -358,7 +348,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Enabled and on an active GameObject.</summary>
         public bool isActiveAndEnabled => !m_Destroyed && m_Live;
 
         /// <summary>
@@ -463,7 +452,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Position, rotation and scale of a GameObject, relative to an optional parent.</summary>
     public class Transform : Component
     {
         internal Transform m_Parent;
@@ -514,7 +502,6 @@ namespace UnityEngine
         /// <summary>Parent-from-local matrix (T·R·S).</summary>
         internal Matrix4x4 LocalMatrix => Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
 
-        /// <summary>World-from-local matrix, through every parent.</summary>
         public Matrix4x4 localToWorldMatrix
         {
             get
@@ -529,7 +516,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Local-from-world matrix.</summary>
         public Matrix4x4 worldToLocalMatrix
         {
             get
@@ -574,7 +560,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>World position.</summary>
         public Vector3 position
         {
             get => m_Parent == null ? m_LocalPosition : m_Parent.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition);
@@ -596,7 +581,6 @@ namespace UnityEngine
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
 
-        /// <summary>World rotation as Euler angles, each in [0, 360).</summary>
         public Vector3 eulerAngles => rotation.eulerAngles;
 
         /// <summary>Approximate world scale: the lengths of the world matrix axes.</summary>
@@ -619,10 +603,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>World +Z of this object.</summary>
         public Vector3 forward => rotation * Vector3.forward;
 
-        /// <summary>World +X of this object.</summary>
         public Vector3 right => rotation * Vector3.right;
 
         /// <summary>
@@ -883,7 +865,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The coroutine scheduler.</summary>
     internal static class Coroutines
     {
         static readonly List<Coroutine> s_Running = new List<Coroutine>();
