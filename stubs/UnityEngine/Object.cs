@@ -51,6 +51,7 @@ namespace UnityEngine
             return other is null && m_Destroyed;
         }
 
+        // Equals only adds the destroyed-equals-null case, so identity hashing still fits it.
         public override int GetHashCode() => base.GetHashCode();
 
         public override string ToString() => IsDead(this) ? "null" : name + " (" + GetType().FullName + ")";
