@@ -56,13 +56,13 @@ namespace UnityEngine
         {
         }
 
-        public static void SetNextControlName(string name)
-        {
-        }
-
         public static void Label(Rect position, string text, GUIStyle style)
         {
             if (!string.IsNullOrEmpty(text)) GuiState.Drew(text);
+        }
+
+        public static void SetNextControlName(string name)
+        {
         }
 
         /// <summary>
