@@ -15,19 +15,9 @@ namespace UnityEngine
     /// </summary>
     public class Object
     {
-        static int s_nextId;
-
         internal bool m_Destroyed;
-        internal readonly int m_InstanceId;
         string m_Name = "";
 
-        /// <summary>Creates the object; ids grow in creation order.</summary>
-        public Object()
-        {
-            m_InstanceId = ++s_nextId;
-        }
-
-        /// <summary>The object's name.</summary>
         public virtual string name
         {
             get => m_Name;
@@ -36,7 +26,7 @@ namespace UnityEngine
 
         static bool IsDead(Object o) => o is null || o.m_Destroyed;
 
-        /// <summary>Null-aware equality: destroyed objects equal null.</summary>
+        /// <summary>Destroyed objects equal null.</summary>
         public static bool operator ==(Object a, Object b)
         {
             bool an = IsDead(a), bn = IsDead(b);
@@ -47,13 +37,10 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
 
-        /// <summary>Negation of ==.</summary>
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        /// <summary>True when the reference is set and the object is not destroyed.</summary>
         public static implicit operator bool(Object o) => !IsDead(o);
 
-        /// <inheritdoc/>
         public override bool Equals(object other)
         {
             if (other is Object o)
@@ -64,10 +51,9 @@ namespace UnityEngine
             return other is null && m_Destroyed;
         }
 
-        /// <inheritdoc/>
-        public override int GetHashCode() => m_InstanceId;
+        // Equals only adds the destroyed-equals-null case, so identity hashing still fits it.
+        public override int GetHashCode() => base.GetHashCode();
 
-        /// <inheritdoc/>
         public override string ToString() => IsDead(this) ? "null" : name + " (" + GetType().FullName + ")";
 
         /// <summary>Destroys the object at the end of the current frame.</summary>
@@ -80,7 +66,6 @@ namespace UnityEngine
             Scene.QueueDestroy(obj);
         }
 
-        /// <summary>Destroys the object now; it equals null as soon as this returns.</summary>
         public static void DestroyImmediate(Object obj)
         {
             if (IsDead(obj))
@@ -106,7 +91,7 @@ namespace UnityEngine
             return null;
         }
 
-        /// <summary>All live objects of type T on active GameObjects, in creation order.</summary>
+        /// <summary>All live objects of type T on active GameObjects, in creation order, whatever the sort mode.</summary>
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             var list = new List<T>();
@@ -114,22 +99,16 @@ namespace UnityEngine
             {
                 list.Add((T)o);
             }
-            if (sortMode == FindObjectsSortMode.InstanceID)
-            {
-                list.Sort((a, b) => a.m_InstanceId.CompareTo(b.m_InstanceId));
-            }
             return list.ToArray();
         }
     }
 
-    /// <summary>An object in the scene: a name, an active flag, a Transform and components.</summary>
     public sealed class GameObject : Object
     {
         internal readonly List<Component> m_Components = new List<Component>();
         internal bool m_ActiveSelf = true;
         readonly Transform m_Transform;
 
-        /// <summary>Creates an active root object with only a Transform.</summary>
         public GameObject(string name)
         {
             this.name = name;
@@ -140,27 +119,10 @@ namespace UnityEngine
             Scene.Register(m_Transform);
         }
 
-        /// <summary>Creates an active root object named "New Game Object".</summary>
-        public GameObject() : this("New Game Object")
-        {
-        }
-
-        /// <summary>Creates an object and adds the given component types.</summary>
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components)
-            {
-                AddComponent(t);
-            }
-        }
-
-        /// <summary>The object's Transform.</summary>
         public Transform transform => m_Transform;
 
-        /// <summary>The object's own active flag (parents may still hide it).</summary>
         public bool activeSelf => m_ActiveSelf;
 
-        /// <summary>True when this object and all its parents are active.</summary>
         public bool activeInHierarchy
         {
             get
@@ -179,9 +141,6 @@ namespace UnityEngine
                 return true;
             }
         }
-
-        /// <summary>This object itself (so Component-like code reads the same on both).</summary>
-        public GameObject gameObject => this;
 
         /// <summary>
         /// Activates or deactivates the object. Behaviours in the subtree whose effective state
@@ -210,29 +169,16 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Adds a component of type T (after any [RequireComponent] types it lacks) and runs its Awake and OnEnable.</summary>
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         /// <summary>Adds a component of the given type (after any [RequireComponent] types it lacks).</summary>
         public Component AddComponent(Type type)
         {
-            if (m_Destroyed)
-            {
-                throw new InvalidOperationException("AddComponent on a destroyed GameObject");
-            }
-            if (type == null || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract)
-            {
-                throw new ArgumentException("Cannot add component of type " + type);
-            }
-            if (type == typeof(Transform))
-            {
-                return m_Transform;
-            }
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
                 foreach (Type need in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
                 {
-                    if (need != null && GetComponent(need) == null)
+                    if (need != null && !m_Components.Exists(c => !c.m_Destroyed && need.IsInstanceOfType(c)))
                     {
                         AddComponent(need);
                     }
@@ -250,7 +196,6 @@ namespace UnityEngine
             return c;
         }
 
-        /// <summary>The first component of type T (class or interface) on this object, or null.</summary>
         public T GetComponent<T>()
         {
             foreach (Component c in m_Components)
@@ -261,19 +206,6 @@ namespace UnityEngine
                 }
             }
             return default;
-        }
-
-        /// <summary>The first component of the given type on this object, or null.</summary>
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_Components)
-            {
-                if (!c.m_Destroyed && type.IsInstanceOfType(c))
-                {
-                    return c;
-                }
-            }
-            return null;
         }
 
         /// <summary>
@@ -294,8 +226,6 @@ namespace UnityEngine
                     go.AddComponent<SphereCollider>();
                     break;
                 case PrimitiveType.Capsule:
-                    go.AddComponent<CapsuleCollider>();
-                    break;
                 case PrimitiveType.Cylinder:
                     go.AddComponent<CapsuleCollider>();
                     break;
@@ -309,8 +239,8 @@ namespace UnityEngine
             {
                 return;
             }
-            // Behaviours in the subtree see OnDisable (if they were live) and OnDestroy before
-            // anything is marked dead, so they can still reach their siblings.
+            // Behaviours in the subtree see OnDisable (if they were live) before anything is
+            // marked dead, so they can still reach their siblings.
             var subtree = new List<Component>();
             m_Transform.CollectComponents(subtree);
             foreach (Component c in subtree)
@@ -341,46 +271,23 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Something attached to a GameObject.</summary>
     public class Component : Object
     {
         internal GameObject m_GameObject;
 
-        /// <summary>Components are made by AddComponent, which sets the owner right after construction.</summary>
-        public Component()
-        {
-        }
-
-        /// <summary>The GameObject this is attached to.</summary>
         public GameObject gameObject => m_GameObject;
 
-        /// <summary>The owner's Transform.</summary>
         public Transform transform => m_GameObject?.transform;
 
         /// <summary>The owner's name.</summary>
         public override string name
         {
-            get => m_GameObject != null ? m_GameObject.name : base.name;
-            set
-            {
-                if (m_GameObject != null)
-                {
-                    m_GameObject.name = value;
-                }
-                else
-                {
-                    base.name = value;
-                }
-            }
+            get => m_GameObject.name;
+            set => m_GameObject.name = value;
         }
 
-        /// <summary>The first component of type T (class or interface) on the same object, or null.</summary>
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
 
-        /// <summary>The first component of the given type on the same object, or null.</summary>
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-
-        /// <summary>The first T (class or interface) on this object or its nearest parent that has one.</summary>
         public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.m_Parent)
@@ -410,11 +317,6 @@ namespace UnityEngine
             {
                 return;
             }
-            if (this is Transform)
-            {
-                Debug.LogError("Destroying the Transform component is not allowed; destroy the GameObject instead.");
-                return;
-            }
             if (this is Behaviour b)
             {
                 b.Teardown();
@@ -426,7 +328,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A component that can be switched on and off.</summary>
     public class Behaviour : Component
     {
         bool m_Enabled = true;
@@ -448,7 +349,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Enabled and on an active GameObject.</summary>
         public bool isActiveAndEnabled => !m_Destroyed && m_Live;
 
         /// <summary>
@@ -486,7 +386,10 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>OnDisable (if live), OnDestroy (if awoken) and stops coroutines; the caller marks the component dead.</summary>
+        /// <summary>
+        /// OnDisable (if live) and stops coroutines; the caller marks the component dead. The game
+        /// has no OnDestroy, so none is sent.
+        /// </summary>
         internal void Teardown()
         {
             if (m_Destroyed)
@@ -497,10 +400,6 @@ namespace UnityEngine
             {
                 m_Live = false;
                 OnEngineDisable();
-            }
-            if (m_Awoken)
-            {
-                OnEngineDestroy();
             }
             if (this is MonoBehaviour mb)
             {
@@ -519,10 +418,6 @@ namespace UnityEngine
         internal virtual void OnEngineDisable()
         {
         }
-
-        internal virtual void OnEngineDestroy()
-        {
-        }
     }
 
     /// <summary>Base of game scripts: receives Awake/OnEnable/Start/Update/OnGUI/OnDisable messages and runs coroutines.</summary>
@@ -538,15 +433,9 @@ namespace UnityEngine
 
         internal override void OnEngineDisable() => Messages.Send(this, Messages.OnDisable);
 
-        internal override void OnEngineDestroy() => Messages.Send(this, Messages.OnDestroy);
-
         /// <summary>Starts a coroutine; it runs at once up to its first yield.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            if (routine == null)
-            {
-                throw new ArgumentNullException(nameof(routine));
-            }
             if (m_Destroyed || !m_GameObject.activeInHierarchy)
             {
                 Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive or destroyed.");
@@ -555,7 +444,6 @@ namespace UnityEngine
             return Coroutines.Start(this, routine);
         }
 
-        /// <summary>Stops a coroutine started by this behaviour.</summary>
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null)
@@ -563,13 +451,9 @@ namespace UnityEngine
                 routine.m_Done = true;
             }
         }
-
-        /// <summary>Stops the coroutine running the given enumerator.</summary>
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
     }
 
-    /// <summary>Position, rotation and scale of a GameObject, relative to an optional parent.</summary>
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new List<Transform>();
@@ -586,10 +470,6 @@ namespace UnityEngine
         {
         }
 
-        /// <summary>Direct children, in order.</summary>
-        public IEnumerator GetEnumerator() => new List<Transform>(m_Children).GetEnumerator();
-
-        /// <summary>Position relative to the parent.</summary>
         public Vector3 localPosition
         {
             get => m_LocalPosition;
@@ -600,7 +480,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Rotation relative to the parent.</summary>
         public Quaternion localRotation
         {
             get => m_LocalRotation;
@@ -611,7 +490,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Scale relative to the parent.</summary>
         public Vector3 localScale
         {
             get => m_LocalScale;
@@ -625,7 +503,6 @@ namespace UnityEngine
         /// <summary>Parent-from-local matrix (T·R·S).</summary>
         internal Matrix4x4 LocalMatrix => Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
 
-        /// <summary>World-from-local matrix, through every parent.</summary>
         public Matrix4x4 localToWorldMatrix
         {
             get
@@ -640,7 +517,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Local-from-world matrix.</summary>
         public Matrix4x4 worldToLocalMatrix
         {
             get
@@ -685,7 +561,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>World position.</summary>
         public Vector3 position
         {
             get => m_Parent == null ? m_LocalPosition : m_Parent.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition);
@@ -707,12 +582,7 @@ namespace UnityEngine
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
 
-        /// <summary>World rotation as Euler angles, each in [0, 360).</summary>
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         /// <summary>Approximate world scale: the lengths of the world matrix axes.</summary>
         public Vector3 lossyScale
@@ -734,24 +604,9 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>World +Z of this object.</summary>
-        public Vector3 forward
-        {
-            get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
-        }
+        public Vector3 forward => rotation * Vector3.forward;
 
-        /// <summary>World +X of this object.</summary>
         public Vector3 right => rotation * Vector3.right;
-
-        /// <summary>World +Y of this object.</summary>
-        public Vector3 up => rotation * Vector3.up;
-
-        /// <summary>Moves the transform in world space.</summary>
-        public void Translate(Vector3 d) => position = position + rotation * d;
-
-        /// <summary>Same as SetParent(p, true).</summary>
-        public void SetParent(Transform p) => SetParent(p, true);
 
         /// <summary>
         /// Re-parents. With worldPositionStays the world position, rotation and (approximately)
@@ -762,14 +617,6 @@ namespace UnityEngine
             if (ReferenceEquals(p, m_Parent))
             {
                 return;
-            }
-            for (Transform a = p; a is not null; a = a.m_Parent)
-            {
-                if (ReferenceEquals(a, this))
-                {
-                    Debug.LogError("SetParent: a transform cannot become a child of its own descendant.");
-                    return;
-                }
             }
             bool wasActive = m_GameObject.activeInHierarchy;
             Vector3 wp = position;
@@ -838,7 +685,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Handle of a running coroutine, for StopCoroutine or to wait on from another coroutine.</summary>
+    /// <summary>Handle of a running coroutine, for StopCoroutine; the game never waits on one.</summary>
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_Owner;
@@ -853,19 +700,6 @@ namespace UnityEngine
             m_Owner = owner;
             m_Stack.Push(routine);
         }
-
-        internal IEnumerator Root
-        {
-            get
-            {
-                IEnumerator bottom = null;
-                foreach (IEnumerator e in m_Stack)
-                {
-                    bottom = e;
-                }
-                return bottom;
-            }
-        }
     }
 }
 
@@ -877,7 +711,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> GameObjects = new List<GameObject>();
         internal static readonly List<Component> Components = new List<Component>();
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
-        static readonly List<(Object obj, float at)> s_PendingDestroy = new List<(Object, float)>();
+        static readonly List<Object> s_PendingDestroy = new List<Object>();
         static bool s_Dirty;
 
         internal static void Register(GameObject go) => GameObjects.Add(go);
@@ -888,27 +722,14 @@ namespace UnityEngine
 
         internal static void MarkDirty() => s_Dirty = true;
 
-        internal static void QueueDestroy(Object o) => s_PendingDestroy.Add((o, float.NegativeInfinity));
+        internal static void QueueDestroy(Object o) => s_PendingDestroy.Add(o);
 
-        internal static void QueueDestroy(Object o, float at) => s_PendingDestroy.Add((o, at));
-
-        /// <summary>Live objects assignable to type t on active GameObjects, in creation order.</summary>
+        /// <summary>
+        /// Live components assignable to type t on active GameObjects, in creation order. The game
+        /// only looks for components.
+        /// </summary>
         internal static IEnumerable<Object> EnumerateFindable(Type t)
         {
-            if (t == typeof(GameObject) || t == typeof(Object))
-            {
-                foreach (GameObject g in GameObjects.ToArray())
-                {
-                    if (!g.m_Destroyed && g.activeInHierarchy)
-                    {
-                        yield return g;
-                    }
-                }
-                if (t == typeof(GameObject))
-                {
-                    yield break;
-                }
-            }
             foreach (Component c in Components.ToArray())
             {
                 if (!c.m_Destroyed && t.IsInstanceOfType(c) && c.m_GameObject.activeInHierarchy)
@@ -918,22 +739,16 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Runs the destroys that are due (end of frame) and drops dead entries from the registries.</summary>
+        /// <summary>
+        /// Runs the destroys queued during the frame (those queued while running them wait for the
+        /// next frame) and drops dead entries from the registries.
+        /// </summary>
         internal static void FlushDestroys()
         {
             if (s_PendingDestroy.Count > 0)
             {
-                float now = Time.time;
-                var due = new List<Object>();
-                for (int i = 0; i < s_PendingDestroy.Count; i++)
-                {
-                    if (s_PendingDestroy[i].at <= now)
-                    {
-                        due.Add(s_PendingDestroy[i].obj);
-                        s_PendingDestroy.RemoveAt(i);
-                        i--;
-                    }
-                }
+                Object[] due = s_PendingDestroy.ToArray();
+                s_PendingDestroy.Clear();
                 foreach (Object o in due)
                 {
                     if (!o.m_Destroyed)
@@ -1000,8 +815,8 @@ namespace UnityEngine
     /// <summary>Finds and invokes engine messages (Awake, Update, …) by name, whatever their access level.</summary>
     internal static class Messages
     {
-        internal const int Awake = 0, OnEnable = 1, Start = 2, Update = 3, LateUpdate = 4, OnGUI = 5, OnDisable = 6, OnDestroy = 7;
-        static readonly string[] s_Names = { "Awake", "OnEnable", "Start", "Update", "LateUpdate", "OnGUI", "OnDisable", "OnDestroy" };
+        internal const int Awake = 0, OnEnable = 1, Start = 2, Update = 3, OnGUI = 4, OnDisable = 5;
+        static readonly string[] s_Names = { "Awake", "OnEnable", "Start", "Update", "OnGUI", "OnDisable" };
         static readonly Dictionary<Type, MethodInfo[]> s_Cache = new Dictionary<Type, MethodInfo[]>();
 
         static MethodInfo[] For(Type type)
@@ -1031,8 +846,6 @@ namespace UnityEngine
             return methods;
         }
 
-        internal static bool Has(MonoBehaviour mb, int message) => For(mb.GetType())[message] != null;
-
         /// <summary>Invokes the message if the behaviour has it; an exception is logged and swallowed, as the engine does.</summary>
         internal static object Send(MonoBehaviour mb, int message)
         {
@@ -1053,7 +866,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The coroutine scheduler.</summary>
     internal static class Coroutines
     {
         static readonly List<Coroutine> s_Running = new List<Coroutine>();
@@ -1065,17 +877,6 @@ namespace UnityEngine
             co.m_LastStepFrame = Time.frameCount;
             Step(co);
             return co;
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_Running)
-            {
-                if (co.m_Owner == owner && co.Root == routine)
-                {
-                    co.m_Done = true;
-                }
-            }
         }
 
         internal static void StopAll(MonoBehaviour owner)
@@ -1147,7 +948,7 @@ namespace UnityEngine
                         co.m_Wait = w;
                         return;
                     default:
-                        // WaitUntil, AsyncOperation, another Coroutine, or any other value (one frame).
+                        // WaitUntil, AsyncOperation, or any other value (one frame).
                         co.m_Wait = y;
                         return;
                 }
@@ -1167,8 +968,6 @@ namespace UnityEngine
                     return wu.m_Predicate();
                 case AsyncOperation op:
                     return op.isDone;
-                case Coroutine other:
-                    return other.m_Done;
                 default:
                     return true;
             }
