@@ -253,9 +253,6 @@ namespace UnityEngine
     {
         AfterSceneLoad = 0,
         BeforeSceneLoad = 1,
-        AfterAssembliesLoaded = 2,
-        BeforeSplashScreen = 3,
-        SubsystemRegistration = 4,
     }
 
     /// <summary>Marks a static parameterless method the host runs at start-up.</summary>
@@ -330,9 +327,7 @@ namespace UnityEngine
     /// <summary>Order of FindObjectsByType results.</summary>
     public enum FindObjectsSortMode
     {
-        // Both give creation order here.
         None = 0,
-        InstanceID = 1,
     }
 
     /// <summary>Shapes GameObject.CreatePrimitive can make.</summary>

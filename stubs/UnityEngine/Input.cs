@@ -24,8 +24,6 @@ namespace UnityEngine.InputSystem
         M,
         F5,
         F9,
-        // Read by nothing in the game; the player's `press Enter` names it.
-        Enter,
     }
 
     /// <summary>The mouse. The stand-in always has one.</summary>

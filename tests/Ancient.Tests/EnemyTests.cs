@@ -255,7 +255,10 @@ namespace Ancient.Tests
             }
 
             // A man out for his own revenge may be moved by begging; a paid one is not offered money.
-            plot = Plan(rig, enemy, PlotKind.Revenge);
+            // Another man: a blade caught by the watch named the first, who is tried tonight.
+            foe = gm.Npcs.All.First(r => r.Role == NpcRole.Townsfolk && r != foe
+                && !r.Away(gm.Clock.DayIndex) && gm.Estate.WorkerFor(r.Id) == null);
+            plot = Plan(rig, MakeEnemy(rig, foe), PlotKind.Revenge);
             Sleep(rig);
             Assert.Equal(foe.Id, gm.Foes.Fight.Attacker.Id);
             Assert.DoesNotContain("[Offer", rig.Screen);
