@@ -176,12 +176,9 @@ namespace UnityEngine
         {
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type need in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                if (!m_Components.Exists(c => !c.m_Destroyed && req.m_Type0.IsInstanceOfType(c)))
                 {
-                    if (need != null && !m_Components.Exists(c => !c.m_Destroyed && need.IsInstanceOfType(c)))
-                    {
-                        AddComponent(need);
-                    }
+                    AddComponent(req.m_Type0);
                 }
             }
             var c = (Component)Activator.CreateInstance(type, true);

@@ -256,8 +256,7 @@ namespace Ancient.Tests
 
             // A man out for his own revenge may be moved by begging; a paid one is not offered money.
             // Another man: a blade caught by the watch named the first, who is tried tonight.
-            foe = gm.Npcs.All.First(r => r.Role == NpcRole.Townsfolk && r != foe
-                && !r.Away(gm.Clock.DayIndex) && gm.Estate.WorkerFor(r.Id) == null);
+            foe = Townsman(rig, foe);
             plot = Plan(rig, MakeEnemy(rig, foe), PlotKind.Revenge);
             Sleep(rig);
             Assert.Equal(foe.Id, gm.Foes.Fight.Attacker.Id);
@@ -322,11 +321,11 @@ namespace Ancient.Tests
 
         // ------------------------------------------------------------------ helpers
 
-        /// <summary>A townsperson who is about today and works for nobody.</summary>
-        private static NPCRecord Townsman(Rig rig)
+        /// <summary>A townsperson, other than <paramref name="except"/>, who is about today and works for nobody.</summary>
+        private static NPCRecord Townsman(Rig rig, NPCRecord except = null)
         {
             var gm = rig.Gm;
-            return gm.Npcs.All.First(r => r.Role == NpcRole.Townsfolk
+            return gm.Npcs.All.First(r => r.Role == NpcRole.Townsfolk && r != except
                 && !r.Away(gm.Clock.DayIndex) && gm.Estate.WorkerFor(r.Id) == null);
         }
 
