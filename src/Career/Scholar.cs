@@ -111,7 +111,7 @@ namespace Ancient.Career
             if (c.StudyDay == day) return "You've studied today already. Your eyes swim.";
             // At the cap, Gain would return 0, so the call is stopped early and the study day is
             // not used up.
-            if (c.Learning >= Cap(c)) return "You know this primer by heart. You need the classics to go further.";
+            if (c.Learning >= Cap(c)) return c.HasClassics ? "You know the classics by heart. There is nothing more to learn alone." : "You know this primer by heart. You need the classics to go further.";
             float g = Gain(c, 1.5f, n, Cap(c));
             c.Learning += g; c.StudyDay = day;
             return $"You study by lamplight for {2} hours. (Learning +{g:0.0}, now {c.Learning:0})";

@@ -22,7 +22,7 @@ namespace Ancient.Economy
         public PropertyUse Use;
         public bool Built = true;          // building lots: false until you raise up your house
         public bool UnderConstruction;     // a builder's gang is on it
-        public float BuildProgress;        // 0..1
+        public float BuildProgress;        // 0..10
         public int Till;                   // shop takings not yet handed over
         public Stock Shelf = new();        // stock displayed for sale (shophouse)
         /// <summary>

@@ -375,7 +375,7 @@ namespace Ancient.Enemies
             if (ctx.Crimes == null) return null;
             foreach (var c in ctx.Crimes.Cases)
             {
-                if (c.Status != CaseStatus.Reported) continue;
+                if (!c.Open) continue;
                 // Only an unreported sighting of the player counts, so one witness statement feeds
                 // at most one suit.
                 var w = c.Witnesses.Find(x => x.NpcId == npcId && x.Accuses == -1 && !x.Silenced && !x.Reported);

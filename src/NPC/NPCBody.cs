@@ -150,6 +150,8 @@ namespace Ancient.NPC
             {
                 return;
             }
+            // Time off the haul is no wedge: the clock starts again when he is back at it.
+            _lastProgress = -1f;
             if (_sack && _sack.activeSelf)
             {
                 _sack.SetActive(false);

@@ -24,7 +24,7 @@ namespace Ancient.UI
         float _toastUntil;
         bool _debug;
 
-        Texture2D _white;
+        Texture2D _white, _field;
         GUIStyle _text, _small, _title, _center, _button, _menuButton, _italic, _header;
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace Ancient.UI
 
         /// <summary>
         /// Runs on the first OnGUI call because GUI.skin can only be read inside OnGUI. The null
-        /// check on _text makes every later call return at once, so the button textures are made
+        /// check on _text makes every later call return at once, so the textures are made
         /// only once.
         /// </summary>
         void InitStyles()
@@ -88,6 +88,7 @@ namespace Ancient.UI
             _menuButton.normal.textColor = Ink;
             _menuButton.hover.textColor = Cinnabar;
             _menuButton.normal.background = MakeTex(new Color(0.86f, 0.8f, 0.68f));
+            _field = MakeTex(new Color(0.97f, 0.95f, 0.90f));
         }
 
         static readonly Color Ink = new Color(0.10f, 0.09f, 0.08f, 1f);
@@ -424,7 +425,7 @@ namespace Ancient.UI
             bool busy = t.Waiting || t.Ended;
             var send = new GUIStyle(GUI.skin.textField) { fontSize = 20, padding = new RectOffset(10, 10, 8, 8) };
             send.normal.textColor = Ink; send.focused.textColor = Ink;
-            send.normal.background = MakeTex(new Color(0.97f, 0.95f, 0.90f));
+            send.normal.background = _field;
             send.focused.background = send.normal.background;
             // Enter is read from the raw IMGUI event because a single-line TextField does not
             // report it. It is consumed after sending so the text field does not also act on it.

@@ -91,6 +91,16 @@ namespace Ancient.Tests
             Assert.Equal(PlotStage.Done, sabotage.Stage);
             Assert.Equal(3, gm.Estate.Goods.Rice);
             Assert.Equal(2, gm.Estate.Goods.Tea);
+
+            // A theft of yours that he saw and nobody has reported: his suit takes it to the yamen.
+            day = gm.Clock.DayIndex;
+            var seen = Justice.Open(gm.Crimes, CrimeKind.Pickpocket, -1, -2, day, 600, "market_street", "market street", 0, false);
+            Justice.AddWitness(seen, enemy.NpcId, 0.9f, -1);
+            var report = Feuds.Hatch(gm.Enemies, enemy, PlotKind.Lawsuit, gm.Foes.Context(day, new System.Random(7)));
+            report.Due = day;
+            gm.Foes.OnDayPassed(day);
+            Assert.Equal("reported your crime", report.Outcome);
+            Assert.Equal(CaseStatus.Reported, seen.Status);
         }
 
         /// <summary>Job 41: hired on the Enemies page he follows you and is paid each dawn after the

@@ -61,6 +61,19 @@ namespace Ancient.Tests
             Assert.Equal(2 * hand.SacksToday, hand.PayToday);
             Assert.Equal(coins + hand.PayToday, gm.Wallet.Coins);
 
+            // Back on duty after a spell off, he sets out from where he stands: the time off is
+            // no wedge that warps him to the sack pile.
+            var porter = gm.Bubble.Summon(gm.Npcs.Get(hand.NpcId), new Vector3(-3f, 0f, 37f));
+            var spot = porter.transform.position;
+            rig.Frames(2);
+            Assert.True(porter.Hauling);
+            hand.Diligence = -2f;   // never on duty
+            rig.Frames(80 * 30);
+            porter.GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(spot);
+            hand.Diligence = 1f;
+            rig.Frames(1);
+            Assert.True((porter.transform.position - spot).magnitude < 1f, porter.transform.position.ToString());
+
             // Orders given face to face: the hand is called over, and the picker opens as the
             // talk ends.
             var body = gm.Bubble.Summon(gm.Npcs.Get(hand.NpcId), gm.PlayerTransform.position + Vector3.forward * 2f);
