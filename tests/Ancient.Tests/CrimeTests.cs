@@ -72,7 +72,7 @@ namespace Ancient.Tests
         private static CrimeCase Last(Rig rig) => rig.Gm.Crimes.Cases[rig.Gm.Crimes.Cases.Count - 1];
 
         /// <summary>An open case against the player, as a past deed would leave it.</summary>
-        private static CrimeCase MyCase(Rig rig, CrimeKind kind, int victim = -2, int loot = 0) =>
+        internal static CrimeCase MyCase(Rig rig, CrimeKind kind, int victim = -2, int loot = 0) =>
             Justice.Open(rig.Gm.Crimes, kind, -1, victim, rig.Gm.Clock.DayIndex, 600, "market_street", "market street", loot, false);
 
         /// <summary>Job 33: F on a townsperson opens the dark deeds; rob, beat, plant and kill each do their deed.</summary>

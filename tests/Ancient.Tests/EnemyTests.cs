@@ -94,7 +94,7 @@ namespace Ancient.Tests
 
             // A theft of yours that he saw and nobody has reported: his suit takes it to the yamen.
             day = gm.Clock.DayIndex;
-            var seen = Justice.Open(gm.Crimes, CrimeKind.Pickpocket, -1, -2, day, 600, "market_street", "market street", 0, false);
+            var seen = CrimeTests.MyCase(rig, CrimeKind.Pickpocket);
             Justice.AddWitness(seen, enemy.NpcId, 0.9f, -1);
             var report = Feuds.Hatch(gm.Enemies, enemy, PlotKind.Lawsuit, gm.Foes.Context(day, new System.Random(7)));
             report.Due = day;
