@@ -212,7 +212,7 @@ namespace Ancient.Core
             RenderTexture.active = prev;
             cam.targetTexture = prevTarget;
             File.WriteAllBytes(path, tex.EncodeToPNG());
-            Destroy(tex); rt.Release();
+            Destroy(tex); rt.Release(); Destroy(rt);
         }
     }
 }

@@ -101,18 +101,18 @@ namespace Ancient.Core
         public const float PorterTripPauses = 2.7f;
         public const int DockSacksPerDay = 45;
         /// <summary>
-        /// Skill scales walking speed through ShopCustomerChance (0.3), so a skill of 1 gives a
+        /// Each point of skill adds 0.3 to walking speed, so a skill of 1 gives a
         /// loaded speed of 1.3 and an empty speed of 1.75.
         /// </summary>
-        public static float PorterLoadedSpeed(float skill) { return 1f + ShopCustomerChance * skill; }
-        public static float PorterEmptySpeed(float skill)  { return 1.45f + ShopCustomerChance * skill; }
+        public static float PorterLoadedSpeed(float skill) { return 1f + 0.3f * skill; }
+        public static float PorterEmptySpeed(float skill)  { return 1.45f + 0.3f * skill; }
         /// <summary>
         /// One round trip is loaded walk plus empty walk plus pauses. At skill 0 that is 19 +
-        /// 19/1.45 + 2.7 ≈ 34.8, and the result is NoodleSatiety (60) divided by it, about 1.72.
+        /// 19/1.45 + 2.7 ≈ 34.8 minutes, and the result is the hour's 60 minutes divided by it, about 1.72.
         /// </summary>
         public static float PorterSacksPerHour(float skill) {
             float walk = PorterTripMeters / PorterLoadedSpeed(skill) + PorterTripMeters / PorterEmptySpeed(skill) + PorterTripPauses;
-            return NoodleSatiety / walk;
+            return 60f / walk;
         }
 
         // ----- shops -----

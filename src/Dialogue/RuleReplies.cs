@@ -72,7 +72,7 @@ namespace Ancient.Dialogue
                 else
                 {
                     r.Say = "Work for you? I don't think so.";
-                    r.Action = "refuse_job";
+                    r.Action = c.Allows("refuse_job") ? "refuse_job" : "none";
                 }
                 return r;
             }
@@ -88,7 +88,7 @@ namespace Ancient.Dialogue
                 else
                 {
                     r.Say = "Put my name to your exam papers? I don't know you well enough for that.";
-                    r.Action = "refuse_to_vouch";
+                    r.Action = c.Allows("refuse_to_vouch") ? "refuse_to_vouch" : "none";
                 }
                 return r;
             }

@@ -40,6 +40,8 @@ namespace Ancient.Dialogue
         private float _offlineUntil;
         private int _seq;
         private Coroutine _pending;
+        // The chat call _pending waits on; a stopped coroutine never reaches its Dispose.
+        private UnityWebRequest _chat;
 
         private void Awake()
         {
@@ -216,7 +218,7 @@ namespace Ancient.Dialogue
             if (!Active) return;
             // Stopping the pending request also stops its reply from being applied after the NPC
             // is gone.
-            if (_pending != null) StopCoroutine(_pending);
+            if (_pending != null) { StopCoroutine(_pending); _chat?.Dispose(); }
             _pending = null;
             var day = Game.Clock.DayIndex;
             var mind = Game.Social.MindOf(Npc.Id);
@@ -272,7 +274,7 @@ namespace Ancient.Dialogue
             // Before the model is known ready, the first call may have to load it, so it gets four
             // times as long.
             float timeout = Llm == LlmState.Ready ? 30f : 120f;   // first request loads the model
-            var req = Post("/api/chat", body, timeout);
+            var req = _chat = Post("/api/chat", body, timeout);
             yield return req.SendWebRequest();
 
             // Replies to a superseded send, or arriving after End, are discarded here.

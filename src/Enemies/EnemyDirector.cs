@@ -148,6 +148,8 @@ namespace Ancient.Enemies
         /// Night runs from 20:00 to just before 05:00, across midnight.
         /// </summary>
         bool Night { get { var h = Game.Clock.Hour; return h >= 20 || h < 5; } }
+        /// <summary>A guard who is away does not follow you (KeepGuardClose), so he is no help in a fight.</summary>
+        public bool GuardHere => S.Guard >= 0 && Game.Npcs.Get(S.Guard)?.Away(Day) == false;
         /// <summary>
         /// Nights are counted from 05:00, so the hours after midnight fall in the same night as the
         /// evening before; with 05:00 at minute 300, minute 1440+120 gives (1560-300)/1440 = 0 for
@@ -303,7 +305,7 @@ namespace Ancient.Enemies
             };
             if (body) body.ChaseTarget = null;
 
-            string guard = S.Guard >= 0 ? " " + Game.Npcs.Get(S.Guard)?.Name + ", your bodyguard, is on his feet beside you." : "";
+            string guard = GuardHere ? " " + Game.Npcs.Get(S.Guard)?.Name + ", your bodyguard, is on his feet beside you." : "";
             string door = plot.InsideMan >= 0 && inBed ? " The door you barred last night is standing open." : "";
             Fight.Last = inBed
                 ? (S.AlertUntil >= Day
@@ -318,7 +320,7 @@ namespace Ancient.Enemies
         /// enemy layer should be allowed to reach into.</summary>
         public FightSetup FightFor(Encounter f) => new FightSetup
         {
-            Health = Game.Needs.Health, Knife = Game.Crimes.HasKnife, Guard = S.Guard >= 0,
+            Health = Game.Needs.Health, Knife = Game.Crimes.HasKnife, Guard = GuardHere,
             Alert = S.AlertUntil >= Day, InsideMan = f.InBed && f.Plot.InsideMan >= 0, Asleep = f.InBed,
             Professional = f.Plot.Kind == PlotKind.HiredBlade, AttackerAge = f.Attacker?.Age ?? 30,
         };
@@ -353,7 +355,7 @@ namespace Ancient.Enemies
             {
                 f.Subdued = true;
                 Game.Needs.Hurt(2 + _rng.Next(6), Killer(f));
-                f.Last = S.Guard >= 0 && _rng.NextDouble() < 0.5
+                f.Last = GuardHere && _rng.NextDouble() < 0.5
                     ? "Your bodyguard " + Game.Npcs.Get(S.Guard)?.Name + " knocks the blade aside and between you " + f.Attacker.Name + " is pinned to the ground."
                     : "You twist the knife from " + f.Attacker.Name + "'s hand and slam him down. He's beaten, gasping, at your mercy.";
                 return;

@@ -117,7 +117,9 @@ namespace Ancient.NPC
                 }
                 else
                 {
-                    if (b)
+                    // A body destroyed elsewhere still holds its entry, so the entry is what is
+                    // checked; it would count against the body cap otherwise.
+                    if (_bodies.ContainsKey(r.Id))
                     {
                         Despawn(r.Id);
                     }

@@ -37,8 +37,8 @@ namespace Ancient.NPC
         [NonSerialized] public bool Dead;
 
         /// <summary>
-        /// Away is checked against a day: jailed through the given day counts. Unavailable is true
-        /// for any jail term at all.
+        /// Away is checked against a day: a term ends on its JailedUntil day, as in Justice, so he
+        /// is back that day. Unavailable is true for any jail term at all.
         /// </summary>
         public bool Away(int day) => Dead || JailedUntil > day;
 

@@ -50,9 +50,9 @@ namespace Ancient.UI
                 MenuRow row = m.Row($"Borrowed {loan.Principal} wen{(loan.Secured ? " against " + loan.PledgeName : " on your word")}: owe {loan.OwedWen} wen, {when}.");
                 // Coin in the purse and on account together must cover the payment, capped at what
                 // is owed. A loan owing 6 needs only 6, not 10.
-                row.Button("Repay 10", () => gm.Toast(Bank.Repay(a, e, w, loan, 10, day), 4), w.Coins + a.Deposit >= System.Math.Min(10, loan.OwedWen));
-                // Only this button passes through Repaid, so only a full repayment can make the
-                // banker remember it.
+                row.Button("Repay 10", () => Repaid(gm, Bank.Repay(a, e, w, loan, 10, day)), w.Coins + a.Deposit >= System.Math.Min(10, loan.OwedWen));
+                // Both buttons pass through Repaid, which has the banker remember only a payment
+                // that clears the loan.
                 row.Button($"Repay all ({loan.OwedWen})", () => { Repaid(gm, Bank.Repay(a, e, w, loan, loan.OwedWen, day)); }, w.Coins + a.Deposit >= loan.OwedWen);
             }
 

@@ -17,7 +17,7 @@ namespace Ancient.UI
             var menu = new Menu(e.InBed ? "In the dark (夜袭)" : "Ambush! (伏击)", e.Last);
             menu.Line(string.Format("Health {0:0} · {1}", gm.Needs.Health,
                     gm.Crimes.HasKnife ? "you have your knife" : "bare hands")
-                + (gm.Enemies.Guard >= 0 ? " · your bodyguard is with you" : ""));
+                + (d.GuardHere ? " · your bodyguard is with you" : ""));
 
             if (!e.Subdued)
             {

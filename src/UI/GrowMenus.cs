@@ -175,10 +175,10 @@ namespace Ancient.UI
              .Button(string.Format("Sell {0}", canSell), () =>
              {
                  // canSell is the amount fixed when the menu was built. The trader's remaining
-                 // want drops by that amount when the button is pressed, before the sale message
-                 // comes back.
-                 mk.TraderRiceWanted -= canSell;
-                 gm.Toast(e.SellGoods(Good.Rice, canSell, rice, gm.Wallet), 4f);
+                 // want drops only by what the stores still hold of it, which is what is sold.
+                 int sold = Math.Min(canSell, e.Goods.Rice);
+                 mk.TraderRiceWanted -= sold;
+                 gm.Toast(e.SellGoods(Good.Rice, sold, rice, gm.Wallet), 4f);
              }, canSell > 0);
             return m;
         }
