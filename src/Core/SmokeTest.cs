@@ -791,13 +791,13 @@ namespace Ancient.Core
             if (Feuds.Ruffian(foes.Context(day, new System.Random(3)), enemy.NpcId, state) == null)
             {
                 // bring one back so there is a blade to hire
-                var t2 = gm.Npcs.All.Find(r =>
+                var ruffian = gm.Npcs.All.Find(r =>
                     r.Role == NpcRole.Ruffian && r.Id != state.Guard && r.Id != enemy.NpcId);
-                if (t2 != null)
+                if (ruffian != null)
                 {
-                    t2.Dead = false;
-                    t2.JailedUntil = 0;
-                    gm.Crimes.Gone.RemoveAll(g => g.NpcId == t2.Id);
+                    ruffian.Dead = false;
+                    ruffian.JailedUntil = 0;
+                    gm.Crimes.Gone.RemoveAll(g => g.NpcId == ruffian.Id);
                 }
             }
             var plot = Feuds.Hatch(state, enemy, PlotKind.HiredBlade,
@@ -1214,10 +1214,10 @@ namespace Ancient.Core
             }
             if (!haulBody)
             {
-                var hubP = gm.Locations.Get(gm.Npcs.Get(hand.NpcId).CurrentLocation);
-                if (hubP != null)
+                var place = gm.Locations.Get(gm.Npcs.Get(hand.NpcId).CurrentLocation);
+                if (place != null)
                     _log.AppendLine($"SMOKE NOTE: no porter body: player {gm.PlayerTransform.position}, " +
-                        $"loc {hubP.Center}, bodies {gm.Bubble.BodyCount}, dead {gm.Npcs.Get(hand.NpcId).Dead}");
+                        $"loc {place.Center}, bodies {gm.Bubble.BodyCount}, dead {gm.Npcs.Get(hand.NpcId).Dead}");
             }
             float waited = 0f;
             bool carried = false;
@@ -1278,9 +1278,9 @@ namespace Ancient.Core
 
             estate.Assign(hand, WorkerJob.Farmhand, null);
             gm.RefreshWorkers();
-            var repv = gm.Npcs.Get(hand.NpcId);
-            Check(repv.WorkLocation == "fields" && repv.EmployedAs == "farmhand",
-                $"hired NPC works in the fields ({repv.WorkLocation})");
+            var handRecord = gm.Npcs.Get(hand.NpcId);
+            Check(handRecord.WorkLocation == "fields" && handRecord.EmployedAs == "farmhand",
+                $"hired NPC works in the fields ({handRecord.WorkLocation})");
 
             // a season passes; wages paid; the farmhand brings the rice home
             int coins = gm.Wallet.Coins;

@@ -634,8 +634,8 @@ public static class Justice
         // An assault victim always sees his attacker, with certainty between 0.5 and 0.95.
         if (kind == CrimeKind.Assault)
         {
-            float hit = 0.5f + (float)rng.NextDouble() * 0.45f;
-            AddWitness(c, victim.Id, hit, Identify(hit, culprit.Id, rng,
+            float certainty = 0.5f + (float)rng.NextDouble() * 0.45f;
+            AddWitness(c, victim.Id, certainty, Identify(certainty, culprit.Id, rng,
                 () => Lookalike(ctx, s, victim.Id)));
         }
         // Zero to two bystanders are drawn. A draw that hits the culprit, the victim or an absent

@@ -330,8 +330,8 @@ namespace Ancient.Crime
         /// <summary>Being seen doing something dark changes how people feel about the doer.</summary>
         private void RememberCrime(CrimeCase c, NPCRecord victim)
         {
-            string place = victim != null ? victim.Name : null;
-            if (place == null) place = "someone";
+            string victimName = victim != null ? victim.Name : null;
+            if (victimName == null) victimName = "someone";
             float hit = c.Kind == CrimeKind.Murder ? 40f : c.Kind == CrimeKind.Robbery ? 28f : c.Kind == CrimeKind.Assault ? 22f : 12f;
             // Only violent crimes cause anger, at 80% of the opinion hit: a murder gives a hit of
             // 40 and anger of 32.
@@ -350,7 +350,7 @@ namespace Ancient.Crime
                     Game.Social.Remember(r.NpcId, Day, "crime", how, -hit * 1.4f, -30f, anger, true, true);
                 }
                 else
-                    Game.Social.Remember(r.NpcId, Day, "crime", "I saw them " + Justice.Verb(c.Kind) + " " + place,
+                    Game.Social.Remember(r.NpcId, Day, "crime", "I saw them " + Justice.Verb(c.Kind) + " " + victimName,
                         -hit * 0.6f, -15f, anger * 0.6f, true, false);
             }
         }
@@ -503,8 +503,8 @@ namespace Ancient.Crime
             r.Dead = true;
             r.CurrentLocation = null;
             Game.Bubble.Remove(r.Id);
-            string seen2;
-            CrimeCase c = Commit(CrimeKind.Murder, r, 0, at, false, 0f, out seen2);
+            string witnessed;
+            CrimeCase c = Commit(CrimeKind.Murder, r, 0, at, false, 0f, out witnessed);
             Justice.AddEvidence(S, c, "body", "the body of " + r.Name, c.LocationId, Ground(at), -2, 0f, false);
             if (knife)
                 Justice.AddEvidence(S, c, "blood", "a pool of blood", c.LocationId, Ground(at + Vector3.right * 0.5f), -2, 0f, false);
@@ -515,7 +515,7 @@ namespace Ancient.Crime
             Worker w = Game.Estate.WorkerFor(r.Id);
             if (w != null) Game.Estate.Workers.Remove(w);
             RebuildViews();
-            Game.Toast(r.Name + " is dead. " + seen2 + " The body lies where it fell. (E on it to hide it in the river.)", 9f);
+            Game.Toast(r.Name + " is dead. " + witnessed + " The body lies where it fell. (E on it to hide it in the river.)", 9f);
         }
 
         public void Plant(NPCBody b, HotItem item)
@@ -1034,12 +1034,12 @@ namespace Ancient.Crime
             Justice.Convict(S, c, who, ctx, heard, true);
             Justice.ApplyNpcStatus(S, Game.Npcs, Day);
             Game.Npcs.TickHour(Day, Game.Clock.Hour);
-            NPCRecord carried = Game.Npcs.Get(who);
+            NPCRecord convicted = Game.Npcs.Get(who);
             bool rightOne = who == c.Culprit;
             // Convicting the true culprit earns 4 merit; an innocent costs 1, unless the player
             // did it.
             Game.Career.Merit += rightOne ? 4 : playerDid ? 0 : -1;
-            if (carried != null)
+            if (convicted != null)
             {
                 Game.Social.Remember(who, Day, "sentenced", rightOne ? "sentenced me to " + Justice.PunishmentLabel(c.Sentence)
                                                                      : "sentenced me to " + Justice.PunishmentLabel(c.Sentence) + " for something I never did", rightOne ? -15 : -40, rightOne ? 0 : -30, 10f, true, true);
@@ -1050,7 +1050,7 @@ namespace Ancient.Crime
                 if (victim != null && !victim.Dead)
                     Game.Social.Remember(victim.Id, Day, "judged", "found someone guilty of the " + Justice.KindLabel(c.Kind) + " against me", 8f, 6f, 0f, false, false);
             }
-            return "You sentence " + (carried != null ? carried.Name : null) + " to " + Justice.PunishmentLabel(c.Sentence) + "." +
+            return "You sentence " + (convicted != null ? convicted.Name : null) + " to " + Justice.PunishmentLabel(c.Sentence) + "." +
                    (rightOne ? " The clerks murmur approval." : playerDid ? " Your secret is safe, and an innocent pays for it." : "");
         }
 

@@ -215,19 +215,19 @@ namespace Ancient.Enemies
                 // drops out of the known set.
                 if (!ctx.Social.Knows(n.Id) && e == null) continue;
                 var m = ctx.Social.MindOf(n.Id);
-                float want = Hatred(m, ctx.Social.PersonaOf(n));
+                float hatred = Hatred(m, ctx.Social.PersonaOf(n));
                 // The gap between EnemyAt (40) and CooledAt (18) is hysteresis: an enemy whose
                 // hatred sits between them stays listed but no new one is added.
-                if (e == null && want >= EnemyAt)
+                if (e == null && hatred >= EnemyAt)
                 {
-                    s.Enemies.Add(new Enemy { NpcId = n.Id, Hatred = want, Grievance = Grievance(m), Since = ctx.Day });
+                    s.Enemies.Add(new Enemy { NpcId = n.Id, Hatred = hatred, Grievance = Grievance(m), Since = ctx.Day });
                     s.Note(ctx.Day, n.Name + " (" + n.Title + ") now hates you: " + Grievance(m) + ".");
                     continue;
                 }
                 if (e == null) continue;
-                e.Hatred = want;
+                e.Hatred = hatred;
                 e.Grievance = Grievance(m);
-                if (want < CooledAt)
+                if (hatred < CooledAt)
                 {
                     s.Enemies.Remove(e);
                     // Cooled anger calls off his own plots; a hired man
@@ -464,8 +464,8 @@ namespace Ancient.Enemies
                 NPCRecord tattler = null;
                 foreach (int f in Shuffled(ctx.Social.FriendsOf(p.Enemy), rng))
                 {
-                    var firec = ctx.Npcs.Get(f);
-                    if (firec != null && !Gone(ctx, f) && ctx.Social.MindOf(f).Affinity >= 30f) { tattler = firec; break; }
+                    var friend = ctx.Npcs.Get(f);
+                    if (friend != null && !Gone(ctx, f) && ctx.Social.MindOf(f).Affinity >= 30f) { tattler = friend; break; }
                 }
                 if (tattler == null)
                     foreach (var m in ctx.Social.State.Minds)
