@@ -93,9 +93,9 @@ public static class Justice
         _ => Punishment.Death,
     };
     public static Punishment Lighter(Punishment p) =>
-        (int)p >= (int)Punishment.LightCane ? (Punishment)((int)p - 1) : Punishment.Fine;
+        p >= Punishment.LightCane ? (Punishment)((int)p - 1) : Punishment.Fine;
     public static Punishment Heavier(Punishment p) =>
-        (int)p <= (int)Punishment.PenalLabour ? (Punishment)((int)p + 1) : Punishment.Death;
+        p <= Punishment.PenalLabour ? (Punishment)((int)p + 1) : Punishment.Death;
 
     public static string KindLabel(CrimeKind k) => k switch {
         CrimeKind.Pickpocket      => "theft from the person",
