@@ -29,7 +29,7 @@ public static class Justice
 
     public static float Light(int hour)
         => (hour >= 6 && hour < 18) ? 1.0f : (hour >= 18 && hour < 20) || hour == 5 ? 0.6f
-           : OfficialShield;
+           : 0.3f;
     public static float SightRange(int hour)
         => (hour >= 6 && hour < 18) ? 30f : (hour >= 18 && hour < 20) || hour == 5 ? 18f : 9f;
 
@@ -468,7 +468,7 @@ public static class Justice
             {
                 // An item turns into evidence when its carrier already stands in the suspect
                 // table, or on a random search of any carrier other than the player.
-                bool named = probable.TryGetValue(it.CarriedBy, out var v) && v >= NpcCrimeChance;
+                bool named = probable.TryGetValue(it.CarriedBy, out var v) && v >= 0.25f;
                 bool search = it.CarriedBy >= 0 && rng.NextDouble() < 0.5;
                 if (named || search)
                 {
@@ -601,7 +601,7 @@ public static class Justice
                 or NpcRole.Farmer or NpcRole.DockForeman)) continue;
             var p = ctx.Social?.PersonaOf(r);
             // A resident with no persona counts as a possible wrongdoer.
-            if (p == null || (p.Greed > 0.6f && p.Warmth < ScapegoatScore)) wrongdoers.Add(r);
+            if (p == null || (p.Greed > 0.6f && p.Warmth < 0.45f)) wrongdoers.Add(r);
         }
         if (wrongdoers.Count == 0) return null;
         var culprit = wrongdoers[rng.Next(wrongdoers.Count)];

@@ -397,8 +397,8 @@ namespace Ancient.Enemies
                 if (r.Role != NpcRole.Ruffian || r.Id == employer || r.Id == s.Guard) continue;
                 if (Gone(ctx, r.Id) || r.JailedUntil > ctx.Day) continue;
                 if (s.Plots.Exists(p => p.Hired == r.Id && s.Active(p))) continue;
-                // A ruffian who likes the player at least as much as EnemyAt refuses the job.
-                if (ctx.Social != null && ctx.Social.MindOf(r.Id).Affinity >= EnemyAt) continue; // not for hire
+                // A ruffian who likes the player with 40 affinity or more refuses the job.
+                if (ctx.Social != null && ctx.Social.MindOf(r.Id).Affinity >= 40f) continue; // not for hire
                 best = r;
                 // Takes the first fitting ruffian in record order, not a random one.
                 break; // the docks are small enough that one or two names suffice
@@ -648,7 +648,7 @@ namespace Ancient.Enemies
                 var m = ctx.Social.MindOf(t);
                 // Those fond of the player take 30% or 60% of the harm; the sign is flipped to
                 // make a negative memory.
-                float landing = harm * (m.Affinity > EnemyAt ? 0.3f : m.Affinity > 10f ? 0.6f : 1f);
+                float landing = harm * (m.Affinity > 40f ? 0.3f : m.Affinity > 10f ? 0.6f : 1f);
                 ctx.Social.Hearsay(t, ctx.Day, text, -landing, from);
                 count++;
             }
