@@ -88,7 +88,7 @@ namespace Ancient.Core
                 // This jumps the clock to the shot's hour on the current day; for example, hour
                 // 17.6 is minute 1056 of the day. TickHour is then called so NPCs stand where that
                 // hour puts them.
-                gm.Clock.TotalMinutes = gm.Clock.DayIndex * 1440 + s.Hour * 60f;
+                gm.Clock.TotalMinutes = gm.Clock.DayIndex * GameClock.MinutesPerDay + s.Hour * 60f;
                 gm.Npcs.TickHour(gm.Clock.DayIndex, gm.Clock.Hour);
                 gm.Controller.Teleport(s.Pos, s.Yaw);
                 gm.Controller.CameraPivot.localRotation = Quaternion.Euler(s.Pitch, 0, 0);

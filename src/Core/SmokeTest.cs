@@ -227,7 +227,7 @@ namespace Ancient.Core
 
         /// <summary>Moves the clock to a clean time on a day.</summary>
         private void SetHour(GameManager gm, int day, int hour) =>
-            gm.Clock.TotalMinutes = day * 1440d + hour * 60;
+            gm.Clock.TotalMinutes = day * (double)GameClock.MinutesPerDay + hour * 60;
 
         /// <summary>The first spawned townsperson, porter or farmer who is alive and not in your pay.</summary>
         private static NPCBody NearbyTownsperson(GameManager gm)
@@ -388,7 +388,7 @@ namespace Ancient.Core
 
             // Three days pass so the law can work on the murder. Its status is only written down
             // as a note, not checked.
-            gm.Clock.Advance(3 * 1440d);
+            gm.Clock.Advance(3 * (double)GameClock.MinutesPerDay);
             _log.AppendLine($"SMOKE NOTE: three days after the murder the case is {murder.Status}: " +
                 string.Join(" | ", murder.Notes));
 
@@ -957,7 +957,7 @@ namespace Ancient.Core
             Justice.MarkReported(cFile, day - 1, docket[1].Id);
 
             // a day later the case is on the official's docket
-            gm.Clock.Advance(1440);
+            gm.Clock.Advance(GameClock.MinutesPerDay);
             Check(cFile.OnDocket, "a criminal case lands on the official's desk");
 
             // hear it from the bench
@@ -1016,7 +1016,7 @@ namespace Ancient.Core
                 "they remember being dismissed");
 
             // ...and the gossip spreads to others over a few days
-            gm.Clock.Advance(4 * 1440d);
+            gm.Clock.Advance(4 * (double)GameClock.MinutesPerDay);
             bool heard = gm.Social.State.Minds.Exists(m =>
                 m.NpcId != porter.Id && m.Memories.Exists(x => x.Origin == porter.Id && x.Kind == "heard"));
             Check(heard, "gossip about the dismissal spread to others");
@@ -1083,9 +1083,9 @@ namespace Ancient.Core
 
             // A year is 120 days. Registration is day 32 of the year, moved to next year if that
             // day has already passed.
-            int registerDay = Scholar.YearOf(gm.Clock.DayIndex) * 120 + 30 + 2;
-            if (registerDay <= gm.Clock.DayIndex) registerDay += 120;
-            gm.Clock.Advance((registerDay - gm.Clock.DayIndex) * 1440d);
+            int registerDay = Scholar.YearOf(gm.Clock.DayIndex) * GameClock.DaysPerYear + 30 + 2;
+            if (registerDay <= gm.Clock.DayIndex) registerDay += GameClock.DaysPerYear;
+            gm.Clock.Advance((registerDay - gm.Clock.DayIndex) * (double)GameClock.MinutesPerDay);
             SetHour(gm, gm.Clock.DayIndex, 10);
             var board = FindFirstObjectByType<ExamBoard>();
             board.Interact(gm);
@@ -1096,8 +1096,8 @@ namespace Ancient.Core
             // Learning is set high so that passing the exam does not depend on chance.
             c.Learning = 96f;
             // The exam is held on day 69 of the same year.
-            int examDay = Scholar.YearOf(gm.Clock.DayIndex) * 120 + 69;
-            gm.Clock.Advance((examDay - gm.Clock.DayIndex) * 1440d);
+            int examDay = Scholar.YearOf(gm.Clock.DayIndex) * GameClock.DaysPerYear + Scholar.PrefecturalDayOfYear;
+            gm.Clock.Advance((examDay - gm.Clock.DayIndex) * (double)GameClock.MinutesPerDay);
             SetHour(gm, examDay, 7);
             gm.Needs.Energy = 90f;
             gm.Needs.Satiety = 90f;
@@ -1110,8 +1110,8 @@ namespace Ancient.Core
 
             // The trip to the capital starts on day 1 of the next year and should take at least 25
             // days.
-            int spring = (Scholar.YearOf(gm.Clock.DayIndex) + 1) * 120 + 1;
-            gm.Clock.Advance((spring - gm.Clock.DayIndex) * 1440d);
+            int spring = (Scholar.YearOf(gm.Clock.DayIndex) + 1) * GameClock.DaysPerYear + 1;
+            gm.Clock.Advance((spring - gm.Clock.DayIndex) * (double)GameClock.MinutesPerDay);
             SetHour(gm, spring, 8);
             gm.Needs.Energy = 90f;
             gm.Needs.Satiety = 90f;
@@ -1129,7 +1129,7 @@ namespace Ancient.Core
             // A rest day is skipped, since no petitions are heard then.
             if (Scholar.RestDay(dutyDay))
             {
-                gm.Clock.Advance(1440);
+                gm.Clock.Advance(GameClock.MinutesPerDay);
                 dutyDay++;
             }
             SetHour(gm, dutyDay, 9);
@@ -1137,7 +1137,7 @@ namespace Ancient.Core
             Check(Press(gm, "Rule for") && c.LastDutyDay == dutyDay, "heard and judged a petition");
             gm.CloseMenu();
             int coins = gm.Wallet.Coins;
-            gm.Clock.Advance(1440);
+            gm.Clock.Advance(GameClock.MinutesPerDay);
             // Wages due the same day are allowed for, so the salary check works even when there
             // are hired workers.
             Check(gm.Wallet.Coins >= coins + 40 - estate.DailyWages(), "an official's salary is paid");
@@ -1285,7 +1285,7 @@ namespace Ancient.Core
             // a season passes; wages paid; the farmhand brings the rice home
             int coins = gm.Wallet.Coins;
             // 26 days is taken as long enough for the rice to grow and be harvested.
-            gm.Clock.Advance(26 * 1440d);
+            gm.Clock.Advance(26 * (double)GameClock.MinutesPerDay);
             Check(gm.Wallet.Coins < coins, $"wages were paid ({coins - gm.Wallet.Coins} wen)");
             if (estate.Goods.Rice == 0)
             {
@@ -1318,7 +1318,7 @@ namespace Ancient.Core
             gm.RefreshWorkers();
             // Advances one day at a time, at most 20 days, until the cottage is built.
             for (int d = 0; d < 20 && !estate.Prop("lot_east").Built; d++)
-                gm.Clock.Advance(1440);
+                gm.Clock.Advance(GameClock.MinutesPerDay);
             if (!estate.Prop("lot_east").Built)
             {
                 _log.AppendLine($"SMOKE NOTE: workers {estate.Workers.Count}, hand job {hand.Job}, coins {gm.Wallet.Coins}");
@@ -1377,7 +1377,7 @@ namespace Ancient.Core
             hand.Diligence = 1f;
             int visitsBefore = shop.ShopLog.Count;
             int shelfBefore = shop.Shelf.Total;
-            gm.Clock.Advance(1440);
+            gm.Clock.Advance(GameClock.MinutesPerDay);
             bool visited = false;
             foreach (var npc in gm.Npcs.All)
                 if (npc.VisitLocation == shop.LocationId) visited = true;

@@ -257,7 +257,7 @@ namespace Ancient.Crime
         public CrimeCase Commit(CrimeKind kind, NPCRecord victim, int loot, Vector3 at, bool victimAware, float victimCertainty, out string seen)
         {
             // Minute of the day, from 0 to 1439.
-            int minute = (int)(Game.Clock.TotalMinutes % 1440.0);
+            int minute = (int)(Game.Clock.TotalMinutes % GameClock.MinutesPerDay);
             string loc = LocationAt(at);
             var c = Justice.Open(S, kind, -1, victim != null ? victim.Id : -2, Day, minute,
                                  loc, PlaceName(loc), loot, S.Disguised);

@@ -155,7 +155,7 @@ namespace Ancient.Enemies
         /// evening before; with 05:00 at minute 300, minute 1440+120 gives (1560-300)/1440 = 0 for
         /// 02:00 on day one.
         /// </summary>
-        int NightIndex => (int)((Game.Clock.TotalMinutes - 5 * 60) / 1440.0);
+        int NightIndex => (int)((Game.Clock.TotalMinutes - 5 * 60) / GameClock.MinutesPerDay);
 
         /// <summary>
         /// The attacker who is after you only comes when you are alone in the dark - and it is a stalk first.
