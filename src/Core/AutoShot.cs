@@ -157,7 +157,7 @@ namespace Ancient.Core
             est.StartBuilding(lot, wallet, 3);
             // Construction is marked finished directly, so the lot shows as built without waiting
             // out the work.
-            lot.BuildProgress = 10f; lot.UnderConstruction = false; lot.Built = true;
+            lot.BuildProgress = Balance.CottageWork; lot.UnderConstruction = false; lot.Built = true;
             est.BuyProperty(est.Prop("shop_east"), wallet, 3);
 
             // a murder scene on market street for the crime-scene shot

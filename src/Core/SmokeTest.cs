@@ -89,7 +89,7 @@ namespace Ancient.Core
 
             // The expected wen is written into the message as well as the comparison, so a failure
             // shows both what was expected and what came back.
-            Check(gm.Wallet.Coins == 10, $"start with {10} wen (got {gm.Wallet.Coins})");
+            Check(gm.Wallet.Coins == Balance.StartCoins, $"start with {Balance.StartCoins} wen (got {gm.Wallet.Coins})");
             Check(gm.Npcs.All.Count > 40, $"named NPC population exists ({gm.Npcs.All.Count})");
             // Wait by real time, not by a single frame, because the bodies need several frames to
             // appear.
@@ -156,7 +156,7 @@ namespace Ancient.Core
             yield return null;
             // Slots are numbered from zero in code, while the messages count from one, so index 1
             // is the player's "slot 2".
-            Check(SaveSystem.CurrentSlot == 1 && gm.Wallet.Coins == 10,
+            Check(SaveSystem.CurrentSlot == 1 && gm.Wallet.Coins == Balance.StartCoins,
                 "new life in slot 2 starts with 10 wen");
             gm.SaveGame(false);
             Check(SaveSystem.HasSaveIn(0) && SaveSystem.HasSaveIn(1), "slot 1 and slot 2 both hold a life");
@@ -164,7 +164,7 @@ namespace Ancient.Core
             yield return null;
             Check(gm.State == GameState.Title, "can go back to the title screen");
             // Peek reads a slot's purse without loading it. This is what the title screen shows.
-            Check(SaveSystem.Peek(0).Coins == coinsSlot1 && SaveSystem.Peek(1).Coins == 10,
+            Check(SaveSystem.Peek(0).Coins == coinsSlot1 && SaveSystem.Peek(1).Coins == Balance.StartCoins,
                 "title screen shows each slot's purse");
             gm.ContinueLife(0);
             yield return null;
@@ -304,8 +304,8 @@ namespace Ancient.Core
             boat.Interact(gm);
             // The buttons are matched by the opening of their label and price, so the full label
             // text is not tied down here.
-            Check(Press(gm, "Buy (" + 20) && crimes.HasDisguise, "bought a disguise");
-            Check(Press(gm, "Buy (" + 25) && crimes.HasKnife, "bought a knife");
+            Check(Press(gm, "Buy (" + Balance.DisguisePrice) && crimes.HasDisguise, "bought a disguise");
+            Check(Press(gm, "Buy (" + Balance.KnifePrice) && crimes.HasKnife, "bought a knife");
             gm.CloseMenu();
 
             // --- disguise lowers a witness's certainty ---
@@ -1260,7 +1260,7 @@ namespace Ancient.Core
                 $"({waited:0.0}s, +{gm.Wallet.Coins - coinsBeforeShift} wen)");
 
             // the working day ends at 18:00
-            gm.Clock.Advance((18 - gm.Clock.Hour) * 60 + 5);
+            gm.Clock.Advance((Balance.WorkEndHour - gm.Clock.Hour) * 60 + 5);
             Check(gm.Wallet.Coins - coinsBeforeShift >= 16,
                 $"a day at the docks earns you money (+{gm.Wallet.Coins - coinsBeforeShift} wen)");
             Check(estate.Log.Exists(l => l.Text.Contains("sacks at the docks")),

@@ -978,12 +978,12 @@ namespace Ancient.Crime
                     Game.Needs.Hurt(35f, "beaten to death with the heavy stick");
                     break;
                 case Punishment.PenalLabour:
-                    Game.SendAway(30, string.Format("{0} Sentence: penal labour (徒). You haul stone on the prefecture's walls for {1} days.{2}{3}", opening, 30, paid, also), 45f);
+                    Game.SendAway(Balance.PenalLabourDays, string.Format("{0} Sentence: penal labour (徒). You haul stone on the prefecture's walls for {1} days.{2}{3}", opening, Balance.PenalLabourDays, paid, also), 45f);
                     break;
                 case Punishment.Exile:
                     Confiscate();
-                    Game.SendAway(120, string.Format("{0} Sentence: exile (流) to Lingnan. Your land, your houses and your savings at the counting house are confiscated. After {1} days of fever and hard labour in the south, an amnesty lets you come home with nothing.{2}",
-                        opening, 120, also), 35f);
+                    Game.SendAway(Balance.ExileDays, string.Format("{0} Sentence: exile (流) to Lingnan. Your land, your houses and your savings at the counting house are confiscated. After {1} days of fever and hard labour in the south, an amnesty lets you come home with nothing.{2}",
+                        opening, Balance.ExileDays, also), 35f);
                     break;
                 case Punishment.Death:
                     Game.Kill("executed in the market square for " + Justice.KindLabel(c.Kind));

@@ -581,8 +581,8 @@ namespace Ancient.Enemies
             var g = GuardCandidate();
             if (g == null) return "Nobody fit for the work is looking for it today.";
             // The first day is paid now, so GuardPaidThrough covers today and tomorrow.
-            if (!Game.Wallet.TrySpend(12)) return "A bodyguard wants 12 wen a day, the first day in advance.";
-            S.Guard = g.Id; S.GuardWage = 12; S.GuardPaidThrough = Day + 1;
+            if (!Game.Wallet.TrySpend(Feuds.GuardWagePerDay)) return "A bodyguard wants 12 wen a day, the first day in advance.";
+            S.Guard = g.Id; S.GuardWage = Feuds.GuardWagePerDay; S.GuardPaidThrough = Day + 1;
             Game.Social.Remember(g.Id, Day, "hired", "hired me as a bodyguard", 6f, 6f, 0f, false, true);
             // Hiring someone wipes his own enmity toward the player.
             var e = S.EnemyOf(g.Id); if (e != null) S.Enemies.Remove(e);
