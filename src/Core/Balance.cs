@@ -74,7 +74,7 @@ namespace Ancient.Core
         /// <summary>
         /// Set against CottageWork, 10 worker-days, as a cottage's total labour.
         /// </summary>
-        public const float PlayerBuildRate = 1f;       // work-hours credited when the player labours
+        public const float PlayerBuildRate = 1f;       // worker-days credited when the player labours
         public const float BuildEnergy = 15f;
         public const int BuildMinutes = 180;
         public const int CottageTenantRent = 35;

@@ -3,14 +3,10 @@ using System.Collections.Generic;
 
 namespace Ancient.Crime
 {
-    /// <summary>
-    /// State of justice: the case files, the evidence board, the warrants, the jail, and
-    /// how the town has come to regard the player.
-    /// </summary>
     [Serializable] public class WitnessReport { public int NpcId; public float Certainty; public bool Silenced; public bool Reported; public bool Testified; public int Accuses = -2; }
     /// <summary>
-    /// PointsTo starts at -2, like Accuses on witness reports and Accused on cases, rather than the
-    /// -1 used for an unset carrier, day or case.
+    /// PointsTo starts at -2, nobody, like Accuses on witness reports and Accused on cases; -1 as a
+    /// carrier or target means the player, and elsewhere -1 marks an unset day or case.
     /// </summary>
     [Serializable] public class Evidence { public int Id; public int CaseId; public string Kind; public string Label; public string LocationId; public UnityEngine.Vector3 Position; public float Strength; public bool Virtual; public bool Collected; public bool Searched; public int PointsTo = -2; public bool OnScene = true; }
     [Serializable] public class HotItem { public int Id; public string Name; public int CaseId; public int Value; public bool Weapon; public string Shelf; public int ShelfPrice; public int CarriedBy = -1; }
@@ -57,6 +53,10 @@ namespace Ancient.Crime
     [Serializable] public class GoneNpc { public int NpcId; public string Reason; public int Day; }
     [Serializable] public class NewsItem { public int Day; public string Text; }
 
+    /// <summary>
+    /// State of justice: the case files, the evidence board, the warrants, the jail, and
+    /// how the town has come to regard the player.
+    /// </summary>
     [Serializable]
     public class CrimeState
     {
@@ -93,7 +93,7 @@ namespace Ancient.Crime
         /// </summary>
         public int PriorsOf(int npcId) { int n = 0; foreach (var p in Priors) if (p == npcId) n++; return n; }
         /// <summary>
-        /// A carrier of -1, the default, matches items nobody is carrying.
+        /// A carrier of -1, the default, is the player, so ItemsOn(-1) lists what the player carries.
         /// </summary>
         public List<HotItem> ItemsOn(int who) => Items.FindAll(i => i.CarriedBy == who);
     }

@@ -472,8 +472,8 @@ public static class Justice
                 bool search = it.CarriedBy >= 0 && rng.NextDouble() < 0.5;
                 if (named || search)
                 {
-                    // The item is removed from a copy of the list, and the evidence takes its
-                    // place.
+                    // The loop runs over a copy, so the item can be removed from the list here;
+                    // the evidence takes its place.
                     s.Items.Remove(it);
                     var e = AddEvidence(s, c, "item",
                         $"the {it.Name} in {(it.CarriedBy == Player ? "your possession" : N(it.CarriedBy) + "'s house")}",

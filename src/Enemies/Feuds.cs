@@ -130,8 +130,9 @@ namespace Ancient.Enemies
             foreach (var cc in ctx.Crimes.Cases)
             {
                 if (cc.Kind != CrimeKind.Murder || cc.Victim < 0 || s.FeudsDone.Contains(cc.Id)) continue;
-                // An unsolved murder (no accused) counts as witnessed; otherwise at least one
-                // living, unsilenced witness must be pointing at the player (Accuses == -1).
+                // A murder the yamen already lays on the player (Accused == -1) counts as witnessed;
+                // otherwise at least one unsilenced witness other than the player must be pointing
+                // at the player (Accuses == -1).
                 bool anyWitness = cc.Accused == -1 || cc.Witnesses.Exists(
                     w => w.Accuses == -1 && !w.Silenced && w.NpcId >= 0);
                 if (!anyWitness) continue;
@@ -322,7 +323,7 @@ namespace Ancient.Enemies
                 if (avail >= 60 && Ruffian(ctx, e.NpcId, s) != null)
                     pool.Add((PlotKind.HiredBlade, (e.Hatred - 50f) / 12f));
                 int age = r.Age;
-                bool manner = r.Male || p.Temper > 0.8f; // proud women hold a grudge too
+                bool manner = r.Male || p.Temper > 0.8f; // hot-tempered women hold a grudge too
                 // Revenge by his own hand needs an age of 17 to 49 and a temper above 0.5.
                 if (age >= 17 && age < 50 && manner && p.Temper > 0.5f)
                     pool.Add((PlotKind.Revenge, (e.Hatred - 50f) / 15f * p.Temper));
