@@ -573,12 +573,12 @@ namespace Ancient.Economy
             // About 14% of shoppers want fish and about 41% want rice. The rest split between tea
             // and cloth. In autumn and winter cloth is about 30% and tea about 15%. In spring and
             // summer cloth is about 19% and tea about 26%.
-            double cash = (s == Season.Winter || s == Season.Autumn) ? 0.35 : 0.22;  // cloth's share of the rest
+            double clothShare = (s == Season.Winter || s == Season.Autumn) ? 0.35 : 0.22;  // cloth's share once fish is ruled out
             double r = rng.NextDouble();
             if (r < 0.14) return Good.Fish;                                 // hungry for fish, any season
             r = (r - 0.14) / 0.86;
             if (r < 0.48) return Good.Rice;                                 // rice is the town's bread
-            return r < 1 - cash ? Good.Tea : Good.Cloth;
+            return r < 1 - clothShare ? Good.Tea : Good.Cloth;
         }
 
         /// <summary>Carry sacks from the dock to the warehouse for an hour, within the day's cap. Returns sacks fetched.</summary>
