@@ -96,7 +96,7 @@ namespace Ancient.Economy
         /// Seasons are 30 days long. Day 40 has 20 days left. Day 30 counts as a new season with
         /// all 30 days left.
         /// </summary>
-        public static int DaysLeftInSeason(int day) => 30 - day % 30;
+        public static int DaysLeftInSeason(int day) => GameClock.DaysPerSeason - day % GameClock.DaysPerSeason;
         /// <summary>
         /// Rent for the rest of the season, rounded up and never below 1. With 45 a season: day 0
         /// costs 45, day 40 costs ceil(45*20/30) = 30, and day 29 costs ceil(1.5) = 2.
@@ -111,9 +111,9 @@ namespace Ancient.Economy
         public static int YieldFor(int daysTended, int daysGrown)
         {
             // Full yield needs the field tended on (at least) every growing day, i.e. DaysGrown == DaysTended.
-            float attention = Math.Clamp(daysTended / (float)Math.Max(1, Math.Min(daysGrown, 24)), 0f, 1f);
+            float attention = Math.Clamp(daysTended / (float)Math.Max(1, Math.Min(daysGrown, Balance.CropDays)), 0f, 1f);
             // The result is never below 1, so a harvest always yields something.
-            return Math.Max(1, (int)Math.Round(12f * (0.35f + 0.65f * attention)));
+            return Math.Max(1, (int)Math.Round(Balance.CropBaseYield * (0.35f + 0.65f * attention)));
         }
 
         public void AddLog(int day, string text)
@@ -143,7 +143,7 @@ namespace Ancient.Economy
         public string LeasePlot(FieldPlot p, Wallet w, int day)
         {
             if (p.Tenure != Tenure.None) return "You already hold this field.";
-            int cost = Prorated(45, day);
+            int cost = Prorated(Balance.PlotLeaseRent, day);
             if (!w.TrySpend(cost)) return $"{p.Landlord} wants {cost} wen for the rest of the season. You don't have it.";
             p.Tenure = Tenure.Leased;
             AddLog(day, $"Leased {p.Name} from {p.Landlord} ({cost} wen).");
@@ -156,11 +156,11 @@ namespace Ancient.Economy
             // A leased field can be bought outright. The lease payment already made is not
             // refunded.
             if (p.Tenure == Tenure.Owned) return "You already own this field.";
-            if (!w.TrySpend(240)) return $"{p.Landlord} won't sell for less than {240} wen.";
+            if (!w.TrySpend(Balance.PlotBuyPrice)) return $"{p.Landlord} won't sell for less than {Balance.PlotBuyPrice} wen.";
             p.Tenure = Tenure.Owned;
-            AddLog(day, $"Bought {p.Name} from {p.Landlord} ({240} wen).");
-            Social("bought", -1, p.Landlord, $"bought my paddy ({p.Name}) for {240} wen", 5f, true);
-            return $"The deed to {p.Name} is yours. (-{240} wen)";
+            AddLog(day, $"Bought {p.Name} from {p.Landlord} ({Balance.PlotBuyPrice} wen).");
+            Social("bought", -1, p.Landlord, $"bought my paddy ({p.Name}) for {Balance.PlotBuyPrice} wen", 5f, true);
+            return $"The deed to {p.Name} is yours. (-{Balance.PlotBuyPrice} wen)";
         }
 
         public static bool PlantingSeason(Season s) => s != Season.Winter;
@@ -170,14 +170,14 @@ namespace Ancient.Economy
             if (p.Tenure == Tenure.None) return "This isn't your field.";
             if (p.Stage == CropStage.Growing || p.Stage == CropStage.Ripe) return "Something is already growing here.";
             if (!PlantingSeason(s)) return "Nothing will take root in winter ground.";
-            if (!w.TrySpend(8)) return $"Seedlings cost {8} wen.";
+            if (!w.TrySpend(Balance.SeedCost)) return $"Seedlings cost {Balance.SeedCost} wen.";
             p.Stage = CropStage.Growing;
             p.DaysGrown = 0;
             p.DaysTended = 0;
             // Counts planting day as tended, so a field tended every day after planting reaches
             // full yield.
             p.TendedToday = true;   // you planted it yourself
-            return $"You plant rice seedlings in {p.Name}. (-{8} wen) Tend it every day for a full harvest.";
+            return $"You plant rice seedlings in {p.Name}. (-{Balance.SeedCost} wen) Tend it every day for a full harvest.";
         }
 
         public string Tend(FieldPlot p)
@@ -267,11 +267,11 @@ namespace Ancient.Economy
             if (p.Kind != PropertyKind.Lot || p.Built) return null;
             if (p.Tenure != Tenure.Owned) return "Buy the lot first.";
             if (p.UnderConstruction) return "The work is already under way.";
-            if (!w.TrySpend(260)) return $"Timber, tiles and lime will cost {260} wen.";
+            if (!w.TrySpend(Balance.CottageMaterials)) return $"Timber, tiles and lime will cost {Balance.CottageMaterials} wen.";
             p.UnderConstruction = true;
             p.BuildProgress = 0;
-            AddLog(day, $"Started building a cottage on the {p.Name} ({260} wen of materials).");
-            return $"Timber and tiles are delivered. (-{260} wen) Assign builders, or lend a hand yourself.";
+            AddLog(day, $"Started building a cottage on the {p.Name} ({Balance.CottageMaterials} wen of materials).");
+            return $"Timber and tiles are delivered. (-{Balance.CottageMaterials} wen) Assign builders, or lend a hand yourself.";
         }
 
         public string HelpBuild(Property p, int day)
@@ -281,14 +281,14 @@ namespace Ancient.Economy
             HelpBuildDay = day;
             // AddBuildProgress returns the completion message on the day the cottage finishes, and
             // null otherwise. On other days the progress line is shown instead.
-            return AddBuildProgress(p, 1f, day) ?? $"You haul timber and mix lime. ({BuildPercent(p)}% done)";
+            return AddBuildProgress(p, Balance.PlayerBuildRate, day) ?? $"You haul timber and mix lime. ({BuildPercent(p)}% done)";
         }
 
         /// <summary>
         /// The build needs 10 units of progress. A progress of 3.5 shows as 35%, and the figure is
         /// capped at 100.
         /// </summary>
-        public static int BuildPercent(Property p) => (int)(100f * Math.Min(1f, p.BuildProgress / 10f));
+        public static int BuildPercent(Property p) => (int)(100f * Math.Min(1f, p.BuildProgress / Balance.CottageWork));
 
         /// <summary>
         /// Finishing the build idles every Builder. Only one site is ever under construction, since
@@ -297,7 +297,7 @@ namespace Ancient.Economy
         private string AddBuildProgress(Property p, float amount, int day)
         {
             p.BuildProgress += amount;
-            if (p.BuildProgress < 10f) return null;
+            if (p.BuildProgress < Balance.CottageWork) return null;
             p.UnderConstruction = false;
             p.Built = true;
             p.Use = PropertyUse.Vacant;
@@ -316,20 +316,20 @@ namespace Ancient.Economy
         {
             if (WorkerFor(offer.NpcId) != null) return $"{offer.Name} already works for you.";
             // No more than 8 workers at once, whichever way they are hired.
-            if (Workers.Count >= 8) return "You can't manage more people than this yet.";
-            if (!w.TrySpend(10)) return $"The broker's fee is {10} wen.";
+            if (Workers.Count >= Balance.MaxWorkers) return "You can't manage more people than this yet.";
+            if (!w.TrySpend(Balance.BrokerFee)) return $"The broker's fee is {Balance.BrokerFee} wen.";
             offer.Job = WorkerJob.Idle;
             Workers.Add(offer);
             AddLog(day, $"Hired {offer.Name} at {offer.Wage} wen a day.");
             Social("hired", offer.NpcId, offer.Name, $"hired me at {offer.Wage} wen a day", 12f, true);
-            return $"{offer.Name} bows. \"I'll serve you well, master.\" (-{10} wen broker's fee)";
+            return $"{offer.Name} bows. \"I'll serve you well, master.\" (-{Balance.BrokerFee} wen broker's fee)";
         }
 
         /// <summary>Hiring face to face: the wage is agreed in conversation and there is no broker's fee.</summary>
         public string HireDirect(Worker offer, int day)
         {
             if (WorkerFor(offer.NpcId) != null) return $"{offer.Name} already works for you.";
-            if (Workers.Count >= 8) return "You can't manage more people than this yet.";
+            if (Workers.Count >= Balance.MaxWorkers) return "You can't manage more people than this yet.";
             offer.Job = WorkerJob.Idle;
             // Loyalty is capped at 1.
             offer.Loyalty = Math.Min(1f, offer.Loyalty + 0.05f);   // hired by name, not off the books
@@ -377,7 +377,7 @@ namespace Ancient.Economy
                 if (shopId != null && shopId != FishToInn && !IsShop(shop)) return "That isn't one of your shops.";
                 wk.Job = job;
                 wk.AssignedTo = shopId;   // a shop id, FishToInn, or null = bring it to your stores
-                string netHome = shop != null ? $"and hang the catch on the shelves of the {shop.Name}" : shopId == FishToInn ? $"and sell the catch to the inn kitchen ({3} wen a carp, straight into your purse)" : "and bring the catch home to your stores";
+                string netHome = shop != null ? $"and hang the catch on the shelves of the {shop.Name}" : shopId == FishToInn ? $"and sell the catch to the inn kitchen ({OddJobs.FishPrice} wen a carp, straight into your purse)" : "and bring the catch home to your stores";
                 return $"{wk.Name} takes a rod down to the jetty. They'll fish from {FisherStart:00}:00 to {FisherEnd:00}:00 {netHome}. About {wk.FishPerDay(Season.Spring)} carp on a spring day; fewer in winter.";
             }
             // Builders can only be assigned while a site is under construction. Farmhands need at
@@ -391,7 +391,7 @@ namespace Ancient.Economy
             return job switch
             {
                 WorkerJob.Idle => $"{wk.Name} waits for orders.",
-                WorkerJob.Porter => $"{wk.Name} will carry sacks from the dock to the warehouse, about {wk.PorterSacks} a day. The foreman pays {2} wen for each sack, straight into your purse.",
+                WorkerJob.Porter => $"{wk.Name} will carry sacks from the dock to the warehouse, about {wk.PorterSacks} a day. The foreman pays {Balance.HiredSackPay} wen for each sack, straight into your purse.",
                 _ => $"{wk.Name} will work as your {wk.JobLabel}."
             };
         }
@@ -413,7 +413,7 @@ namespace Ancient.Economy
             foreach (var w in Workers)
             {
                 // The check is ">" against 0.70, so draws up to 0.70 count as caught.
-                if (w.StolenUnnoticed <= 0 || rng.NextDouble() > 0.70f) continue;
+                if (w.StolenUnnoticed <= 0 || rng.NextDouble() > Balance.AuditDetectChance) continue;
                 report.Add($"About {w.StolenUnnoticed} wen's worth went missing while {w.Name} was handling it.");
                 w.StolenFound += w.StolenUnnoticed;
                 w.StolenUnnoticed = 0;
@@ -446,7 +446,7 @@ namespace Ancient.Economy
         /// The shop's default price marks up the market price: 25% for most goods, 60% for fish. A
         /// market price of 10 gives 12 (Math.Round rounds to even) or 16 for fish.
         /// </summary>
-        public int FairPrice(Good g, Season s) => Math.Max(1, (int)Math.Round(Market.Price(g, s) * (g == Good.Fish ? 1.6f : 1.25f)));
+        public int FairPrice(Good g, Season s) => Math.Max(1, (int)Math.Round(Market.Price(g, s) * (g == Good.Fish ? Balance.FishRetailMarkup : Balance.RetailMarkup)));
 
         public string SetPrice(Property p, Good g, int price)
         {
@@ -537,8 +537,8 @@ namespace Ancient.Economy
             float priceFactor = priced == 0 ? 0.5f : Math.Clamp(1f + 1.2f * (1f - priceRatio / priced), 0.4f, 1.8f);
             // There are three arrival chances per hour, each with this chance. Salesmanship 1 with
             // fair prices gives 0.45 each.
-            float hourProb = (0.3f + 0.15f * salesmanship) * priceFactor;
-            for (int i = 0; i < 3; i++)
+            float hourProb = (Balance.ShopCustomerChance + 0.15f * salesmanship) * priceFactor;
+            for (int i = 0; i < Balance.ShopCustomerSlots; i++)
             {
                 if (rng.NextDouble() >= hourProb) continue;
                 Good want = WantedGood(s, rng);
@@ -605,17 +605,17 @@ namespace Ancient.Economy
             // The dock's 45-sack daily cap is shared by all porters. It resets on the first sack
             // of a new day.
             if (DockDay != day) { DockDay = day; DockSacksTaken = 0; }
-            if (DockSacksTaken >= 45) return -1;
+            if (DockSacksTaken >= Balance.DockSacksPerDay) return -1;
             // Each worker's tally also resets lazily on their first sack of the day. The day
             // summaries read the tally only when TallyDay matches.
             if (wk.TallyDay != day) { wk.TallyDay = day; wk.SacksToday = wk.PayToday = 0; }
             DockSacksTaken++;
             wk.SacksToday++;
-            int wage = 2;
+            int wage = Balance.HiredSackPay;
             // The chance of pocketing the pay for a sack is one sixth of the general Steals
             // chance. Honesty 0.5 and loyalty 0.5 give about 2%. The sack still counts toward both
             // caps.
-            if (rng.NextDouble() < (1 - wk.Honesty) * 0.25f * (1.5f - wk.Loyalty) / 6f)
+            if (rng.NextDouble() < (1 - wk.Honesty) * Balance.TheftChance * (1.5f - wk.Loyalty) / 6f)
             { wk.StolenUnnoticed += wage; return 0; }            // pockets the pay for this sack
             wk.PayToday += wage;
             w?.Earn(wage);
@@ -637,7 +637,7 @@ namespace Ancient.Economy
             for (int i = 0; i < casts; i++) if (rng.NextDouble() < bite) caught++;
             if (caught == 0) return 0;
             // A dishonest fisher pockets a carp now and then.
-            int kept = rng.NextDouble() < (1 - wk.Honesty) * 0.25f * (1.5f - wk.Loyalty) / 3 ? 1 : 0;
+            int kept = rng.NextDouble() < (1 - wk.Honesty) * Balance.TheftChance * (1.5f - wk.Loyalty) / 3 ? 1 : 0;
             if (kept > 0) wk.StolenUnnoticed += 3;
             int handed = caught - kept;
             wk.FishToday += handed;
@@ -648,7 +648,7 @@ namespace Ancient.Economy
             if (wk.AssignedTo == FishToInn)
             {
                 if (InnFishDay != day) { InnFishDay = day; InnFishTaken = 0; }
-                int sold = Math.Min(handed, 12 - InnFishTaken);
+                int sold = Math.Min(handed, Balance.InnFishPerDay - InnFishTaken);
                 InnFishTaken += sold;
                 int earned = sold * OddJobs.FishSalePrice(hour);
                 wk.FishPayToday += earned;
@@ -667,13 +667,13 @@ namespace Ancient.Economy
         {
             if (wk.FishTallyDay != day || wk.FishToday <= 0) return null;
             string where = wk.AssignedTo == FishToInn
-                ? $"sold to the inn kitchen for {wk.FishPayToday} wen{(InnFishDay == day && InnFishTaken >= 12 ? " (the kitchen was full; the rest went to your stores)" : "")}"
+                ? $"sold to the inn kitchen for {wk.FishPayToday} wen{(InnFishDay == day && InnFishTaken >= Balance.InnFishPerDay ? " (the kitchen was full; the rest went to your stores)" : "")}"
                 : (wk.AssignedTo != null && Prop(wk.AssignedTo) is { } shopRef) ? $"hung on the shelves of the {shopRef.Name}" : "brought home to your stores";
             return $"{wk.Name} caught {wk.FishToday} carp today, {where} (wage {wk.Wage}).";
         }
 
         /// <summary>More work waiting at the docks?</summary>
-        public bool DockWorkLeft(int day) => DockDay != day || DockSacksTaken < 45;
+        public bool DockWorkLeft(int day) => DockDay != day || DockSacksTaken < Balance.DockSacksPerDay;
         public string PorterDaySummary(Worker wk, int day)
         {
             if (wk.TallyDay != day || wk.SacksToday <= 0) return null;
@@ -720,7 +720,7 @@ namespace Ancient.Economy
             }
             // Base theft chance for one day's opportunity. Honesty 0.5 and loyalty 0.5 give 12.5%.
             // Loyalty above 0.5 lowers it and below 0.5 raises it.
-            bool Steals(Worker wk) => rng.NextDouble() < (1 - wk.Honesty) * 0.25f * (1.5f - wk.Loyalty);
+            bool Steals(Worker wk) => rng.NextDouble() < (1 - wk.Honesty) * Balance.TheftChance * (1.5f - wk.Loyalty);
 
             // Pay the wages; people who are owed too much or too long leave.
             foreach (var wk in Workers.ToArray())
@@ -736,7 +736,7 @@ namespace Ancient.Economy
                     Social("unpaid", wk.NpcId, wk.Name, "failed to pay my wage", -6);
                     // A worker quits after 3 unpaid days in a row or once loyalty falls to 0. Each
                     // missed wage costs 0.15 loyalty.
-                    if (wk.UnpaidDays >= 3 || wk.Loyalty <= 0)
+                    if (wk.UnpaidDays >= Balance.UnpaidDaysBeforeQuit || wk.Loyalty <= 0)
                     {
                         Workers.Remove(wk);
                         Say($"{wk.Name} has quit, cursing your name.");
@@ -789,7 +789,7 @@ namespace Ancient.Economy
             {
                 // Each stocked shop has a 5% chance of a night raid. A guard drives thieves off
                 // with probability 0.5 + 0.45 * Diligence.
-                if (!IsShop(p) || p.Shelf.Total == 0 || rng.NextDouble() >= 0.05f) continue;
+                if (!IsShop(p) || p.Shelf.Total == 0 || rng.NextDouble() >= Balance.ShopBurglaryChance) continue;
                 var guard = StaffAt(p, WorkerJob.ShopGuard);
                 if (guard != null && rng.NextDouble() < 0.5 + 0.45 * guard.Diligence)
                     Say($"Thieves tried the shutters of the {p.Name} in the night. {guard.Name} drove them off.");
@@ -822,11 +822,11 @@ namespace Ancient.Economy
                 p.TendedToday = false;
                 // The crop ripens after 24 growing days, the same span YieldFor measures attention
                 // over.
-                if (p.DaysGrown >= 24) { p.Stage = CropStage.Ripe; Say($"The rice in {p.Name} is ripe."); }
+                if (p.DaysGrown >= Balance.CropDays) { p.Stage = CropStage.Ripe; Say($"The rice in {p.Name} is ripe."); }
             }
 
             // Every 30 days: frost in winter, and the rent falls due.
-            if (day % 30 == 0)
+            if (day % GameClock.DaysPerSeason == 0)
             {
                 if (season == Season.Winter)
                     foreach (var p in Plots)
@@ -835,7 +835,7 @@ namespace Ancient.Economy
                 foreach (var p in Plots)
                     if (p.Tenure == Tenure.Leased)
                     {
-                        if (w.TrySpend(45)) Say($"Paid {45} wen rent for {p.Name}.");
+                        if (w.TrySpend(Balance.PlotLeaseRent)) Say($"Paid {Balance.PlotLeaseRent} wen rent for {p.Name}.");
                         else { p.Tenure = Tenure.None; p.Stage = CropStage.Fallow; p.DaysTended = p.DaysGrown = 0; Say($"You couldn't pay the rent. {p.Landlord} takes back {p.Name}."); Social("rent", -1, p.Landlord, $"couldn't pay the rent on {p.Name}", -8, true); }
                     }
                 foreach (var p in Properties)
@@ -852,11 +852,11 @@ namespace Ancient.Economy
             }
 
             // Mid-season in summer and autumn: tax on what you own.
-            if (day % 30 == 14 && (season == Season.Summer || season == Season.Autumn))
+            if (day % GameClock.DaysPerSeason == 14 && (season == Season.Summer || season == Season.Autumn))
             {
                 int levy = 0;
-                foreach (var p in Plots) if (p.Tenure == Tenure.Owned) levy += 10;
-                foreach (var p in Properties) if (p.Tenure == Tenure.Owned) levy += 20;
+                foreach (var p in Plots) if (p.Tenure == Tenure.Owned) levy += Balance.PlotTax;
+                foreach (var p in Properties) if (p.Tenure == Tenure.Owned) levy += Balance.PropertyTax;
                 if (levy > 0)
                 {
                     string seasonName = season == Season.Summer ? "summer" : "autumn";
