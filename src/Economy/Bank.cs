@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Ancient.Core;
 using Ancient.Player;
 
 namespace Ancient.Economy
@@ -143,7 +144,7 @@ namespace Ancient.Economy
                 var p = e.Prop(pledge.Substring(5));
                 // Half the buy price, with 260 added first for a built cottage: a built lot stands
                 // for (200 + 260) / 2 = 230, a shophouse for 450.
-                return p != null && p.Tenure == Tenure.Owned ? (p.BuyPrice + (p.Kind == PropertyKind.Lot && p.Built ? 260 : 0)) / 2 : 0;
+                return p != null && p.Tenure == Tenure.Owned ? (p.BuyPrice + (p.Kind == PropertyKind.Lot && p.Built ? Balance.CottageMaterials : 0)) / 2 : 0;
             }
             return 0;
         }

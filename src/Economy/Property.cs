@@ -36,13 +36,13 @@ namespace Ancient.Economy
         /// A lot not yet built, or a building with no tenure, can't be used.
         /// </summary>
         public bool Usable => Built && Tenure != Tenure.None;
-        public int BuyPrice => Kind == PropertyKind.Lot ? 200 : 900;
+        public int BuyPrice => Kind == PropertyKind.Lot ? Balance.LotBuyPrice : Balance.ShopBuyPrice;
         /// <summary>
         /// Flat for every shophouse, and only shophouses can be leased.
         /// </summary>
-        public int LeaseRent => 80;
+        public int LeaseRent => Balance.ShopLeaseRent;
         public bool CanLease => Kind == PropertyKind.Shophouse;
-        public int TenantRent => Kind == PropertyKind.Lot ? 35 : 70;
+        public int TenantRent => Kind == PropertyKind.Lot ? Balance.CottageTenantRent : Balance.ShopTenantRent;
         public string KindLabel => Kind switch
         {
             PropertyKind.Lot when !Built => "building lot",

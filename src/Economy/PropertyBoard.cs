@@ -39,7 +39,7 @@ namespace Ancient.Economy
                 if (ScaffoldWalls)
                 {
                     // The walls rise as BuildProgress climbs: thin at first.
-                    float f = Mathf.Max(0.05f, p.BuildProgress / 10f);
+                    float f = Mathf.Max(0.05f, p.BuildProgress / Balance.CottageWork);
                     ScaffoldWalls.localScale = new Vector3(1f, f, 1f);
                 }
             }
