@@ -58,7 +58,7 @@ namespace Ancient.Economy
         /// <summary>
         /// Fish falls through to 3 and anything unnamed to the cloth price 45.
         /// </summary>
-        public static int BasePrice(Good g) => g == Good.Rice ? 20 : (g == Good.Tea ? 60 : (g == Good.Fish ? 3 : 45));
+        public static int BasePrice(Good g) => g == Good.Rice ? Balance.RiceBasePrice : (g == Good.Tea ? Balance.TeaBasePrice : (g == Good.Fish ? 3 : Balance.ClothBasePrice));
 
         public int Price(Good g, Season s)
         {
@@ -87,11 +87,11 @@ namespace Ancient.Economy
         };
 
         // The southern junk moors every fifth day.
-        public static bool TraderInTown(int day) => day % 5 == 3;
+        public static bool TraderInTown(int day) => day % Balance.TraderEveryDays == 3;
 
         public static int DaysUntilTrader(int day)
         {
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < Balance.TraderEveryDays; i++)
                 if (TraderInTown(day + i)) return i;
             // Never reached for day 0 or more, since every span of five days holds one trader day.
             return 0;
@@ -99,23 +99,23 @@ namespace Ancient.Economy
 
         public int TraderSells(Good g) => g switch
         {
-            Good.Tea => (int)Math.Round(60 * 0.65f),
-            Good.Cloth => (int)Math.Round(45 * 0.65f),
+            Good.Tea => (int)Math.Round(Balance.TeaBasePrice * Balance.TraderDiscount),
+            Good.Cloth => (int)Math.Round(Balance.ClothBasePrice * Balance.TraderDiscount),
             _ => 0,
         };
 
         /// <summary>
         /// Pays 30% above the granary price: 25 becomes 33 in spring.
         /// </summary>
-        public int TraderBuysRice(Season s) => (int)Math.Round(Price(Good.Rice, s) * 1.3f);
+        public int TraderBuysRice(Season s) => (int)Math.Round(Price(Good.Rice, s) * Balance.TraderRicePremium);
 
         public void StockTrader(int day)
         {
             if (TraderStockedDay == day) return;
             TraderStockedDay = day;
-            TraderTea = 8;
-            TraderCloth = 8;
-            TraderRiceWanted = 20;
+            TraderTea = Balance.TraderStock;
+            TraderCloth = Balance.TraderStock;
+            TraderRiceWanted = Balance.TraderRiceWanted;
         }
 
         public string NewDay(Random rng)
@@ -150,7 +150,7 @@ namespace Ancient.Economy
             }
 
             // About a 6% chance each quiet day.
-            if (rng.NextDouble() >= 0.06f) return null;
+            if (rng.NextDouble() >= Balance.MarketEventChance) return null;
             switch (rng.Next(4))
             {
                 case 0: Start(Good.Rice, 1.5f, "A flood upriver has ruined the crops. Rice prices soar."); break;
