@@ -16,7 +16,7 @@ namespace Ancient.Economy
         /// <summary>
         /// Open from 07:00 to 18:59; the same hours are passed to the till checks below.
         /// </summary>
-        private bool Open(GameManager gm) => gm.Clock.Hour >= 7 && gm.Clock.Hour < 19;
+        private bool Open(GameManager gm) => gm.Clock.Hour >= Bank.OpenHour && gm.Clock.Hour < Bank.CloseHour;
 
         public string Prompt(GameManager gm)
         {
@@ -40,10 +40,10 @@ namespace Ancient.Economy
         /// After-hours theft is left to Law; with no Law there is no prompt.
         /// </summary>
         public string DarkPrompt(GameManager gm) =>
-            gm.Law?.TillPrompt("counting house", 7, 19);
+            gm.Law?.TillPrompt("counting house", Bank.OpenHour, Bank.CloseHour);
 
         public void DarkInteract(GameManager gm) =>
             gm.Law?.StealTill("counting house", NpcRole.Banker,
-                              7, 19, transform.position);
+                              Bank.OpenHour, Bank.CloseHour, transform.position);
     }
 }

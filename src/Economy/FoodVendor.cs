@@ -15,8 +15,8 @@ namespace Ancient.Economy
 
         public string ShopName = "Bun stall";
         public string ItemName = "steamed bun";
-        public int Price = 2;
-        public float Satiety = 25f;
+        public int Price = Balance.BunPrice;
+        public float Satiety = Balance.BunSatiety;
         /// <summary>
         /// Open from OpenHour up to CloseHour - 1; the hour CloseHour itself is closed.
         /// </summary>

@@ -148,16 +148,16 @@ namespace Ancient.Economy
                     break;
                 case CropStage.Growing:
                     if (plot.TendedToday) { gm.Toast("You've already tended this field today."); break; }
-                    if (gm.Needs.Energy < 8f) { gm.Toast("You're too tired to work the field."); break; }
+                    if (gm.Needs.Energy < Balance.TendEnergy) { gm.Toast("You're too tired to work the field."); break; }
                     gm.Toast(est.Tend(plot));
-                    gm.PassTime(60, 8f);
+                    gm.PassTime(Balance.TendMinutes, Balance.TendEnergy);
                     break;
                 case CropStage.Ripe:
-                    if (gm.Needs.Energy < 12f) { gm.Toast("You're too tired to harvest."); break; }
+                    if (gm.Needs.Energy < Balance.HarvestEnergy) { gm.Toast("You're too tired to harvest."); break; }
                     // Energy is checked here, but the cost is taken by PassTime after the harvest.
                     gm.Toast(est.Harvest(plot, today, out _) +
                              $" You now have {est.Goods.Rice} dan in store.", 6f);
-                    gm.PassTime(120, 12f);
+                    gm.PassTime(Balance.HarvestMinutes, Balance.HarvestEnergy);
                     break;
                 default:
                     // The withered stage is cleared through the same Harvest call as a ripe crop.

@@ -12,14 +12,14 @@ namespace Ancient.Economy
             // No prompt while a sack is already carried, so two can't be picked up.
             if (gm.CarryingSack) return null;
             int h = gm.Clock.Hour;
-            if (h < 6 || h >= 18) return "Rice sacks (no work until dawn)";
+            if (h < Balance.WorkStartHour || h >= Balance.WorkEndHour) return "Rice sacks (no work until dawn)";
             return "E: Shoulder a rice sack (porter work, 3 wen on delivery)";
         }
 
         public void Interact(GameManager gm)
         {
             int h = gm.Clock.Hour;
-            if (h < 6 || h >= 18) { gm.Toast("The foreman has gone home. Come back at dawn."); return; }
+            if (h < Balance.WorkStartHour || h >= Balance.WorkEndHour) { gm.Toast("The foreman has gone home. Come back at dawn."); return; }
             // Energy is only checked at pickup; the 4 is taken when the sack is delivered.
             if (gm.Needs.Energy < 10f) { gm.Toast("You're too exhausted to lift it."); return; }
             gm.SetCarryingSack(true);
@@ -38,8 +38,8 @@ namespace Ancient.Economy
             if (!gm.CarryingSack) return;
             // The sack is cleared before paying, so a second press pays nothing.
             gm.SetCarryingSack(false);
-            gm.Needs.SpendEnergy(4f);
-            gm.Wallet.Earn(3);
+            gm.Needs.SpendEnergy(Balance.SackEnergyCost);
+            gm.Wallet.Earn(Balance.SackPay);
             gm.Stats.SacksCarried++;
             gm.Toast("The clerk tallies the sack and hands you 3 wen.");
         }

@@ -8,7 +8,7 @@ namespace Ancient.Economy
     public class SleepSpot : UnityEngine.MonoBehaviour, IInteractable
     {
         public string Label = "Inn mat";
-        public int Price = 5;            // wen for the night
+        public int Price = Balance.InnPrice;            // wen for the night
         public float Quality = 1f;
         public bool Rough;
 
@@ -30,7 +30,7 @@ namespace Ancient.Economy
             float cold = 0f;
             // Cold only comes from rough spots: 0.45 in winter, 0.20 otherwise.
             if (Rough)
-                cold = gm.Clock.Season == Season.Winter ? 0.45f : 0.20f;
+                cold = gm.Clock.Season == Season.Winter ? Balance.RoughSleepSickChanceWinter : Balance.RoughSleepSickChance;
             gm.Sleep(Quality, cold);
         }
     }
