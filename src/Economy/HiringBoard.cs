@@ -28,7 +28,7 @@ namespace Ancient.Economy
                 Diligence = 0.30f + (float)rng.NextDouble() * 0.70f,
                 Honesty = (float)rng.NextDouble(),
                 Loyalty = 0.6f + (float)rng.NextDouble() * 0.2f,
-                Wage = 4 + (int)Math.Round(skill * 6),
+                Wage = Balance.WageMin + (int)Math.Round(skill * (Balance.WageMax - Balance.WageMin)),
             };
         }
 

@@ -54,7 +54,7 @@ namespace Ancient.Economy
         public int FishPerDay(Season s)   // bites over the fishing hours
         {
             double sum = 0;
-            for (int h = 5; h < 20; h++) sum += 3 * OddJobs.BiteChance(s, h) * Estate.FisherKnack(Skill);
+            for (int h = Estate.FisherStart; h < Estate.FisherEnd; h++) sum += 3 * OddJobs.BiteChance(s, h) * Estate.FisherKnack(Skill);
             // Fishing runs from hour 5 to 19 at three casts an hour; a fully lax hand loses 15%.
             return (int)Math.Round(sum * (1f - (1f - Diligence) * 0.15f));
         }
