@@ -12,7 +12,7 @@ namespace Ancient.Economy
     {
         public int Index;
         public string Name;
-        public string Landlord;           // "" when yours
+        public string Landlord;           // who leases or sells it; kept after you buy
         public Tenure Tenure;
         public CropStage Stage;
         public int DaysGrown, DaysTended;

@@ -105,7 +105,7 @@ namespace Ancient.Economy
         };
 
         /// <summary>
-        /// Pays 30% above the granary price: 25 becomes 33 in spring.
+        /// Pays 30% above the granary price: 25 becomes 32 in spring.
         /// </summary>
         public int TraderBuysRice(Season s) => (int)Math.Round(Price(Good.Rice, s) * Balance.TraderRicePremium);
 

@@ -359,7 +359,7 @@ namespace Ancient.Economy
             for (int i = 0; i < people && s.Cakes > 0; i++)
             {
                 // A buyer's bid falls between 0.6 and 1.5 times the fair price. At the fair price
-                // of 3 the bids run from 1.8 to 4.5 wen, so a price of 4 sells to about a third of
+                // of 3 the bids run from 1.8 to 4.5 wen, so a price of 4 sells to about a fifth of
                 // buyers.
                 double bid = CakeFairPrice * (0.6 + rng.NextDouble() * 0.9);
                 if (s.CakePrice <= bid) { s.Cakes--; sold++; }

@@ -17,7 +17,7 @@ namespace Ancient.Economy
         public string Name;
         public string LocationId;         // enter spot and interior scene, same id
         public PropertyKind Kind;
-        public string Landlord;           // "" when yours
+        public string Landlord;           // who leases or sells it; kept after you buy
         public Tenure Tenure;
         public PropertyUse Use;
         public bool Built = true;          // building lots: false until you raise up your house

@@ -26,9 +26,10 @@ namespace Ancient.Economy
 
         public WorkerJob Job;
         /// <summary>
-        /// Idle is the empty string, not null.
+        /// A shop's Id for a clerk or guard; for a fisher a shop's Id, Estate.FishToInn, or null;
+        /// null otherwise.
         /// </summary>
-        public string AssignedTo;          // Property.Id (shop clerk / builder) or Plot tag; "" = idle
+        public string AssignedTo;
         public int UnpaidDays;             // missed paydays in a row
         public int DaysEmployed;
         public int StolenUnnoticed;
@@ -47,7 +48,7 @@ namespace Ancient.Economy
         public string SkillStars => Skill >= 0.75f ? "★★★" : Skill >= 0.45f ? "★★☆" : "★☆☆";
 
         /// <summary>
-        /// Skill 0 gives 2, 0.25 rounds to 3, 1 gives 4.
+        /// Skill 0 gives 2, 0.3 gives 3, 1 gives 4.
         /// </summary>
         public int FarmCapacity => 2 + (int)Math.Round(Skill * 2);   // 2 green .. 4 solid
         public float BuildRate => 0.6f + 0.6f * Skill;
@@ -62,12 +63,13 @@ namespace Ancient.Economy
         public int PorterSacks => (int)Math.Round(12f * Balance.PorterSacksPerHour(Skill) * (1f - (1f - Diligence) * 0.15f));   // sacks moved in a 12-hour day
         public int SacksToday, PayToday;
         /// <summary>
-        /// Holds the last day tallied, so a second tally that day credits nothing; -1 means never.
+        /// The day SacksToday and PayToday belong to; the first sack of a new day resets them. -1
+        /// means never.
         /// </summary>
-        public int TallyDay = -1;           // guard: a tally credits once per game-day
+        public int TallyDay = -1;
         public int FishToday;              // bites in hand in the day's Report
-        public int FishPayToday;           // day wage plus the fish
-        public int FishTallyDay = -1;       // the tally guard again
+        public int FishPayToday;           // what the inn paid for today's catch
+        public int FishTallyDay = -1;       // the day FishToday and FishPayToday belong to; a new day's first fishing hour resets them
         [NonSerialized]
         public int BodySacksThisHour;
     }
