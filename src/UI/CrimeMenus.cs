@@ -35,15 +35,15 @@ namespace Ancient.UI
                  .Button($"Bribe him ({price} wen)", () => law.BribeConstable(b), gm.Wallet.Coins >= price);
             }
             CrimeCase against;
-            var react = law.WitnessAgainstYou(rec.Id, out against);
-            if (react != null)
+            var witness = law.WitnessAgainstYou(rec.Id, out against);
+            if (witness != null)
             {
                 var p = gm.Social.PersonaOf(rec);
                 int price = Justice.HushPrice(against.Severity, p);
-                m.Line($"They saw your {Justice.KindLabel(against.Kind)} at the {against.Place}" + (react.Reported ? " and have already been to the yamen." : "."), true);
+                m.Line($"They saw your {Justice.KindLabel(against.Kind)} at the {against.Place}" + (witness.Reported ? " and have already been to the yamen." : "."), true);
                 m.Row("Buy their silence, or frighten them into it. Fail, and they go straight to the constables.")
-                 .Button($"Pay them to forget ({price} wen)", () => law.Hush(b, against, react), gm.Wallet.Coins >= price)
-                 .Button("Threaten them", () => law.Threaten(b, against, react), true);
+                 .Button($"Pay them to forget ({price} wen)", () => law.Hush(b, against, witness), gm.Wallet.Coins >= price)
+                 .Button("Threaten them", () => law.Threaten(b, against, witness), true);
             }
             m.Line("Crimes", true);
             m.Row("Behind them, in a crowd or in the dark is best.")
@@ -70,9 +70,9 @@ namespace Ancient.UI
             var m = new Menu("The fence's sampan (销赃)", "A lantern under an awning, a man who never asks where things came from.");
             m.Line("Sell hot goods (40% of their worth)", true);
             // Weapons are left out of the list.
-            var meh = Curios.Carried(state).FindAll(i => !i.Weapon);
-            if (meh.Count == 0) m.Line("You have nothing he'd want.");
-            foreach (var it in meh)
+            var sellable = Curios.Carried(state).FindAll(i => !i.Weapon);
+            if (sellable.Count == 0) m.Line("You have nothing he'd want.");
+            foreach (var it in sellable)
             {
                 var item = it;
                 // The fence pays 40%, rounded down in integer maths, with a floor of 1 wen. For
@@ -272,9 +272,9 @@ namespace Ancient.UI
                 m.Line("WANTED: the yamen has a warrant out for you. Constables will seize you on sight. Bribe one (F), wear a disguise (G), or give yourself up at the grievance drum.", true);
             m.Line("Disguise: " + (state.HasDisguise ? (state.Disguised ? "worn" : "carried (G)") : "none") + " · Knife: " + (state.HasKnife ? "yes" : "no") + (state.Record.Count > 0 ? $" · Convictions: {state.Record.Count}" : ""));
             m.Line("What you carry that could hang you", true);
-            var hi = state.ItemsOn(-1);
-            if (hi.Count == 0) m.Line("Nothing incriminating.");
-            foreach (var it in hi)
+            var carried = state.ItemsOn(-1);
+            if (carried.Count == 0) m.Line("Nothing incriminating.");
+            foreach (var it in carried)
             {
                 var item = it;
                 if (Curios.OnShelf(item))

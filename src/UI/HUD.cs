@@ -381,7 +381,7 @@ namespace Ancient.UI
             // transcript
             var hist = new Rect(r.x + 20, r.y + 84, panelW - 40, panelH - 84 - 150);
             float hiW = hist.width - 30;
-            var nimbus = new GUIStyle(_small) { fontSize = 19 };
+            var speech = new GUIStyle(_small) { fontSize = 19 };
             var italic = new GUIStyle(_italic) { fontSize = 18 };
             var noteStyle = new GUIStyle(_small) { fontSize = 16, fontStyle = FontStyle.Bold };
             noteStyle.normal.textColor = Cinnabar;
@@ -393,7 +393,7 @@ namespace Ancient.UI
                 // Player lines that start with "(" are narrated actions and are shown as they are;
                 // everything else is quoted with the speaker's name.
                 string content = turn.FromPlayer ? (turn.Text.StartsWith("(") ? turn.Text : "You: \"" + turn.Text + "\"") : npc.Name + ": \"" + turn.Text + "\"";
-                var st = turn.FromPlayer ? italic : nimbus;
+                var st = turn.FromPlayer ? italic : speech;
                 float ht = st.CalcHeight(new GUIContent(content), hiW) + 8f;
                 heights.Add((content, st, ht));
                 histTotal += ht;
@@ -454,12 +454,12 @@ namespace Ancient.UI
             // would pass the right margin. Every offer is disabled while the conversation is busy.
             void PlayerButton(string label, System.Action act, bool on = true)
             {
-                float bw2 = _menuButton.CalcSize(new GUIContent(label)).x + 20f;
-                if (bx + bw2 > r.xMax - 20f) { bx = r.x + 28; bwy += 44f; }
+                float bw = _menuButton.CalcSize(new GUIContent(label)).x + 20f;
+                if (bx + bw > r.xMax - 20f) { bx = r.x + 28; bwy += 44f; }
                 GUI.enabled = on && !busy;
-                if (GUI.Button(new Rect(bx, bwy, bw2, 38), label, _menuButton)) act();
+                if (GUI.Button(new Rect(bx, bwy, bw, 38), label, _menuButton)) act();
                 GUI.enabled = true;
-                bx += bw2 + 8f;
+                bx += bw + 8f;
             }
             // Give orders stays clickable even while busy and never wraps. It records which worker
             // to assign and then ends the talk; the return stops the remaining buttons drawing for
@@ -468,10 +468,10 @@ namespace Ancient.UI
             {
                 int wid = npc.Id;
                 GUI.enabled = true;
-                float bw2 = _menuButton.CalcSize(new GUIContent("Give orders")).x + 20f;
-                if (GUI.Button(new Rect(bx, bwy, bw2, 38), "Give orders", _menuButton))
+                float bw = _menuButton.CalcSize(new GUIContent("Give orders")).x + 20f;
+                if (GUI.Button(new Rect(bx, bwy, bw, 38), "Give orders", _menuButton))
                 { Game.PendingJobPick = wid; t.End(); return; }
-                bx += bw2 + 8f;
+                bx += bw + 8f;
             }
             PlayerButton("Any news?", () => t.PlayerSays("Any news around town?"));
             if (ctx != null)
