@@ -213,7 +213,7 @@ namespace Ancient.UI
              .Button($"Bribe the judge ({bribe} wen)", law.BribeJudge, gm.Wallet.Coins >= bribe);
             // Trading rank is offered only to an office holder, and only while the punishment
             // ranks below exile in the enum order.
-            if (gm.Career.Office != Ancient.Career.Office.None && (int)punish < (int)Punishment.Exile)
+            if (gm.Career.Office != Ancient.Career.Office.None && punish < Punishment.Exile)
                 m.Row("Under 官当 an official may give up his rank instead of taking the punishment.").Button("Surrender your office", law.TradeRank);
             return m;
         }

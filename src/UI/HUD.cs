@@ -466,11 +466,10 @@ namespace Ancient.UI
             // a conversation that has ended.
             if (Game.Estate.WorkerFor(npc.Id) != null)
             {
-                int wid = npc.Id;
                 GUI.enabled = true;
                 float bw = _menuButton.CalcSize(new GUIContent("Give orders")).x + 20f;
                 if (GUI.Button(new Rect(bx, bwy, bw, 38), "Give orders", _menuButton))
-                { Game.PendingJobPick = wid; t.End(); return; }
+                { Game.PendingJobPick = npc.Id; t.End(); return; }
                 bx += bw + 8f;
             }
             PlayerButton("Any news?", () => t.PlayerSays("Any news around town?"));
