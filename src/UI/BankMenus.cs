@@ -25,7 +25,7 @@ namespace Ancient.UI
             // --- Account -------------------------------------------------------
             m.Line($"Your account: {a.Deposit} wen      On you: {w.Coins} wen", true);
             m.Line($"Coin on account can't be picked from your sleeve or taken by robbers. " +
-                   $"Balances of {50} wen or more earn about 1 wen per 100 every ten days." +
+                   $"Balances of {Bank.MinDepositForInterest} wen or more earn about 1 wen per 100 every ten days." +
                    (a.InterestEarned > 0 ? $" Earned so far: {a.InterestEarned} wen." : ""));
             MenuRow dep = m.Row("Deposit:");
             foreach (int n in new[] { 10, 50, 100 })
@@ -37,7 +37,7 @@ namespace Ancient.UI
             wd.Button("Withdraw all", () => gm.Toast(Bank.Withdraw(a, w, a.Deposit), 4), a.Deposit > 0);
 
             // --- Existing loans ------------------------------------------------
-            m.Line($"Loans: 4 wen per 100 every ten days, repay within {30} days", true);
+            m.Line($"Loans: 4 wen per 100 every ten days, repay within {Bank.LoanDays} days", true);
             foreach (Loan l in a.Loans)
             {
                 // The loop variable is copied so each button's lambda keeps its own loan.
@@ -93,7 +93,7 @@ namespace Ancient.UI
             m.Line("Late payers get a reminder, then the house's men take what's in your account and purse, and after ten days the pledged deed. Those who borrowed on their word get a beating.");
 
             // --- Pawning -------------------------------------------------------
-            m.Line($"Pawn counter (质库): half the granary price, redeem within {20} days for a tenth more", true);
+            m.Line($"Pawn counter (质库): half the granary price, redeem within {Bank.PawnDays} days for a tenth more", true);
             Season season = gm.Clock.Season;
             foreach (Good g in Market.AllGoods)
             {

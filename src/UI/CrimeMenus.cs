@@ -81,9 +81,9 @@ namespace Ancient.UI
             }
             m.Line("Tools of the trade", true);
             m.Row("A bamboo hat and face cloth. Witnesses won't know your face (G to put it on or take it off).")
-             .Button(state.HasDisguise ? "Owned" : "Buy (20 wen)", () => { if (gm.Wallet.TrySpend(20)) { state.HasDisguise = true; gm.Toast("You stuff the hat and cloth into your bundle. (G to wear them)", 4f); } }, !state.HasDisguise && gm.Wallet.Coins >= 20);
+             .Button(state.HasDisguise ? "Owned" : "Buy (20 wen)", () => { if (gm.Wallet.TrySpend(Balance.DisguisePrice)) { state.HasDisguise = true; gm.Toast("You stuff the hat and cloth into your bundle. (G to wear them)", 4f); } }, !state.HasDisguise && gm.Wallet.Coins >= Balance.DisguisePrice);
             m.Row("A short butcher's knife. For when words won't do.")
-             .Button(state.HasKnife ? "Owned" : "Buy (25 wen)", () => { if (gm.Wallet.TrySpend(25)) { state.HasKnife = true; gm.Toast("You tuck the knife into your sash.", 4f); } }, !state.HasKnife && gm.Wallet.Coins >= 25);
+             .Button(state.HasKnife ? "Owned" : "Buy (25 wen)", () => { if (gm.Wallet.TrySpend(Balance.KnifePrice)) { state.HasKnife = true; gm.Toast("You tuck the knife into your sash.", 4f); } }, !state.HasKnife && gm.Wallet.Coins >= Balance.KnifePrice);
             m.Line("Word on the street", true);
             int shown = 0;
             foreach (var c in state.Cases)
@@ -233,7 +233,7 @@ namespace Ancient.UI
                 foreach (var n in c.Notes) m.Line("   · " + n);
                 var suspects = Justice.Suspects(c, state, ctx);
                 // The 3 hours here matches the 180 minutes that Hear passes.
-                var row = m.Row($"Hearing it takes {3} hours. Sentence by law: {Justice.PunishmentLabel(Justice.PunishmentFor(c.Severity))}.");
+                var row = m.Row($"Hearing it takes {Balance.DutyMinutes / 60} hours. Sentence by law: {Justice.PunishmentLabel(Justice.PunishmentFor(c.Severity))}.");
                 var cc = c;
                 foreach (var kv in suspects)
                 {
@@ -259,7 +259,7 @@ namespace Ancient.UI
         /// </summary>
         private static void Hear(GameManager gm, string msg)
         {
-            gm.PassTime(180, 10f);
+            gm.PassTime(Balance.DutyMinutes, Balance.DutyEnergy);
             gm.Career.LastDutyDay = gm.Clock.DayIndex;
             gm.Career.MissedDuty = 0;
             gm.Toast(msg, 9f);

@@ -73,10 +73,10 @@ namespace Ancient.UI
             {
                 NPCRecord c = d.GuardCandidate();
                 m.Row(c != null
-                        ? $"No bodyguard. {c.Name} ({c.Title}, {c.Age}) would take the work for {12} wen a day."
+                        ? $"No bodyguard. {c.Name} ({c.Title}, {c.Age}) would take the work for {Feuds.GuardWagePerDay} wen a day."
                         : "No bodyguard, and nobody suitable is free.")
-                    .Button($"Hire a bodyguard ({12} wen/day)",
-                        () => gm.Toast(d.HireGuard(), 6f), c != null && gm.Wallet.CanAfford(12));
+                    .Button($"Hire a bodyguard ({Feuds.GuardWagePerDay} wen/day)",
+                        () => gm.Toast(d.HireGuard(), 6f), c != null && gm.Wallet.CanAfford(Feuds.GuardWagePerDay));
             }
             // Falls back to the raw location id when the lookup finds no name.
             string lair = s.SleepLoc == null ? "nowhere yet" : gm.Locations.Get(s.SleepLoc)?.Name ?? s.SleepLoc;

@@ -486,7 +486,7 @@ namespace Ancient.UI
                         () => t.PlayerSays("I want to sit the imperial exams. Would you stand guarantor for me?"));
             }
             // The coin gift is disabled rather than hidden when the purse holds less than 10 wen.
-            PlayerButton($"Give {10} wen", () => t.Give("coins"), Game.Wallet.CanAfford(10));
+            PlayerButton($"Give {Balance.GiftCoins} wen", () => t.Give("coins"), Game.Wallet.CanAfford(Balance.GiftCoins));
             var stock = Game.Estate.Goods;
             if (stock.Rice > 0) PlayerButton("Give rice", () => t.Give("rice"));
             if (stock.Tea > 0) PlayerButton("Give tea", () => t.Give("tea"));
@@ -552,7 +552,7 @@ namespace Ancient.UI
             GUI.Label(new Rect(0, y - 10, w, 34), "Choose a life", _center);
             y += 34f;
             // Every frame, SaveSystem.Peek is called for each of the five slots.
-            for (int slot = 0; slot < 5; slot++)
+            for (int slot = 0; slot < SaveSystem.SlotCount; slot++)
             {
                 var info = SaveSystem.Peek(slot);
                 var panel = new Rect(x, y, panelW, rowH - 12f);
