@@ -41,7 +41,7 @@ namespace Ancient.UI
 
             if (!pitched)
                 m.Row().Button("Rent a pitch (3 wen)",
-                    () => gm.Toast(OddJobs.RentPitch(st, gm.Wallet, Day(gm), Hour(gm)), 6f), gm.Wallet.Coins >= 3);
+                    () => gm.Toast(OddJobs.RentPitch(st, gm.Wallet, Day(gm), Hour(gm)), 6f), gm.Wallet.Coins >= OddJobs.PitchFee);
 
             // Sesame cakes
             m.Line("Sesame cakes (胡饼)", true);
@@ -52,7 +52,7 @@ namespace Ancient.UI
             m.Row("Price:")
                 .Button("-1", () => st.CakePrice = Math.Max(1, st.CakePrice - 1))
                 .Button("+1", () => st.CakePrice = Math.Min(9, st.CakePrice + 1))
-                .Button("Fair", () => st.CakePrice = 3);
+                .Button("Fair", () => st.CakePrice = OddJobs.CakeFairPrice);
             int crowd = OddJobs.Passersby(hour);
             // Crowd bands: 8 or more packed, 5 to 7 busy, 1 to 4 thinning, 0 empty.
             m.Row($"Crowd now: {(crowd >= 8 ? "packed" : crowd >= 5 ? "busy" : crowd > 0 ? "thinning" : "empty")}. Busiest 19:00-22:00.")
@@ -61,10 +61,10 @@ namespace Ancient.UI
             // Letters
             m.Line("Letter writing (代写书信)", true);
             float learn = gm.Career.Learning;
-            m.Row(learn >= 15f
+            m.Row(learn >= OddJobs.LetterMinLearning
                     ? $"Boatmen, maids and soldiers' mothers can't write. You can. About {OddJobs.LetterPay(learn, new Random(0)) + 1} wen for two hours."
                     : $"Needs learning 15 (yours: {learn:0}). Study at the temple desk or the school.")
-                .Button("Write letters (2 hours)", () => Letters(gm), pitched && learn >= 15f);
+                .Button("Write letters (2 hours)", () => Letters(gm), pitched && learn >= OddJobs.LetterMinLearning);
             m.Row().Button("Close", () => gm.CloseMenu());
             return m;
         }
@@ -73,7 +73,7 @@ namespace Ancient.UI
         {
             int hour = Hour(gm);
             OddJobs.Hawk(gm.Estate.Jobs, gm.Wallet, hour, Rng, out var msg);
-            gm.PassTime(60, 4f);
+            gm.PassTime(60, OddJobs.HawkEnergy);
             gm.Toast(msg, 7f);
         }
 
@@ -82,7 +82,7 @@ namespace Ancient.UI
             string msg = OddJobs.WriteLetters(gm.Estate.Jobs, gm.Wallet, gm.Career.Learning, Day(gm), Hour(gm), Rng);
             // Time only passes when the result text shows the letters were written; a refusal
             // costs no time.
-            if (msg.StartsWith("You write")) gm.PassTime(120, 6f);
+            if (msg.StartsWith("You write")) gm.PassTime(OddJobs.LetterMinutes, OddJobs.LetterEnergy);
             gm.Toast(msg, 7f);
         }
 
@@ -98,7 +98,7 @@ namespace Ancient.UI
             if (!st.HasRod)
             {
                 m.Row("You have no rod. Bamboo grows thick along the bank.")
-                    .Button("Cut a rod (30 min)", () => { gm.Toast(OddJobs.CutRod(st), 4f); gm.PassTime(30, 2f); });
+                    .Button("Cut a rod (30 min)", () => { gm.Toast(OddJobs.CutRod(st), 4f); gm.PassTime(OddJobs.RodMinutes, 2f); });
                 m.Row().Button("Close", () => gm.CloseMenu());
                 return m;
             }
@@ -107,7 +107,7 @@ namespace Ancient.UI
             m.Row().Button("Fish for an hour", () =>
             {
                 OddJobs.FishHour(st, gm.Clock.Season, Day(gm), Hour(gm), Rng, out var msg);
-                gm.PassTime(60, 3f);
+                gm.PassTime(60, OddJobs.FishEnergy);
                 gm.Toast(msg, 7f);
             });
             m.Row("Hungry and broke? A fish on a stick is free dinner.")
@@ -137,7 +137,7 @@ namespace Ancient.UI
                     string msg = OddJobs.WaitTables(st, gm.Wallet, gm.Needs, Hour(gm), Rng);
                     // As with letters, time passes only when the text starts "You run"; any other
                     // text is a refusal.
-                    if (msg.StartsWith("You run")) gm.PassTime(120, 12f);
+                    if (msg.StartsWith("You run")) gm.PassTime(OddJobs.TavernMinutes, OddJobs.TavernEnergy);
                     gm.Toast(msg, 7f);
                 }, OddJobs.TavernHours(hour));
             m.Line("Sell fish", true);
@@ -178,14 +178,14 @@ namespace Ancient.UI
             var result = OddJobs.Dice(gm.Estate.Jobs, gm.Wallet, bet, big, _loaded, Day(gm), Rng, out var msg);
             // A refused throw costs no time and leaves the die as it is.
             if (result == OddJobs.DiceResult.Refused) { gm.Toast(msg, 4f); return; }
-            gm.PassTime(10, 0.5f);
+            gm.PassTime(OddJobs.DiceMinutes, 0.5f);
             if (result == OddJobs.DiceResult.Caught)
             {
                 // Being caught takes the die away, closes the den menu and hurts the player; the
                 // toast is still shown after.
                 _loaded = false;
                 gm.CloseMenu();
-                gm.Needs.Hurt(22f, "a beating in a gambling den");
+                gm.Needs.Hurt(OddJobs.CaughtBeating, "a beating in a gambling den");
             }
             gm.Toast(msg, 7f);
         }
