@@ -22,17 +22,17 @@ namespace Ancient.UI
             var c = gm.Career;
             var m = new Menu("Bookshop (书坊)", "\"Printed in Jianyang, every character clear. A man who can read can't be cheated so easily.\"");
             m.Row("The Thousand Character Classic, a primer. Takes you from nothing to reading a contract (learning up to 30).").Button(
-                c.HasPrimer ? "Owned" : $"Buy ({25} wen)", () =>
+                c.HasPrimer ? "Owned" : $"Buy ({Balance.PrimerPrice} wen)", () =>
                 {
-                    if (gm.Wallet.TrySpend(25)) { c.HasPrimer = true; gm.Toast($"You buy the primer. (-{25} wen) Study it at the temple reading desk.", 4f); }
+                    if (gm.Wallet.TrySpend(Balance.PrimerPrice)) { c.HasPrimer = true; gm.Toast($"You buy the primer. (-{Balance.PrimerPrice} wen) Study it at the temple reading desk.", 4f); }
                 },
-                !c.HasPrimer && gm.Wallet.CanAfford(25));
+                !c.HasPrimer && gm.Wallet.CanAfford(Balance.PrimerPrice));
             m.Row("The Four Books and Five Classics with commentary: everything the examiners ask (learning up to 100).").Button(
-                c.HasClassics ? "Owned" : $"Buy ({120} wen)", () =>
+                c.HasClassics ? "Owned" : $"Buy ({Balance.ClassicsPrice} wen)", () =>
                 {
-                    if (gm.Wallet.TrySpend(120)) { c.HasClassics = true; gm.Toast($"You buy the classics. (-{120} wen)", 4f); }
+                    if (gm.Wallet.TrySpend(Balance.ClassicsPrice)) { c.HasClassics = true; gm.Toast($"You buy the classics. (-{Balance.ClassicsPrice} wen)", 4f); }
                 },
-                !c.HasClassics && gm.Wallet.CanAfford(120));
+                !c.HasClassics && gm.Wallet.CanAfford(Balance.ClassicsPrice));
             m.Line($"Your learning: {c.Learning:0}/100 ({CareerState.LearningLabel(c.Learning)}).");
             return m;
         }
@@ -40,11 +40,11 @@ namespace Ancient.UI
         public static string DoSelfStudy(GameManager gm)
         {
             var c = gm.Career;
-            if (gm.Needs.Energy < 10) return "You're too tired to take in a single character.";
+            if (gm.Needs.Energy < Balance.StudyEnergy) return "You're too tired to take in a single character.";
             string result = Scholar.SelfStudy(c, gm.Needs, Day(gm));
             // Only a result that starts "You study" means a session actually happened; refusals
             // cost no time or energy.
-            if (result.StartsWith("You study", StringComparison.Ordinal)) gm.PassTime(120, 10f);
+            if (result.StartsWith("You study", StringComparison.Ordinal)) gm.PassTime(Balance.StudyMinutes, Balance.StudyEnergy);
             return result;
         }
 
@@ -57,8 +57,8 @@ namespace Ancient.UI
             // If no teacher NPC exists, the name concatenates as empty rather than throwing.
             var m = new Menu("The Schoolmaster's School (私塾)", "Schoolmaster " + teacher?.Name + " looks up from a stack of copybooks. \"Fifteen wen a lesson. I teach the characters, the classics, and how to write an essay that doesn't bore an examiner to death.\"");
             m.Line($"Your learning: {c.Learning:0}/100 ({CareerState.LearningLabel(c.Learning)}).");
-            m.Row($"A lesson takes {3} hours. Lessons work best when you're fed and rested. You don't need your own books.").Button(
-                $"Take a lesson ({15} wen)", () =>
+            m.Row($"A lesson takes {Balance.LessonMinutes / 60} hours. Lessons work best when you're fed and rested. You don't need your own books.").Button(
+                $"Take a lesson ({Balance.LessonFee} wen)", () =>
                 {
                     string r = Scholar.TakeLesson(c, gm.Needs, gm.Wallet, Day(gm));
                     // Success is detected by the text Scholar returns: only a reply opening "The
@@ -66,12 +66,12 @@ namespace Ancient.UI
                     // wording changes, this branch stops firing.
                     if (r.StartsWith("The schoolmaster", StringComparison.Ordinal))
                     {
-                        gm.PassTime(180, 10f);
+                        gm.PassTime(Balance.LessonMinutes, Balance.LessonEnergy);
                         if (teacher != null && gm.Social != null) gm.Social.Nudge(teacher.Id, Day(gm), 1f);
                     }
                     gm.Toast(r, 6f);
                 },
-                c.LessonDay != Day(gm) && gm.Wallet.CanAfford(15) && gm.Needs.Energy >= 10);
+                c.LessonDay != Day(gm) && gm.Wallet.CanAfford(Balance.LessonFee) && gm.Needs.Energy >= Balance.LessonEnergy);
             m.Line("Talk to the schoolmaster himself if you need advice, or someone to vouch for you at the exams.");
             return m;
         }
@@ -86,7 +86,7 @@ namespace Ancient.UI
             m.Line("The examinations (科举)", true);
             m.Line($"The prefectural exam (解试) sits here every autumn on day {10}. Next sitting: " +
                    (Scholar.IsPrefecturalDay(day) ? "TODAY" : $"in {Scholar.DaysUntilPrefectural(day)} days") + ". " +
-                   $"Registration is open through summer and autumn until the day before. Fee {30} wen, and a respectable local must stand guarantor.");
+                   $"Registration is open through summer and autumn until the day before. Fee {Balance.ExamFee} wen, and a respectable local must stand guarantor.");
             m.Line($"Those who pass travel to Bianjing in the first ten days of spring for the departmental (省试) and palace (殿试) exams. Those who pass become jinshi and are appointed to office.");
 
             m.Line("Your standing", true);
@@ -99,7 +99,7 @@ namespace Ancient.UI
                 // Registration is tracked by year, so last year's roll does not carry over.
                 bool registered = c.RegisteredYear == Scholar.YearOf(day);
                 m.Row(registered ? "Your name is on this autumn's roll." : "Put your name on the roll for this autumn.").Button(
-                    $"Register ({30} wen)", () =>
+                    $"Register ({Balance.ExamFee} wen)", () =>
                     {
                         gm.Toast(Scholar.Register(c, gm.Wallet, day, id => gm.Npcs.Get(id)?.Name), 7f);
                     },
@@ -116,13 +116,13 @@ namespace Ancient.UI
                         hall = h >= 6 && h < 11;
                     }
                     m.Row($"The examination cells are open from the Hour of Mao until the Hour of Si. The exam lasts all day.").Button(
-                        $"Enter the hall ({9} hours)", () => SitPrefectural(gm), hall);
+                        $"Enter the hall ({Balance.ExamMinutes / 60} hours)", () => SitPrefectural(gm), hall);
                 }
             }
             else if (c.Degree == Degree.Recommended)
             {
                 string trip = Scholar.CapitalTripCheck(c, gm.Wallet, day);
-                m.Row($"Travel to Bianjing for the spring exams: {150} wen for the road, lodging and fees; about {25} days away from home. Your workers carry on without you.").Button(
+                m.Row($"Travel to Bianjing for the spring exams: {Balance.CapitalTripCost} wen for the road, lodging and fees; about {Balance.CapitalTripDays} days away from home. Your workers carry on without you.").Button(
                     "Set out for the capital", () => gm.TravelToCapital(), trip == null);
                 if (trip != null) m.Line(trip);
             }
@@ -154,7 +154,7 @@ namespace Ancient.UI
                 return;
             }
             // 540 minutes is the nine hours promised on the button.
-            gm.PassTime(540, 30f);
+            gm.PassTime(Balance.ExamMinutes, Balance.ExamEnergy);
             gm.Toast("You spend the day in a narrow cell with a brush, an inkstone and a cold bun. " + result, 14f);
             if (impressed && gm.Social != null)
             {
@@ -179,19 +179,19 @@ namespace Ancient.UI
             if (c.Office == Office.None)
             {
                 m.Line("Copying work", true);
-                m.Row($"The clerks pay literate men to copy deeds and tax rolls: {Scholar.CopyPay(c)} wen for {2} hours. Needs learning {25} (yours: {c.Learning:0}).").Button(
+                m.Row($"The clerks pay literate men to copy deeds and tax rolls: {Scholar.CopyPay(c)} wen for {Balance.CopyMinutes / 60} hours. Needs learning {Balance.CopyMinLearning} (yours: {c.Learning:0}).").Button(
                     "Copy documents", () =>
                     {
                         string r = Scholar.CopyDocuments(c, gm.Wallet, day);
-                        if (r.StartsWith("You copy", StringComparison.Ordinal)) gm.PassTime(120, 8f);
+                        if (r.StartsWith("You copy", StringComparison.Ordinal)) gm.PassTime(Balance.CopyMinutes, Balance.CopyEnergy);
                         gm.Toast(r, 5f);
                     },
-                    c.Learning >= 25 && c.CopyDay != day && gm.Needs.Energy >= 8);
+                    c.Learning >= Balance.CopyMinLearning && c.CopyDay != day && gm.Needs.Energy >= Balance.CopyEnergy);
                 return m;
             }
 
             m.Line($"Merit {c.Merit} · Salary {Scholar.Salary(c)} wen a day · Reprimands {c.Reprimands}/3" +
-                   (c.Office == Office.Registrar ? $" · Promotion at merit {30}" : ""));
+                   (c.Office == Office.Registrar ? $" · Promotion at merit {Balance.PromotionMerit}" : ""));
 
             m.Line("Petitions", true);
             // Rest days are checked before the duty-done check, so the rest notice wins even if a
@@ -218,10 +218,10 @@ namespace Ancient.UI
                     void H(Scholar.Verdict v)
                     {
                         string r = Scholar.Judge(c, p, v, day, gm.Wallet, gm.Social, rng);
-                        gm.PassTime(180, 10f);
+                        gm.PassTime(Balance.DutyMinutes, Balance.DutyEnergy);
                         gm.Toast(r, 9f);
                     }
-                    m.Row($"Hearing the case takes {3} hours.").Button("Rule for " + p.Plaintiff, () => H(Scholar.Verdict.Plaintiff))
+                    m.Row($"Hearing the case takes {Balance.DutyMinutes / 60} hours.").Button("Rule for " + p.Plaintiff, () => H(Scholar.Verdict.Plaintiff))
                      .Button("Rule for " + p.Defendant, () => H(Scholar.Verdict.Defendant))
                      .Button("Split the loss", () => H(Scholar.Verdict.Split));
                     if (p.BribeFrom >= 0)
