@@ -43,7 +43,7 @@ namespace Ancient.UI
             var m = new Menu("Broker Qian's Office (牙行)", talk);
 
             m.Line(string.Format("People looking for work today (broker's fee {0} wen, wages paid daily at dawn):",
-                10), true);
+                Balance.BrokerFee), true);
             var day = Day(gm);
             // Asks the hiring board for at most 4 candidates for this day. The day and the world
             // seed are passed in, so the list can differ from day to day.
@@ -58,13 +58,13 @@ namespace Ancient.UI
                 string name = who != null ? string.Format("{0}, {1}, {2}", w.Name, who.Age, who.Title) : w.Name;
                 m.Row(string.Format("{0}\n   Skill {1} · {2} · asks {3} wen/day. {4}",
                         name, w.SkillStars, HiringBoard.DiligenceHint(w), w.Wage, HiringBoard.BrokerHint(w)))
-                 .Button(string.Format("Hire ({0} wen)", 10),
+                 .Button(string.Format("Hire ({0} wen)", Balance.BrokerFee),
                     () => { gm.Toast(e.Hire(w, gm.Wallet, Day(gm)), 5f);
                             // The job picker opens only if the hire left a worker on the estate's
                             // books. A refused hire (no coin, for example) shows just the toast.
                             var hired = e.WorkerFor(w.NpcId);
                             if (hired != null) gm.OpenMenu(() => GrowMenus.JobPicker(gm, hired, () => GrowMenus.Broker(gm))); },
-                    gm.Wallet.CanAfford(10));
+                    gm.Wallet.CanAfford(Balance.BrokerFee));
             }
 
             m.Line("Protection:", true);
@@ -81,10 +81,10 @@ namespace Ancient.UI
                 var cand = gm.Foes.GuardCandidate();
                 m.Row(cand != null
                         ? string.Format("{0}, {1}, {2}: will guard your life for {3} wen a day.",
-                            cand.Name, cand.Age, cand.Title, 12)
+                            cand.Name, cand.Age, cand.Title, Ancient.Enemies.Feuds.GuardWagePerDay)
                         : "No bodyguards for hire today.")
-                 .Button(string.Format("Hire a bodyguard ({0} wen/day)", 12),
-                    () => gm.Toast(gm.Foes.HireGuard(), 6f), cand != null && gm.Wallet.CanAfford(12));
+                 .Button(string.Format("Hire a bodyguard ({0} wen/day)", Ancient.Enemies.Feuds.GuardWagePerDay),
+                    () => gm.Toast(gm.Foes.HireGuard(), 6f), cand != null && gm.Wallet.CanAfford(Ancient.Enemies.Feuds.GuardWagePerDay));
             }
 
             m.Line("Fields in the south fields: lease or buy at the paddy itself, or here:", true);
@@ -92,15 +92,15 @@ namespace Ancient.UI
             // Counts paddies nobody holds yet, for the "x of y available" line.
             foreach (var p in e.Plots) if (p.Tenure == Tenure.None) free++;
             m.Line(string.Format("{0} of {1} paddies are available. Lease {2} wen a season (prorated), or buy for {3} wen (tax {4} wen, twice a year).",
-                free, e.Plots.Count, 45, 240, 10));
+                free, e.Plots.Count, Balance.PlotLeaseRent, Balance.PlotBuyPrice, Balance.PlotTax));
             // Only the first free paddy is offered here. Other paddies are leased or bought at the
             // paddy itself through Plot.
             var firstFree = e.Plots.Find(p => p.Tenure == Tenure.None);
             if (firstFree != null)
                 m.Row("Next free: " + firstFree.Name + " (landlord " + firstFree.Landlord + ")")
-                 .Button(string.Format("Lease ({0} wen)", Estate.Prorated(45, Day(gm))),
+                 .Button(string.Format("Lease ({0} wen)", Estate.Prorated(Balance.PlotLeaseRent, Day(gm))),
                     () => gm.Toast(e.LeasePlot(firstFree, gm.Wallet, Day(gm)), 4f))
-                 .Button(string.Format("Buy ({0} wen)", 240),
+                 .Button(string.Format("Buy ({0} wen)", Balance.PlotBuyPrice),
                     () => gm.Toast(e.BuyPlot(firstFree, gm.Wallet, Day(gm)), 4f));
 
             m.Line("Buildings on the market street:", true);
@@ -231,19 +231,19 @@ namespace Ancient.UI
             {
                 if (!p.UnderConstruction)
                     m.Row(string.Format("Build a cottage: {0} wen of materials and about {1:0} worker-days.",
-                            260, 10f))
-                     .Button(string.Format("Order materials ({0} wen)", 260),
+                            Balance.CottageMaterials, Balance.CottageWork))
+                     .Button(string.Format("Order materials ({0} wen)", Balance.CottageMaterials),
                         () => gm.Toast(e.StartBuilding(p, gm.Wallet, day), 4f));
                 else
                     m.Row(string.Format("Construction: {0}% done.", Estate.BuildPercent(p)))
-                     .Button(string.Format("Work on the site ({0} hours)", 3),
+                     .Button(string.Format("Work on the site ({0} hours)", Balance.BuildMinutes / 60),
                         () => { var msg = e.HelpBuild(p, day);
                                 // Time passes only when the help was actually given. That rules
                                 // out a null result and the "already worked today" refusal. 180
                                 // minutes matches the 3 hours on the button.
-                                if (msg != null && !msg.StartsWith("You've already", StringComparison.Ordinal)) gm.PassTime(180, 15f);
+                                if (msg != null && !msg.StartsWith("You've already", StringComparison.Ordinal)) gm.PassTime(Balance.BuildMinutes, Balance.BuildEnergy);
                                 gm.Toast(msg, 4f); },
-                        e.HelpBuildDay != day && gm.Needs.Energy > 15f);
+                        e.HelpBuildDay != day && gm.Needs.Energy > Balance.BuildEnergy);
                 if (p.Tenure != Tenure.Owned)
                     m.Row(null).Button(string.Format("Buy ({0} wen)", p.BuyPrice),
                         () => gm.Toast(e.BuyProperty(p, gm.Wallet, day), 4f));
@@ -314,10 +314,10 @@ namespace Ancient.UI
                 : "No clerk: the shutters stay closed unless you mind the counter yourself.");
             staff.Button(clerk != null ? "Change clerk" : "Choose a clerk",
                 () => gm.OpenMenu(() => StaffPicker(gm, p, WorkerJob.ShopClerk)));
-            staff.Button(string.Format("Mind it yourself ({0} h)", 2),
+            staff.Button(string.Format("Mind it yourself ({0} h)", Balance.MindCounterMinutes / 60),
                 () => gm.Toast(gm.MindCounter(p), 7f),
-                clerk == null && gm.Needs.Energy > 5f && gm.Clock.Hour >= 7
-                && gm.Clock.Hour + 2 <= 19);
+                clerk == null && gm.Needs.Energy > 5f && gm.Clock.Hour >= Balance.ShopOpenHour
+                && gm.Clock.Hour + Balance.MindCounterMinutes / 60 <= Balance.ShopCloseHour);
             var guardRow = m.Row(guard != null
                 ? "Guard: " + guard.Name + ". Sleeps in the shop and keeps thieves (and light-fingered clerks) honest."
                 : "No guard: a stocked shop tempts night thieves.");
@@ -466,18 +466,18 @@ namespace Ancient.UI
 
             m.Line("Out in the town", true);
             m.Row(string.Format("Porter: carry rice sacks from the dock to the warehouse all day (06:00-18:00). About {0} sacks a day at {1} wen each, so ~{2} wen, paid into your purse sack by sack. Profit after wage: ~{3} wen a day.",
-                    wk.PorterSacks, 2, wk.PorterSacks * 2, wk.PorterSacks * 2 - wk.Wage))
+                    wk.PorterSacks, Balance.HiredSackPay, wk.PorterSacks * Balance.HiredSackPay, wk.PorterSacks * Balance.HiredSackPay - wk.Wage))
              .Button(doing(WorkerJob.Porter, null) ? "Doing this" : "Deliver sacks",
                 () => set(WorkerJob.Porter, null), !doing(WorkerJob.Porter, null));
             var season = gm.Clock.Season;
             int catchPerDay = wk.FishPerDay(season);
             // The inn buys at most 12 carp a day at 3 wen each. For example, a 15-carp day gives
             // min(15, 12) × 3 = 36 wen.
-            int selling = Math.Min(catchPerDay, 12) * 3;
+            int selling = Math.Min(catchPerDay, Balance.InnFishPerDay) * OddJobs.FishPrice;
             m.Row(string.Format("Fisher: sit on the jetty with a rod, {0:00}:00-{1:00}:00. About {2} carp a day this season (dawn and dusk bite best, winter hardly at all). Fish go off the day after they're caught.",
-                    5, 20, catchPerDay));
+                    Estate.FisherStart, Estate.FisherEnd, catchPerDay));
             m.Row(string.Format("   Sell the catch to the inn kitchen: ~{0} wen a day into your purse (the cook takes {1} a day from your hands; extra goes to your stores). Profit after wage: ~{2} wen.",
-                    selling, 12, selling - wk.Wage))
+                    selling, Balance.InnFishPerDay, selling - wk.Wage))
              .Button(fishing("inn") ? "Doing this" : "Fish for the inn",
                 () => set(WorkerJob.Fisher, "inn"), !fishing("inn"));
             m.Row("   Bring the catch home to your stores (eat it, or shelve it in a shop yourself).")
@@ -593,12 +593,12 @@ namespace Ancient.UI
             int day = Day(gm);
             var m = new Menu(p.Name, string.Format(
                 "A flooded paddy owned by {0}. Rice takes {1} days from seedling to harvest and can be planted in spring, summer or autumn. Frost kills whatever is still in the ground at the start of winter.",
-                p.Landlord, 24));
-            m.Row(string.Format("Lease for the rest of the season, then {0} wen at each season's start.", 45))
-             .Button(string.Format("Lease ({0} wen)", Estate.Prorated(45, day)),
+                p.Landlord, Balance.CropDays));
+            m.Row(string.Format("Lease for the rest of the season, then {0} wen at each season's start.", Balance.PlotLeaseRent))
+             .Button(string.Format("Lease ({0} wen)", Estate.Prorated(Balance.PlotLeaseRent, day)),
                 () => gm.Toast(e.LeasePlot(p, gm.Wallet, day), 4f));
-            m.Row(string.Format("Buy the land outright. Tax is {0} wen per levy, twice a year.", 10))
-             .Button(string.Format("Buy ({0} wen)", 240),
+            m.Row(string.Format("Buy the land outright. Tax is {0} wen per levy, twice a year.", Balance.PlotTax))
+             .Button(string.Format("Buy ({0} wen)", Balance.PlotBuyPrice),
                 () => gm.Toast(e.BuyPlot(p, gm.Wallet, day), 4f));
             return m;
         }
@@ -661,9 +661,9 @@ namespace Ancient.UI
             // with 260 more for a built cottage.
             int worth = gm.Wallet.Coins + e.Bank.Deposit - e.Bank.TotalOwed();
             foreach (var g in Ancient.Economy.Market.ShopGoods) worth += e.Goods.Get(g) * e.Market.SellPrice(g, season);
-            foreach (var p in e.Plots) if (p.Tenure == Tenure.Owned) worth += 240;
+            foreach (var p in e.Plots) if (p.Tenure == Tenure.Owned) worth += Balance.PlotBuyPrice;
             foreach (var p in e.Properties) if (p.Tenure == Tenure.Owned)
-                worth += p.BuyPrice + (p.Kind == PropertyKind.Lot && p.Built ? 260 : 0);
+                worth += p.BuyPrice + (p.Kind == PropertyKind.Lot && p.Built ? Balance.CottageMaterials : 0);
 
             m.Line("Purse & stores", true);
             m.Line(string.Format("Coins: {0} wen      Rice: {1} dan · Tea: {2} bundles · Cloth: {3} bolts · Fish: {4} carp",
@@ -715,7 +715,7 @@ namespace Ancient.UI
                 {
                     case CropStage.Growing:
                         state = string.Format("growing, day {0}/{1}, tended {2} days (expect ~{3} dan){4}",
-                            p.DaysGrown, 24, p.DaysTended, p.ExpectedYield,
+                            p.DaysGrown, Balance.CropDays, p.DaysTended, p.ExpectedYield,
                             p.TendedToday ? ", tended today" : ""); break;
                     case CropStage.Ripe:
                         state = string.Format("RIPE: ready to harvest (~{0} dan)", p.ExpectedYield); break;
@@ -763,7 +763,7 @@ namespace Ancient.UI
                 row.Button("Dismiss", () => { gm.Toast(e.Dismiss(w, gm.Clock.DayIndex), 4f); gm.RefreshWorkers(); });
             }
             // Audit: spend a couple of hours to find out if anything has gone missing.
-            m.Row(string.Format("Going over the accounts takes {0} hours and may show whether anything has gone missing.", 2))
+            m.Row(string.Format("Going over the accounts takes {0} hours and may show whether anything has gone missing.", Balance.AuditMinutes / 60))
              .Button("Audit the books", () =>
              {
                  // The audit seed mixes the world seed, the day and the minute, so a repeat audit
@@ -771,7 +771,7 @@ namespace Ancient.UI
                  var rng = new System.Random(gm.WorldSeed + gm.Clock.DayIndex * 13 + (int)gm.Clock.TotalMinutes);
                  var found = e.Audit(rng, gm.Clock.DayIndex);
                  // The audit costs 2 hours (120 minutes), passed after the accounts are checked.
-                 gm.PassTime(120, 2f);
+                 gm.PassTime(Balance.AuditMinutes, 2f);
                  gm.Toast(found.Count == 0
                     ? "You go through every tally. As far as you can tell, the books are straight."
                     : "The books don't add up. " + string.Join(" ", found), 9f);
