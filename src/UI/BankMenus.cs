@@ -67,7 +67,7 @@ namespace Ancient.UI
             }
             else
             {
-                // The second argument is true for any rank above Commoner.
+                // The second argument is true when the player holds any office.
                 int room = Bank.UnsecuredRoom(a, gm.Career.Office != Ancient.Career.Office.None, gm.BankerAffinity(), day);
                 MenuRow on = m.Row(room > 0
                     ? $"On your word alone, up to {room} wen. (Holding office, paying back on time and his good opinion raise it.)"

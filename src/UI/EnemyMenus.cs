@@ -62,7 +62,8 @@ namespace Ancient.UI
             EnemyDirector d = gm.Foes;
             int day = gm.Clock.DayIndex;
             m.Line("Your protection", true);
-            // A guard id of -1 or below means no bodyguard; the encounter menu uses the same test.
+            // A guard id of -1 or below means no bodyguard; the encounter menu's GuardHere also
+            // needs him not to be away.
             if (s.Guard >= 0)
             {
                 NPCRecord g = gm.Npcs.Get(s.Guard);

@@ -6,11 +6,11 @@ using Ancient.Economy;
 namespace Ancient.UI
 {
     /// <summary>
-    /// All the pages for the "add some game to the world" layer: the estate
+    /// All the estate pages
     /// (fields, workers, market, shop, bank, property) and the pages that put
     /// the player inside society (people, career, crimes, enemies).
     ///
-    /// These read and write the Estate and the Foes classes through GameManager.
+    /// These read and write the Estate and the EnemyDirector (gm.Foes) through GameManager.
     /// </summary>
     public static class GrowMenus
     {
