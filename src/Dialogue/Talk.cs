@@ -496,21 +496,21 @@ namespace Ancient.Dialogue
             // out per person.
             if (HiringBoard.LooksForWork(r) && emp == null && g.Estate.Workers.Count < 8)
             {
-                var of = HiringBoard.MakeOffer(r, g.WorldSeed);
-                c.OfferedWage = of.Wage;
+                var offer = HiringBoard.MakeOffer(r, g.WorldSeed);
+                c.OfferedWage = offer.Wage;
                 // The player must hold three days' wages: a 20 wen wage needs 60 in the wallet.
                 // Sending away the same day also rules out hiring.
-                c.WillWork = mind.Affinity >= -5f && wallet >= of.Wage * 3
+                c.WillWork = mind.Affinity >= -5f && wallet >= offer.Wage * 3
                              && mind.SentAwayDay != day;
                 if (c.WillWork)
                 {
                     c.Actions.Add(new ActionOption("accept_job",
-                        $"agree to work for them at {of.Wage} wen a day (only if they clearly offer you work)"));
+                        $"agree to work for them at {offer.Wage} wen a day (only if they clearly offer you work)"));
                     c.Actions.Add(new ActionOption("refuse_job", "turn down their offer of work"));
                 }
                 else
                 {
-                    c.Actions.Add(new ActionOption("refuse_job", wallet < of.Wage * 3
+                    c.Actions.Add(new ActionOption("refuse_job", wallet < offer.Wage * 3
                         ? "turn down work: they look too poor to pay wages"
                         : "turn down work: you don't trust them"));
                 }

@@ -90,7 +90,7 @@ namespace Ancient.NPC
             // Jitter is drawn for every role, even fixed-colour ones, so the number of rng calls
             // per NPC stays constant. The same jitter is added to all three channels, so it
             // lightens the colour without changing its hue.
-            float hueJitter = (float)rng.NextDouble() * 0.12f;
+            float jitter = (float)rng.NextDouble() * 0.12f;
             switch (role)
             {
                 case NpcRole.Monk: return new Color(0.62f, 0.45f, 0.25f);
@@ -99,10 +99,10 @@ namespace Ancient.NPC
                 case NpcRole.Teacher:
                 case NpcRole.Clerk: return new Color(0.24f, 0.30f, 0.36f);
                 case NpcRole.Banker: return new Color(0.30f, 0.26f, 0.18f);
-                case NpcRole.Shopkeeper: return new Color(0.32f + hueJitter, 0.38f + hueJitter, 0.45f + hueJitter);
+                case NpcRole.Shopkeeper: return new Color(0.32f + jitter, 0.38f + jitter, 0.45f + jitter);
                 case NpcRole.Innkeeper: return new Color(0.45f, 0.30f, 0.25f);
-                case NpcRole.Ruffian: return new Color(0.26f + hueJitter, 0.22f + hueJitter, 0.20f + hueJitter);
-                default: return new Color(0.55f + hueJitter, 0.52f + hueJitter, 0.45f + hueJitter);
+                case NpcRole.Ruffian: return new Color(0.26f + jitter, 0.22f + jitter, 0.20f + jitter);
+                default: return new Color(0.55f + jitter, 0.52f + jitter, 0.45f + jitter);
             }
         }
 

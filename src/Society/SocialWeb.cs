@@ -114,9 +114,9 @@ namespace Ancient.Society
             if (touchKin && Math.Abs(affinity) >= 8f)
             {
                 var who = _npcs?.Get(npcId)?.Name ?? "a relative";
-                foreach (var kid in KinOf(npcId))
+                foreach (var kinId in KinOf(npcId))
                 {
-                    var km = MindOf(kid);
+                    var km = MindOf(kinId);
                     if (km.Memories.Exists(x => x.Origin == npcId && x.Day == day && x.Kind == kind)) continue;
                     Add(km, new Memory { Day = day, Kind = kind, Text = (affinity > 0 ? "was good to" : "wronged") + " my family: " + who + " — " + text, Weight = affinity * 0.5f, HeardFrom = npcId, Origin = npcId });
                     km.Affinity = Clamp(km.Affinity + affinity * 0.5f, -100f, 100f);
@@ -239,8 +239,8 @@ namespace Ancient.Society
     {
         public static string Pick(NPCRecord r, Random rng)
         {
-            var any = ByRole.TryGetValue(r.Role, out var arr) ? arr : ByRole[NpcRole.Townsfolk];
-            return any[rng.Next(any.Length)];
+            var lines = ByRole.TryGetValue(r.Role, out var arr) ? arr : ByRole[NpcRole.Townsfolk];
+            return lines[rng.Next(lines.Length)];
         }
         private static readonly Dictionary<NpcRole, string[]> ByRole = new()
         {

@@ -57,10 +57,10 @@ namespace Ancient.World
             // The bed sits below the water surface so the channel reads as having depth under the
             // thin water plane.
             Box(scenery, "River Bed", new Vector3(0f, -1.1f, 57f), new Vector3(400f, 1f, 30f), new Color(0.5f, 0.5f, 0.46f));
-            GameObject river_ = Box(scenery, "River", new Vector3(0f, -0.3f, 57f), new Vector3(400f, 0.05f, 30f), InkMaterials.Water);
+            GameObject water = Box(scenery, "River", new Vector3(0f, -0.3f, 57f), new Vector3(400f, 0.05f, 30f), InkMaterials.Water);
             // The water keeps its mesh but loses its collider, so nothing stands on it. The
             // invisible bank wall below is what stops walking into the river.
-            Object.DestroyImmediate(river_.GetComponent<Collider>());
+            Object.DestroyImmediate(water.GetComponent<Collider>());
 
             // Invisible wall along the bank: you cannot just walk into the water.
             GameObject bank = Box(scenery, "River Barrier", new Vector3(0f, 1f, 58f), new Vector3(400f, 4f, 1f), Color.white);
@@ -370,15 +370,15 @@ namespace Ancient.World
             Building(market, "County Yamen", new Vector3(34f, 0f, -28f), new Vector3(14f, 6.2f, 10f), PlayerStartYaw, true);
             Box(market, "Yamen Court", new Vector3(24f, 0.02f, -28f), new Vector3(10f, 0.04f, 14f), InkMaterials.Stone);
             Box(market, "Yamen Path", new Vector3(10f, 0.02f, -25f), new Vector3(20f, 0.04f, 3f), InkMaterials.Stone * 0.97f);
-            foreach (float lx in new float[] { -32.5f, -23.5f })
+            foreach (float lz in new float[] { -32.5f, -23.5f })
             {
                 // The loop value is a z position. The two lions flank the yamen court at z -32.5
                 // and -23.5, both at x 28.2.
-                Box(market, "Stone Lion Plinth", new Vector3(28.2f, 0.4f, lx), new Vector3(0.9f, 0.8f, 0.9f), InkMaterials.Stone * 0.85f);
+                Box(market, "Stone Lion Plinth", new Vector3(28.2f, 0.4f, lz), new Vector3(0.9f, 0.8f, 0.9f), InkMaterials.Stone * 0.85f);
                 GameObject lion = GameObject.CreatePrimitive(PrimitiveType.Sphere);
                 lion.name = "Stone Lion";
                 lion.transform.SetParent(market, false);
-                lion.transform.position = new Vector3(28.2f, 1.25f, lx);
+                lion.transform.position = new Vector3(28.2f, 1.25f, lz);
                 lion.transform.localScale = new Vector3(0.7f, 0.9f, 0.6f);
                 lion.GetComponent<Renderer>().sharedMaterial = InkMaterials.Get(InkMaterials.Stone * 0.75f, 0.35f);
             }
