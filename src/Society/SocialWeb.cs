@@ -99,7 +99,7 @@ namespace Ancient.Society
 
         private static void Shuffle<T>(List<T> list, Random rng) { for (int i = list.Count - 1; i > 0; i--) { int j = rng.Next(i + 1); (list[i], list[j]) = (list[j], list[i]); } }
 
-        public IReadOnlyList<int> KinOf(int id) => _kin.TryGetValue(id, out var l) ? l : (IReadOnlyList<int>)Array.Empty<int>();
+        public IReadOnlyList<int> KinOf(int id) => _kin.TryGetValue(id, out var l) ? l : Array.Empty<int>();
         public IReadOnlyList<int> FriendsOf(int id) => _friends.TryGetValue(id, out var l) ? l : Array.Empty<int>();
         public string TieLabel(int a, int b) => (_kin.TryGetValue(a, out var k) && k.Contains(b)) ? "family" : ((_friends.TryGetValue(a, out var f) && f.Contains(b)) ? "friend" : null);
 

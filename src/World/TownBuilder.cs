@@ -70,7 +70,7 @@ namespace Ancient.World
             Mountains(scenery);
 
             // Market Street.
-            GameObject body = Box(market, "Street", new Vector3(0f, 0.01f, 0f), new Vector3(150f, 0.04f, 8f), InkMaterials.Stone);
+            Box(market, "Street", new Vector3(0f, 0.01f, 0f), new Vector3(150f, 0.04f, 8f), InkMaterials.Stone);
             // Shophouse columns, mirrored about x 0 and leaving a gap from -16 to 16 for the
             // street stalls and the noodle house.
             float[] xs = { -52f, -40f, -28f, -16f, 16f, 28f, 40f, 52f };
@@ -156,7 +156,7 @@ namespace Ancient.World
             Wall(market, 78f);
 
             // Riverside.
-            GameObject body2 = Box(river, "Lane to Docks", new Vector3(-6f, 0.01f, 20f), new Vector3(5f, 0.04f, 32f), InkMaterials.Stone);
+            Box(river, "Lane to Docks", new Vector3(-6f, 0.01f, 20f), new Vector3(5f, 0.04f, 32f), InkMaterials.Stone);
             Box(river, "Dock", new Vector3(-10f, 0.1f, 44f), new Vector3(20f, 0.2f, 8f), InkMaterials.Wood);
             for (int p = 0; p < 6; p++)
             {
@@ -254,7 +254,7 @@ namespace Ancient.World
 
             // A Color times a float scales all four channels, alpha included, so the result can
             // carry alpha below 1. The same applies to every "* k" tint in this file.
-            GameObject farmPath = Box(fields, "Field Path", new Vector3(0f, 0.03f, -40f), new Vector3(4f, 0.05f, 60f), InkMaterials.Earth * 0.95f);
+            Box(fields, "Field Path", new Vector3(0f, 0.03f, -40f), new Vector3(4f, 0.05f, 60f), InkMaterials.Earth * 0.95f);
 
             Building(fields, "Farmhouse", new Vector3(-62f, 0f, -60f), new Vector3(8f, 3.6f, 7f), YamenFrontYaw, false);
             Building(fields, "Farmhouse", new Vector3(62f, 0f, -70f), new Vector3(8f, 3.6f, 7f), PlayerStartYaw, false);
