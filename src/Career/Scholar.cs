@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Ancient.Core;
 using Ancient.NPC;
 using Ancient.Player;
 using Ancient.Society;
@@ -67,8 +68,8 @@ namespace Ancient.Career
         /// <summary>
         /// With 120-day years, day 250 is year 2, year-day 10.
         /// </summary>
-        public static int YearOf(int day) => day / 120;
-        public static int DayOfYear(int day) => day % 120;
+        public static int YearOf(int day) => day / GameClock.DaysPerYear;
+        public static int DayOfYear(int day) => day % GameClock.DaysPerYear;
         public static bool IsPrefecturalDay(int day) => DayOfYear(day) == PrefecturalDayOfYear;
         /// <summary>Registration with the guarantor's bond: year-day 30..68.</summary>
         public static bool RegistrationOpen(int day) => DayOfYear(day) >= 30 && DayOfYear(day) < PrefecturalDayOfYear;
@@ -78,7 +79,7 @@ namespace Ancient.Career
         /// Counts days to the next exam and wraps into next year once this year's has passed.
         /// Year-day 100 gives 69 - 100 + 120 = 89.
         /// </summary>
-        public static int DaysUntilPrefectural(int day) { int d = PrefecturalDayOfYear - DayOfYear(day); return d < 0 ? d + 120 : d; }
+        public static int DaysUntilPrefectural(int day) { int d = PrefecturalDayOfYear - DayOfYear(day); return d < 0 ? d + GameClock.DaysPerYear : d; }
         /// <summary>Every tenth day is rest.</summary>
         public static bool RestDay(int day) => day % 10 == 9;
 
@@ -112,9 +113,9 @@ namespace Ancient.Career
             // At the cap, Gain would return 0, so the call is stopped early and the study day is
             // not used up.
             if (c.Learning >= Cap(c)) return c.HasClassics ? "You know the classics by heart. There is nothing more to learn alone." : "You know this primer by heart. You need the classics to go further.";
-            float g = Gain(c, 1.5f, n, Cap(c));
+            float g = Gain(c, Balance.SelfStudyGain, n, Cap(c));
             c.Learning += g; c.StudyDay = day;
-            return $"You study by lamplight for {2} hours. (Learning +{g:0.0}, now {c.Learning:0})";
+            return $"You study by lamplight for {StudyHours} hours. (Learning +{g:0.0}, now {c.Learning:0})";
         }
 
         public static string TakeLesson(CareerState c, Needs n, Wallet w, int day)
@@ -123,22 +124,22 @@ namespace Ancient.Career
             // Lessons ignore the book cap and go up to 100. Fees are taken only after both checks
             // pass.
             if (c.Learning >= 100f) return "\"I have nothing left to teach you.\"";
-            if (!w.TrySpend(15))
-                return $"\"Lessons are {15} wen. Come back with the fee.\"";
-            float g = Gain(c, 3.5f, n, 100f);
+            if (!w.TrySpend(Balance.LessonFee))
+                return $"\"Lessons are {Balance.LessonFee} wen. Come back with the fee.\"";
+            float g = Gain(c, Balance.LessonGain, n, 100f);
             c.Learning += g; c.LessonDay = day;
-            return $"The schoolmaster drills you on characters and commentary. (-{15} wen, Learning +{g:0.0}, now {c.Learning:0})";
+            return $"The schoolmaster drills you on characters and commentary. (-{Balance.LessonFee} wen, Learning +{g:0.0}, now {c.Learning:0})";
         }
 
         /// <summary>
         /// Pay is 6 wen plus 1 for every 10 full points of learning; at learning 47 that is 10 wen.
         /// </summary>
-        public static int CopyPay(CareerState c) => 6 + (int)(c.Learning / 10);
+        public static int CopyPay(CareerState c) => Balance.CopyBasePay + (int)(c.Learning / 10);
 
         public static string CopyDocuments(CareerState c, Wallet w, int day)
         {
-            if (c.Learning < 25)
-                return "\"You can't copy what you can't read.\" (Needs learning " + 25 + ")";
+            if (c.Learning < Balance.CopyMinLearning)
+                return "\"You can't copy what you can't read.\" (Needs learning " + Balance.CopyMinLearning + ")";
             if (c.CopyDay == day) return "\"That's all the copying for today.\"";
             int pay = CopyPay(c);
             w.Earn(pay); c.CopyDay = day;
@@ -159,7 +160,7 @@ namespace Ancient.Career
         /// trust of at least 25 toward the player.
         /// </summary>
         public static bool WouldVouch(NPCRecord r, Mind m)
-            => CanVouch(r) && m.Affinity >= 30 && m.Trust >= 25;
+            => CanVouch(r) && m.Affinity >= Balance.GuarantorAffinity && m.Trust >= 25;
 
         public static string Register(CareerState c, Wallet w, int day, Func<int, string> nameOf)
         {
@@ -171,9 +172,9 @@ namespace Ancient.Career
             // GuarantorId is -1 until someone has agreed to vouch; it is set elsewhere.
             if (c.GuarantorId < 0) return "\"Every candidate needs a guarantor: a respectable local who vouches for your character.\" Ask someone who knows you well.";
             // The fee is taken last, so no money is lost when any earlier check fails.
-            if (!w.TrySpend(30)) return $"The registration fee is {30} wen.";
+            if (!w.TrySpend(Balance.ExamFee)) return $"The registration fee is {Balance.ExamFee} wen.";
             c.RegisteredYear = yr;
-            return $"The clerk writes your name on the roll, guaranteed by {nameOf(c.GuarantorId)}. The exam sits on autumn day 10. (-{30} wen)";
+            return $"The clerk writes your name on the roll, guaranteed by {nameOf(c.GuarantorId)}. The exam sits on autumn day 10. (-{Balance.ExamFee} wen)";
         }
 
         // ---------------- exams ----------------
@@ -203,7 +204,7 @@ namespace Ancient.Career
             // Candidates and places taken only colour the message; passing depends on the score
             // reaching 62.
             int candidates = 180 + rng.Next(80), take = 6 + rng.Next(5);
-            passed = score >= 62;
+            passed = score >= Balance.PrefecturalPass;
             // The in-game era year counts from 1, so year index 0 shows as Yuanfeng 1.
             string rec = $"Prefectural exam, Yuanfeng {yr + 1}: score {score:0}";
             if (passed)
@@ -222,7 +223,7 @@ namespace Ancient.Career
             if (c.Degree != Degree.Recommended) return c.Degree == Degree.Jinshi ? "You already hold the jinshi degree." : "Only those who passed the prefectural exam may sit in the capital.";
             if (!CapitalTripOpen(day)) return "The capital exams are held in spring. Candidates set out in the first ten days of spring.";
             if (c.CapitalYear == YearOf(day)) return "You have already made the journey this year.";
-            if (!w.CanAfford(150)) return $"The journey to Bianjing, lodging and fees cost {150} wen.";
+            if (!w.CanAfford(Balance.CapitalTripCost)) return $"The journey to Bianjing, lodging and fees cost {Balance.CapitalTripCost} wen.";
             return null;
         }
 
@@ -233,15 +234,15 @@ namespace Ancient.Career
             if (why != null) return why;
             // CapitalTripCheck has already confirmed 150 wen is there, so this spend is not
             // checked again.
-            w.TrySpend(150); c.CapitalYear = YearOf(day);
+            w.TrySpend(Balance.CapitalTripCost); c.CapitalYear = YearOf(day);
             // Condition hurts only half as much here as in the prefectural exam, but passing needs
             // a score of 80.
             float score = c.Learning + Noise(rng) - Penalty(n) * 0.5f;
             string rec = $"Departmental exam in Bianjing, Yuanfeng {YearOf(day) + 1}: score {score:0}";
-            if (score < 80)
+            if (score < Balance.DepartmentalPass)
             {
                 c.Record.Add(rec + " — failed.");
-                return $"You walk to Bianjing and sit the departmental exam among thousands. When the list is posted your name is missing. (-{150} wen) You keep your prefectural degree and may try again next spring.";
+                return $"You walk to Bianjing and sit the departmental exam among thousands. When the list is posted your name is missing. (-{Balance.CapitalTripCost} wen) You keep your prefectural degree and may try again next spring.";
             }
             passed = true;
             string cls = score >= 94 ? "first class" : score >= 87 ? "second class" : "third class";
@@ -251,15 +252,15 @@ namespace Ancient.Career
             // keeps the first day from counting as missed duty.
             c.Office = Office.Registrar; c.OfficeSince = day; c.LastDutyDay = day; c.MissedDuty = 0;
             c.Record.Add($"Appointed County Registrar, day {day + 1}.");
-            return $"You pass the departmental exam, and in the palace exam the Emperor himself ranks you jinshi, {cls}! The Ministry of Personnel appoints you Registrar (主簿) of your own county, to serve under the magistrate. (-{150} wen)";
+            return $"You pass the departmental exam, and in the palace exam the Emperor himself ranks you jinshi, {cls}! The Ministry of Personnel appoints you Registrar (主簿) of your own county, to serve under the magistrate. (-{Balance.CapitalTripCost} wen)";
         }
 
         // ---------------- office ----------------
 
         public static int Salary(CareerState c) => c.Office switch
         {
-            Office.Registrar => 40,
-            Office.Magistrate => 90 + (c.Tax == TaxLevel.Heavy ? 60 : 0),
+            Office.Registrar => Balance.RegistrarSalary,
+            Office.Magistrate => Balance.MagistrateSalary + (c.Tax == TaxLevel.Heavy ? Balance.HeavyTaxSkim : 0),
             _ => 0
         };
 
@@ -290,7 +291,7 @@ namespace Ancient.Career
             }
             // Promotion needs 30 merit and at least 30 days as Registrar. The new post counts from
             // the next day.
-            if (c.Office == Office.Registrar && c.Merit >= 30 && endedDay - c.OfficeSince >= 30)
+            if (c.Office == Office.Registrar && c.Merit >= Balance.PromotionMerit && endedDay - c.OfficeSince >= Balance.PromotionMinDays)
             {
                 c.Office = Office.Magistrate; c.OfficeSince = endedDay + 1;
                 c.Record.Add($"Promoted to County Magistrate, day {endedDay + 2}.");
@@ -396,7 +397,7 @@ namespace Ancient.Career
                 Rule(c, p, v, day, social, true);
                 // With a 0.35 chance the loser sees through it. They keep a -25/-30 memory and the
                 // player loses 3 merit.
-                if (rng.NextDouble() < 0.35)
+                if (rng.NextDouble() < Balance.BribeSuspicionChance)
                 {
                     social?.Remember(loserId, day, "bribe", "took a bribe from " + loser + " to rule against me", -25, -30, 0, true);
                     c.Merit -= 3;
@@ -438,7 +439,7 @@ namespace Ancient.Career
             return t switch
             {
                 TaxLevel.Light => $"You lighten the county levies. The farmers will bless your name, but the prefecture will expect results.",
-                TaxLevel.Heavy => $"You raise the levies, and the surplus finds its way into your own purse (+{60} wen a day). The farmers will curse you.",
+                TaxLevel.Heavy => $"You raise the levies, and the surplus finds its way into your own purse (+{Balance.HeavyTaxSkim} wen a day). The farmers will curse you.",
                 _ => "The levies return to the customary rate."
             };
         }
