@@ -23,8 +23,8 @@ namespace Ancient.Dialogue
         public GameManager Game;
 
         public static LlmState Llm { get; private set; } = LlmState.Unknown;
-        public static string Url = "http://127.0.0.1:11434";
-        public static string Model = "llama3.2:3b";
+        public static string Url = Balance.OllamaUrl;
+        public static string Model = Balance.OllamaModel;
         public static bool ForceOffline;
 
         public NPCRecord Npc { get; private set; }
@@ -71,7 +71,7 @@ namespace Ancient.Dialogue
             // for 30 minutes without generating anything.
             string body = "{\"model\":" + Json.Str(Model) + ",\"keep_alive\":\"30m\","
                         + "\"prompt\":\"\",\"stream\":false}";
-            var req = Post("/api/generate", body, 120f);
+            var req = Post("/api/generate", body, Balance.LlmTimeoutFirst);
             yield return req.SendWebRequest();
             // This is the only place besides a successful chat that sets Ready; a failed warm-up
             // marks the model Offline for the rest of the session.
@@ -173,7 +173,7 @@ namespace Ancient.Dialogue
                 case "coins":
                     // Coins are spent only if the wallet holds 10; goods below are checked the
                     // same way before one unit is removed.
-                    if (!Game.Wallet.TrySpend(10)) { Game.Toast("You don't have that much.", 4f); return; }
+                    if (!Game.Wallet.TrySpend(Balance.GiftCoins)) { Game.Toast("You don't have that much.", 4f); return; }
                     welcome = 6f + 10f * p.Greed;        // a greedy man is pleased to be paid
                     name = "10 wen";
                     break;
@@ -273,7 +273,7 @@ namespace Ancient.Dialogue
             string body = PromptBuilder.RequestBody(Model, Context, Turns);
             // Before the model is known ready, the first call may have to load it, so it gets four
             // times as long.
-            float timeout = Llm == LlmState.Ready ? 30f : 120f;   // first request loads the model
+            float timeout = Llm == LlmState.Ready ? Balance.LlmTimeout : Balance.LlmTimeoutFirst;   // first request loads the model
             var req = _chat = Post("/api/chat", body, timeout);
             yield return req.SendWebRequest();
 
@@ -494,7 +494,7 @@ namespace Ancient.Dialogue
             // Hiring is on offer when they are looking for work, do not already work
             // for the player, and there is room for another worker. The wage is worked
             // out per person.
-            if (HiringBoard.LooksForWork(r) && emp == null && g.Estate.Workers.Count < 8)
+            if (HiringBoard.LooksForWork(r) && emp == null && g.Estate.Workers.Count < Balance.MaxWorkers)
             {
                 var offer = HiringBoard.MakeOffer(r, g.WorldSeed);
                 c.OfferedWage = offer.Wage;
@@ -557,13 +557,13 @@ namespace Ancient.Dialogue
 
             switch (r.Role)
             {
-                case NpcRole.BunSeller:    c.Facts.Add($"Your steamed buns cost {2} wen."); break;
-                case NpcRole.NoodleCook:   c.Facts.Add($"A bowl of your noodles costs {6} wen."); break;
-                case NpcRole.Innkeeper:    c.Facts.Add($"A sleeping mat at your inn costs {5} wen a night."); break;
-                case NpcRole.DockForeman:  c.Facts.Add($"Porters earn {3} wen a sack carried from the dock to the warehouse, from the Hour of Mao to the Hour of You."); break;
+                case NpcRole.BunSeller:    c.Facts.Add($"Your steamed buns cost {Balance.BunPrice} wen."); break;
+                case NpcRole.NoodleCook:   c.Facts.Add($"A bowl of your noodles costs {Balance.NoodlePrice} wen."); break;
+                case NpcRole.Innkeeper:    c.Facts.Add($"A sleeping mat at your inn costs {Balance.InnPrice} wen a night."); break;
+                case NpcRole.DockForeman:  c.Facts.Add($"Porters earn {Balance.SackPay} wen a sack carried from the dock to the warehouse, from the Hour of Mao to the Hour of You."); break;
                 case NpcRole.Banker:
                     c.Facts.Add("You run the counting house (柜坊) on the north side of the market street, open from the Hour of Chen to the Hour of You. Coin left with you is safe from thieves and earns about 1 wen per 100 every ten days.");
-                    c.Facts.Add($"You lend at 4 wen per 100 every ten days, for {30} days: up to half a deed's value against land or a house, or a small sum on a man's word. Debtors who don't pay lose the deed, or get a visit from your men.");
+                    c.Facts.Add($"You lend at 4 wen per 100 every ten days, for {Bank.LoanDays} days: up to half a deed's value against land or a house, or a small sum on a man's word. Debtors who don't pay lose the deed, or get a visit from your men.");
                     c.Facts.Add("Your pawn counter lends half the granary price on rice, tea or cloth; the owner may redeem it within 20 days for a tenth more.");
                     var acct = g.Estate?.Bank;
                     if (acct != null && (acct.Deposit > 0 || acct.Loans.Count > 0))
@@ -573,14 +573,14 @@ namespace Ancient.Dialogue
                     break;
 
                 case NpcRole.Farmer:
-                    c.Facts.Add($"A paddy leases for {45} wen a season or sells for {240}. Broker Qian on the market street handles it.");
+                    c.Facts.Add($"A paddy leases for {Balance.PlotLeaseRent} wen a season or sells for {Balance.PlotBuyPrice}. Broker Qian on the market street handles it.");
                     break;
                 case NpcRole.Teacher:
                 case NpcRole.Bookseller:
                 case NpcRole.Clerk:
                 case NpcRole.Magistrate:
-                    c.Facts.Add($"The prefectural exam sits at the yamen on autumn day 10 ({Scholar.DaysUntilPrefectural(day)} days from now). Registration costs {30} wen and needs a respectable local guarantor.");
-                    c.Facts.Add($"Lessons at the school cost {15} wen. The bookshop sells a primer for {25} wen and the classics for {120} wen.");
+                    c.Facts.Add($"The prefectural exam sits at the yamen on autumn day 10 ({Scholar.DaysUntilPrefectural(day)} days from now). Registration costs {Balance.ExamFee} wen and needs a respectable local guarantor.");
+                    c.Facts.Add($"Lessons at the school cost {Balance.LessonFee} wen. The bookshop sells a primer for {Balance.PrimerPrice} wen and the classics for {Balance.ClassicsPrice} wen.");
                     break;
             }
 
