@@ -1,4 +1,5 @@
 using System;
+using Ancient.Core;
 
 namespace Ancient.Player
 {
@@ -28,14 +29,14 @@ namespace Ancient.Player
             }
 
             // Example: four hours of running costs 18 satiety and 5 × 1.8 × 4 = 36 energy.
-            Satiety = Clamp(Satiety - 4.5f * hours);
+            Satiety = Clamp(Satiety - Balance.SatietyLossPerHour * hours);
             float drain = exertion switch
             {
-                Exertion.Running => 1.8f,
-                Exertion.Carrying => 1.5f,
+                Exertion.Running => Balance.RunEnergyMultiplier,
+                Exertion.Carrying => Balance.CarryEnergyMultiplier,
                 _ => 1.0f
             };
-            Energy = Clamp(Energy - 5f * drain * hours);
+            Energy = Clamp(Energy - Balance.EnergyLossPerHour * drain * hours);
 
             ApplyHealth(hours);
         }
@@ -49,7 +50,7 @@ namespace Ancient.Player
 
             // Sleeping burns satiety at half the waking rate.
             Satiety = Clamp(Satiety - 2.25f * hours);
-            Energy = Clamp(Energy + 14f * quality * hours);
+            Energy = Clamp(Energy + Balance.EnergyGainPerHourSleeping * quality * hours);
             ApplyHealth(hours);
         }
 
@@ -96,13 +97,13 @@ namespace Ancient.Player
 
             if (IsStarving)
             {
-                damage += 6f;
+                damage += Balance.StarveHealthLossPerHour;
                 cause = "starvation";
             }
 
             if (IsExhausted)
             {
-                damage += 2f;
+                damage += Balance.ExhaustedHealthLossPerHour;
                 // The first cause found names the death: starvation, then exhaustion, then
                 // illness.
                 cause ??= "exhaustion";
@@ -110,7 +111,7 @@ namespace Ancient.Player
 
             if (Sick)
             {
-                damage += 1.5f;
+                damage += Balance.SickHealthLossPerHour;
                 cause ??= "illness";
                 SickHoursLeft -= hours;
                 if (SickHoursLeft <= 0f)
@@ -128,7 +129,7 @@ namespace Ancient.Player
             }
             else if (Satiety > 50f)
             {
-                Health = Clamp(Health + 1f * hours);
+                Health = Clamp(Health + Balance.HealthRegenPerHour * hours);
             }
 
             if (IsDead)
