@@ -213,7 +213,7 @@ namespace Ancient.NPC
             int hour = gm != null && gm.Clock != null ? gm.Clock.Hour : 12;
             // Work runs from six to eighteen; with no dock work left, an empty-handed
             // porter stops.
-            if (hour < 6 || hour >= 18 || gm != null && gm.Estate != null
+            if (hour < Balance.WorkStartHour || hour >= Balance.WorkEndHour || gm != null && gm.Estate != null
                 && !gm.Estate.DockWorkLeft(gm.Clock.DayIndex) && !_loaded)
             {
                 return false;
