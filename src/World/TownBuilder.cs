@@ -1,3 +1,4 @@
+using Ancient.Core;
 using Ancient.Rendering;
 using UnityEngine;
 
@@ -118,8 +119,8 @@ namespace Ancient.World
             noodleV.Seller = Ancient.NPC.NpcRole.NoodleCook;
             // The noodle shop sets its price, satiety and hours explicitly. The bun stall leaves
             // these at the FoodVendor defaults.
-            noodleV.Price = 6;
-            noodleV.Satiety = 60f;
+            noodleV.Price = Balance.NoodlePrice;
+            noodleV.Satiety = Balance.NoodleSatiety;
             // Open from hour 6 until hour 21.
             noodleV.OpenHour = 6;
             noodleV.CloseHour = 21;
@@ -147,7 +148,7 @@ namespace Ancient.World
             // notch below a paid mat.
             porchSpot.Price = 0;
             porchSpot.Rough = true;
-            porchSpot.Quality = 0.6f;
+            porchSpot.Quality = Balance.RoughSleepQuality;
             locs.Add(new WorldLocation("temple", "Temple of Clear Light", "Market Street",
                 new Vector3(62.5f, 0.8f, 0f), 3f));
 
