@@ -17,17 +17,9 @@ namespace Ancient.World
         /// </summary>
         public static Vector3 PlayerStart = new Vector3(58f, 0.1f, -1.5f);
 
-        /// <summary>
-        /// Yaw in degrees about the up axis. It is also reused as the facing for the grain
-        /// warehouse, the east farmhouse, the yamen and its notice board, so changing it turns all
-        /// of them too.
-        /// </summary>
+        /// <summary>The player's facing at PlayerStart: yaw in degrees about the up axis.</summary>
         public const float PlayerStartYaw = -90f;
-        /// <summary>
-        /// Ninety degrees is reused both as a yaw (west farmhouse, temple roof, gate tower roofs)
-        /// and as an X tilt that stands the drum and gong cylinders on edge; changing it alters all
-        /// of these at once.
-        /// </summary>
+        /// <summary>The yaw for someone standing at YamenFront, facing the yamen.</summary>
         public const float YamenFrontYaw = 90f;
 
         /// <summary>
@@ -204,7 +196,7 @@ namespace Ancient.World
             glow.color = new Color(1f, 0.62f, 0.3f);
             // The yaw of -90 turns the door side toward -x, facing the tally desk at x 5.8. The
             // west wall stands at x 14 - 5 = 9.
-            Building(river, "Grain Warehouse", new Vector3(14f, 0f, 33f), new Vector3(14f, 6f, 10f), PlayerStartYaw, false);
+            Building(river, "Grain Warehouse", new Vector3(14f, 0f, 33f), new Vector3(14f, 6f, 10f), -90f, false);
             // Sacks from the docks are delivered at the warehouse tally desk.
             GameObject tally = Box(river, "Warehouse Tally Desk", new Vector3(5.8f, 0.5f, 33f),
                 new Vector3(0.8f, 1f, 2.4f), InkMaterials.Wood);
@@ -257,8 +249,8 @@ namespace Ancient.World
             // carry alpha below 1. The same applies to every "* k" tint in this file.
             Box(fields, "Field Path", new Vector3(0f, 0.03f, -40f), new Vector3(4f, 0.05f, 60f), InkMaterials.Earth * 0.95f);
 
-            Building(fields, "Farmhouse", new Vector3(-62f, 0f, -60f), new Vector3(8f, 3.6f, 7f), YamenFrontYaw, false);
-            Building(fields, "Farmhouse", new Vector3(62f, 0f, -70f), new Vector3(8f, 3.6f, 7f), PlayerStartYaw, false);
+            Building(fields, "Farmhouse", new Vector3(-62f, 0f, -60f), new Vector3(8f, 3.6f, 7f), 90f, false);
+            Building(fields, "Farmhouse", new Vector3(62f, 0f, -70f), new Vector3(8f, 3.6f, 7f), -90f, false);
             locs.Add(new WorldLocation("fields", "South fields", "South Fields",
                 new Vector3(0f, 0f, -60f), 30f));
         }
@@ -368,7 +360,7 @@ namespace Ancient.World
         private static void BuildSociety(Transform market, LocationRegistry locs)
         {
             // Yamen.
-            Building(market, "County Yamen", new Vector3(34f, 0f, -28f), new Vector3(14f, 6.2f, 10f), PlayerStartYaw, true);
+            Building(market, "County Yamen", new Vector3(34f, 0f, -28f), new Vector3(14f, 6.2f, 10f), -90f, true);
             Box(market, "Yamen Court", new Vector3(24f, 0.02f, -28f), new Vector3(10f, 0.04f, 14f), InkMaterials.Stone);
             Box(market, "Yamen Path", new Vector3(10f, 0.02f, -25f), new Vector3(20f, 0.04f, 3f), InkMaterials.Stone * 0.97f);
             foreach (float lz in new float[] { -32.5f, -23.5f })
@@ -390,7 +382,7 @@ namespace Ancient.World
             drum.transform.position = new Vector3(27.6f, 1.6f, -21.2f);
             // The 90 degree X tilt lays the cylinder's axis along z, so the drum's face points
             // along the street axis.
-            drum.transform.rotation = Quaternion.Euler(YamenFrontYaw, 0f, 0f);
+            drum.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
             drum.transform.localScale = new Vector3(1f, 0.3f, 1f);
             drum.GetComponent<Renderer>().sharedMaterial = InkMaterials.Get(InkMaterials.Lacquer, 0.35f);
             Box(market, "Drum Frame", new Vector3(27.6f, 1.2f, -21.2f), new Vector3(1.4f, 0.1f, 0.12f),
@@ -401,7 +393,7 @@ namespace Ancient.World
             notices.SetParent(market, false);
             notices.position = new Vector3(26.5f, 0f, -25f);
             // The board gets the same -90 yaw as the yamen building, so both face the same way.
-            notices.rotation = Quaternion.Euler(0f, PlayerStartYaw, 0f);
+            notices.rotation = Quaternion.Euler(0f, -90f, 0f);
             Part(notices, "Post L", new Vector3(-0.9f, 1f, 0f), new Vector3(0.14f, 2f, 0.14f), InkMaterials.Wood);
             Part(notices, "Post R", new Vector3(0.9f, 1f, 0f), new Vector3(0.14f, 2f, 0.14f), InkMaterials.Wood);
             Part(notices, "Notices", new Vector3(0f, 1.45f, 0f), new Vector3(1.9f, 1f, 0.08f), InkMaterials.Paper)
@@ -511,7 +503,7 @@ namespace Ancient.World
             gong.name = "Watch Gong (" + name + ")";
             gong.transform.SetParent(parent, false);
             gong.transform.position = pos + new Vector3(0f, 1.5f, 0.2f);
-            gong.transform.rotation = Quaternion.Euler(YamenFrontYaw, 0f, 0f);
+            gong.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
             gong.transform.localScale = new Vector3(0.6f, 0.04f, 0.6f);
             gong.GetComponent<Renderer>().sharedMaterial = InkMaterials.Get(new Color(0.62f, 0.50f, 0.25f), 0.35f);
             Ancient.Economy.GongPost g = gong.AddComponent<Ancient.Economy.GongPost>();
@@ -710,7 +702,7 @@ namespace Ancient.World
             }
 
             // The 90 degree yaw runs the hip roof along the hall's long z side.
-            GameObject roof = Roof(t, Vector3.zero, new Vector3(14f, 4.5f, 10.5f), YamenFrontYaw, true);
+            GameObject roof = Roof(t, Vector3.zero, new Vector3(14f, 4.5f, 10.5f), 90f, true);
             roof.transform.localPosition = new Vector3(1f, 5.8f, 0f);
 
             Part(t, "Incense Burner", new Vector3(-5.6f, 1.1f, 2.5f), new Vector3(0.8f, 0.8f, 0.8f), InkMaterials.Ink * 2f);
@@ -725,7 +717,7 @@ namespace Ancient.World
             Box(parent, "Town Wall", new Vector3(x, 3f, -gateW / 2f - 40f), new Vector3(3f, 6f, 80f), InkMaterials.Stone * 0.9f);
             // The lintel is one unit longer than the gate, so it overlaps both wall ends.
             Box(parent, "Gate Lintel", new Vector3(x, 5.2f, 0f), new Vector3(3.2f, 1.6f, gateW + 1f), InkMaterials.Stone * 0.85f);
-            GameObject tower = Roof(parent, new Vector3(x, 6f, 0f), new Vector3(5f, 2.8f, 9f), YamenFrontYaw);
+            GameObject tower = Roof(parent, new Vector3(x, 6f, 0f), new Vector3(5f, 2.8f, 9f), 90f);
             tower.name = "Gate Tower Roof";
         }
 
