@@ -95,7 +95,7 @@ namespace Ancient.NPC
                 }
 
                 // A live body is measured where it stands; a record without one is measured from
-                // its location's edge, half a radius closer.
+                // its location's centre, less half the radius.
                 Vector3 target = _bodies.TryGetValue(r.Id, out var b) && b ? b.transform.position : loc.Center;
                 float d = Vector3.Distance(pp, target) - (b ? 0f : loc.Radius * 0.5f);
 

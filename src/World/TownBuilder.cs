@@ -255,7 +255,7 @@ namespace Ancient.World
                 new Vector3(0f, 0f, -60f), 30f));
         }
 
-        /// <summary>The Grow slice: brokers, banks, granaries, buildable land, a cottage, a trader.</summary>
+        /// <summary>Brokers, banks, granaries, buildable land, a cottage, a trader.</summary>
         private static void BuildGrow(Transform market, Transform river, LocationRegistry locs)
         {
             // The broker, bank, granary, school and tofu counters share the slots at x ±16 and -28
@@ -354,7 +354,7 @@ namespace Ancient.World
                 new Vector3(-3f, 0.2f, 44f), 2f));
         }
 
-        /// <summary>The Society slice: a county yamen with a clerks' table, a grievance drum and
+        /// <summary>A county yamen with a clerks' table, a grievance drum and
         /// the civil service notice board; a Schoolmaster and a Bookshop on the street, a study
         /// desk at the temple.</summary>
         private static void BuildSociety(Transform market, LocationRegistry locs)
