@@ -145,7 +145,7 @@ namespace Ancient.Career
             w.Earn(pay); c.CopyDay = day;
             // Copying adds 0.3 learning with no book cap, but never takes it past 100.
             c.Learning = Math.Min(100, c.Learning + 0.3f);
-            return $"You copy land deeds and tax rolls for {2} hours. (+{pay} wen)";
+            return $"You copy land deeds and tax rolls for {Balance.CopyMinutes / 60} hours. (+{pay} wen)";
         }
 
         // ---------------- registration ----------------

@@ -850,7 +850,7 @@ namespace Ancient.Crime
             foreach (NPCBody b in Game.Bubble.Bodies) if (b) b.ChaseTarget = null;
             _recognisedBy.Clear();
             S.Disguised = false;
-            Game.Controller.Teleport(TownBuilder.YamenFront, 90f);
+            Game.Controller.Teleport(TownBuilder.YamenFront, TownBuilder.YamenFrontYaw);
             Game.SetCarryingSack(false);
             Game.OpenModal(() => CrimeMenus.Trial(Game, how));
         }
