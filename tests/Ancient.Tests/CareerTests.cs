@@ -35,9 +35,9 @@ namespace Ancient.Tests
         /// <summary>The first day from <paramref name="from"/> on that is not a rest day.</summary>
         private static int WorkDay(int from) => Scholar.RestDay(from) ? from + 1 : from;
 
-        /// <summary>Job 29: buy the primer and the classics, study at the temple desk, take a lesson.</summary>
+        /// <summary>Buy the primer and the classics, study at the temple desk, take a lesson.</summary>
         [Fact]
-        public void Job29_Learn_BooksStudyAndLesson()
+        public void Learn_BooksStudyAndLesson()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var c = gm.Career;
@@ -79,9 +79,9 @@ namespace Ancient.Tests
             Assert.Contains("[Take a lesson (15 wen)]*", rig.Screen);
         }
 
-        /// <summary>Job 29: the refusals: a shut bookshop and school, an empty purse, no books, the dark, exhaustion.</summary>
+        /// <summary>The refusals: a shut bookshop and school, an empty purse, no books, the dark, exhaustion.</summary>
         [Fact]
-        public void Job29_Learn_Refusals()
+        public void Learn_Refusals()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var c = gm.Career;
@@ -124,9 +124,9 @@ namespace Ancient.Tests
             Assert.Contains("schoolroom is empty", rig.Screen);
         }
 
-        /// <summary>Job 30: a guarantor by talk, the roll, the hall on autumn day 10, the road to the capital.</summary>
+        /// <summary>A guarantor by talk, the roll, the hall on autumn day 10, the road to the capital.</summary>
         [Fact]
-        public void Job30_Exams_GuarantorRegisterHallCapital()
+        public void Exams_GuarantorRegisterHallCapital()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var c = gm.Career;
@@ -246,9 +246,9 @@ namespace Ancient.Tests
             c.Degree = Degree.Jinshi; c.Office = office; c.OfficeSince = day; c.LastDutyDay = day - 1;
         }
 
-        /// <summary>Job 31: a Registrar takes the purse, then rules, is paid, rests every tenth day; the desk is barred out of hours.</summary>
+        /// <summary>A Registrar takes the purse, then rules, is paid, rests every tenth day; the desk is barred out of hours.</summary>
         [Fact]
-        public void Job31_Office_PetitionBribeRestAndSalary()
+        public void Office_PetitionBribeRestAndSalary()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var c = gm.Career;
@@ -315,9 +315,9 @@ namespace Ancient.Tests
             Assert.True(gm.Wallet.Coins >= pay * 3 / 4, "the pay reached the purse");
         }
 
-        /// <summary>Job 31: a Registrar with merit is promoted after thirty days; the Magistrate sets the levy.</summary>
+        /// <summary>A Registrar with merit is promoted after thirty days; the Magistrate sets the levy.</summary>
         [Fact]
-        public void Job31_Office_PromotionAndLevy()
+        public void Office_PromotionAndLevy()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var c = gm.Career;
@@ -337,9 +337,9 @@ namespace Ancient.Tests
             Salary(rig, gm.Clock.DayIndex + 1, 150);
         }
 
-        /// <summary>Job 32: a Magistrate convicts one case, dismisses another and buries his own.</summary>
+        /// <summary>A Magistrate convicts one case, dismisses another and buries his own.</summary>
         [Fact]
-        public void Job32_Bench_ConvictDismissAndBury()
+        public void Bench_ConvictDismissAndBury()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var s = gm.Crimes;

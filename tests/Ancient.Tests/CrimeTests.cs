@@ -75,9 +75,9 @@ namespace Ancient.Tests
         internal static CrimeCase MyCase(Rig rig, CrimeKind kind, int victim = -2, int loot = 0) =>
             Justice.Open(rig.Gm.Crimes, kind, -1, victim, rig.Gm.Clock.DayIndex, 600, "market_street", "market street", loot, false);
 
-        /// <summary>Job 33: F on a townsperson opens the dark deeds; rob, beat, plant and kill each do their deed.</summary>
+        /// <summary>F on a townsperson opens the dark deeds; rob, beat, plant and kill each do their deed.</summary>
         [Fact]
-        public void Job33_DarkDeeds_RobBeatPlantKill()
+        public void DarkDeeds_RobBeatPlantKill()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var s = gm.Crimes;
@@ -125,9 +125,9 @@ namespace Ancient.Tests
             else Assert.True(kill.Kind == CrimeKind.Assault && kill.Severity == 4);
         }
 
-        /// <summary>Job 33: to a witness "Threaten them" and "Pay them to forget" (not while broke); to a constable when wanted "Bribe him".</summary>
+        /// <summary>To a witness "Threaten them" and "Pay them to forget" (not while broke); to a constable when wanted "Bribe him".</summary>
         [Fact]
-        public void Job33_Witness_HushThreaten_ConstableBribe()
+        public void Witness_HushThreaten_ConstableBribe()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var s = gm.Crimes;
@@ -178,9 +178,9 @@ namespace Ancient.Tests
             else Assert.True(gm.ModalOpen && s.Cases.Exists(c => c.Kind == CrimeKind.Bribery && s.Warrants.Contains(c.Id)));
         }
 
-        /// <summary>Job 34: F at an open stall snatches from the till; F at a shut shop breaks in (30 min, pry marks); a till gives once a day.</summary>
+        /// <summary>F at an open stall snatches from the till; F at a shut shop breaks in (30 min, pry marks); a till gives once a day.</summary>
         [Fact]
-        public void Job34_TillTheft_SnatchWhileOpen_BreakInWhileShut()
+        public void TillTheft_SnatchWhileOpen_BreakInWhileShut()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var s = gm.Crimes;
@@ -223,9 +223,9 @@ namespace Ancient.Tests
             return c;
         }
 
-        /// <summary>Job 35: the sampan, shut by day, after dark sells a disguise and a knife, buys hot goods at 40% and tells the word on the street; G wears the disguise.</summary>
+        /// <summary>The sampan, shut by day, after dark sells a disguise and a knife, buys hot goods at 40% and tells the word on the street; G wears the disguise.</summary>
         [Fact]
-        public void Job35_Fence_BuySellWord_AndTheGKey()
+        public void Fence_BuySellWord_AndTheGKey()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var s = gm.Crimes;
@@ -264,9 +264,9 @@ namespace Ancient.Tests
             Assert.False(s.Disguised);
         }
 
-        /// <summary>Job 36: F on a body searches it once, E drags it to the river, E on other evidence gets rid of it; the ledger buries loot and washes the knife.</summary>
+        /// <summary>F on a body searches it once, E drags it to the river, E on other evidence gets rid of it; the ledger buries loot and washes the knife.</summary>
         [Fact]
-        public void Job36_CoverTracks_SearchDragDisposeBuryWash()
+        public void CoverTracks_SearchDragDisposeBuryWash()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var s = gm.Crimes;
@@ -314,9 +314,9 @@ namespace Ancient.Tests
             GrowMenus.Page = GrowMenus.LedgerPage.Overview;
         }
 
-        /// <summary>Job 37: at the drum, confess to nothing (turned away); accuse an innocent, the lie rebounds (诬告反坐); confess it, stand trial.</summary>
+        /// <summary>At the drum, confess to nothing (turned away); accuse an innocent, the lie rebounds (诬告反坐); confess it, stand trial.</summary>
         [Fact]
-        public void Job37_Drum_AccuseRebounds_Confess()
+        public void Drum_AccuseRebounds_Confess()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var s = gm.Crimes; int day = gm.Clock.DayIndex;
@@ -368,9 +368,9 @@ namespace Ancient.Tests
             return c;
         }
 
-        /// <summary>Job 38: wanted, a constable chases and seizes you, or the yamen gate by day; the trial cannot be left; plead, bribe or surrender office.</summary>
+        /// <summary>Wanted, a constable chases and seizes you, or the yamen gate by day; the trial cannot be left; plead, bribe or surrender office.</summary>
         [Fact]
-        public void Job38_Trial_PleadBribeSurrender()
+        public void Trial_PleadBribeSurrender()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var s = gm.Crimes;
@@ -420,9 +420,9 @@ namespace Ancient.Tests
             Assert.True(!gm.ModalOpen && !s.Wanted && gm.Needs.Health > health - 1f);
         }
 
-        /// <summary>Job 39: a body is found by the first person there by day, not in the dark; a town crime with a sure witness ends in jail.</summary>
+        /// <summary>A body is found by the first person there by day, not in the dark; a town crime with a sure witness ends in jail.</summary>
         [Fact]
-        public void Job39_TownCrime_BodyFound_WitnessConvicts()
+        public void TownCrime_BodyFound_WitnessConvicts()
         {
             using var rig = new Rig();
             var gm = rig.Gm; var s = gm.Crimes;

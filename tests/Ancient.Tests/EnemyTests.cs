@@ -15,10 +15,10 @@ namespace Ancient.Tests
     /// <summary>Feuds, the bodyguard and the attacks (jobs.md §1, group G).</summary>
     public class EnemyTests
     {
-        /// <summary>Job 40: a hostile memory becomes hatred at dawn, the Enemies page shows the
+        /// <summary>A hostile memory becomes hatred at dawn, the Enemies page shows the
         /// grudge and the warning, and a go-between can be sent once a day.</summary>
         [Fact]
-        public void Job40_Feud_GrudgeOnEnemiesPage_GoBetweenOncePerDay()
+        public void Feud_GrudgeOnEnemiesPage_GoBetweenOncePerDay()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -54,9 +54,9 @@ namespace Ancient.Tests
             Assert.DoesNotContain("[Send a go-between", rig.Screen);
         }
 
-        /// <summary>Job 40: slander, a lawsuit and sabotage each act at the dawn they are due.</summary>
+        /// <summary>Slander, a lawsuit and sabotage each act at the dawn they are due.</summary>
         [Fact]
-        public void Job40_Plots_SlanderLawsuitSabotageActAtDawn()
+        public void Plots_SlanderLawsuitSabotageActAtDawn()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -103,10 +103,10 @@ namespace Ancient.Tests
             Assert.Equal(CaseStatus.Reported, seen.Status);
         }
 
-        /// <summary>Job 41: hired on the Enemies page he follows you and is paid each dawn after the
+        /// <summary>Hired on the Enemies page he follows you and is paid each dawn after the
         /// first paid day; dismissed he stops; hired at the broker and left unpaid he walks off.</summary>
         [Fact]
-        public void Job41_Bodyguard_HiredFollowsPaidDismissedAndWalksOffUnpaid()
+        public void Bodyguard_HiredFollowsPaidDismissedAndWalksOffUnpaid()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -157,11 +157,11 @@ namespace Ancient.Tests
             Assert.Contains(gm.Social.MindOf(second).Memories, m => m.Kind == "unpaid");
         }
 
-        /// <summary>Job 42 (and 41's guard in a fight): a hired blade at your sleeping place; you
+        /// <summary>A hired blade at your sleeping place, your bodyguard fighting beside you; you
         /// can't walk away; you fight him off, ask who sent him, let him go, and file the
         /// confession at the yamen in office hours.</summary>
         [Fact]
-        public void Job42_BladeAtSleepingPlace_FightConfessLetGoAndFileAtYamen()
+        public void BladeAtSleepingPlace_FightConfessLetGoAndFileAtYamen()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -214,10 +214,10 @@ namespace Ancient.Tests
             Assert.Empty(gm.Enemies.Confessions);
         }
 
-        /// <summary>Job 42: "Offer N wen" to a hired blade, "Shout Murder!", and "Beg for your
+        /// <summary>"Offer N wen" to a hired blade, "Shout Murder!", and "Beg for your
         /// life" to a man out for revenge each end the attack or cost a wound.</summary>
         [Fact]
-        public void Job42_AttackInBed_OfferShoutBeg_EndItOrCostAWound()
+        public void AttackInBed_OfferShoutBeg_EndItOrCostAWound()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -285,10 +285,10 @@ namespace Ancient.Tests
             }
         }
 
-        /// <summary>Job 42 on a dark street, with job 41's guard at your side: the man who hates
+        /// <summary>On a dark street, with your bodyguard at your side: the man who hates
         /// you closes in, you can run or beg, and once he is beaten you drag him to the yamen.</summary>
         [Fact]
-        public void Job42_AmbushOnDarkStreet_GuardAtYourSide_DragRevengerToYamen()
+        public void AmbushOnDarkStreet_GuardAtYourSide_DragRevengerToYamen()
         {
             using var rig = new Rig();
             var gm = rig.Gm;

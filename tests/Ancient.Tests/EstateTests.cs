@@ -14,12 +14,12 @@ namespace Ancient.Tests
     /// </summary>
     public class EstateTests
     {
-        /// <summary>Job 18: Broker Qian closed at night and refusing a hire the purse cannot pay;
+        /// <summary>Broker Qian closed at night and refusing a hire the purse cannot pay;
         /// a hire opens the job picker and a porter is paid per sack; "Give orders" in talk sends
         /// him fishing for the inn; a field leased at the broker's, then the ledger makes him a
         /// farmhand, sets him waiting and dismisses him.</summary>
         [Fact]
-        public void Job18_Broker_HiresPorterPaidPerSack_ThenRedirectsAndDismisses()
+        public void Broker_HiresPorterPaidPerSack_ThenRedirectsAndDismisses()
         {
             using var rig = NewLife();
             var gm = rig.Gm;
@@ -106,11 +106,11 @@ namespace Ancient.Tests
             Assert.Empty(e.Workers);
         }
 
-        /// <summary>Job 19: a lease refused when broke, then leased, planted, tended, harvested
+        /// <summary>A lease refused when broke, then leased, planted, tended, harvested
         /// after 24 days; a second paddy bought, its crop killed by the winter frost, cleared, and
         /// the winter ground refusing seed.</summary>
         [Fact]
-        public void Job19_Paddy_LeasePlantTendHarvest_BuyAndClearWithered()
+        public void Paddy_LeasePlantTendHarvest_BuyAndClearWithered()
         {
             using var rig = NewLife();
             var gm = rig.Gm;
@@ -176,10 +176,10 @@ namespace Ancient.Tests
             Assert.Equal(CropStage.Fallow, e.Plot(1).Stage);
         }
 
-        /// <summary>Job 20: the granary barred at night, buying refused when the purse is short,
+        /// <summary>The granary barred at night, buying refused when the purse is short,
         /// then buying and selling rice at the posted prices.</summary>
         [Fact]
-        public void Job20_Granary_BuysAndSellsRice_ClosedAtNight()
+        public void Granary_BuysAndSellsRice_ClosedAtNight()
         {
             using var rig = NewLife();
             var gm = rig.Gm;
@@ -211,10 +211,10 @@ namespace Ancient.Tests
             Assert.Equal(500 - 5 * buy + 5 * sell, gm.Wallet.Coins);
         }
 
-        /// <summary>Job 21: the junk away between trader days and gone after 18:00; on his day
+        /// <summary>The junk away between trader days and gone after 18:00; on his day
         /// tea and cloth from his limited stock, and rice sold to him dear.</summary>
         [Fact]
-        public void Job21_Trader_SellsTeaAndClothFromStock_BuysRice()
+        public void Trader_SellsTeaAndClothFromStock_BuysRice()
         {
             using var rig = NewLife();
             var gm = rig.Gm;
@@ -261,11 +261,11 @@ namespace Ancient.Tests
             Assert.Null(gm.MenuBuilder);
         }
 
-        /// <summary>Job 22: the lot refused when broke, bought, materials ordered, a day on the
+        /// <summary>The lot refused when broke, bought, materials ordered, a day on the
         /// site, a hired builder finishing the cottage; Home, "Let out" (the tenant's rent at the
         /// season's start) and Empty; a leased shophouse that cannot be sublet, bought outright.</summary>
         [Fact]
-        public void Job22_Property_BuildCottage_UseIt_LeaseAndBuyShophouse()
+        public void Property_BuildCottage_UseIt_LeaseAndBuyShophouse()
         {
             using var rig = NewLife();
             var gm = rig.Gm;
@@ -336,11 +336,11 @@ namespace Ancient.Tests
             Assert.Contains("[Let out (70/season)]", rig.Screen);
         }
 
-        /// <summary>Job 23: a leased shophouse opened as a shop; stock ordered and shelved, prices
+        /// <summary>A leased shophouse opened as a shop; stock ordered and shelved, prices
         /// set, two hours behind the counter (not near closing), a hired clerk and guard, and a
         /// keepsake in the curio tray.</summary>
         [Fact]
-        public void Job23_Shop_StockPricesMindClerkGuardCurio()
+        public void Shop_StockPricesMindClerkGuardCurio()
         {
             using var rig = NewLife();
             var gm = rig.Gm;
@@ -410,12 +410,12 @@ namespace Ancient.Tests
             Assert.Equal(70, pendant.ShelfPrice);
         }
 
-        /// <summary>Job 24: the counting house shut at night; deposit, withdraw, a loan on your
+        /// <summary>The counting house shut at night; deposit, withdraw, a loan on your
         /// word repaid in two payments, a pawn redeemed, a loan against a deed; left unpaid, the
         /// overdue loans bar new ones, the collectors empty the purse, then the deed is seized
         /// and the word-only default brings a beating and the blacklist.</summary>
         [Fact]
-        public void Job24_Bank_DepositLoansPawns_DefaultSeizesDeedAndBlacklists()
+        public void Bank_DepositLoansPawns_DefaultSeizesDeedAndBlacklists()
         {
             using var rig = NewLife();
             var gm = rig.Gm;

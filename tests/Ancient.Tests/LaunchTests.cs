@@ -27,9 +27,9 @@ namespace Ancient.Tests
             return (output + err.Result, p.ExitCode);
         }
 
-        /// <summary>Job 43: the game's own smoke test of a whole life, with the model stand-in answering.</summary>
+        /// <summary>The game's own smoke test of a whole life, with the model stand-in answering.</summary>
         [Fact]
-        public void Job43_SmokeTest_AllPassed()
+        public void SmokeTest_AllPassed()
         {
             using var ollama = new OllamaServer(0);
             ollama.Start();
@@ -44,11 +44,11 @@ namespace Ancient.Tests
         }
 
         /// <summary>
-        /// Job 44: the talk demo voiced by the model stand-in (-ollama, -llm), and the picture run
+        /// The talk demo voiced by the model stand-in (-ollama, -llm), and the picture run
         /// (-autoshot with -inkdebug).
         /// </summary>
         [Fact]
-        public void Job44_TalkDemoAndAutoShot_EndByThemselves()
+        public void TalkDemoAndAutoShot_EndByThemselves()
         {
             using (var ollama = new OllamaServer(0))
             {

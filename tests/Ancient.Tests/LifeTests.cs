@@ -46,10 +46,10 @@ namespace Ancient.Tests
             return wk;
         }
 
-        /// <summary>Job 1: the title screen begins lives in free slots, continues, abandons (with
+        /// <summary>The title screen begins lives in free slots, continues, abandons (with
         /// its confirmation), returns from the ledger, and offers only Abandon for an unreadable save.</summary>
         [Fact]
-        public void Job01_TitleScreen_BeginContinueAbandonSlots()
+        public void TitleScreen_BeginContinueAbandonSlots()
         {
             using var rig = new Rig(newLife: false);
             var gm = rig.Gm;
@@ -98,10 +98,10 @@ namespace Ancient.Tests
             Assert.Equal(2, Host.GuiText.Count(t => t == "[Abandon]"));
         }
 
-        /// <summary>Job 2: F5 saves the life, F9 brings back what was saved after a change;
+        /// <summary>F5 saves the life, F9 brings back what was saved after a change;
         /// F9 with nothing saved only says so.</summary>
         [Fact]
-        public void Job02_SaveAndReload_F5SavesF9Restores()
+        public void SaveAndReload_F5SavesF9Restores()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -135,10 +135,10 @@ namespace Ancient.Tests
             Assert.Contains("Coins: 50 wen", rig.Screen);
         }
 
-        /// <summary>Job 3: a bun and a bowl of noodles through E at the stalls; refused when
+        /// <summary>A bun and a bowl of noodles through E at the stalls; refused when
         /// full, when broke, and when shut (each stall at its own hours).</summary>
         [Fact]
-        public void Job03_Eat_BunAndNoodles_RefusedWhenFullBrokeOrClosed()
+        public void Eat_BunAndNoodles_RefusedWhenFullBrokeOrClosed()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -176,10 +176,10 @@ namespace Ancient.Tests
             Assert.Equal(6, gm.Wallet.Coins);
         }
 
-        /// <summary>Job 4: a paid inn mat and the free temple porch sleep to dawn with energy back
+        /// <summary>A paid inn mat and the free temple porch sleep to dawn with energy back
         /// and an autosave; no coin, no mat; the home bed sleeps to dawn, or naps 8 hours by day.</summary>
         [Fact]
-        public void Job04_Sleep_InnPorchAndHome_WakeAtDawnWithAutosave()
+        public void Sleep_InnPorchAndHome_WakeAtDawnWithAutosave()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -231,11 +231,11 @@ namespace Ancient.Tests
             Assert.True(gm.Clock.DayIndex == 3 && gm.Clock.Hour == 18, gm.Clock.TimeLabel);
         }
 
-        /// <summary>Job 5 (and job 1's death screen): starving shows its tag, then kills; the
+        /// <summary>Starving shows its tag, then kills; the
         /// death screen names the cause and the save is gone; a new life begins from it, and
         /// exhaustion is named as such before "Back to the title".</summary>
         [Fact]
-        public void Job05_Starvation_KillsNamesCauseAndDeletesSave()
+        public void Starvation_KillsNamesCauseAndDeletesSave()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -267,10 +267,10 @@ namespace Ancient.Tests
             Assert.Contains("Slot 1 · empty", rig.Screen);
         }
 
-        /// <summary>Job 6: the clock runs with the frames and stops under a page; at midnight the
+        /// <summary>The clock runs with the frames and stops under a page; at midnight the
         /// day's work runs (an unpaid wage is logged and told), and day 30 opens summer.</summary>
         [Fact]
-        public void Job06_Clock_MidnightRunsTheDaysWork()
+        public void Clock_MidnightRunsTheDaysWork()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -302,10 +302,10 @@ namespace Ancient.Tests
             Assert.Contains("Yuanfeng 1, Summer day 1", rig.Screen);
         }
 
-        /// <summary>Job 7: the status panel, the aimed object's prompt, the warning tags and the
+        /// <summary>The status panel, the aimed object's prompt, the warning tags and the
         /// bank line; F3 shows and hides the debug panel.</summary>
         [Fact]
-        public void Job07_Hud_StatusPromptTagsAndF3()
+        public void Hud_StatusPromptTagsAndF3()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -337,11 +337,11 @@ namespace Ancient.Tests
             Assert.DoesNotContain("Named NPCs:", rig.Screen);
         }
 
-        /// <summary>Job 8: M opens the town map with "You are near" and the grouped list; a click
+        /// <summary>M opens the town map with "You are near" and the grouped list; a click
         /// shows the place's page (hours, what to do, a property's terms, the absent junk), "Back
         /// to the list" returns, Esc and M close; the survey puts the origin near the middle.</summary>
         [Fact]
-        public void Job08_Map_ListPagesAndClose()
+        public void Map_ListPagesAndClose()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -387,11 +387,11 @@ namespace Ancient.Tests
             Assert.True(MapView.ToMap(new Vector3(0f, 0f, 40f), area).y < o.y);
         }
 
-        /// <summary>Job 9 (with the hour pipeline): Tab opens the ledger and every page renders;
+        /// <summary>Tab opens the ledger and every page renders;
         /// "Audit the books" passes two hours in which a hired porter earns; tax arrears are paid,
         /// or refused when short; Esc, Tab and Close shut it, but none of them a trial.</summary>
         [Fact]
-        public void Job09_Ledger_PagesAuditArrearsAndModal()
+        public void Ledger_PagesAuditArrearsAndModal()
         {
             using var rig = new Rig();
             var gm = rig.Gm;

@@ -16,9 +16,9 @@ namespace Ancient.Tests
     /// <summary>Jobs 25 to 28 of jobs.md: talk, relationships and gossip, hiring by talk, NPC daily life.</summary>
     public class TalkTests
     {
-        /// <summary>Job 25: E on a townsperson opens the panel with a greeting; typed lines, news, a gift and Leave.</summary>
+        /// <summary>E on a townsperson opens the panel with a greeting; typed lines, news, a gift and Leave.</summary>
         [Fact]
-        public void Job25_Talk_GreetingTypedLineNewsGiftAndLeave()
+        public void Talk_GreetingTypedLineNewsGiftAndLeave()
         {
             using var rig = new Rig();
             rig.SetHour(10);
@@ -80,9 +80,9 @@ namespace Ancient.Tests
             Assert.Contains(mind.Memories, m => m.Kind == "talk" && m.Text.Contains("Good day to you."));
         }
 
-        /// <summary>Job 25: rudeness is scolded, real dislike sends the player away for the day, hatred ends the talk.</summary>
+        /// <summary>Rudeness is scolded, real dislike sends the player away for the day, hatred ends the talk.</summary>
         [Fact]
-        public void Job25_Talk_RudenessScoldsThenSendsAwayForTheDay()
+        public void Talk_RudenessScoldsThenSendsAwayForTheDay()
         {
             using var rig = new Rig();
             rig.SetHour(10);
@@ -122,9 +122,9 @@ namespace Ancient.Tests
             Assert.True(talk.CanTalkTo(npc, out _));
         }
 
-        /// <summary>Job 26: memories, the People page of the ledger, reputation and gossip between days.</summary>
+        /// <summary>Memories, the People page of the ledger, reputation and gossip between days.</summary>
         [Fact]
-        public void Job26_Relationships_PeoplePageReputationAndGossip()
+        public void Relationships_PeoplePageReputationAndGossip()
         {
             using var rig = new Rig();
             rig.SetHour(10);
@@ -164,9 +164,9 @@ namespace Ancient.Tests
             Assert.Matches(@"Reputation: (Despised|Poorly thought of|Unremarkable|Well liked|Respected) \(\d+ people know of you\)\.", rig.Screen);
         }
 
-        /// <summary>Job 27: "Offer work" hires with no broker fee, then the job picker opens when the talk closes.</summary>
+        /// <summary>"Offer work" hires with no broker fee, then the job picker opens when the talk closes.</summary>
         [Fact]
-        public void Job27_HireByTalk_OfferWorkThenGiveOrders()
+        public void HireByTalk_OfferWorkThenGiveOrders()
         {
             using var rig = new Rig();
             rig.SetHour(10);
@@ -190,9 +190,9 @@ namespace Ancient.Tests
             Assert.Equal(-1, rig.Gm.PendingJobPick);
         }
 
-        /// <summary>Job 27: no hire with a purse short of three days' wage, with dislike, or with eight workers already.</summary>
+        /// <summary>No hire with a purse short of three days' wage, with dislike, or with eight workers already.</summary>
         [Fact]
-        public void Job27_HireByTalk_RefusedWhenPoorDislikedOrFull()
+        public void HireByTalk_RefusedWhenPoorDislikedOrFull()
         {
             using var rig = new Rig();
             rig.SetHour(10);
@@ -230,9 +230,9 @@ namespace Ancient.Tests
             Assert.Null(estate.WorkerFor(npc.Id));
         }
 
-        /// <summary>Job 28: forty-odd townsfolk keep their hours, and bodies appear near the player and go when he leaves.</summary>
+        /// <summary>Forty-odd townsfolk keep their hours, and bodies appear near the player and go when he leaves.</summary>
         [Fact]
-        public void Job28_NpcDailyLife_SchedulesAndBodiesNearThePlayer()
+        public void NpcDailyLife_SchedulesAndBodiesNearThePlayer()
         {
             using var rig = new Rig();
             var npcs = rig.Gm.Npcs.All;
@@ -259,9 +259,9 @@ namespace Ancient.Tests
             Assert.NotEqual(SimTier.Near, porter.Tier);
         }
 
-        /// <summary>Job 25 through the model (the Ollama stand-in): the lines are the model's and an offered accept_job hires.</summary>
+        /// <summary>Talk through the model (the Ollama stand-in): the lines are the model's and an offered accept_job hires.</summary>
         [Fact]
-        public void Job25_TalkThroughModel_ModelLinesAndAcceptJobHires()
+        public void TalkThroughModel_ModelLinesAndAcceptJobHires()
         {
             using var server = new Ollama.StandIn.OllamaServer(0);
             server.Start();
@@ -290,9 +290,9 @@ namespace Ancient.Tests
             finally { Offline(); }
         }
 
-        /// <summary>Job 25 through the model: an action the turn did not offer is dropped, so a model cannot hire.</summary>
+        /// <summary>Talk through the model: an action the turn did not offer is dropped, so a model cannot hire.</summary>
         [Fact]
-        public void Job25_TalkThroughModel_ActionNotOfferedIsRefused()
+        public void TalkThroughModel_ActionNotOfferedIsRefused()
         {
             // A reply that always takes a job, whatever the request offered.
             const string content = "{\"say\":\"Gladly, I start at dawn.\",\"action\":\"accept_job\",\"feeling\":\"pleased\"}";
@@ -348,9 +348,9 @@ namespace Ancient.Tests
             }
         }
 
-        /// <summary>Job 25: with no server answering, the talk still goes on, in rule replies.</summary>
+        /// <summary>With no server answering, the talk still goes on, in rule replies.</summary>
         [Fact]
-        public void Job25_TalkThroughModel_FallsBackToRuleRepliesWhenNoServer()
+        public void TalkThroughModel_FallsBackToRuleRepliesWhenNoServer()
         {
             using var rig = new Rig();
             try

@@ -12,10 +12,10 @@ namespace Ancient.Tests
     /// </summary>
     public class WorkTests
     {
-        /// <summary>Job 10: a sack from the dock pile delivered at the tally pays 3 wen; refused when
+        /// <summary>A sack from the dock pile delivered at the tally pays 3 wen; refused when
         /// tired and at night.</summary>
         [Fact]
-        public void Job10_Porter_CarriesSackForThreeWen()
+        public void Porter_CarriesSackForThreeWen()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -44,11 +44,11 @@ namespace Ancient.Tests
             Assert.Equal(13, gm.Wallet.Coins);
         }
 
-        /// <summary>Job 11: signed on at the watch hut, a round of all four gongs pays 6 wen once per
+        /// <summary>Signed on at the watch hut, a round of all four gongs pays 6 wen once per
         /// watch; a gong struck before signing on, twice in a watch, or in an earlier watch counts for
         /// nothing.</summary>
         [Fact]
-        public void Job11_NightWatch_FullRoundPaysOncePerWatch()
+        public void NightWatch_FullRoundPaysOncePerWatch()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -82,10 +82,10 @@ namespace Ancient.Tests
             Assert.Equal(2, jobs.RoundsTonight);
         }
 
-        /// <summary>Job 12: rent a pitch, bake cakes, set the price, cry the wares, write letters;
+        /// <summary>Rent a pitch, bake cakes, set the price, cry the wares, write letters;
         /// closed by day; the pitch and the cakes last one night.</summary>
         [Fact]
-        public void Job12_NightMarket_SellsCakesAndWritesLetters()
+        public void NightMarket_SellsCakesAndWritesLetters()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -138,9 +138,9 @@ namespace Ancient.Tests
             Assert.Contains("[Rent a pitch (3 wen)]", rig.Screen);
         }
 
-        /// <summary>Job 13: cut a rod, fish for an hour, grill and eat a fish.</summary>
+        /// <summary>Cut a rod, fish for an hour, grill and eat a fish.</summary>
         [Fact]
-        public void Job13_Fishing_CutRodFishAndGrill()
+        public void Fishing_CutRodFishAndGrill()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -173,10 +173,10 @@ namespace Ancient.Tests
             Assert.True(gm.Needs.Satiety >= 60f, $"satiety {gm.Needs.Satiety}");
         }
 
-        /// <summary>Job 14: the inn kitchen buys fish (4 wen before 09:00, none for spoiled fish) and
+        /// <summary>The inn kitchen buys fish (4 wen before 09:00, none for spoiled fish) and
         /// takes you on to wait tables from 17:00, not when worn out.</summary>
         [Fact]
-        public void Job14_InnKitchen_SellsFishAndWaitsTables()
+        public void InnKitchen_SellsFishAndWaitsTables()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -216,10 +216,10 @@ namespace Ancient.Tests
             Assert.True(gm.Clock.TotalMinutes - t >= 120);
         }
 
-        /// <summary>Job 15: the tofu mill pays 8 wen for a grind started 02-06, once a night, not by
+        /// <summary>The tofu mill pays 8 wen for a grind started 02-06, once a night, not by
         /// day and not when tired.</summary>
         [Fact]
-        public void Job15_TofuWorkshop_GrindsOnceANight()
+        public void TofuWorkshop_GrindsOnceANight()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -250,10 +250,10 @@ namespace Ancient.Tests
             Assert.Contains("Come back tomorrow night", rig.Screen);
         }
 
-        /// <summary>Job 16: a bet on Big moves the purse by the stake; a loaded die is caught sooner or
+        /// <summary>A bet on Big moves the purse by the stake; a loaded die is caught sooner or
         /// later: a beating, a 3-day ban, and the den refuses you while banned.</summary>
         [Fact]
-        public void Job16_GamblingDen_BetsAndCaughtCheatIsBanned()
+        public void GamblingDen_BetsAndCaughtCheatIsBanned()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
@@ -282,10 +282,10 @@ namespace Ancient.Tests
             Assert.Contains("Barred", rig.Screen);
         }
 
-        /// <summary>Job 17: the yamen clerks' table (08-17, learning 25) pays for two hours of
+        /// <summary>The yamen clerks' table (08-17, learning 25) pays for two hours of
         /// copying once a day.</summary>
         [Fact]
-        public void Job17_YamenDesk_CopiesDocumentsOnceADay()
+        public void YamenDesk_CopiesDocumentsOnceADay()
         {
             using var rig = new Rig();
             var gm = rig.Gm;
