@@ -286,7 +286,7 @@ namespace Ancient.Career
                     // given.
                     if (c.Reprimands >= 3)
                     { c.Record.Add($"Dismissed from office for neglect, day {endedDay + 1}."); c.Office = Office.None; msgs.Add("A letter from the prefecture: you are dismissed from office for neglecting your duties."); return msgs; }
-                    msgs.Add($"The prefect's office reprimands you for neglecting your duties ({c.Reprimands}/{3}). Hear petitions at the yamen each morning.");
+                    msgs.Add($"The prefect's office reprimands you for neglecting your duties ({c.Reprimands}/3). Hear petitions at the yamen each morning.");
                 }
             }
             // Promotion needs 30 merit and at least 30 days as Registrar. The new post counts from

@@ -220,7 +220,7 @@ namespace Ancient.Economy
             e.AddLog(day, $"Borrowed {amount} wen from the counting house{(loan.Secured ? " against " + loan.PledgeName : "")}. Due day {loan.DueDay + 1}.");
             return $"You put your thumbprint on the contract and take {amount} wen" +
                    $"{(loan.Secured ? ". The deed to " + loan.PledgeName + " goes into their strongbox" : "")}. " +
-                   $"Interest {4f:0} wen per thousand a day. Repay within {LoanDays} days.";
+                   $"Interest 4 wen per thousand a day. Repay within {LoanDays} days.";
         }
 
         public static string Repay(BankAccount a, Estate e, Wallet w, Loan loan, int amount, int day)

@@ -84,7 +84,7 @@ namespace Ancient.UI
             int day = Day(gm);
             var m = new Menu("Yamen Notice Board", "Notices in the magistrate's red ink: tax dates, wanted men, and the examination calendar.");
             m.Line("The examinations (科举)", true);
-            m.Line($"The prefectural exam (解试) sits here every autumn on day {10}. Next sitting: " +
+            m.Line("The prefectural exam (解试) sits here every autumn on day 10. Next sitting: " +
                    (Scholar.IsPrefecturalDay(day) ? "TODAY" : $"in {Scholar.DaysUntilPrefectural(day)} days") + ". " +
                    $"Registration is open through summer and autumn until the day before. Fee {Balance.ExamFee} wen, and a respectable local must stand guarantor.");
             m.Line($"Those who pass travel to Bianjing in the first ten days of spring for the departmental (省试) and palace (殿试) exams. Those who pass become jinshi and are appointed to office.");
@@ -286,7 +286,7 @@ namespace Ancient.UI
             m.Line($"{c.Learning:0}/100: {CareerState.LearningLabel(c.Learning)}. Books: {(c.HasClassics ? "the classics" : c.HasPrimer ? "a primer" : "none")}.");
             m.Line("Study for free at the temple reading desk (you need books), take lessons at the school on the north side of the street, and once you can read, earn coins copying documents at the yamen (south of the granary).");
             m.Line("Examinations", true);
-            m.Line($"{c.DegreeLabel}. Next prefectural exam in {Scholar.DaysUntilPrefectural(Day(gm))} days (autumn day {10}).");
+            m.Line($"{c.DegreeLabel}. Next prefectural exam in {Scholar.DaysUntilPrefectural(Day(gm))} days (autumn day 10).");
             if (c.Degree == Degree.None)
                 m.Line(c.GuarantorId >= 0 ? "Guarantor: " + gm.Npcs.Get(c.GuarantorId)?.Name + "." : "No guarantor yet.");
             m.Line("Office", true);
